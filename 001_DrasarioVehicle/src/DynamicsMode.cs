@@ -1,0 +1,12 @@
+namespace Drasario.Vehicle
+{
+  public enum DynamicsMode
+  {
+    #region Constants
+    Dynamic,
+    Custom,
+
+    Count
+    #endregion
+  }
+}

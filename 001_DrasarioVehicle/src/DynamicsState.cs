@@ -1,0 +1,14 @@
+namespace Drasario.Vehicle
+{
+	public enum DynamicsState
+	{
+		#region Enumerations
+		Activation,
+		Activated,
+		Deactivation,
+		Deactivated,
+
+		Count
+		#endregion
+	}
+}

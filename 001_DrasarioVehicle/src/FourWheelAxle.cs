@@ -1,0 +1,12 @@
+namespace Drasario.Vehicle
+{
+  /// <summary>
+  /// Count sizes per-axle arrays.
+  /// </summary>
+  public enum FourWheelAxle
+  {
+    Front, Rear,
+
+    Count
+  }
+}
