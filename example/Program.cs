@@ -1,0 +1,20 @@
+// The example host: plays the engine's part, builds a scene from the project's scripts, steps frames and prints.
+using System;
+
+namespace Drasario.Example
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			string job = args.Length > 0 ? args[0] : "help";
+			string[] rest = args.Length > 1 ? args[1..] : new string[0];
+			switch (job)
+			{
+				default:
+					Console.WriteLine("usage: example <job> [arguments]  (see README.md)");
+					return job == "help" ? 0 : 1;
+			}
+		}
+	}
+}
