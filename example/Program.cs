@@ -11,6 +11,8 @@ namespace Drasario.Example
 			string[] rest = args.Length > 1 ? args[1..] : new string[0];
 			switch (job)
 			{
+				case "scene": return SceneDemo.Run(rest);
+				case "network": return NetworkDemo.Run(rest);
 				default:
 					Console.WriteLine("usage: example <job> [arguments]  (see README.md)");
 					return job == "help" ? 0 : 1;

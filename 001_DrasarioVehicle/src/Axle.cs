@@ -111,8 +111,8 @@ public sealed class Axle : Hub
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsSimulated
     {
-        get { return _flags.GetBit((int)EntityFlags.IsSimulated); }
-        internal set { _flags.SetBit((int)EntityFlags.IsSimulated, value); }
+        get { return _flags.GetBit((int)AxleFlag.Simulated); }
+        internal set { _flags.SetBit((int)AxleFlag.Simulated, value); }
     }
 
     [ShowInDebug]
@@ -1198,7 +1198,7 @@ public sealed class Axle : Hub
         _constraint.FirstAnchor = _dynamics.GetVector(ContactLocalAnchor);
 
         Vector3 normal = ContactLocalNormal;
-        Vector3 dynamicsLateral = _dynamics.GetAxis(Axis.X);
+        Vector3 dynamicsLateral = _dynamics.GetAxis(Axis.Lateral);
 
         // Projects the body's X axis onto the contact plane, so the constraint pushes only along
         // the ground and not into it.

@@ -548,7 +548,7 @@ namespace Drasario.Vehicle {
                 foreach (var contactPoint in contacts) {
                     bool exists = false;
                     for (int j = 0; j < outContactPoints.Count; j++) {
-                        if (outContactPoints[j].point.IsEqualTo(contactPoint.point)) {
+                        if (outContactPoints[j].point.IsEqualTo(contactPoint.point, Mathf.Epsilon)) {
                             exists = true;
                         }
                     }
@@ -783,7 +783,7 @@ namespace Drasario.Vehicle {
 
             localOffset = Vector3.zero;
             localOverlappingCoefficient = Vector3.zero;
-            for (Axis axis = Axis.X; axis < Axis.Count; axis++) {
+            for (Axis axis = Axis.Lateral; axis < Axis.Count; axis++) {
                 float outOffset, outOverlap;
                 ComputeOverlappingData(opponentDynamics, axis, out outOffset, out outOverlap);
                 localOffset[((int)axis)] = outOffset;

@@ -85,16 +85,16 @@ namespace Drasario.Vehicle
         [FieldColor(0.4f, 0.6f, 0.8f)]
         public bool IsValid
         {
-            get { return _flags.GetBit((int)MechanismStatus.IsValid); }
-            internal set { _flags.SetBit((int)MechanismStatus.IsValid, value); }
+            get { return _flags.GetBit((int)MechanismFlag.Valid); }
+            internal set { _flags.SetBit((int)MechanismFlag.Valid, value); }
         }
 
         [ShowInDebug]
         [FieldColor(0.4f, 0.6f, 0.8f)]
         public bool HasSettingsOutdated
         {
-            get { return _flags.GetBit((int)MechanismStatus.SettingOutdated); }
-            internal set { _flags.SetBit((int)MechanismStatus.SettingOutdated, value); }
+            get { return _flags.GetBit((int)MechanismFlag.SettingsOutdated); }
+            internal set { _flags.SetBit((int)MechanismFlag.SettingsOutdated, value); }
         }
 
         /// <summary>

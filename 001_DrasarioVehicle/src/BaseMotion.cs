@@ -49,42 +49,42 @@ namespace Drasario.Vehicle
         [FieldColor(0.4f, 0.6f, 0.8f)]
         internal float LateralVelocity
         {
-            get { return GetLocalVelocity(Axis.X); }
+            get { return GetLocalVelocity(Axis.Lateral); }
         }
 
         [ShowInDebug]
         [FieldColor(0.4f, 0.6f, 0.8f)]
         internal float VerticalVelocity
         {
-            get { return GetLocalVelocity(Axis.Y); }
+            get { return GetLocalVelocity(Axis.Vertical); }
         }
 
         [ShowInDebug]
         [FieldColor(0.4f, 0.6f, 0.8f)]
         internal float LongitudinalVelocity
         {
-            get { return GetLocalVelocity(Axis.Z); }
+            get { return GetLocalVelocity(Axis.Longitudinal); }
         }
 
         [ShowInDebug]
         [FieldColor(0.4f, 0.6f, 0.8f)]
         internal float PitchVelocity
         {
-            get { return GetLocalAngularVelocity(Axis.X); }
+            get { return GetLocalAngularVelocity(Axis.Lateral); }
         }
 
         [ShowInDebug]
         [FieldColor(0.4f, 0.6f, 0.8f)]
         internal float YawVelocity
         {
-            get { return GetLocalAngularVelocity(Axis.Y); }
+            get { return GetLocalAngularVelocity(Axis.Vertical); }
         }
 
         [ShowInDebug]
         [FieldColor(0.4f, 0.6f, 0.8f)]
         internal float RollVelocity
         {
-            get { return GetLocalAngularVelocity(Axis.Z); }
+            get { return GetLocalAngularVelocity(Axis.Longitudinal); }
         }
 
         [ShowInDebug]
@@ -305,12 +305,12 @@ namespace Drasario.Vehicle
         }
 
         /// <summary>
-        /// Only TRSlide selects the linear velocity. Every other MotionType returns the angular
+        /// Only Linear selects the linear velocity. Every other MotionType returns the angular
         /// velocity.
         /// </summary>
         internal Vector3 GetVelocity(MotionType type)
         {
-            if (type == MotionType.TRSlide)
+            if (type == MotionType.Linear)
                 return _velocity;
             return _angularVelocity;
         }
@@ -467,12 +467,12 @@ namespace Drasario.Vehicle
 
         internal bool IsMovingForward(float velocityThreshold)
         {
-            return IsFasterThan(velocityThreshold, Axis.Z);
+            return IsFasterThan(velocityThreshold, Axis.Longitudinal);
         }
 
         internal bool IsStrictlyMovingForward(float velocityThreshold)
         {
-            return IsStrictlyFasterThan(velocityThreshold, Axis.Z);
+            return IsStrictlyFasterThan(velocityThreshold, Axis.Longitudinal);
         }
 
         /// <summary>
@@ -481,12 +481,12 @@ namespace Drasario.Vehicle
         /// </summary>
         internal bool IsMovingBack(float velocityThreshold)
         {
-            return IsSlowerThan(velocityThreshold, Axis.Z);
+            return IsSlowerThan(velocityThreshold, Axis.Longitudinal);
         }
 
         internal bool IsStrictlyMovingBack(float velocityThreshold)
         {
-            return IsStrictlySlowerThan(velocityThreshold, Axis.Z);
+            return IsStrictlySlowerThan(velocityThreshold, Axis.Longitudinal);
         }
 
         /// <summary>
@@ -506,9 +506,9 @@ namespace Drasario.Vehicle
         {
             switch (localAxis)
             {
-                case Axis.X: return _localToWorld.GetRight();
-                case Axis.Y: return _localToWorld.GetUp();
-                case Axis.Z: return _localToWorld.GetForward();
+                case Axis.Lateral: return _localToWorld.GetRight();
+                case Axis.Vertical: return _localToWorld.GetUp();
+                case Axis.Longitudinal: return _localToWorld.GetForward();
             }
             return Vector3.zero;
         }

@@ -659,7 +659,7 @@ namespace Drasario.Vehicle
                 DeserializeRewind(_rewindReader, frameOffset * Dynamics.FixedDeltaTime);
                 PostDeserializeRewind();
 
-                var eventType = frameOffset < 0 ? EventType.RewindBackward : EventType.RewindForward;
+                var eventType = frameOffset < 0 ? EventType.Rewind : EventType.Forward;
 
                 // Frames added through UpdateRewinder absorb the offset first. Only the part
                 // beyond them moves _frameCount. For example, with 5 extra frames and an offset of

@@ -463,8 +463,8 @@ namespace Drasario.Vehicle
         }
 
         /// <summary>
-        /// A negative offset rewinds back in time and raises RewindStart. A positive offset moves
-        /// forward and raises RewindStop.
+        /// A negative offset rewinds back in time and raises Rewind. A positive offset moves
+        /// forward and raises Forward.
         /// </summary>
         private void Rewind(byte[] rewindData, int frameOffset)
         {
@@ -474,7 +474,7 @@ namespace Drasario.Vehicle
             
             _frameCount += frameOffset;
 
-            var eventType = frameOffset < 0 ? EventType.RewindStart : EventType.RewindStop;
+            var eventType = frameOffset < 0 ? EventType.Rewind : EventType.Forward;
             _dynamics.TryRaiseEvent(eventType);
         }
 

@@ -778,7 +778,7 @@ namespace Drasario.Vehicle
             bool isHeroMovingSlowly = _dynamics.IsMovingVerySlowly;
 
             BaseCollider collider = _dynamics.Collider;
-            Vector3 front = _dynamics.GetAxis(Axis.Z);
+            Vector3 front = _dynamics.GetAxis(Axis.Longitudinal);
             // Obstacles are reported only when moving very slowly, probing 0.2 ahead and behind.
             _dynamics.HasObstacleAhead = isHeroMovingSlowly && collider.HasObstacle(front, 0.2f);
             _dynamics.HasObstacleBehind = isHeroMovingSlowly && collider.HasObstacle(-front, 0.2f);
@@ -827,7 +827,7 @@ namespace Drasario.Vehicle
 
             Vector3 lineToTarget = _anticipatedRacingLinePosition - _dynamics.Position;
             float groundVelocityRadius = Mathf.Abs(RacingLineItem.GetCurvatureRadius(_dynamics.ComputeGroundNormal(),
-                lineToTarget, _dynamics.GetAxis(Axis.Z)));
+                lineToTarget, _dynamics.GetAxis(Axis.Longitudinal)));
 
             // Scales the ground radius by the caution coefficient plus the distance to the target
             // times its complement; with caution 0.85 and a 20 m target the factor is 0.85 + 20 *

@@ -3,7 +3,6 @@ namespace Drasario.Vehicle
     using UnityEngine;
 
     using Drasario.Common;
-    using Drasario.Multithreading;
     using Drasario.Serialization;
 
     /// <summary>
@@ -221,7 +220,7 @@ namespace Drasario.Vehicle
             
             if (!_dynamics.IsOnGround)
             {
-                if (CollisionType == CollisionType.Entry || !_dynamics.IsMovingVerySlowly)
+                if (CollisionType == CollisionType.Impact || !_dynamics.IsMovingVerySlowly)
                 {
                     Vector3 velocity = _dynamics.Velocity;
 

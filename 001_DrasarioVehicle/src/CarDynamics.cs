@@ -307,13 +307,13 @@ namespace Drasario.Vehicle {
 						// Pulls the body's up axis toward the line's up. The cross length is the
 						// sine of the angle between them, so Asin turns it back into that angle.
 						// The second term damps spin about that axis.
-						Vector3 cross = GetAxis(Axis.Up).CrossProduct(_racingLineUp);
+						Vector3 cross = GetAxis(Axis.Vertical).CrossProduct(_racingLineUp);
 						float fCross = cross.magnitude;
 						if (fCross > Mathf.Epsilon) {
 							cross /= cross.magnitude;
 							float angularSpeed = Mathf.Asin(fCross);
 							float infinitePullForceValue = 100000f * angularSpeed - 10000f * cross.DotProduct(AngularVelocity);
-							AddAngularImpulse(cross * infinitePullForceValue * deltaTime);
+							AddAngularImpulse(cross * infinitePullForceValue * deltaTime, false);
 						}
 
 						// Bicycle-model yaw rate, v·tan(angle)/wheelbase. Example: 20 m/s at a 0.1
@@ -502,7 +502,7 @@ namespace Drasario.Vehicle {
 			// The sine of the signed angle from the forward axis to the command, measured about
 			// the rear axle normal. The result is mirrored when not moving forward, so reversing
 			// steers the other way.
-			float sina = Vector3.Dot(Vector3.Cross(GetAxis(Axis.Forward), directionCommand.normalized), rearAxle.Normal);
+			float sina = Vector3.Dot(Vector3.Cross(GetAxis(Axis.Longitudinal), directionCommand.normalized), rearAxle.Normal);
 			float position = _steeringControl.GetPositionFromAngle(Mathf.Asin(sina));
 
 			return Mathf.Sign(LongitudinalVelocity) == 1f ? position : -position;
@@ -511,7 +511,7 @@ namespace Drasario.Vehicle {
 		internal override float GetSteeringControlPositionFromTarget(Vector3 targetCommand) {
 			var rearAxle = _fourWheelElement.RearAxle;
 			Vector3 directionCommand = (targetCommand - rearAxle.Position).normalized;
-			float sina = Vector3.Dot(Vector3.Cross(GetAxis(Axis.Forward), directionCommand), rearAxle.Normal);
+			float sina = Vector3.Dot(Vector3.Cross(GetAxis(Axis.Longitudinal), directionCommand), rearAxle.Normal);
 			float position = _steeringControl.GetPositionFromAngle(Mathf.Asin(sina));
 
 			return Mathf.Sign(LongitudinalVelocity) == 1f ? position : -position;

@@ -144,7 +144,7 @@ namespace Drasario.Vehicle
 
                 // On the ground the damping follows the car's own up axis. In the air it uses
                 // world up.
-                Vector3 upwardAxis = _dynamics.IsOnGround ? _dynamics.GetAxis(Drasario.Common.Axis.YAxis) : Vector3.up;
+                Vector3 upwardAxis = _dynamics.IsOnGround ? _dynamics.GetAxis(Drasario.Common.Axis.Vertical) : Vector3.up;
 
                 _dynamics.ApplyAnisotropicDampingImpulse
                 (

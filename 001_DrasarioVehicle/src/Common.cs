@@ -8,11 +8,11 @@ namespace Drasario.Vehicle
     /// The static constructor runs once, on the first touch of this type. Initialize is empty and
     /// only forces that first touch.
     /// </summary>
-    public static class Common
+    public static class VehicleCommon
     {
         #region CONSTRUCTORS
 
-        static Common()
+        static VehicleCommon()
         {
             // This captures Unity's fixed step at the moment of the first touch. Later changes to
             // Time.fixedDeltaTime are not picked up.

@@ -359,7 +359,7 @@ namespace Drasario.Vehicle
     /// </summary>
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsInitialized { get { return _flags.GetBit(BitId.IsInitialized); } set { _flags.SetBit(BitId.IsInitialized, value); } }
+    public bool IsInitialized { get { return _flags.GetBit((int)DynamicsFlag.Initialized); } set { _flags.SetBit((int)DynamicsFlag.Initialized, value); } }
 
     #endregion
 
@@ -367,7 +367,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsAutomatic { get { return _flags.GetBit(BitId.IsAutomatic); } set { _flags.SetBit(BitId.IsAutomatic, value); } }
+    public bool IsAutomatic { get { return _flags.GetBit((int)DynamicsFlag.Automatic); } set { _flags.SetBit((int)DynamicsFlag.Automatic, value); } }
 
     #endregion
 
@@ -484,7 +484,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsBrainEnabled { get { return _flags.GetBit(BitId.IsBrainEnabled); } set { _flags.SetBit(BitId.IsBrainEnabled, value); } }
+    public bool IsBrainEnabled { get { return _flags.GetBit((int)DynamicsFlag.BrainEnabled); } set { _flags.SetBit((int)DynamicsFlag.BrainEnabled, value); } }
 
     #endregion
 
@@ -592,7 +592,7 @@ namespace Drasario.Vehicle
     /// </summary>
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool HasDataExtracted { get { return _flags.GetBit(BitId.HasDataExtracted); } set { _flags.SetBit(BitId.HasDataExtracted, value); } }
+    public bool HasDataExtracted { get { return _flags.GetBit((int)DynamicsFlag.DataExtracted); } set { _flags.SetBit((int)DynamicsFlag.DataExtracted, value); } }
 
     #endregion
 
@@ -600,7 +600,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsFree { get { return _flags.GetBit(BitId.IsFree); } private set { _flags.SetBit(BitId.IsFree, value); } }
+    public bool IsFree { get { return _flags.GetBit((int)DynamicsFlag.Free); } private set { _flags.SetBit((int)DynamicsFlag.Free, value); } }
 
     #endregion
 
@@ -613,11 +613,11 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool AreFxEventsRaised
     {
-      get { return _flags.GetBit(BitId.AreFxEventsRaised); }
+      get { return _flags.GetBit((int)DynamicsFlag.FxEventsRaised); }
       private set
       {
-        _flags.SetBit(BitId.AreFxEventsRaised, value);
-        EventType eventType = value ? EventType.FxEventsEnabled : EventType.FxEventsDisabled;
+        _flags.SetBit((int)DynamicsFlag.FxEventsRaised, value);
+        EventType eventType = value ? EventType.StartFxEvents : EventType.StopFxEvents;
         TryRaiseEvent(eventType);
       }
     }
@@ -628,7 +628,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsGamePaused { get { return _flags.GetBit(BitId.IsGamePaused); } set { _flags.SetBit(BitId.IsGamePaused, value); } }
+    public bool IsGamePaused { get { return _flags.GetBit((int)DynamicsFlag.GamePaused); } set { _flags.SetBit((int)DynamicsFlag.GamePaused, value); } }
 
     #endregion
 
@@ -636,7 +636,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsHero { get { return _flags.GetBit(BitId.IsHero); } set { _flags.SetBit(BitId.IsHero, value); HasHeroStateChanged(); } }
+    public bool IsHero { get { return _flags.GetBit((int)DynamicsFlag.Hero); } set { _flags.SetBit((int)DynamicsFlag.Hero, value); HasHeroStateChanged(); } }
 
     [HideInInspector]
     public bool IsOpponent { get { return !IsHero; } }
@@ -649,12 +649,12 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool HasTurnAhead
     {
-      get { return _flags.GetBit(BitId.HasTurnAhead); }
+      get { return _flags.GetBit((int)DynamicsFlag.TurnAhead); }
       set
       {
         if (HasTurnAhead != value)
         {
-          _flags.SetBit(BitId.HasTurnAhead, value);
+          _flags.SetBit((int)DynamicsFlag.TurnAhead, value);
 
           TryRaiseEvent(EventType.TurnAhead);
         }
@@ -665,12 +665,12 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool HasJumpAhead
     {
-      get { return _flags.GetBit(BitId.HasJumpAhead); }
+      get { return _flags.GetBit((int)DynamicsFlag.JumpAhead); }
       set
       {
         if (HasJumpAhead != value)
         {
-          _flags.SetBit(BitId.HasJumpAhead, value);
+          _flags.SetBit((int)DynamicsFlag.JumpAhead, value);
 
           TryRaiseEvent(EventType.JumpAhead);
         }
@@ -681,14 +681,14 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsJumping
     {
-      get { return _flags.GetBit(BitId.IsJumping); }
+      get { return _flags.GetBit((int)DynamicsFlag.Jumping); }
       set
       {
         if (IsJumping != value)
         {
-          _flags.SetBit(BitId.IsJumping, value);
+          _flags.SetBit((int)DynamicsFlag.Jumping, value);
 
-          TryRaiseEvent(value ? EventType.JumpStarted : EventType.JumpStopped);
+          TryRaiseEvent(value ? EventType.StartJumping : EventType.StopJumping);
         }
       }
     }
@@ -697,14 +697,14 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsLanding
     {
-      get { return _flags.GetBit(BitId.IsLanding); }
+      get { return _flags.GetBit((int)DynamicsFlag.Landing); }
       set
       {
         if (IsLanding != value)
         {
-          _flags.SetBit(BitId.IsLanding, value);
+          _flags.SetBit((int)DynamicsFlag.Landing, value);
 
-          TryRaiseEvent(value ? EventType.LandingStarted : EventType.LandingStopped);
+          TryRaiseEvent(value ? EventType.StartLanding : EventType.StopLanding);
         }
       }
     }
@@ -723,11 +723,11 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMovingSlowly { get { return _flags.GetBit(BitId.IsMovingSlowly); } private set { _flags.SetBit(BitId.IsMovingSlowly, value); } }
+    public bool IsMovingSlowly { get { return _flags.GetBit((int)DynamicsFlag.MovingSlowly); } private set { _flags.SetBit((int)DynamicsFlag.MovingSlowly, value); } }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMovingVerySlowly { get { return _flags.GetBit(BitId.IsMovingVerySlowly); } private set { _flags.SetBit(BitId.IsMovingVerySlowly, value); } }
+    public bool IsMovingVerySlowly { get { return _flags.GetBit((int)DynamicsFlag.MovingVerySlowly); } private set { _flags.SetBit((int)DynamicsFlag.MovingVerySlowly, value); } }
 
     #endregion
 
@@ -735,7 +735,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool HasObstacleAhead { get { return _flags.GetBit(BitId.HasObstacleAhead); } internal set { _flags.SetBit(BitId.HasObstacleAhead, value); } }
+    public bool HasObstacleAhead { get { return _flags.GetBit((int)DynamicsFlag.ObstacleAhead); } internal set { _flags.SetBit((int)DynamicsFlag.ObstacleAhead, value); } }
 
     #endregion
 
@@ -743,7 +743,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool HasObstacleBehind { get { return _flags.GetBit(BitId.HasObstacleBehind); } internal set { _flags.SetBit(BitId.HasObstacleBehind, value); } }
+    public bool HasObstacleBehind { get { return _flags.GetBit((int)DynamicsFlag.ObstacleBehind); } internal set { _flags.SetBit((int)DynamicsFlag.ObstacleBehind, value); } }
 
     #endregion
 
@@ -753,7 +753,7 @@ namespace Drasario.Vehicle
     /// Useful for proxy player opponents. It computes faster than when it's false.
     /// </summary>
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsSimulationSimplified { get { return _flags.GetBit(BitId.IsSimulationSimplified); } set { _flags.SetBit(BitId.IsSimulationSimplified, value); } }
+    public bool IsSimulationSimplified { get { return _flags.GetBit((int)DynamicsFlag.SimulationSimplified); } set { _flags.SetBit((int)DynamicsFlag.SimulationSimplified, value); } }
 
     #endregion
 
@@ -763,13 +763,13 @@ namespace Drasario.Vehicle
     /// useful in the case of very proxy player opponents. It computes faster than when it's false.
     /// </summary>
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsSimulationVerySimplified { get { return _flags.GetBit(BitId.IsSimulationVerySimplified); } internal set { _flags.SetBit(BitId.IsSimulationVerySimplified, value); } }
+    public bool IsSimulationVerySimplified { get { return _flags.GetBit((int)DynamicsFlag.SimulationVerySimplified); } internal set { _flags.SetBit((int)DynamicsFlag.SimulationVerySimplified, value); } }
 
     #endregion
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsSteeringControlReversible { get { return _flags.GetBit(BitId.IsSteeringControlReversible); } internal set { _flags.SetBit(BitId.IsSteeringControlReversible, value); } }
+    public bool IsSteeringControlReversible { get { return _flags.GetBit((int)DynamicsFlag.SteeringControlReversible); } internal set { _flags.SetBit((int)DynamicsFlag.SteeringControlReversible, value); } }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
@@ -829,14 +829,14 @@ namespace Drasario.Vehicle
     #region IsStateLocked
 
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsStateLocked { get { return _flags.GetBit(BitId.IsStateLocked); } set { _flags.SetBit(BitId.IsStateLocked, value); } }
+    public bool IsStateLocked { get { return _flags.GetBit((int)DynamicsFlag.StateLocked); } set { _flags.SetBit((int)DynamicsFlag.StateLocked, value); } }
 
     #endregion
 
     #region IsTimeScaleLocked
 
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsTimeScaleLocked { get { return _flags.GetBit(BitId.IsTimeScaleLocked); } set { _flags.SetBit(BitId.IsTimeScaleLocked, value); } }
+    public bool IsTimeScaleLocked { get { return _flags.GetBit((int)DynamicsFlag.TimeScaleLocked); } set { _flags.SetBit((int)DynamicsFlag.TimeScaleLocked, value); } }
 
     #endregion
 
@@ -1525,7 +1525,7 @@ namespace Drasario.Vehicle
     /// </summary>
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public float LateralVelocity { get { return GetLocalVelocity(Axis.X); } set { SetLocalVelocity(Axis.X, value); } }
+    public float LateralVelocity { get { return GetLocalVelocity(Axis.Lateral); } set { SetLocalVelocity(Axis.Lateral, value); } }
 
     #endregion
 
@@ -1536,7 +1536,7 @@ namespace Drasario.Vehicle
     /// </summary>
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public float VerticalVelocity { get { return GetLocalVelocity(Axis.Y); } set { SetLocalVelocity(Axis.Y, value); } }
+    public float VerticalVelocity { get { return GetLocalVelocity(Axis.Vertical); } set { SetLocalVelocity(Axis.Vertical, value); } }
 
     #endregion
 
@@ -1547,7 +1547,7 @@ namespace Drasario.Vehicle
     /// </summary>
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public float LongitudinalVelocity { get { return GetLocalVelocity(Axis.Z); } set { SetLocalVelocity(Axis.Z, value); } }
+    public float LongitudinalVelocity { get { return GetLocalVelocity(Axis.Longitudinal); } set { SetLocalVelocity(Axis.Longitudinal, value); } }
 
     #endregion
 
@@ -1582,7 +1582,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public float PitchVelocity { get { return GetLocalAngularVelocity(Axis.X); } set { SetLocalAngularVelocity(Axis.X, value); } }
+    public float PitchVelocity { get { return GetLocalAngularVelocity(Axis.Lateral); } set { SetLocalAngularVelocity(Axis.Lateral, value); } }
 
     #endregion
 
@@ -1590,7 +1590,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public float YawVelocity { get { return GetLocalAngularVelocity(Axis.Y); } set { SetLocalAngularVelocity(Axis.Y, value); } }
+    public float YawVelocity { get { return GetLocalAngularVelocity(Axis.Vertical); } set { SetLocalAngularVelocity(Axis.Vertical, value); } }
 
     #endregion
 
@@ -1598,7 +1598,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public float RollVelocity { get { return GetLocalAngularVelocity(Axis.Z); } set { SetLocalAngularVelocity(Axis.Z, value); } }
+    public float RollVelocity { get { return GetLocalAngularVelocity(Axis.Longitudinal); } set { SetLocalAngularVelocity(Axis.Longitudinal, value); } }
 
     #endregion
 
@@ -1788,7 +1788,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMotionAppliedToPhysX { get { return _flags.GetBit(BitId.IsMotionAppliedToPhysX); } set { _flags.SetBit(BitId.IsMotionAppliedToPhysX, value); } }
+    public bool IsMotionAppliedToPhysX { get { return _flags.GetBit((int)DynamicsFlag.MotionAppliedToPhysX); } set { _flags.SetBit((int)DynamicsFlag.MotionAppliedToPhysX, value); } }
 
     #endregion
 
@@ -1796,14 +1796,14 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMotionLockedPreviousUpdate { get { return _flags.GetBit(BitId.IsMotionLockedPreviousUpdate); } set { _flags.SetBit(BitId.IsMotionLockedPreviousUpdate, value); } }
+    public bool IsMotionLockedPreviousUpdate { get { return _flags.GetBit((int)DynamicsFlag.MotionLockedPreviousUpdate); } set { _flags.SetBit((int)DynamicsFlag.MotionLockedPreviousUpdate, value); } }
 
     #endregion
 
     #region IsMotionLocked
 
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMotionLocked { get { return _flags.GetBit(BitId.IsMotionLocked); } set { _flags.SetBit(BitId.IsMotionLocked, value); } }
+    public bool IsMotionLocked { get { return _flags.GetBit((int)DynamicsFlag.MotionLocked); } set { _flags.SetBit((int)DynamicsFlag.MotionLocked, value); } }
 
     #endregion
 
@@ -1811,7 +1811,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMotionLockedNextUpdate { get { return _flags.GetBit(BitId.IsMotionLockedNextUpdate); } set { _flags.SetBit(BitId.IsMotionLockedNextUpdate, value); } }
+    public bool IsMotionLockedNextUpdate { get { return _flags.GetBit((int)DynamicsFlag.MotionLockedNextUpdate); } set { _flags.SetBit((int)DynamicsFlag.MotionLockedNextUpdate, value); } }
 
     #endregion
 
@@ -1819,7 +1819,7 @@ namespace Drasario.Vehicle
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsMotionValid { get { return _flags.GetBit(BitId.IsMotionValid); } set { _flags.SetBit(BitId.IsMotionValid, value); } }
+    public bool IsMotionValid { get { return _flags.GetBit((int)DynamicsFlag.MotionValid); } set { _flags.SetBit((int)DynamicsFlag.MotionValid, value); } }
 
     #endregion
 
@@ -1915,7 +1915,7 @@ namespace Drasario.Vehicle
     #region IsStartContextDisabled
 
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsStartContextDisabled { get { return _flags.GetBit(BitId.IsStartContextDisabled); } set { _flags.SetBit(BitId.IsStartContextDisabled, value); } }
+    public bool IsStartContextDisabled { get { return _flags.GetBit((int)DynamicsFlag.StartContextDisabled); } set { _flags.SetBit((int)DynamicsFlag.StartContextDisabled, value); } }
 
     #endregion
 
@@ -2151,7 +2151,7 @@ namespace Drasario.Vehicle
     #region IsHidden
 
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool IsHidden { get { return _flags.GetBit(BitId.IsHidden); } set { _flags.SetBit(BitId.IsHidden, value); } }
+    public bool IsHidden { get { return _flags.GetBit((int)DynamicsFlag.Hidden); } set { _flags.SetBit((int)DynamicsFlag.Hidden, value); } }
 
     #endregion
 
@@ -2164,7 +2164,7 @@ namespace Drasario.Vehicle
     #region HasVisibilityChanged
 
     [FieldColor(0.4f, 0.6f, 0.8f)]
-    public bool HasVisibilityChanged { get { return _flags.GetBit(BitId.HasVisibilityChanged); } set { _flags.SetBit(BitId.HasVisibilityChanged, value); } }
+    public bool HasVisibilityChanged { get { return _flags.GetBit((int)DynamicsFlag.VisibilityChanged); } set { _flags.SetBit((int)DynamicsFlag.VisibilityChanged, value); } }
 
     #endregion
 
@@ -2344,7 +2344,7 @@ namespace Drasario.Vehicle
     /// </summary>
     protected void OnEnable()
     {
-      Common.Initialize();
+      VehicleCommon.Initialize();
       _fixedUpdateCallback = obj => { lock (_fixedUpdateLocker) _FixedUpdate(); };
     }
 
@@ -3555,7 +3555,7 @@ namespace Drasario.Vehicle
       {
         // Only simplified simulations run on the pool. The callback takes _fixedUpdateLocker so
         // that Update, collisions and replay control calls never interleave with the step.
-        Multithreading.ThreadPool.QueueUserWorkItem(_fixedUpdateCallback);
+        ThreadPool.QueueUserWorkItem(_fixedUpdateCallback);
       }
       else
       {
@@ -4372,7 +4372,7 @@ namespace Drasario.Vehicle
 
     public Vector3 GetVelocity(MotionType type)
     {
-      if (type == MotionType.Translation)
+      if (type == MotionType.Linear)
       {
         return _velocity;
       }
@@ -4614,22 +4614,22 @@ namespace Drasario.Vehicle
 
     public bool IsMovingForward(float velocityThreshold)
     {
-      return IsFasterThan(velocityThreshold, Axis.Z);
+      return IsFasterThan(velocityThreshold, Axis.Longitudinal);
     }
 
     public bool IsStrictlyMovingForward(float velocityThreshold)
     {
-      return IsStrictlyFasterThan(velocityThreshold, Axis.Z);
+      return IsStrictlyFasterThan(velocityThreshold, Axis.Longitudinal);
     }
 
     public bool IsMovingBack(float velocityThreshold)
     {
-      return IsSlowerThan(velocityThreshold, Axis.Z);
+      return IsSlowerThan(velocityThreshold, Axis.Longitudinal);
     }
 
     public bool IsStrictlyMovingBack(float velocityThreshold)
     {
-      return IsStrictlySlowerThan(velocityThreshold, Axis.Z);
+      return IsStrictlySlowerThan(velocityThreshold, Axis.Longitudinal);
     }
 
     internal void ApplyExtraDampingCoefficient(float deltaTime)
@@ -4672,11 +4672,11 @@ namespace Drasario.Vehicle
     {
       switch (localAxis)
       {
-        case Axis.X:
+        case Axis.Lateral:
           return _localToWorld.GetRight();
-        case Axis.Y:
+        case Axis.Vertical:
           return _localToWorld.GetUp();
-        case Axis.Z:
+        case Axis.Longitudinal:
           return _localToWorld.GetForward();
         default:
           return Vector3.zero;
@@ -4783,7 +4783,7 @@ namespace Drasario.Vehicle
       {
         // The car is moved back by half its collider length along its forward axis before
         // settling.
-        Position -= GetAxis(Axis.Z) * _collider.LocalBounds.extents.z;
+        Position -= GetAxis(Axis.Longitudinal) * _collider.LocalBounds.extents.z;
         UpdatePhysXMotion(true);
         // 50 settling steps are run, each one internal time step long.
         InitializeTransform(50);
@@ -5422,32 +5422,32 @@ namespace Drasario.Vehicle
 
     internal bool AreWheelsForcedAtRest()
     {
-      return _flags.GetBit(BitId.AreWheelsForcedAtRest);
+      return _flags.GetBit((int)DynamicsFlag.WheelsForcedAtRest);
     }
 
     internal virtual void ForceWheelsAtRest(bool areWheelsForcedAtRest)
     {
-      _flags.SetBit(BitId.AreWheelsForcedAtRest, areWheelsForcedAtRest);
+      _flags.SetBit((int)DynamicsFlag.WheelsForcedAtRest, areWheelsForcedAtRest);
     }
 
     internal bool AreWheelsForcedAtClampedLowerStop()
     {
-      return _flags.GetBit(BitId.AreWheelsForcedAtClampedLowerStop);
+      return _flags.GetBit((int)DynamicsFlag.WheelsForcedAtClampedLowerStop);
     }
 
     internal virtual void ForceWheelsAtClampedLowerStop(bool areWheelsForcedAtClampedLowerStop)
     {
-      _flags.SetBit(BitId.AreWheelsForcedAtClampedLowerStop, areWheelsForcedAtClampedLowerStop);
+      _flags.SetBit((int)DynamicsFlag.WheelsForcedAtClampedLowerStop, areWheelsForcedAtClampedLowerStop);
     }
 
     internal bool AreWheelsForcedAtUpperStop()
     {
-      return _flags.GetBit(BitId.AreWheelsForcedAtUpperStop);
+      return _flags.GetBit((int)DynamicsFlag.WheelsForcedAtUpperStop);
     }
 
     internal virtual void ForceWheelsAtUpperStop(bool areWheelsForcedAtUpperStop)
     {
-      _flags.SetBit(BitId.AreWheelsForcedAtUpperStop, areWheelsForcedAtUpperStop);
+      _flags.SetBit((int)DynamicsFlag.WheelsForcedAtUpperStop, areWheelsForcedAtUpperStop);
     }
 
     #endregion

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Multithreading;
 using Drasario.Network;
 using Drasario.Serialization;
 using System;
@@ -1265,7 +1264,7 @@ namespace Drasario.Vehicle
             }
             // The minus sign on Sign(v) makes the impulse point against the direction of travel,
             // whether the car is moving forward or reversing.
-            Vector3 longitudinalAeroDampingImpulseVector = -Mathf.Sign(longitudinalVelocity) * _dynamics.GetAxis(Axis.Forward) * longitudinalAeroDampingImpulse;
+            Vector3 longitudinalAeroDampingImpulseVector = -Mathf.Sign(longitudinalVelocity) * _dynamics.GetAxis(Axis.Longitudinal) * longitudinalAeroDampingImpulse;
 
             float lateralVelocity = _dynamics.LateralVelocity;
             float lateralMaxAeroDampingImpulse = _dynamics.Mass * Mathf.Abs(lateralVelocity);
@@ -1277,7 +1276,7 @@ namespace Drasario.Vehicle
             // Lateral damping follows the same rules as longitudinal damping: it is capped at Mass
             // * |lateral v|, it opposes the sign of the lateral velocity, and drafting does not
             // apply to it.
-            Vector3 lateralAeroDampingImpulseVector = -Mathf.Sign(lateralVelocity) * _dynamics.GetAxis(Axis.Left) * lateralAeroDampingImpulse;
+            Vector3 lateralAeroDampingImpulseVector = -Mathf.Sign(lateralVelocity) * _dynamics.GetAxis(Axis.Lateral) * lateralAeroDampingImpulse;
 
             // The two damping impulses are summed and applied once. The axles then simulate
             // against the velocity that has already been damped.

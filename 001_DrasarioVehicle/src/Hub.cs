@@ -65,47 +65,47 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsBrakingControlEnabled
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsBrakingControlEnabled)); }
-      internal set { _flags.SetBit(BaseMechanismFlags.IsBrakingControlEnabled, value); }
+      get { return (_flags.GetBit((int)HubFlag.BrakingControlEnabled)); }
+      internal set { _flags.SetBit((int)HubFlag.BrakingControlEnabled, value); }
     }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsAbsControlEnabled
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsAbsControlEnabled)); }
-      internal set { _flags.SetBit(BaseMechanismFlags.IsAbsControlEnabled, value); }
+      get { return (_flags.GetBit((int)HubFlag.AbsControlEnabled)); }
+      internal set { _flags.SetBit((int)HubFlag.AbsControlEnabled, value); }
     }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsHandBrakeEnabled
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsHandBrakeEnabled)); }
-      internal set { _flags.SetBit(BaseMechanismFlags.IsHandBrakeEnabled, value); }
+      get { return (_flags.GetBit((int)HubFlag.HandBrakeEnabled)); }
+      internal set { _flags.SetBit((int)HubFlag.HandBrakeEnabled, value); }
     }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsTractionControlEnabled
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsTractionControlEnabled)); }
-      internal set { _flags.SetBit(BaseMechanismFlags.IsTractionControlEnabled, value); }
+      get { return (_flags.GetBit((int)HubFlag.TractionControlEnabled)); }
+      internal set { _flags.SetBit((int)HubFlag.TractionControlEnabled, value); }
     }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsAngularVelocityControlled
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsAngularVelocityControlled)); }
-      internal set { _flags.SetBit(BaseMechanismFlags.IsAngularVelocityControlled, value); }
+      get { return (_flags.GetBit((int)HubFlag.AngularVelocityControlled)); }
+      internal set { _flags.SetBit((int)HubFlag.AngularVelocityControlled, value); }
     }
 
     [HideInInspector]
     public bool IsOnGround
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsOnGround)); }
-      protected set { _flags.SetBit(BaseMechanismFlags.IsOnGround, value); }
+      get { return (_flags.GetBit((int)HubFlag.OnGround)); }
+      protected set { _flags.SetBit((int)HubFlag.OnGround, value); }
     }
 
 
@@ -113,16 +113,16 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsOnAir
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsOnAir)); }
-      protected set { _flags.SetBit(BaseMechanismFlags.IsOnAir, value); }
+      get { return (_flags.GetBit((int)HubFlag.OnAir)); }
+      protected set { _flags.SetBit((int)HubFlag.OnAir, value); }
     }
 
     [ShowInDebug]
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsFarFromGround
     {
-      get { return (_flags.GetBit(BaseMechanismFlags.IsFarFromGround)); }
-      protected set { _flags.SetBit(BaseMechanismFlags.IsFarFromGround, value); }
+      get { return (_flags.GetBit((int)HubFlag.FarFromGround)); }
+      protected set { _flags.SetBit((int)HubFlag.FarFromGround, value); }
     }
 
     [ShowInDebug]

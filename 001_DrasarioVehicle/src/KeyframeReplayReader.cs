@@ -139,7 +139,7 @@ namespace Drasario.Vehicle
 
             _motion.Lerp(_previousMotion, _nextMotion, coefficient);
 
-            var axisZ = _dynamics.GetAxis(Axis.Z);
+            var axisZ = _dynamics.GetAxis(Axis.Longitudinal);
 
             // Position follows the curve, except the component along the dynamics Z axis, which
             // keeps the linearly interpolated value.

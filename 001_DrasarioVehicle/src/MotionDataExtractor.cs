@@ -443,7 +443,7 @@ namespace Drasario.Vehicle
 				float curvature = 1.0f / curvatureRadius;
 
 				// Keyed by curvature, the inverse of radius, so a tighter turn has a larger key.
-				curveMaxVelocityData.AddKey(curvature, velocityCommand, CurveTangentMode.Free);
+				curveMaxVelocityData.AddKey(curvature, velocityCommand, CurveTangentMode.Editable);
 
 				this._curveMaxVelocityDataPercentage += this._steeringAngleStepPercentage;
 			}
@@ -517,7 +517,7 @@ namespace Drasario.Vehicle
 				slopeMaxVelocityData.AddKey(
 									 minSlope,
 									 velocityMax * Constants.KmphToMps,
-									 CurveTangentMode.Free);
+									 CurveTangentMode.Editable);
 
 				minSlope += deltaSlope;
 			}

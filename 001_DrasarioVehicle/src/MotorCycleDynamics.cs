@@ -188,14 +188,14 @@ namespace Drasario.Vehicle
 
         public bool IsAutoFallDisabled
         {
-            get { return _flags.GetBit((int)DynamicsFlag.IsAutoFallDisabled); }
-            private set { _flags.SetBit((int)DynamicsFlag.IsAutoFallDisabled, value); }
+            get { return _flags.GetBit((int)MotorCycleDynamicFlag.AutoFallDisabled); }
+            private set { _flags.SetBit((int)MotorCycleDynamicFlag.AutoFallDisabled, value); }
         }
 
         public bool IsFallDisabled
         {
-            get { return _flags.GetBit((int)DynamicsFlag.IsFallDisabled); }
-            set { _flags.SetBit((int)DynamicsFlag.IsFallDisabled, value); }
+            get { return _flags.GetBit((int)MotorCycleDynamicFlag.FallDisabled); }
+            set { _flags.SetBit((int)MotorCycleDynamicFlag.FallDisabled, value); }
         }
 
         public float MaxEnginePositionInReverseState

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Multithreading;
 using Drasario.Network;
 using Drasario.Serialization;
 using System;
@@ -372,7 +371,7 @@ namespace Drasario.Vehicle
 
         private void RaiseWrongWayEvent(bool isOnWrongWay)
         {
-            var eventType = isOnWrongWay ? EventType.EnterWrongWay : EventType.ExitWrongWay;
+            var eventType = isOnWrongWay ? EventType.WrongWayStart : EventType.WrongWayStop;
             var eventHandler = _wrongWayEventHandler;
             if (eventHandler != null)
                 eventHandler(this, eventType);
@@ -380,7 +379,7 @@ namespace Drasario.Vehicle
 
         private void RaiseMainWayEvent(bool isOnMainWay)
         {
-            var eventType = isOnMainWay ? EventType.EnterMainWay : EventType.ExitMainWay;
+            var eventType = isOnMainWay ? EventType.RecoverMainWay : EventType.LeaveMainWay;
             var eventHandler = _mainWayEventHandler;
             if (eventHandler != null)
                 eventHandler(this, eventType);
@@ -443,13 +442,13 @@ namespace Drasario.Vehicle
             // The first attempt stays within the valid nearest width. The second relaxes that
             // limit only when the first one fails.
             if (!_initialNearestItem.TryGetNearestPosition(position, direction, rejectReversedItem: true, isForwardSearch: isForwardSearch, previousOnWrongWayState: previousOnWrongWayState, isOnWrongWay: out isOnWrongWay,
-                     mainItemMaxLengthOffset: maxLengthOffset, previousMainItemNearestPosition: _initialMainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                     mainItemMaxLengthOffset: maxLengthOffset, mainItemPreviousNearestPosition: _initialMainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                      previousNearestPosition: _initialNearestPosition, nearestItem: out nearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                     signedWidth: out signedWidth, isInValidNearestWidth: true, isNearestItemStorable: true) && 
+                     signedWidth: out signedWidth, widthLimit: true, exploreAllItems: true) && 
                 !_initialNearestItem.TryGetNearestPosition(position, direction, rejectReversedItem: true, isForwardSearch: isForwardSearch, previousOnWrongWayState: previousOnWrongWayState, isOnWrongWay: out isOnWrongWay,
-                     mainItemMaxLengthOffset: maxLengthOffset, previousMainItemNearestPosition: _initialMainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                     mainItemMaxLengthOffset: maxLengthOffset, mainItemPreviousNearestPosition: _initialMainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                      previousNearestPosition: _initialNearestPosition, nearestItem: out nearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                     signedWidth: out signedWidth, isInValidNearestWidth: false, isNearestItemStorable: true))
+                     signedWidth: out signedWidth, widthLimit: false, exploreAllItems: true))
             {
                 return false;
             }
@@ -526,7 +525,7 @@ namespace Drasario.Vehicle
         /// <param name="restart">Indicates if the race data must be re-initialized.</param>
         public void Initialize(bool isOnWrongWay = false, bool widthLimit = false, bool restart = false, RacingLineAnalyzer racingLineAnalyzer = null)
         {
-            Initialize(_dynamics.Position, _dynamics.GetAxis(Axis.Z), isOnWrongWay, widthLimit, restart, racingLineAnalyzer);
+            Initialize(_dynamics.Position, _dynamics.GetAxis(Axis.Longitudinal), isOnWrongWay, widthLimit, restart, racingLineAnalyzer);
         }
 
         /// <summary>
@@ -614,21 +613,21 @@ namespace Drasario.Vehicle
             // the given direction without it, then the opposite direction within it, then the
             // opposite direction without it. The first one that succeeds is used.
             if (!_nearestItem.TryGetNearestPosition(position, direction, rejectReversedItem: false, isForwardSearch: isForwardSearch, previousOnWrongWayState: _isOnWrongWay, isOnWrongWay: out isOnWrongWay,
-                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                     previousNearestPosition: _nearestPosition, nearestItem: out nearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                    signedWidth: out signedWidth, isInValidNearestWidth: true, isNearestItemStorable: false) &&
+                    signedWidth: out signedWidth, widthLimit: true, exploreAllItems: false) &&
                 !_nearestItem.TryGetNearestPosition(position, direction, rejectReversedItem: false, isForwardSearch: isForwardSearch, previousOnWrongWayState: _isOnWrongWay, isOnWrongWay: out isOnWrongWay,
-                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                     previousNearestPosition: _nearestPosition, nearestItem: out nearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                    signedWidth: out signedWidth, isInValidNearestWidth: false, isNearestItemStorable: false) &&
+                    signedWidth: out signedWidth, widthLimit: false, exploreAllItems: false) &&
                 !_nearestItem.TryGetNearestPosition(position, direction, rejectReversedItem: false, isForwardSearch: !isForwardSearch, previousOnWrongWayState: _isOnWrongWay, isOnWrongWay: out isOnWrongWay,
-                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                     previousNearestPosition: _nearestPosition, nearestItem: out nearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                    signedWidth: out signedWidth, isInValidNearestWidth: true, isNearestItemStorable: false) &&
+                    signedWidth: out signedWidth, widthLimit: true, exploreAllItems: false) &&
                 !_nearestItem.TryGetNearestPosition(position, direction, rejectReversedItem: false, isForwardSearch: !isForwardSearch, previousOnWrongWayState: _isOnWrongWay, isOnWrongWay: out isOnWrongWay,
-                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                     previousNearestPosition: _nearestPosition, nearestItem: out nearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                    signedWidth: out signedWidth, isInValidNearestWidth: false, isNearestItemStorable: false))
+                    signedWidth: out signedWidth, widthLimit: false, exploreAllItems: false))
             {
                 // A failed search is reported as invalid unless the vehicle is in a no-wrong-way
                 // block or the race is over.
@@ -724,17 +723,17 @@ namespace Drasario.Vehicle
             var raceWasFinished = nextCheckpointLapIndex >= _raceLapCount;
 
             _dynamics.RaiseCheckpointCrossedEvent(
-                isNextCheckpoint: false,
-                mainMarkerDistance: _mainDistance,
+                isNextCheckPoint: false,
+                distance: _mainDistance,
                 raceLapCount: _raceLapCount,
-                laceLapIndex: _raceLapIndex,
-                crossedCheckpointIndex: previousCheckpointIndex,
+                raceLapIndex: _raceLapIndex,
+                checkpointIndex: previousCheckpointIndex,
                 elapsedTime: elapsedTime,
-                lapIndexChanged: false,
-                raceFinished: false,
+                isLapFinished: false,
+                isRaceFinished: false,
                 nextCheckpointIndex: _nextCheckpointIndex,
-                nextCheckpointLapIndexChanged: lapIndexChanged,
-                nextCheckpointRaceFinished: raceWasFinished,
+                willStartNewLap: lapIndexChanged,
+                willFinishRace: raceWasFinished,
                 farthestCheckpointCrossedIndex: _farthestCheckpointCrossedIndex);
         }
 
@@ -762,17 +761,17 @@ namespace Drasario.Vehicle
             var nextCheckpointRaceFinished = nextCheckpointLapIndex >= _raceLapCount;
 
             _dynamics.RaiseCheckpointCrossedEvent(
-                isNextCheckpoint: true,
-                mainMarkerDistance: _mainDistance,
+                isNextCheckPoint: true,
+                distance: _mainDistance,
                 raceLapCount: _raceLapCount,
-                laceLapIndex: _raceLapIndex,
-                crossedCheckpointIndex: nextCheckpointIndex,
+                raceLapIndex: _raceLapIndex,
+                checkpointIndex: nextCheckpointIndex,
                 elapsedTime: elapsedTime,
-                lapIndexChanged: lapIndexChanged,
-                raceFinished: raceWasFinished,
+                isLapFinished: lapIndexChanged,
+                isRaceFinished: raceWasFinished,
                 nextCheckpointIndex: _nextCheckpointIndex,
-                nextCheckpointLapIndexChanged: nextCheckpointLapIndexChanged,
-                nextCheckpointRaceFinished: nextCheckpointRaceFinished,
+                willStartNewLap: nextCheckpointLapIndexChanged,
+                willFinishRace: nextCheckpointRaceFinished,
                 farthestCheckpointCrossedIndex: _farthestCheckpointCrossedIndex);
         }
 
@@ -793,7 +792,7 @@ namespace Drasario.Vehicle
 
         private bool TryUpdate(Vector3 position, bool isGoingBackInTime, float mainItemMaxLengthOffset = -1f)
         {
-            var forward = _dynamics.GetAxis(Axis.Z);
+            var forward = _dynamics.GetAxis(Axis.Longitudinal);
             // The search follows the velocity's projection on the line. When going back in time
             // the test is reversed, and zero speed counts as forward only when not going back in
             // time.
@@ -1069,15 +1068,15 @@ namespace Drasario.Vehicle
             // This works on local copies, so the analyzer's own state is never changed. A zero
             // direction is passed, and the reverse direction is tried if the first search fails.
             if (!this._nearestItem.TryGetNearestPosition(position, Vector3.zero, rejectReversedItem: false, isForwardSearch: isForwardSearch, previousOnWrongWayState: isOnWrongWay, isOnWrongWay: out _isOnWrongWay,
-                     mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out nextNearestPosition, mainItemNearestLengthOffset: out _mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out _mainItemNearestPositionLerpCoefficient,
+                     mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out nextNearestPosition, mainItemNearestLengthOffset: out _mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out _mainItemNearestPositionLerpCoefficient,
                      previousNearestPosition: _nearestPosition, nearestItem: out _nearestItem, nearestPosition: out interpolatedPosition, nearestLengthOffset: out _nearestLengthOffset, nearestPositionLerpCoefficient: out _nearestPositionLerpCoefficient, lateralCoefficient: out _lateralCoefficient, lateralDeviationCoefficient: out _lateralDeviationCoefficient,
-                     signedWidth: out _signedWidth, isInValidNearestWidth: true, isNearestItemStorable: true))
+                     signedWidth: out _signedWidth, widthLimit: true, exploreAllItems: true))
             {
                 isForwardSearch = !isForwardSearch;
                 if (!this._nearestItem.TryGetNearestPosition(position, Vector3.zero, rejectReversedItem: false, isForwardSearch: isForwardSearch, previousOnWrongWayState: isOnWrongWay, isOnWrongWay: out _isOnWrongWay,
-                        mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out nextNearestPosition, mainItemNearestLengthOffset: out _mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out _mainItemNearestPositionLerpCoefficient,
+                        mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: _mainItemNearestPosition, mainItemNearestPosition: out nextNearestPosition, mainItemNearestLengthOffset: out _mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out _mainItemNearestPositionLerpCoefficient,
                         previousNearestPosition: _nearestPosition, nearestItem: out _nearestItem, nearestPosition: out interpolatedPosition, nearestLengthOffset: out _nearestLengthOffset, nearestPositionLerpCoefficient: out _nearestPositionLerpCoefficient, lateralCoefficient: out _lateralCoefficient, lateralDeviationCoefficient: out _lateralDeviationCoefficient,
-                        signedWidth: out _signedWidth, isInValidNearestWidth: true, isNearestItemStorable: true))
+                        signedWidth: out _signedWidth, widthLimit: true, exploreAllItems: true))
                 {
                     interpolatedPosition = Vector3.zero;
                     interpolatedUp = Vector3.zero;
@@ -1150,15 +1149,15 @@ namespace Drasario.Vehicle
             nextMainItemPreviousNearestPosition = mainItemPreviousNearestPosition;
             if (!previousNearestItem.TryGetNearestPosition(position, direction, 
                 rejectReversedItem: rejectReversedItem, isForwardSearch: isForwardSearch, previousOnWrongWayState: false, isOnWrongWay: out isOnWrongWay,
-                mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: mainItemPreviousNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: mainItemPreviousNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                 previousNearestPosition: nextMainItemPreviousNearestPosition, nearestItem: out currentNearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                signedWidth: out signedWidth, isInValidNearestWidth: true, isNearestItemStorable: true))
+                signedWidth: out signedWidth, widthLimit: true, exploreAllItems: true))
             {
                 previousNearestItem.TryGetNearestPosition(position, direction,
                     rejectReversedItem: rejectReversedItem, isForwardSearch: isForwardSearch, previousOnWrongWayState: false, isOnWrongWay: out isOnWrongWay,
-                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, previousMainItemNearestPosition: mainItemPreviousNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
+                    mainItemMaxLengthOffset: mainItemMaxLengthOffset, mainItemPreviousNearestPosition: mainItemPreviousNearestPosition, mainItemNearestPosition: out mainItemNearestPosition, mainItemNearestLengthOffset: out mainItemNearestLengthOffset, mainItemNearestPositionLerpCoefficient: out mainItemNearestPositionLerpCoefficient,
                     previousNearestPosition: nextMainItemPreviousNearestPosition, nearestItem: out currentNearestItem, nearestPosition: out nearestPosition, nearestLengthOffset: out nearestLengthOffset, nearestPositionLerpCoefficient: out nearestPositionLerpCoefficient, lateralCoefficient: out lateralCoefficient, lateralDeviationCoefficient: out lateralDeviationCoefficient,
-                    signedWidth: out signedWidth, isInValidNearestWidth: false, isNearestItemStorable: true);
+                    signedWidth: out signedWidth, widthLimit: false, exploreAllItems: true);
             }
             previousNearestItem = currentNearestItem;
             mainItemPreviousNearestPosition = mainItemNearestPosition;

@@ -636,7 +636,7 @@ namespace Drasario.Vehicle
                 optimizer.Dispose();
             }
 
-            BaseEventArgs eventArgs = new BaseEventArgs(_isCompleted ? EventType.BuildingRacingLineCompleted : EventType.BuildingRacingLineStopped);
+            BaseEventArgs eventArgs = new BaseEventArgs(_isCompleted ? EventType.BuildingRacingLineCompleted : EventType.StopBuildingRacingLine);
             RaiseEvent(eventArgs);
         }
 

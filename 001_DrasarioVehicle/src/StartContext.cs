@@ -513,7 +513,7 @@ namespace Drasario.Vehicle
                 return false;
             }
 
-            if (state == ContextState.Activating)
+            if (state == ContextState.Activation)
             {
                 // Each activation starts unrated, with a fresh timer and no leftover extra torque.
                 _successCoefficient = float.MinValue;

@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Multithreading;
 using Drasario.Serialization;
 using UnityEngine;
 using System.Linq;

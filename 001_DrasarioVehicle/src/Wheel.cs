@@ -1335,13 +1335,13 @@ namespace Drasario.Vehicle
                     // and damper velocity -1 gives 0.2 * (0.05 + 1 * deltaTime), applied as a
                     // velocity change, not an impulse.
                     Vector3 vector2 = 0.2f * deltaTime * ((_normalOffset - _upperStop) / deltaTime - Mathf.Min(_damperVelocity, 0f)) * ContactNormal;
-                    _dynamics.AddVelocityAtAnchor(vector2, vector);
+                    _dynamics.AddVelocityAtAnchor(vector2, vector, true);
                 }
                 // The damper force is clamped to ±MaxDamperForce before it is added. The spring
                 // force is not clamped.
                 float num2 = SpringForce + ClampedDamperForce;
                 Vector3 vector3 = ContactNormal * num * num2 * deltaTime;
-                _dynamics.AddImpulseAtAnchor(vector3, vector);
+                _dynamics.AddImpulseAtAnchor(vector3, vector, true);
             }
             // The reported load is the static rest force plus the aero load, not the live spring
             // force. It drops to zero only once the wheel is at least GroundThreshold clear of the

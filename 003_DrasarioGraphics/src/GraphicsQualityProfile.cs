@@ -2,6 +2,7 @@ namespace Drasario.Graphics
 {
 	using System;
 	using UnityEngine;
+	using Drasario.Common;
 
 	/// <summary>
 	/// Per-quality render profile; Apply pushes its values into Unity QualitySettings and global

@@ -12,9 +12,15 @@ namespace Drasario.Graphics
         AutomaticOrDefault,
         Low,
         Medium,
+        /// <summary>
+        /// The mid tier's other name, used by the device tables; the same value as Medium.
+        /// </summary>
+        Normal = Medium,
         High,
         VeryHigh,
-        Obsolete
+        Obsolete,
+        VeryLow,
+        Ultra
     }
 
    [Serializable]

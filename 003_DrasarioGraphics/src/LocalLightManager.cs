@@ -9,7 +9,7 @@ namespace Drasario.Graphics
     /// view without entering Play mode.
     /// </summary>
     [ExecuteInEditMode]
-    public class LocalLightManager : Singleton<MonoBehaviour>
+    public class LocalLightManager : Singleton<LocalLightManager>
     {
         [HideInInspector]
         private List<LocalLight> _localLights = new List<LocalLight>();

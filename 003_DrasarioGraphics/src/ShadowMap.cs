@@ -432,6 +432,19 @@ namespace Drasario.Graphics
 
         private void ApplyShadowMode(Material material)
         {
+            // One keyword per mode, in the order of ShadowMapMode; only the mode's own stays on.
+            string[] keywords = { HardShadows, SoftShadowsBlur, SoftShadowsDithering, SoftShadowsEdgeSmooth, SoftShadowsPCSS };
+            for (int i = 0; i < keywords.Length; ++i)
+            {
+                if (i == (int)_mode)
+                {
+                    material.EnableKeyword(keywords[i]);
+                }
+                else
+                {
+                    material.DisableKeyword(keywords[i]);
+                }
+            }
         }
     }
 

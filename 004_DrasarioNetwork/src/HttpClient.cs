@@ -585,7 +585,7 @@ namespace Drasario.Network
         /// <summary>
         /// Unknown timeout kinds fall back to the long timeout.
         /// </summary>
-        private float GetRequestTimeOut(HttpRequest request)
+        public float GetRequestTimeOut(HttpRequest request)
         {
             switch (request.TimeOut)
             {

@@ -33,12 +33,12 @@ namespace Drasario.Serialization
         public virtual DtdWriteInstance GetReferenceWriter(DtdType type) { return WriteReference; }
         public virtual DtdReadInstance GetReferenceReader(DtdType type) { return ReadReference; }
         public virtual DtdSkipInstance GetReferenceSkiper(DtdType type) { return SkipReference; }
-        static void WriteClassParent(System.IO.BinaryWriter stream, DtdType type, object data)
+        static void WriteClassParent(BinaryWriter stream, DtdType type, object data)
         {
             if (type._parentType != null) WriteClassParent(stream, type._parentType, data);
             WriteClass(stream, type, data);
         }
-        static void ReadClassParent(System.IO.BinaryReader stream, DtdType type, ref object data)
+        static void ReadClassParent(BinaryReader stream, DtdType type, ref object data)
         {
             if (type._parentType != null) ReadClassParent(stream, type._parentType, ref data);
             ReadClass(stream, type, ref data);
@@ -60,11 +60,11 @@ namespace Drasario.Serialization
         public abstract DtdTypeFlags GetFlags(object bindType);
         public abstract void DecomposeTypeName(object bindType, out string name, out string nameSpace, out object enclosingType, out string assembly);
         public abstract DtdWriteField GetFieldWriter();
-        internal static void SkipField(System.IO.BinaryReader stream, DtdField field, ref object container)
+        internal static void SkipField(BinaryReader stream, DtdField field, ref object container)
         {
             field._type._skiperReference.Invoke(stream, field._type);
         }
-        internal static void ReadClass(System.IO.BinaryReader stream, DtdType type, ref object data)
+        internal static void ReadClass(BinaryReader stream, DtdType type, ref object data)
         {
             //读类，也就是读实例
             int c = type._fields.Count;
@@ -75,7 +75,7 @@ namespace Drasario.Serialization
                 field._reader.Invoke(stream, field, ref data);
             }
         }
-        internal static void WriteClass(System.IO.BinaryWriter stream, DtdType type, object data)
+        internal static void WriteClass(BinaryWriter stream, DtdType type, object data)
         {
             //写类，也就是写实例
             int c = type._fields.Count;
@@ -127,7 +127,7 @@ namespace Drasario.Serialization
             return null;
         }
 
-        public void WriteReference(System.IO.BinaryWriter stream, DtdType type, object data)
+        public void WriteReference(BinaryWriter stream, DtdType type, object data)
         {
             if (data != null)
             {
@@ -156,7 +156,7 @@ namespace Drasario.Serialization
                 stream.Write(index);
             }
         }
-        public void ReadReference(System.IO.BinaryReader stream, DtdType type, ref object data)
+        public void ReadReference(BinaryReader stream, DtdType type, ref object data)
         {
             int indexType = stream.ReadInt32();
             if (indexType != -1)
@@ -190,7 +190,7 @@ namespace Drasario.Serialization
             }
             else data = null;
         }
-        public void SkipReference(System.IO.BinaryReader stream, DtdType type)
+        public void SkipReference(BinaryReader stream, DtdType type)
         {
             int indexType = stream.ReadInt32();
             if (indexType != -1)

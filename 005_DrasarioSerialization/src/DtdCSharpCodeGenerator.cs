@@ -187,8 +187,9 @@ namespace Drasario.Serialization {
 
             string attributeAssembly = "[SourceAssembly(\"" + type._assembly + "\")]";
             // Types the binder already provides, and known built-in bind names, are not generated.
-            // Closed generics are skipped too, since only their definitions are emitted.
-            if (type._bindData != null && this.Serializer.Binder.FindType(type._bindData) != null) {
+            // Closed generics are skipped too, since only their definitions are emitted. Enums are
+            // found as the binder's Enum but are generated below.
+            if (type._bindData != null && !type.IsEnum && this.Serializer.Binder.FindType(type._bindData) != null) {
                 return;
             }
 

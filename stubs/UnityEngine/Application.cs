@@ -4,7 +4,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public static class Application
+	public static partial class Application
 	{
 		public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
@@ -15,6 +15,13 @@ namespace UnityEngine
 		public static bool PrintLog = true;
 
 		public static bool isPlaying { get { return true; } }
+
+		public static bool isEditor { get { return false; } }
+
+		/// <summary>The platform the scripts believe they run on; the host may set it.</summary>
+		public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+
+		public static int targetFrameRate { get; set; } = -1;
 
 		public static string persistentDataPath
 		{
@@ -31,5 +38,17 @@ namespace UnityEngine
 			if (logMessageReceived != null) logMessageReceived(condition, stackTrace, type);
 			if (logMessageReceivedThreaded != null) logMessageReceivedThreaded(condition, stackTrace, type);
 		}
+	}
+
+	// Unity's numbers
+	public enum RuntimePlatform
+	{
+		OSXEditor = 0,
+		WindowsPlayer = 2,
+		WindowsEditor = 7,
+		IPhonePlayer = 8,
+		Android = 11,
+		LinuxPlayer = 13,
+		tvOS = 31
 	}
 }

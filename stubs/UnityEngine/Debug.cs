@@ -10,6 +10,11 @@ namespace UnityEngine
 		public static void LogError(object message) { Write(LogType.Error, message); }
 		public static void LogException(Exception exception) { Write(LogType.Exception, exception); }
 
+		// the context object only points the editor at the sender
+		public static void Log(object message, Object context) { Log(message); }
+		public static void LogWarning(object message, Object context) { LogWarning(message); }
+		public static void LogError(object message, Object context) { LogError(message); }
+
 		static void Write(LogType type, object message)
 		{
 			string text = message == null ? "Null" : message.ToString();

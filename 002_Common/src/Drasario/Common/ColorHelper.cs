@@ -51,7 +51,7 @@ namespace Drasario.Common
         }
 
         // includes alpha
-        public static Color GammaToLinear(Color gammaColor)
+        public static Color GammaToLinear(this Color gammaColor)
         {
             // Uses a plain square as the gamma curve, e.g. 0.5 becomes 0.25. Alpha is copied
             // unchanged.
@@ -66,7 +66,7 @@ namespace Drasario.Common
             return linearColor;
         }
 
-        public static Color LinearToGamma(Color linearColor)
+        public static Color LinearToGamma(this Color linearColor)
         {
             // Square root, the inverse of GammaToLinear, so 0.25 becomes 0.5.
             float pow = 1.0f/2.0f;

@@ -37,7 +37,7 @@ namespace Drasario.Common
 		/// Mirrors the row-by-row order of Serialize. Every element is overwritten, so the incoming
 		/// value of matrix does not matter.
 		/// </summary>
-		public static void Deserialize(ref Matrix4x4 matrix, SerializationReader reader)
+		public static void Deserialize(this ref Matrix4x4 matrix, SerializationReader reader)
 		{
 			matrix.m00 = reader.ReadSingle();
 			matrix.m01 = reader.ReadSingle();
@@ -277,7 +277,7 @@ namespace Drasario.Common
 			return new Vector3(matrix.m03, matrix.m13, matrix.m23);
 		}
 
-		public static void SetPosition(ref Matrix4x4 matrix, Vector3 position)
+		public static void SetPosition(this ref Matrix4x4 matrix, Vector3 position)
 		{
 			matrix.m03 = position.x;
 			matrix.m13 = position.y;
@@ -343,7 +343,7 @@ namespace Drasario.Common
 		/// they are. Dividing by the squared norm lets non-unit quaternions work: (0,0,0,2) gives
 		/// denom 0.25 and m00 = 4 * 0.25 = 1. An all-zero quaternion gives NaN entries.
 		/// </summary>
-		public static void SetRotation(ref Matrix4x4 matrix, Quaternion q)
+		public static void SetRotation(this ref Matrix4x4 matrix, Quaternion q)
 		{
 			var x2 = q.x.Square();
 			var y2 = q.y.Square();

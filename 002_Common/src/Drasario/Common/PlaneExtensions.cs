@@ -9,7 +9,7 @@ namespace Drasario.Common
         /// Stores the plane as dot(n, x) + d = 0, so d = -dot(n, point). The normal is not
         /// normalised.
         /// </summary>
-        public static void Set(ref Plane plane, Vector3 normal, Vector3 point)
+        public static void Set(this ref Plane plane, Vector3 normal, Vector3 point)
         {
             plane.normal = normal;
             plane.distance = -normal.DotProduct(point);

@@ -383,7 +383,7 @@ namespace Drasario.Common
 			}
 		}
 
-		public static T ParseEnum<T>(string value)
+		public static T ParseEnum<T>(this string value)
 		{
 			// Case-insensitive parsing. An unknown name throws ArgumentException.
 			return (T)Enum.Parse(typeof(T), value, true); 
@@ -536,7 +536,7 @@ namespace Drasario.Common
 		/// Splits on each separator match. Leading, trailing and adjacent separators produce empty
 		/// pieces, so n separators always give n+1 pieces.
 		/// </summary>
-		public static byte[][] Separate(byte[] source, byte[] separator)
+		public static byte[][] Separate(this byte[] source, byte[] separator)
 		{
 			List<byte[]> bytes = new List<byte[]>();
 			int startIndex = 0;

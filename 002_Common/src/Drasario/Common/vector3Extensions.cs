@@ -34,7 +34,7 @@ namespace Drasario.Common
 		/// <summary>
 		/// Deserialize the vector from the reader.
 		/// </summary>
-		public static void Deserialize( ref Vector3 vector, SerializationReader reader )
+		public static void Deserialize( this ref Vector3 vector, SerializationReader reader )
 		{
 			vector.x = reader.ReadSingle();
 			vector.y = reader.ReadSingle();

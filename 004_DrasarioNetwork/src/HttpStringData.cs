@@ -1,0 +1,26 @@
+namespace Drasario.Network
+{
+    /// <summary>
+    /// One text field of a request.
+    /// </summary>
+    public class HttpStringData
+    {
+        private string _key;
+        private string _value;
+        public string Key
+        {
+            get { return _key; }
+            set { _key = value; }
+        }
+        public string Value
+        {
+            get { return _value; }
+            set { _value = value; }
+        }
+        public HttpStringData(string key, string value)
+        {
+            _key = key;
+            _value = value;
+        }
+    }
+}

@@ -1,0 +1,15 @@
+// Stands in for the Unity engine's Rect: a 2D rectangle from x, y, width and height.
+namespace UnityEngine
+{
+	public partial struct Rect
+	{
+		float m_XMin;
+		float m_YMin;
+		float m_Width;
+		float m_Height;
+
+		public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
+
+		public override string ToString() { return string.Format("(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", m_XMin, m_YMin, m_Width, m_Height); }
+	}
+}

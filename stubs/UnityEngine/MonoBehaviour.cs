@@ -1,0 +1,30 @@
+// Stands in for the Unity engine's MonoBehaviour: the base of the scripts; EngineLoop sends them their messages
+// (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy) by name.
+using System.Collections;
+
+namespace UnityEngine
+{
+	public partial class MonoBehaviour : Behaviour
+	{
+		public Coroutine StartCoroutine(IEnumerator routine) { return Coroutine.Start(this, routine); }
+
+		public void StopCoroutine(Coroutine routine)
+		{
+			if (routine != null) routine.Stop();
+		}
+
+		public void StopCoroutine(IEnumerator routine)
+		{
+			foreach (Coroutine coroutine in Coroutine.s_Running.ToArray())
+				if (coroutine.m_Owner == this && coroutine.m_Routine == routine) coroutine.Stop();
+		}
+
+		public void StopAllCoroutines()
+		{
+			foreach (Coroutine coroutine in Coroutine.s_Running.ToArray())
+				if (coroutine.m_Owner == this) coroutine.Stop();
+		}
+
+		public static void print(object message) { Debug.Log(message); }
+	}
+}
