@@ -144,6 +144,8 @@ namespace Drasario.Example
 						client.TerminatePendingRequest();
 					}
 				}
+				// one more frame, as the engine goes on: the client's progress reads 1 again
+				EngineLoop.Step();
 				foreach (DemoRequest request in new[] { results, replay, missing })
 				{
 					requests.DestroyRequest(request);

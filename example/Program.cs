@@ -13,6 +13,7 @@ namespace Drasario.Example
 			{
 				case "scene": return SceneDemo.Run(rest);
 				case "network": return NetworkDemo.Run(rest);
+				case "common": return CommonDemo.Run(rest);
 				default:
 					Console.WriteLine("usage: example <job> [arguments]  (see README.md)");
 					return job == "help" ? 0 : 1;

@@ -1,4 +1,3 @@
-using Drasario.Network;
 using System.Collections.Specialized;
 using Drasario.Serialization;
 using UnityEngine;

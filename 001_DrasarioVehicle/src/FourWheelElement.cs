@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Network;
 using Drasario.Serialization;
 using System;
 using UnityEngine;

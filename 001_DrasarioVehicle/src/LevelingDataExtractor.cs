@@ -1,5 +1,4 @@
 using Drasario.Common;
-using Drasario.Network;
 using Drasario.Neuro;
 using Drasario.Serialization;
 using Drasario.Vehicle;

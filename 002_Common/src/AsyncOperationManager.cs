@@ -163,6 +163,7 @@ public class AsyncOperationManager : TrueSingleton<AsyncOperationManager>
         }
         _queuedOperations.Remove(operation);
         CoroutineManager.Stop(operation._CoroutineEx);
+        operation._Stop();
     }
 
     /// <summary>

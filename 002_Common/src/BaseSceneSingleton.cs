@@ -139,6 +139,7 @@ public class BaseSceneSingleton<T, AutoCreatePolicy> : UnityEngine.MonoBehaviour
             {
                 UnityEngine.Debug.LogWarning("Singleton " + typeof(T) + " already present");
                 UnityEngine.Object.DestroyImmediate(this);
+                return;
             }
         }
         else

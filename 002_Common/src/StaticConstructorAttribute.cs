@@ -44,7 +44,7 @@ public class StaticConstructorAttribute : Attribute
                         {
                             method.Invoke(null, null);
                         }
-                        catch (TypeInitializationException e)
+                        catch (TargetInvocationException e)
                         {
                             Debug.LogError(e.InnerException);
                         }

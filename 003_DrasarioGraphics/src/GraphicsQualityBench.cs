@@ -259,15 +259,15 @@ namespace Drasario.Graphics
         /// </summary>
         public GraphicsQualityMode GetModeFromMemory(float memory)
         {
-            // Checked from Medium down: memory too low for Medium forces Low, too low for Low
-            // forces Obsolete; a missing target is skipped, not treated as a failure.
-            if (_scene.Targets.ContainsKey(GraphicsQualityMode.Medium) && !_scene.Targets[GraphicsQualityMode.Medium].CanRunTarget(memory))
-            {
-                return GraphicsQualityMode.Low;
-            }
+            // Checked from Low up: memory too low for Low forces Obsolete, too low for Medium
+            // forces Low; a missing target is skipped, not treated as a failure.
             if (_scene.Targets.ContainsKey(GraphicsQualityMode.Low) && !_scene.Targets[GraphicsQualityMode.Low].CanRunTarget(memory))
             {
                 return GraphicsQualityMode.Obsolete;
+            }
+            if (_scene.Targets.ContainsKey(GraphicsQualityMode.Medium) && !_scene.Targets[GraphicsQualityMode.Medium].CanRunTarget(memory))
+            {
+                return GraphicsQualityMode.Low;
             }
             return GraphicsQualityMode.AutomaticOrDefault;
         }

@@ -165,8 +165,8 @@ namespace Drasario.Graphics
         {
             _lightParameters = ComputeLightParameters(_light, _worldBounds);
             var camera = CreateCamera(cullingMask, _lightParameters);
-            Render(camera, _shadowMap, _renderZShader, "LMReplaceShader");
             BindParametersToRoot();
+            Render(camera, _shadowMap, _renderZShader, "LMReplaceShader");
         }
 
         private void ProcessRootObject()
@@ -488,8 +488,8 @@ namespace Drasario.Graphics
         private void BindParameters()
         {
             Shader.SetGlobalMatrix(_shadowMap.ShadowMatrixPropertyID, _lightParameters.shadowMatrix);
-            // The light position is sent under the light-direction property.
-            Shader.SetGlobalVector(_shadowMap.LmlightDirectionPropertyID, _lightParameters.lightPosition);
+            // The unit direction from the root (this camera's object) back toward the light.
+            Shader.SetGlobalVector(_shadowMap.LmlightDirectionPropertyID, ((Vector3)_lightParameters.lightPosition - transform.position).normalized);
             Shader.SetGlobalFloat(_shadowMap.ShadowDepthBiasPropertyID, _shadowsDepthBias);
             Shader.SetGlobalFloat(_shadowMap.BillboardShadowsDepthBiasPropertyID, _billboardShadowsDepthBias);
             Shader.SetGlobalFloat(_shadowMap.ShadowsNormalBiasPropertyID, _shadowsNormalBias);

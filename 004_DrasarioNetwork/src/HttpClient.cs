@@ -465,6 +465,7 @@ namespace Drasario.Network
 				{
 					// Each timed-out attempt is recorded in the stats before retrying, so one
 					// logical request can produce several entries.
+					request.Duration=stopwatch.Elapsed;
 					_httpStats.AddRequest(request, request.Duration, request.BytesDownloaded, request.BytesUploaded);
 	                request.RequestRetryCount -= 1;
 	                yield return new WaitForSeconds(TimeBetweenRequestRetriesInSeconds);

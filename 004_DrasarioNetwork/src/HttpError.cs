@@ -45,13 +45,9 @@ namespace Drasario.Network
             return ErrorCode == error.ErrorCode;
         }
 
-        /// <summary>
-        /// The hash still comes from object identity, which is inconsistent with Equals; HashSet
-        /// lookups therefore treat two errors with the same code as distinct.
-        /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ErrorCode.GetHashCode();
         }
     }
 }

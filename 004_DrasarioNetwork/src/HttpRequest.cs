@@ -545,7 +545,7 @@ namespace Drasario.Network
             // share that prefix.
             if (cookies[i].StartsWith(key))
             {
-              cookies[i] = keyValuePair;
+              cookies[i] = key + "=" + value;
             }
 
             // Empty pieces from the trailing ';' are dropped, so the rebuilt header keeps one ';'

@@ -107,7 +107,6 @@ namespace Drasario.Network
         {
           request.ClearListener();
           request.Abort();
-          HttpClient._AbortRequest(request);
         }
         else
         {

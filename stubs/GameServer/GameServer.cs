@@ -283,7 +283,7 @@ namespace GameServer
 			response.Close();
 		}
 
-		/// <summary>dotnet run --project stubs/GameServer -- PORT: serves until Enter or Ctrl+C.</summary>
+		/// <summary>dotnet run --project stubs/GameServer -- PORT: serves until Ctrl+C.</summary>
 		public static int Main(string[] args)
 		{
 			int port = args.Length > 0 ? int.Parse(args[0]) : 8085;

@@ -28,7 +28,7 @@ namespace UnityEngine
 		internal static readonly List<Coroutine> s_Running = new List<Coroutine>();
 
 		internal readonly MonoBehaviour m_Owner;
-		internal readonly IEnumerator m_Routine;
+		readonly IEnumerator m_Routine;
 		internal bool m_Done;
 		WaitKind m_Wait;
 		int m_WaitFrame;

@@ -86,6 +86,8 @@ namespace UnityEngine
 			Time.Reset();
 			FrameDeltaTime = 1f / 60f;
 			PlayerPrefs.DeleteAll();
+			Application.platform = RuntimePlatform.LinuxPlayer;
+			Application.targetFrameRate = -1;
 			Resources.Reset();
 			ResetOthers();
 		}
@@ -95,22 +97,24 @@ namespace UnityEngine
 
 		#region Messages
 
-		static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> s_Methods = new Dictionary<KeyValuePair<Type, string>, MethodInfo>();
+		static readonly Dictionary<(Type, string, bool), MethodInfo> s_Methods = new Dictionary<(Type, string, bool), MethodInfo>();
 
-		// the method of that name declared by the script's class or a base class of the project, whatever its access
-		static MethodInfo FindMessage(Type type, string message)
+		// the method of that name declared by the script's class or a base class of the project, whatever its
+		// access: one without parameters, or, when the message carries an argument, one taking it
+		static MethodInfo FindMessage(Type type, string message, bool withArgument)
 		{
-			KeyValuePair<Type, string> key = new KeyValuePair<Type, string>(type, message);
+			(Type, string, bool) key = (type, message, withArgument);
 			MethodInfo method;
 			if (s_Methods.TryGetValue(key, out method)) return method;
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-			for (Type t = type; method == null && t != null && t.Assembly != typeof(EngineLoop).Assembly; t = t.BaseType)
-				foreach (MethodInfo candidate in t.GetMethods(flags))
-					if (candidate.Name == message && candidate.GetParameters().Length <= 1 && !candidate.IsGenericMethodDefinition)
-					{
-						method = candidate;
-						break;
-					}
+			for (int parameters = withArgument ? 1 : 0; method == null && parameters >= 0; parameters--)
+				for (Type t = type; method == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
+					foreach (MethodInfo candidate in t.GetMethods(flags))
+						if (candidate.Name == message && candidate.GetParameters().Length == parameters && !candidate.IsGenericMethodDefinition)
+						{
+							method = candidate;
+							break;
+						}
 			s_Methods[key] = method;
 			return method;
 		}
@@ -120,7 +124,7 @@ namespace UnityEngine
 		internal static bool SendMessage(Object target, string message, object argument)
 		{
 			if (!(target is MonoBehaviour) && !(target is ScriptableObject)) return false;
-			MethodInfo method = FindMessage(target.GetType(), message);
+			MethodInfo method = FindMessage(target.GetType(), message, argument != null);
 			if (method == null) return false;
 			object result = null;
 			try

@@ -26,8 +26,6 @@ namespace UnityEngine
 
 		public Transform transform { get { return m_Transform; } }
 
-		public GameObject gameObject { get { return this; } }
-
 		public string tag { get; set; } = "Untagged";
 
 		public int layer { get; set; }

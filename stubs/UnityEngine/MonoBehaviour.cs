@@ -13,12 +13,6 @@ namespace UnityEngine
 			if (routine != null) routine.Stop();
 		}
 
-		public void StopCoroutine(IEnumerator routine)
-		{
-			foreach (Coroutine coroutine in Coroutine.s_Running.ToArray())
-				if (coroutine.m_Owner == this && coroutine.m_Routine == routine) coroutine.Stop();
-		}
-
 		public void StopAllCoroutines()
 		{
 			foreach (Coroutine coroutine in Coroutine.s_Running.ToArray())

@@ -1,32 +1,27 @@
-// Stands in for the Unity engine's Shader: shaders by name, the global keywords and the global properties
-// that the scripts send to the GPU, held as values (nothing is drawn).
+// Stands in for the Unity engine's Shader: the loaded shaders found by name, the global keywords and the global
+// properties that the scripts send to the GPU, held as values (nothing is drawn).
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
 	public sealed partial class Shader : Object
 	{
-		// every shader of the build: Find hands out one per name
-		static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>();
 		static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>();
 		static readonly Dictionary<string, int> s_PropertyIDs = new Dictionary<string, int>();
 		static readonly Dictionary<int, object> s_GlobalProperties = new Dictionary<int, object>();
 
-		Shader(string shaderName)
+		/// <summary>The host's way in: a shader asset loaded with the scene (no script makes shaders).</summary>
+		internal Shader(string shaderName)
 		{
 			name = shaderName;
 		}
 
+		/// <summary>The first loaded shader of that name, else null (as for a shader left out of the build).</summary>
 		public static Shader Find(string name)
 		{
-			Shader shader;
-			if (name == null) return null;
-			if (!s_Shaders.TryGetValue(name, out shader) || shader == null)
-			{
-				shader = new Shader(name);
-				s_Shaders[name] = shader;
-			}
-			return shader;
+			foreach (Shader shader in FindObjectsOfType<Shader>())
+				if (shader.name == name) return shader;
+			return null;
 		}
 
 		public static int PropertyToID(string name)
@@ -87,10 +82,9 @@ namespace UnityEngine
 
 		#endregion
 
-		/// <summary>The stand-in's reset between runs: no keyword, no global property, no shader.</summary>
+		/// <summary>The stand-in's reset between runs: no keyword, no global property.</summary>
 		internal static void ResetGlobals()
 		{
-			s_Shaders.Clear();
 			s_GlobalKeywords.Clear();
 			s_GlobalProperties.Clear();
 		}

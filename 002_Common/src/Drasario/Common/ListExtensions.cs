@@ -50,14 +50,10 @@ namespace Drasario.Common
     /// </summary>
     public static T RemoveFirst<T>(this List<T> list, Predicate<T> match)
     {
-      T value = list.Find(match);
-      // The match is tested against null rather than default(T), so for a value type a found
-      // element equal to default is still removed, and Remove drops the first equal element, which
-      // may not be the one Find returned.
-      if (value != null)
+      int index = list.FindIndex(match);
+      if (index >= 0)
       {
-        list.Remove(value);
-        return value;
+        return list.AcquireAt(index);
       }
       return default(T);
     }
@@ -80,13 +76,10 @@ namespace Drasario.Common
     /// </summary>
     public static T RemoveLast<T>(this List<T> list, Predicate<T> match)
     {
-      T value = list.FindLast(match);
-      // FindLast locates the last match, but Remove deletes the first element equal to it, so with
-      // duplicates an earlier copy is the one removed.
-      if (value != null)
+      int index = list.FindLastIndex(match);
+      if (index >= 0)
       {
-        list.Remove(value);
-        return value;
+        return list.AcquireAt(index);
       }
       return default(T);
     }
@@ -270,11 +263,9 @@ namespace Drasario.Common
     /// </summary>
     public static void Shuffle<T>(ref T[] array)
     {
-      // The partner index starts at n + 1, so an element is never left in place; this draws from
-      // cyclic permutations only, unlike the classic Fisher-Yates range that includes n.
       for (int n = 0; n < array.Length - 1; n++)
       {
-        int randomIndex = UnityEngine.Random.Range(n + 1, array.Length);
+        int randomIndex = UnityEngine.Random.Range(n, array.Length);
         Swap(array, n, randomIndex);
       }
     }
@@ -282,7 +273,7 @@ namespace Drasario.Common
     {
       for (int n = 0; n < list.Count - 1; n++)
       {
-        int randomIndex = UnityEngine.Random.Range(n + 1, list.Count);
+        int randomIndex = UnityEngine.Random.Range(n, list.Count);
         Swap(list, n, randomIndex);
       }
     }

@@ -58,13 +58,6 @@ namespace Drasario.Common
 		public void UpdateState(float deltaTime)
 		{
 			_elapsedTime += deltaTime;
-
-			// Only one 2π is removed per call, so after a deltaTime above 2π the time stays above
-			// 2π until later calls bring it back.
-			if (_elapsedTime > Constants._2Pi)
-			{
-				_elapsedTime -= Constants._2Pi;
-			}
 		}
 
 		/// <summary>

@@ -78,7 +78,7 @@ namespace Drasario.Common
             {
                 // Overwriting a string adds only the size difference, which can be negative.
                 // Numeric setters change the count only on first write, since their size is fixed.
-                UpdateStorageSize(ComputeStorageSize(key) + ComputeStorageSize(value) - ComputeStorageSize(PlayerPrefs.GetString(key)));
+                UpdateStorageSize(ComputeStorageSize(value) - ComputeStorageSize(PlayerPrefs.GetString(key)));
             }
 
             PlayerPrefs.SetString(key, value);

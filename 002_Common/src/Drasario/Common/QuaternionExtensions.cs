@@ -48,10 +48,9 @@ namespace Drasario.Common
         }
 
         /// <summary>
-        /// Takes the angle in radians. The quaternion is passed by value, so the caller's
-        /// quaternion is never changed.
+        /// Takes the angle in radians.
         /// </summary>
-        public static void SetRotation(this Quaternion quaternion, Vector3 axis, float angle)
+        public static void SetRotation(this ref Quaternion quaternion, Vector3 axis, float angle)
         {
             quaternion = Quaternion.AngleAxis(angle*Constants.RadToDeg, axis);
         }

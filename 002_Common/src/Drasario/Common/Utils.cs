@@ -107,7 +107,7 @@ namespace Drasario.Common
 		}
 		
 		/// <summary>
-		/// Builds the message text but never outputs it. Any null value throws on ToString.
+		/// Logs the message text as an error. Any null value throws on ToString.
 		/// </summary>
 		[Conditional("DEBUG")]
 		private static void _LogAssertion(bool condition, params object[] values)
@@ -117,6 +117,7 @@ namespace Drasario.Common
 			{
 				builder.Append(values[i].ToString());
 			}
+			UnityEngine.Debug.LogError(builder.ToString());
 		}
 
 		/// <summary>
@@ -438,15 +439,20 @@ namespace Drasario.Common
 		
 		/// <summary>
 		/// Fills by doubling copies. The first 32 slots are written directly, then each BlockCopy
-		/// duplicates the already-filled prefix in growing blocks. elemSize must be the byte size
-		/// of T, because BlockCopy offsets are in bytes and only work for primitive T. arrayLength
-		/// 0 returns at once, and -1 means the whole array.
+		/// duplicates the already-filled prefix in growing blocks. elemSize is the byte size of T
+		/// (-1 takes it from T), because BlockCopy offsets are in bytes and only work for primitive
+		/// T. arrayLength 0 returns at once, and -1 means the whole array.
 		/// </summary>
-		public static void MemSet<T>(T[] array, T value, int arrayLength = -1, int elemSize = 1) where T : struct
+		public static void MemSet<T>(T[] array, T value, int arrayLength = -1, int elemSize = -1) where T : struct
 		{
 			if (array == null)
 			{
 				throw new ArgumentNullException("array");
+			}
+			
+			if (elemSize == -1)
+			{
+				elemSize = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
 			}
 			
 			if (arrayLength == -1)
@@ -479,9 +485,8 @@ namespace Drasario.Common
 		}
 
 		/// <summary>
-		/// Naive search for a byte sequence. On a mismatch it restarts at index plus matchCounter,
-		/// so overlapping partial matches can be skipped. The search pattern must have at least one
-		/// element.
+		/// Naive search for a byte sequence. On a mismatch it restarts one byte after the last
+		/// start. The search pattern must have at least one element.
 		/// </summary>
 		public static int IndexOf(byte[] searchWithin, byte[] serachFor, int startIndex)
 		{
@@ -503,7 +508,7 @@ namespace Drasario.Common
 					}
 					else
 					{
-						index = Array.IndexOf(searchWithin, serachFor[0], index + matchCounter);
+						index = Array.IndexOf(searchWithin, serachFor[0], index + 1);
 						if(index == -1)
 						{
 							return -1;
