@@ -4,6 +4,7 @@
 // engine's input axes (PlayerInputs). Used by the example jobs and the tests.
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Drasario.Vehicle;
 
@@ -23,6 +24,9 @@ namespace Drasario.Example
 		/// position, heading degrees about up (0 faces +z), as the game puts a car on its grid.</summary>
 		public static CarDynamics Build(byte[] description, Vector3 position, float heading = 0f)
 		{
+			// the game's start-up has used the common part long before a car loads: Utils' static constructor
+			// registers the serializer's surrogate for the engine types (curves, vectors, bounds)
+			RuntimeHelpers.RunClassConstructor(typeof(Drasario.Common.Utils).TypeHandle);
 			BuildGround();
 			CarDynamics car = BuildCar();
 			bool isOutdated;

@@ -14,6 +14,12 @@ namespace Drasario.Example
 				case "scene": return SceneDemo.Run(rest);
 				case "network": return NetworkDemo.Run(rest);
 				case "common": return CommonDemo.Run(rest);
+				case "telemetry": return TelemetryDemo.Run(rest);
+				case "race": return RaceDemo.Run(rest);
+				case "car": return CarDemo.Run(rest);
+				case "bike": return BikeDemo.Run(rest);
+				case "car-description": return CarDescription.Run(rest);
+				case "contexts": return ContextsDemo.Run(rest);
 				default:
 					Console.WriteLine("usage: example <job> [arguments]  (see README.md)");
 					return job == "help" ? 0 : 1;

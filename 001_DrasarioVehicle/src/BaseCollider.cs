@@ -841,8 +841,9 @@ namespace Drasario.Vehicle {
 
             _eventArgs.NormalVelocityInKmph = normalVelocityMagnitude * Constants.MpsToKmph;
 
-            // compute tangent velocity magnitude
-            Vector3 tangentVelocity = velocity - contactNormal * normalVelocityMagnitude;
+            // compute tangent velocity magnitude (the signed normal part is taken off: its magnitude doubled it on
+            // an impact, where the velocity points against the normal)
+            Vector3 tangentVelocity = velocity - contactNormal * velocity.DotProduct(contactNormal);
             float tangentVelocityMagnitude = tangentVelocity.magnitude;
 
             // compute tangential velocity in km/h

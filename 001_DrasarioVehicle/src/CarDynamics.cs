@@ -530,13 +530,13 @@ namespace Drasario.Vehicle {
 
 		/// <summary>
 		/// Inverse of GetCurvatureRadiusFromSteeringAngle, where float.MaxValue maps back to 0.
-		/// Atan2 keeps the sign of the radius.
+		/// The angle has the sign of the radius.
 		/// </summary>
 		internal override float GetSteeringAngleFromCurvatureRadius(float curvatureRadius) {
 			if (curvatureRadius == float.MaxValue) {
 				return 0f;
 			}
-			return Mathf.Atan2(_fourWheelElement.WheelBase, curvatureRadius);
+			return Mathf.Atan(_fourWheelElement.WheelBase / curvatureRadius);
 		}
 
 		public override int GetWheelCount() {

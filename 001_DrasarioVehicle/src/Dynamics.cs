@@ -3024,6 +3024,7 @@ namespace Drasario.Vehicle
       _brain.TryUpdateDynamicSettings();
       _brain.Start();
       IsStartContextDisabled = true;
+      _startContext.Start();
       _normalContext.Start();
       _airContext.Start();
       _collisionInvolvingHeroContext.Start();
@@ -3668,6 +3669,12 @@ namespace Drasario.Vehicle
         if (_driftContext.TryActivate() || _driftContext.IsActive)
         {
           _driftContext.Simulate(deltaTime);
+        }
+
+        // The start context runs once the host enables it (IsStartContextDisabled is set at Start).
+        if (!IsStartContextDisabled && (_startContext.TryActivate() || _startContext.IsActive))
+        {
+          _startContext.Simulate(deltaTime);
         }
       }
 
@@ -5345,13 +5352,13 @@ namespace Drasario.Vehicle
 
       // Solves the coupled 2×2 system for the two impulses. A near-zero determinant leaves both
       // impulses unchanged.
-      float determinant = (impulseToVelocityCoefficient * inverseDualImpulseToVelocityCrossCoefficient) + (impulseToVelocityCrossCoefficient * impulseToVelocityCrossCoefficient);
+      float determinant = (impulseToVelocityCoefficient * inverseDualImpulseToVelocityCrossCoefficient) - (impulseToVelocityCrossCoefficient * impulseToVelocityCrossCoefficient);
       if (Mathf.Abs(determinant) > Mathf.Epsilon)
       {
         float impulseNorm = ((firstConstraint.VelocityOffset * inverseDualImpulseToVelocityCrossCoefficient) - (secondConstraint.VelocityOffset * impulseToVelocityCrossCoefficient)) / determinant;
         firstConstraint.ImpulseNorm = Mathf.Clamp(impulseNorm, -firstConstraint.MaxImpulse, firstConstraint.MaxImpulse);
 
-        impulseNorm = ((firstConstraint.VelocityOffset * impulseToVelocityCrossCoefficient) + (secondConstraint.VelocityOffset * impulseToVelocityCoefficient)) / determinant;
+        impulseNorm = ((secondConstraint.VelocityOffset * impulseToVelocityCoefficient) - (firstConstraint.VelocityOffset * impulseToVelocityCrossCoefficient)) / determinant;
         secondConstraint.ImpulseNorm = Mathf.Clamp(impulseNorm, -secondConstraint.MaxImpulse, secondConstraint.MaxImpulse);
       }
     }

@@ -893,10 +893,9 @@ namespace Drasario.Vehicle
 		/// </summary>
 		internal void UpdateLevelingDataRange(LevelingDataRange levelingDataRange)
 		{
-			float maxRpm = MaxRpm;
+			// The unscaled max rpm, which the endpoints scale.
+			float maxRpm = _maxVelocity * Constants.RpsToRpm;
 
-			// MaxRpm already includes the current rpm scale, so these endpoints are scaled on top
-			// of it.
 			levelingDataRange.StartEngineMaxRpm = _startRpmScale * maxRpm;
 			levelingDataRange.EndEngineMaxRpm = _endRpmScale * maxRpm;
 

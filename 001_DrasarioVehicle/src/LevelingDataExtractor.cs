@@ -207,11 +207,12 @@ namespace Drasario.Vehicle
             _initialDynamicSettings = null;
             _dynamicSettings = null;
 
-            if (_currentLevelingData != null)
+            // LevelingData.Default, kept while no current data is measured, is shared: it is not destroyed.
+            if (_currentLevelingData != null && _currentLevelingData != Drasario.Vehicle.LevelingData.Default)
             {
                 _currentLevelingData.Destroy();
-                _currentLevelingData = null;
             }
+            _currentLevelingData = null;
 
             if (_levelingData != null)
             {

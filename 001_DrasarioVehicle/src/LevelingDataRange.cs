@@ -395,6 +395,7 @@ namespace Drasario.Vehicle
 		{
 			// Any exception from the current layout, including a bad Vector3 cast or running past
 			// the end of the data, triggers the fallback.
+			long position = reader.BaseStream.Position;
 			try 
 			{
 				Deserialize(reader);
@@ -411,9 +412,9 @@ namespace Drasario.Vehicle
 
 				try
 				{
-					// The fallback reads from wherever the first attempt stopped; the reader is
-					// not rewound here. Fields the first attempt already set keep those values if
-					// the fallback throws partway through.
+					// The fallback reads from where the first attempt started. Fields it already
+					// set keep those values if it throws partway through.
+					reader.BaseStream.Position = position;
 					DeserializeOutdated(reader);
 				}
 				catch

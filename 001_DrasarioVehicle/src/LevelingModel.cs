@@ -14,7 +14,7 @@ namespace Drasario.Vehicle
     /// used to scale its sigmoid outputs.
     /// </summary>
     [Serializable]
-    public class LevelingModel
+    public class LevelingModel : ISerializationCallbackReceiver
     {
         private const int DynamicSettingsLevelCount = 17;
 

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Drasario.Common;
+using Drasario.Serialization;
 
 namespace Drasario.Vehicle
 {
@@ -113,6 +114,8 @@ namespace Drasario.Vehicle
         internal float _frontFriction;
 
         internal float _rearFriction;
+
+        MotorCycleMotion _motion = new MotorCycleMotion();
 
         #region Constructor
 
@@ -275,13 +278,60 @@ namespace Drasario.Vehicle
             internal set { _maxLateralLeanAngle = Mathf.Max(0f, value); }
         }
 
+        public override BaseMotion Motion
+        {
+            get { return _motion; }
+        }
+
         #endregion Properties
+
+        #region Serialization
+
+        /// <summary>
+        /// The base class writes the drive train down to the driven rear wheel; the free front
+        /// wheel follows it.
+        /// </summary>
+        protected override void SerializeDescription(SerializationWriter writer)
+        {
+            base.SerializeDescription(writer);
+            _twoWheelElement.FrontWheel.SerializeDescriptionRec(writer);
+        }
+
+        protected override void DeserializeDescription(SerializationReader reader)
+        {
+            base.DeserializeDescription(reader);
+            _twoWheelElement.FrontWheel.DeserializeDescriptionRec(reader);
+        }
+
+        protected override void DeserializeOutdatedDescription(SerializationReader reader)
+        {
+            base.DeserializeOutdatedDescription(reader);
+            _twoWheelElement.FrontWheel.DeserializeOutdatedDescriptionRec(reader);
+        }
+
+        public override void PostDeserializeDescription()
+        {
+            base.PostDeserializeDescription();
+            _twoWheelElement.FrontWheel.PostDeserializeDescriptionRec();
+        }
+
+        #endregion Serialization
 
         #region Non-public methods related to MonoBehaviour
 
         internal override void Reset()
         {
             base.Reset();
+
+            // base.Reset makes a new engine, clutch and gearbox, connected here as in the
+            // constructor; the gearbox drives the rear wheel. The start context and the collider
+            // are the parts the base class runs.
+            _startContext = new StartContext(this);
+            _collider = new CarCollider(this);
+            _gearBox.Connect();
+            _clutch.Connect();
+            _engine.Connect();
+            _twoWheelElement.RearWheel.SetInputShaft(_gearBox.OutputShaft);
         }
 
         // Use this for initialization
@@ -290,6 +340,11 @@ namespace Drasario.Vehicle
             base.Initialize(isColliderSimplified);
 
             _twoWheelElement.Initialize();
+
+            if (_collider.TryInitialize(isColliderSimplified))
+            {
+                _localBounds = _collider.LocalBounds;
+            }
         }
 
         protected override void _Start()
@@ -306,6 +361,16 @@ namespace Drasario.Vehicle
 
             _engine.PreSimulate(deltaTime);
             _twoWheelElement.PreSimulate(deltaTime);
+        }
+
+        protected override void PostSimulate(float deltaTime)
+        {
+            base.PostSimulate(deltaTime);
+
+            // As for the car: the motion snapshot follows every step, and it is valid while its
+            // values are.
+            SaveMotion(_motion);
+            IsMotionValid = _motion.IsValid();
         }
 
         #endregion Non-public methods related to MonoBehaviour
@@ -330,10 +395,9 @@ namespace Drasario.Vehicle
                 _twoWheelElement.Simulate(deltaTime);
             }
 
-            // The engine updates even while airborne or deactivated, so its rpm keeps tracking
-            // throttle when no wheel touches the ground.
-            _engine.Update(deltaTime);
-            _engine.UpdateInputVelocityRec();
+            // The engine is simulated even while airborne or deactivated, so its rpm keeps
+            // tracking throttle when no wheel touches the ground. (The base step has updated it.)
+            _engine.Simulate(deltaTime);
 
             // application of wheel contact impulse
 
@@ -644,9 +708,27 @@ namespace Drasario.Vehicle
 
         #region Public methods
 
+        internal override BaseMotion CreateMotionInstance()
+        {
+            return new MotorCycleMotion();
+        }
+
+        internal override BaseMotion SaveMotion()
+        {
+            var motion = new MotorCycleMotion();
+            SaveMotion(motion);
+
+            return motion;
+        }
+
         public override int GetWheelCount()
         {
             return _twoWheelElement.GetWheelCount();
+        }
+
+        public override Wheel[] GetWheels()
+        {
+            return _twoWheelElement._wheelArray;
         }
 
         public override int GetWheelCountOnGround()
@@ -704,5 +786,18 @@ namespace Drasario.Vehicle
         }
 
         #endregion Debug
+    }
+
+    /// <summary>
+    /// The motorcycle's motion: the world-space motion of the base class.
+    /// </summary>
+    public class MotorCycleMotion : BaseMotion
+    {
+        internal override BaseMotion Clone()
+        {
+            MotorCycleMotion motion = new MotorCycleMotion();
+            motion.Set(this);
+            return motion;
+        }
     }
 }

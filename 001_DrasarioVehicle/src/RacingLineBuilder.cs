@@ -636,6 +636,9 @@ namespace Drasario.Vehicle
                 optimizer.Dispose();
             }
 
+            // The build is over: stopped again, so IsStarted reads false and the builder can be started anew.
+            _isStarted = false;
+
             BaseEventArgs eventArgs = new BaseEventArgs(_isCompleted ? EventType.BuildingRacingLineCompleted : EventType.StopBuildingRacingLine);
             RaiseEvent(eventArgs);
         }
@@ -701,6 +704,8 @@ namespace Drasario.Vehicle
 
             /// --------------------------
 
+            // Attached once: a start after a completed build would otherwise build twice and raise two events.
+            _workerThread.DoWork -= HandleWorkerThreadDoWorkEvent;
             _workerThread.DoWork += HandleWorkerThreadDoWorkEvent;
 
             _workerThread.RunWorkerAsync();

@@ -160,9 +160,16 @@ namespace Drasario.Vehicle
     internal void Initialize()
     {
       Transform frontWheelTransform = _dynamics.Transform.Find("H_WheelF");
+      FrontWheel.HotSpot = frontWheelTransform;
       FrontWheel.Transform = _dynamics.Transform.Find("WheelF");
+      FrontWheel.TryUpdateSize();
       Transform rearWheelTransform = _dynamics.Transform.Find("H_WheelR");
+      RearWheel.HotSpot = rearWheelTransform;
       RearWheel.Transform = _dynamics.Transform.Find("WheelR");
+      RearWheel.TryUpdateSize();
+      // As for the car, the clearance is the wheel radius minus the hot-spot height.
+      FrontWheel.GroundClearance = FrontWheel.Radius - frontWheelTransform.localPosition.y;
+      RearWheel.GroundClearance = RearWheel.Radius - rearWheelTransform.localPosition.y;
 
       // Wheel base is front z minus rear z in parent space. For example, 1.4 and -1.37 give 2.77.
       float wheelBase = frontWheelTransform.localPosition.z - rearWheelTransform.localPosition.z;
@@ -170,6 +177,7 @@ namespace Drasario.Vehicle
       float frontWheelLocalPosition = frontWheelTransform.localPosition.z; // Initial position before changing wheel base.
       WheelBase = wheelBase;
       FrontWheelLocalPosition = frontWheelLocalPosition;
+      UpdateWheelsLocalPosition();
       // This is called directly because the LoadDistribution setter only recomputes when the value
       // changes, and the weight may have changed since construction.
       UpdateSpringForceAtRest();
@@ -203,6 +211,9 @@ namespace Drasario.Vehicle
         {
           wheel.StartRec();
         }
+
+        // No axle sets the friction of a motorcycle wheel from its curves: it grips with 1.
+        wheel.LongitudinalFriction = 1f;
       }
     }
 
@@ -415,7 +426,7 @@ namespace Drasario.Vehicle
     /// </summary>
     private void UpdateSpringForceAtRest()
     {
-      float weight = _dynamics.Weight.y; // The weight should be roughly the contact force of the tire with the ground.
+      float weight = Mathf.Abs(_dynamics.Weight.y); // The weight should be roughly the contact force of the tire with the ground.
       float frontLoadDistribution = _loadDistribution;
       float frontForceAtRest = weight * frontLoadDistribution;
       // Setting through the property clamps negative forces to zero.
@@ -441,10 +452,14 @@ namespace Drasario.Vehicle
 
     private void UpdateRearWheelLocalPosition()
     {
+      // The rear hot-spot is a wheel base behind the front one, at radius minus clearance.
+      RearWheel.HotSpotLocalPosition = new Vector3(0f, RearWheelRadius - RearGroundClearance, FrontWheelLocalPosition - _wheelBase);
     }
 
     private void UpdateWheelsLocalPosition()
     {
+      FrontWheel.HotSpotLocalPosition = new Vector3(0f, FrontWheelRadius - FrontGroundClearance, FrontWheelLocalPosition);
+      UpdateRearWheelLocalPosition();
     }
 
     /// <summary>

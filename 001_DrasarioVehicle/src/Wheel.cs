@@ -484,7 +484,7 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return Mathf.Clamp(0f - _maxDamperVelocity, _damperVelocity, _maxDamperVelocity);
+                return Mathf.Clamp(_damperVelocity, 0f - _maxDamperVelocity, _maxDamperVelocity);
             }
         }
 
@@ -518,7 +518,7 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return Mathf.Clamp(0f - _maxDamperForce, DamperForce, _maxDamperForce);
+                return Mathf.Clamp(DamperForce, 0f - _maxDamperForce, _maxDamperForce);
             }
         }
 
@@ -1296,9 +1296,11 @@ namespace Drasario.Vehicle
 
         private float GetSpringStiffness(float suspensionOffset)
         {
-            // Stiffness grows with compression by the bias factor and is floored at zero, so the
-            // spring never turns into a pulling force through negative stiffness.
-            float num = _springStiffnessAtRest * (1f + _springStiffnessBias * (suspensionOffset - _springEmptyLength));
+            // Stiffness grows with compression by the bias factor per UpperStop of travel, as in
+            // UpdateSpringEmptyLength (a zero UpperStop keeps it constant), and is floored at zero, so
+            // the spring never turns into a pulling force through negative stiffness.
+            float bias = Mathf.Abs(UpperStop) > Mathf.Epsilon ? _springStiffnessBias / UpperStop : 0f;
+            float num = _springStiffnessAtRest * (1f + bias * (suspensionOffset - _springEmptyLength));
             return Mathf.Max(0f, num);
         }
 

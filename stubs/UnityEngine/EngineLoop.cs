@@ -89,6 +89,7 @@ namespace UnityEngine
 			Application.platform = RuntimePlatform.LinuxPlayer;
 			Application.targetFrameRate = -1;
 			Resources.Reset();
+			Random.Reset();
 			ResetOthers();
 		}
 

@@ -1,5 +1,5 @@
-// Stands in for the Unity engine's physics: the contact report handed to OnCollisionEnter/Stay/Exit. The
-// stand-in has no contact generation yet, so nothing builds one.
+// Stands in for the Unity engine's physics: the contact report handed to OnCollisionEnter/Stay/Exit (built by
+// Physics.Contacts.cs from plain overlap of bounds).
 namespace UnityEngine
 {
 	public partial class Collision

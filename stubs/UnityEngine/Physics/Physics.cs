@@ -1,11 +1,12 @@
 // Stands in for the Unity engine's physics: Physics holds gravity and the layer settings, casts rays at the
-// scene's colliders by plain geometry, and steps the rigidbodies (no collision response, no solver).
+// scene's colliders by plain geometry, steps the rigidbodies and reports their contacts by plain overlap of
+// bounds (Physics.Contacts.cs; no collision response, no solver).
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public static class Physics
+	public static partial class Physics
 	{
 		public const int IgnoreRaycastLayer = 1 << 2;
 		public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
@@ -85,7 +86,7 @@ namespace UnityEngine
 			foreach (Rigidbody body in Object.FindObjectsOfType<Rigidbody>())
 				body.Integrate(step);
 
-			// Collision messages (OnCollisionEnter/Stay/Exit by bounds overlap) go here, once the bodies have moved.
+			SendCollisionMessages();
 		}
 
 		/// <summary>Back to the engine's defaults (for EngineLoop.Reset).</summary>
@@ -93,6 +94,7 @@ namespace UnityEngine
 		{
 			s_Gravity = s_DefaultGravity;
 			Array.Clear(s_IgnoredLayers, 0, s_IgnoredLayers.Length);
+			s_Touching.Clear();
 			LayerMask.Reset();
 		}
 

@@ -1,0 +1,257 @@
+// Driving contexts, collisions and surfaces (V9, V10) with the small car of the vehicle jobs on a track of two
+// surfaces (asphalt, then grass, as materials of the scene mapped by MeshColliderToMaterial) with a barrier.
+//   example contexts [start|wall|surfaces|air]   (all four when no run is named)
+// start: launches from a standstill twice, releasing the brake with the engine in the launch zone and at the
+//   limiter, and prints the start context's rating and boost. wall: drives into the barrier at an angle and
+//   prints the collision events. surfaces: drives from the asphalt onto the grass and prints the grip each gives.
+//   air: drops the car from 2 m and prints the air context's ramp.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Drasario.Vehicle;
+
+namespace Drasario.Example
+{
+	public static class ContextsDemo
+	{
+		public static int Run(string[] args)
+		{
+			string run = args.Length > 0 ? args[0] : "all";
+			bool all = run == "all";
+			if (!all && run != "start" && run != "wall" && run != "surfaces" && run != "air")
+			{
+				Console.WriteLine("usage: example contexts [start|wall|surfaces|air]");
+				return 1;
+			}
+			if (all || run == "start") Start();
+			if (all || run == "wall") Wall();
+			if (all || run == "surfaces") Surfaces();
+			if (all || run == "air") Air();
+			return 0;
+		}
+
+		#region Scene
+
+		/// <summary>The track: asphalt for z in [-50, 150], grass beyond, 40 m wide, a barrier across it at z = 60
+		/// (1 m thick, 1.5 m high) and an asphalt platform 1.5 m high on its left side (x &lt; -12) that ends at z = 30,
+		/// each a MeshCollider whose material MeshColliderToMaterial maps.</summary>
+		public static MeshColliderToMaterial BuildTrack()
+		{
+			GameObject track = new GameObject("Track");
+			MeshColliderToMaterial materials = track.AddComponent<MeshColliderToMaterial>();
+			materials.Add(Surface(track, "Asphalt", -50f, 150f), Material("Asphalt (Instance)", true, 0f, 0f, 0f), true);
+			materials.Add(Surface(track, "Grass", 150f, 400f), Material("Grass (Instance)", true, -0.4f, -0.3f, 400f), false);
+			materials.Add(Box(track, "Barrier", new Vector3(-20f, 0f, 60f), new Vector3(20f, 1.5f, 61f)), Material("Barrier Concrete", false, 0f, 0f, 500f), false);
+			materials.Add(Box(track, "Platform", new Vector3(-20f, 0f, -50f), new Vector3(-12f, 1.5f, 30f)), Material("Asphalt Platform", true, 0f, 0f, 0f), false);
+			return materials;
+		}
+
+		// a material of the scene, with the float properties MeshColliderToMaterial reads (the rear axle as the front)
+		static Material Material(string name, bool isGround, float extraLateral, float extraLongitudinal, float damping)
+		{
+			Material material = new Material((Shader)null);
+			material.name = name;
+			material.SetFloat("IsGround", isGround ? 1f : 0f);
+			material.SetFloat("DynamicFriction", isGround ? 1f : 0.2f);
+			material.SetFloat("StaticFriction", isGround ? 1f : 0.2f);
+			material.SetFloat("ExtraLateralFrictionScale", extraLateral);
+			material.SetFloat("ExtraLongitudinalFrictionScale", extraLongitudinal);
+			material.SetFloat("RearAxleExtraLateralFrictionScale", -1f);
+			material.SetFloat("RearAxleExtraLongitudinalFrictionScale", -1f);
+			material.SetFloat("DampingCoefficient", damping);
+			return material;
+		}
+
+		// a flat surface at y = 0, 40 m wide, from z0 to z1, facing up
+		static MeshCollider Surface(GameObject track, string name, float z0, float z1)
+		{
+			return Collider(track, name, new[] { new Vector3(-20f, 0f, z0), new Vector3(-20f, 0f, z1), new Vector3(20f, 0f, z1), new Vector3(20f, 0f, z0) },
+				new[] { 0, 1, 2, 0, 2, 3 });
+		}
+
+		// a box from min to max (its top face and its faces toward -z and -x, enough for what meets it)
+		static MeshCollider Box(GameObject track, string name, Vector3 min, Vector3 max)
+		{
+			Vector3[] v = new Vector3[8];
+			for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z);
+			return Collider(track, name, v, new[] { 2, 6, 7, 2, 7, 3, 0, 2, 3, 0, 3, 1, 0, 4, 6, 0, 6, 2 });
+		}
+
+		static MeshCollider Collider(GameObject track, string name, Vector3[] vertices, int[] triangles)
+		{
+			GameObject gameObject = new GameObject(name);
+			gameObject.transform.parent = track.transform;
+			Mesh mesh = new Mesh();
+			mesh.vertices = vertices;
+			mesh.triangles = triangles;
+			MeshCollider collider = gameObject.AddComponent<MeshCollider>();
+			collider.sharedMesh = mesh;
+			return collider;
+		}
+
+		/// <summary>A fresh scene: the track, and the car of the vehicle jobs on it at position, heading degrees about
+		/// up, with the track's surfaces, its contacts accepted (as the game's validation does for the scene's own
+		/// colliders) and its start context enabled, as at the start of a race.</summary>
+		public static CarDynamics Build(Vector3 position, float heading)
+		{
+			EngineLoop.Reset();
+			// as CarScene.Build: the common part's start-up registers the serializer's surrogates for engine types
+			RuntimeHelpers.RunClassConstructor(typeof(Drasario.Common.Utils).TypeHandle);
+			MeshColliderToMaterial materials = BuildTrack();
+			CarDynamics car = CarScene.BuildCar();
+			bool isOutdated;
+			if (!car.TryDeserializeDescription(File.ReadAllBytes(CarScene.DescriptionPath), out isOutdated))
+				throw new InvalidDataException("the car description can't be read");
+			car.MeshColliderToMaterial = materials;
+			car.Initialize(false);
+			car.IsHero = true;
+			car.Inputs = new PlayerInputs();
+			car.Collider.CollisionValidationEventHandler += Accept;
+			EngineLoop.Step(1);
+			car.SetTransform(position, Quaternion.AngleAxis(heading, Vector3.up), true, true);
+			car.IsStartContextDisabled = false;
+			return car;
+		}
+
+		static void Accept(object sender, MaterialData materialData, Collision collision, out bool isCollisionValid) { isCollisionValid = true; }
+
+		static void Drive(float throttle, float brake, float steer)
+		{
+			Input.SetAxis("Throttle", throttle);
+			Input.SetAxis("Brake", brake);
+			Input.SetAxis("Steering", steer);
+			Input.SetAxis("HandBrake", 0f);
+		}
+
+		static string F(string format, params object[] args) { return string.Format(CultureInfo.InvariantCulture, format, args); }
+
+		#endregion
+
+		#region Runs
+
+		// three launches from a standstill, on the brake at full throttle (the engine revs freely, clutch open): released
+		// as the rev counter passes the red line, after the engine has been held at its limiter, and at part throttle
+		static void Start()
+		{
+			CarDynamics car = Build(Vector3.zero, 0f);
+			StartContext start = car.StartContext;
+			Engine engine = car.Engine;
+			Console.WriteLine(F("start: launch zone {0:0}-{1:0} rpm, perfect zone {2:0}-{3:0} rpm, red line {4:0} rpm, limiter {5:0} rpm",
+				start.MinOptimalZoneEngineRpm, start.MaxOptimalZoneEngineRpm, start.MinPerfectZoneEngineRpm, start.MaxPerfectZoneEngineRpm,
+				engine.RedLineInRpm, engine.MaxVelocity * Drasario.Common.Constants.RpsToRpm));
+			start.EventHandler += (sender, e) => Console.WriteLine(F("  {0,6:0.00}  event: launch rated {1:0.00} at {2:0} rpm", Time.time, e.SuccessCoefficient, engine.Rpm));
+			string[] launches = { "at the red line", "at the limiter", "at part throttle" };
+			for (int launch = 0; launch < launches.Length; launch++)
+			{
+				Drive(launch == 2 ? 0.6f : 1f, 1f, 0f);
+				for (int i = 0; i < 240; i++)
+				{
+					EngineLoop.Step(1);
+					if (launch == 0 ? engine.Rpm >= engine.RedLineInRpm : i >= 120 && (launch == 2 || engine.IsAtMaxVelocity && engine.Rpm > start.MaxPerfectZoneEngineRpm)) break;
+				}
+				Console.WriteLine(F("  {0,6:0.00}  brake released {1}: {2:0} rpm, start context {3}", Time.time, launches[launch], engine.Rpm, start.State));
+				Drive(1f, 0f, 0f);
+				for (int i = 1; i <= 240; i++)
+				{
+					EngineLoop.Step(1);
+					if (i % 30 == 0)
+						Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h  torque boost {2:0.00}, rear grip boost {3:0.00}, start context {4}",
+							Time.time, car.LongitudinalVelocity * 3.6f, engine.ExtraTorqueScale, car.FourWheelElement.RearAxle.ExtraLongitudinalFrictionScale, start.State));
+				}
+				Drive(0f, 1f, 0f);
+				for (int i = 0; i < 300 && Mathf.Abs(car.LongitudinalVelocity) > 0.05f; i++) EngineLoop.Step(1);
+			}
+		}
+
+		// at full throttle toward the barrier, 15 degrees off its normal; the stand-in's physics reports contacts but
+		// has no response, so the car goes through the barrier and the contact ends on the far side
+		static void Wall()
+		{
+			CarDynamics car = Build(new Vector3(-10f, 0f, 0f), 15f);
+			Console.WriteLine("wall: the barrier across the track at z = 60, approached at 15 degrees");
+			int frictions = 0;
+			car.FxEventHandler += (sender, e) =>
+			{
+				CollisionEventArgs collision = e as CollisionEventArgs;
+				if (collision == null) return;
+				if (collision.CollisionType == CollisionType.Friction && frictions++ % 10 != 0) return;
+				Console.WriteLine(collision.CollisionType == CollisionType.Exit ? F("  {0,6:0.00}  event: collision Exit, material \"{1}\"", Time.time, collision.MaterialName)
+					: F("  {0,6:0.00}  event: collision {1}, material \"{2}\" ({3}), normal {4}, normal speed {5:0.0} km/h, tangential {6:0.0} km/h, at {7}",
+						Time.time, collision.CollisionType, collision.MaterialName, collision.MaterialData.MaterialCategory, collision.Normal, collision.NormalVelocityInKmph,
+						collision.TangentialVelocityInKmph, collision.Position));
+			};
+			Drive(1f, 0f, 0f);
+			for (int i = 0; i < 900 && car.Position.z < 75f; i++)
+			{
+				EngineLoop.Step(1);
+				if (i % 60 == 0) Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}", Time.time, car.LongitudinalVelocity * 3.6f, car.Position));
+			}
+			Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}, {3} friction events", Time.time, car.LongitudinalVelocity * 3.6f, car.Position, frictions));
+		}
+
+		// straight on at a steady throttle from the asphalt onto the grass, and a swerve on each
+		static void Surfaces()
+		{
+			CarDynamics car = Build(new Vector3(0f, 0f, 60f), 0f);
+			Console.WriteLine("surfaces: asphalt up to z = 150, grass beyond (material data: front/rear extra lateral and longitudinal friction scale, damping)");
+			foreach (MaterialData data in new[] { car.MeshColliderToMaterial.DefaultMaterialData, Find(car, "Grass") })
+				Console.WriteLine(F("  {0} ({1}): lateral {2:0.00}/{3:0.00}, longitudinal {4:0.00}/{5:0.00}, damping {6:0}", data.MaterialName, data.MaterialCategory,
+					data.FrontAxleExtraLateralFrictionScale, data.RearAxleExtraLateralFrictionScale, data.FrontAxleExtraLongitudinalFrictionScale,
+					data.RearAxleExtraLongitudinalFrictionScale, data.DampingCoefficient));
+			Console.WriteLine("    time   km/h      z  wheels on      front grip lat/long  rear grip lat/long  yaw deg/s");
+			Axle front = car.FourWheelElement.FrontAxle, rear = car.FourWheelElement.RearAxle;
+			for (int i = 0; i < 1500 && car.Position.z < 280f; i++)
+			{
+				float z = car.Position.z;
+				// throttle to 60 km/h, and a swerve of the wheel for a second 30 m into each surface
+				bool swerve = z > 120f && z < 135f || z > 180f && z < 195f;
+				Drive(car.LongitudinalVelocity * 3.6f < 60f ? 0.6f : 0f, 0f, swerve ? 0.5f : 0f);
+				EngineLoop.Step(1);
+				if (i % 30 == 0)
+				{
+					MaterialData ground = front.LeftWheel.GroundMaterialData;
+					Console.WriteLine(F("  {0,6:0.00} {1,6:0.0} {2,6:0.0}  {3,-9} {4,12:0.000}/{5:0.000} {6,12:0.000}/{7:0.000} {8,9:0.0}", Time.time, car.LongitudinalVelocity * 3.6f, car.Position.z,
+						ground != null ? ground.MaterialName : "-", front.LateralFriction, front.LongitudinalFriction, rear.LateralFriction, rear.LongitudinalFriction,
+						car.AngularVelocity.y * Mathf.Rad2Deg));
+				}
+			}
+		}
+
+		static MaterialData Find(CarDynamics car, string name)
+		{
+			MaterialData data;
+			foreach (MeshCollider collider in UnityEngine.Object.FindObjectsOfType<MeshCollider>())
+				if (collider.name == name && car.MeshColliderToMaterial.TryGetMaterialDataFromMeshCollider(collider, out data)) return data;
+			return null;
+		}
+
+		// off the end of the platform at full throttle: the air context ramps in while the wheels are off the ground
+		// (the car is jumping when far from it) and out on landing
+		static void Air()
+		{
+			CarDynamics car = Build(new Vector3(-16f, 1.5f, 0f), 0f);
+			Console.WriteLine("air: off the end of the 1.5 m platform at z = 30");
+			car.EventHandler += (sender, e) =>
+			{
+				if (e == Drasario.Vehicle.EventType.StartJumping || e == Drasario.Vehicle.EventType.StopJumping || e == Drasario.Vehicle.EventType.StartLanding || e == Drasario.Vehicle.EventType.StopLanding)
+					Console.WriteLine(F("  {0,6:0.00}  event: {1}", Time.time, e));
+			};
+			AirContext air = car.AirContext;
+			ContextState airState = air.State, normalState = car.NormalContext.State;
+			Drive(1f, 0f, 0f);
+			for (int i = 0; i < 600 && car.Position.z < 60f; i++)
+			{
+				EngineLoop.Step(1);
+				if (air.State != airState || car.NormalContext.State != normalState || air.State == ContextState.Activation || air.State == ContextState.Deactivation)
+					Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h, height {2:0.00} m: air context {3} {4:0.00}, normal context {5} {6:0.00}, extra gravity {7:0.00}",
+						Time.time, car.LongitudinalVelocity * 3.6f, car.Position.y, air.State, air.ActivationCoefficient, car.NormalContext.State, car.NormalContext.ActivationCoefficient, car.ExtraGravityCoefficient));
+				airState = air.State;
+				normalState = car.NormalContext.State;
+			}
+		}
+
+		#endregion
+	}
+}

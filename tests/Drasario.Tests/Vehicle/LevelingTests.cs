@@ -1,0 +1,102 @@
+using System.IO;
+using Drasario.Serialization;
+using Drasario.Vehicle;
+using UnityEngine;
+using Xunit;
+
+namespace Drasario.Tests.Vehicle
+{
+	public class LevelingTests
+	{
+		static float[] Levels(float level)
+		{
+			float[] levels = new float[17];
+			for (int i = 0; i < levels.Length; i++) levels[i] = level;
+			return levels;
+		}
+
+		// V11: a max-velocity model learns 100 + 200 level km/h from 6 samples, and answers the same once saved and loaded
+		[Fact]
+		public void MaxVelocityModelLearnsAndIsSavedAndLoaded()
+		{
+			var model = new LevelingMaxVelocityModel(new[] { 100f }, new[] { 300f });
+			for (int i = 0; i <= 5; i++)
+				Assert.True(model.TryAddData(Levels(i / 5f), new[] { 100f + 40f * i }));
+			// a second sample at all levels 1 is refused
+			Assert.False(model.TryAddData(Levels(1f), new[] { 250f }));
+			model.Compute(1e-4f, 100, 20000);
+
+			model.Level = 0f;
+			Assert.Equal(100f, model.MaxVelocityInKmph);
+			model.Level = 1f;
+			Assert.Equal(300f, model.MaxVelocityInKmph);
+			model.Level = 0.5f;
+			Assert.InRange(model.MaxVelocityInKmph, 190f, 210f);
+
+			var stream = new MemoryStream();
+			var writer = new SerializationWriter(stream);
+			model.Serialize(writer);
+			writer.UpdateHeader();
+			var loaded = new LevelingMaxVelocityModel(new SerializationReader(new MemoryStream(stream.ToArray())));
+			loaded.Level = 0.5f;
+			Assert.Equal(model.MaxVelocityInKmph, loaded.MaxVelocityInKmph);
+			Assert.Equal(model.Error, loaded.Error);
+		}
+			// V12: a braking distance from a made-up series of speeds and distances
+		[Fact]
+		public void BrakingDistanceIsTakenFromTheSpeedMarkToTheStop()
+		{
+			var braking = new TelemetryBrakingData();
+			braking.Add(0f, 0f, 110f, 0f, 0f);
+			braking.Add(0.5f, 0f, 90f, 0f, 10f);
+			braking.Add(2f, 0f, 0f, 0f, 50f);
+			Assert.Equal(45f, braking.DistanceFrom100Kmph, 4);
+			Assert.Equal(-1f, braking.DistanceFrom200Kmph);
+		}
+
+		// LevelingDataRange: a record in another layout is reported outdated; the fallback reads it again from its start
+		[Fact]
+		public void OutdatedRangeIsReadAgainFromItsStart()
+		{
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Drasario.Common.Utils).TypeHandle);
+			var stream = new MemoryStream();
+			var writer = new SerializationWriter(stream);
+			new LevelingDataRange { StartMass = 1000f, EndMass = 1200f, StartInertiaTensorSize = new Vector3(1f, 2f, 3f) }.Serialize(writer);
+			writer.UpdateHeader();
+			var range = new LevelingDataRange();
+			bool isOutdated;
+			Assert.True(range.TryDeserialize(new SerializationReader(new MemoryStream(stream.ToArray())), out isOutdated));
+			Assert.False(isOutdated);
+			Assert.Equal(new Vector3(1f, 2f, 3f), range.StartInertiaTensorSize);
+
+			// an older record of plain floats, without the inertia vectors
+			stream = new MemoryStream();
+			writer = new SerializationWriter(stream);
+			for (int i = 0; i < 37; i++) writer.Write(1000f + 200f * i);
+			writer.UpdateHeader();
+			range = new LevelingDataRange();
+			Assert.False(range.TryDeserialize(new SerializationReader(new MemoryStream(stream.ToArray())), out isOutdated));
+			Assert.True(isOutdated);
+			Assert.Equal(new[] { 1000f, 1200f }, new[] { range.StartMass, range.EndMass });
+		}
+
+		// MotionInterpolator: the path integrates the previous velocity and ends on the next motion
+		[Fact]
+		public void InterpolatorEndsOnItsTarget()
+		{
+			var previous = new CarMotion { Position = Vector3.zero, Rotation = Quaternion.identity, Velocity = new Vector3(0f, 0f, 1f) };
+			var next = new CarMotion { Position = new Vector3(0f, 0f, 1.2f), Rotation = Quaternion.AngleAxis(90f, Vector3.up), Velocity = new Vector3(0f, 0f, 1f) };
+			var interpolator = new MotionInterpolator(8, 0.25f);
+			interpolator.Initialize(4, previous, next);
+			BaseMotion motion = new CarMotion();
+			interpolator.Lerp(0f, ref motion);
+			Assert.Equal(0.3f, motion.Position.z, 4);
+			interpolator.Lerp(0.5f, ref motion);
+			Assert.Equal(0.75f, motion.Position.z, 4);
+			interpolator.Lerp(1f, ref motion);
+			Assert.Equal(1.2f, motion.Position.z, 4);
+			Quaternion a = next.Rotation, b = motion.Rotation;
+			Assert.Equal(1f, System.Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 4);
+		}
+	}
+}
