@@ -19,9 +19,11 @@ namespace Drasario.Example
 {
 	public static class BikeDemo
 	{
-		// a 600 cc road bike with its rider: 1.4 m wheelbase, wheels of 0.3 m radius, a body of 0.7 x 1.2 x 2.0 m
-		const float WheelBase = 1.4f, WheelRadius = 0.3f;
-		static readonly Vector3 BodySize = new Vector3(0.7f, 1.2f, 2f);
+		// a 600 cc road bike with its rider: 1.4 m wheelbase, wheels of 0.3 m radius, the body's origin 0.5 m above the
+		// ground and its box of 0.5 x 0.3 x 1.8 m above that (the collider spans the box and the origin), so the
+		// collider stays clear of the ground up to a lean of about 50 degrees
+		const float WheelBase = 1.4f, WheelRadius = 0.3f, OriginHeight = 0.5f;
+		static readonly Vector3 BodySize = new Vector3(0.5f, 0.3f, 1.8f);
 
 		public static string DescriptionPath { get { return Path.Combine(AppContext.BaseDirectory, "data", "motorcycle.bytes"); } }
 
@@ -68,7 +70,7 @@ namespace Drasario.Example
 		}
 
 		/// <summary>Ground, and the motorcycle tuned from the description, started by one frame and set on the ground at
-		/// position, heading degrees about up, driven by the engine's input axes.</summary>
+		/// position (its origin above it), heading degrees about up, driven by the engine's input axes.</summary>
 		public static MotorCycleDynamics Build(byte[] description, Vector3 position, float heading = 0f)
 		{
 			RuntimeHelpers.RunClassConstructor(typeof(Drasario.Common.Utils).TypeHandle);
@@ -81,7 +83,7 @@ namespace Drasario.Example
 			bike.IsHero = true;
 			bike.Inputs = new PlayerInputs();
 			EngineLoop.Step(1);
-			bike.SetTransform(position, Quaternion.AngleAxis(heading, Vector3.up), true, true);
+			bike.SetTransform(position + OriginHeight * Vector3.up, Quaternion.AngleAxis(heading, Vector3.up), true, true);
 			return bike;
 		}
 
@@ -91,10 +93,10 @@ namespace Drasario.Example
 			GameObject bike = new GameObject(name);
 			bike.AddComponent<Rigidbody>();
 			GameObject bundle = Child(bike, "Bundle", Vector3.zero);
-			AddMesh(Child(bundle, "MergedMesh Car_osp_Bike_RES", Vector3.zero), new Bounds(new Vector3(0f, 0.15f + 0.5f * BodySize.y, 0f), BodySize));
+			AddMesh(Child(bundle, "MergedMesh Car_osp_Bike_RES", Vector3.zero), new Bounds(new Vector3(0f, 0.5f * BodySize.y, 0f), BodySize));
 			foreach (string wheel in new[] { "F", "R" })
 			{
-				Vector3 hotSpot = new Vector3(0f, WheelRadius, wheel == "F" ? 0.5f * WheelBase : -0.5f * WheelBase);
+				Vector3 hotSpot = new Vector3(0f, WheelRadius - OriginHeight, wheel == "F" ? 0.5f * WheelBase : -0.5f * WheelBase);
 				Child(bike, "H_Wheel" + wheel, hotSpot);
 				GameObject stator = Child(Child(bike, "Wheel" + wheel, hotSpot), "Stator", Vector3.zero);
 				AddMesh(Child(stator, "Rotor_RES", Vector3.zero), new Bounds(Vector3.zero, new Vector3(0.18f, 2f * WheelRadius, 2f * WheelRadius)));
@@ -142,8 +144,8 @@ namespace Drasario.Example
 			bike.AntiRollCoefficient = 0f;
 			bike.StartMass = 200f;
 			bike.EndMass = 190f;
-			bike.StartInertiaTensorSize = new Vector3(0.7f, 1.2f, 2f);
-			bike.EndInertiaTensorSize = new Vector3(0.7f, 1.2f, 1.9f);
+			bike.StartInertiaTensorSize = new Vector3(0.5f, 1.2f, 1.8f);
+			bike.EndInertiaTensorSize = new Vector3(0.5f, 1.2f, 1.7f);
 			bike.MinVelocityInKmph = -10f;
 			bike.StartMaxVelocityInKmph = 220f;
 			bike.EndMaxVelocityInKmph = 230f;
@@ -210,13 +212,13 @@ namespace Drasario.Example
 				wheel.IsBrakingControlEnabled = true;
 				wheel.BrakingSlipRatio = -0.15f;
 				wheel.FrictionImpulsesCombination = 1f;
-				wheel.SpringStiffnessAtRest = 20000f;
-				wheel.SpringStiffnessBias = 2f;
-				wheel.BumpDamping = 1200f;
-				wheel.ReboundDamping = 1500f;
+				wheel.SpringStiffnessAtRest = 9000f;
+				wheel.SpringStiffnessBias = 0f;
+				wheel.BumpDamping = 1000f;
+				wheel.ReboundDamping = 1200f;
 				wheel.MaxDamperVelocity = 1.5f;
 				wheel.MaxDamperForce = 3000f;
-				wheel.LowerStop = -0.12f;
+				wheel.LowerStop = -0.15f;
 				wheel.UpperStop = 0.1f;
 			}
 

@@ -1,6 +1,6 @@
 // Driving contexts, collisions and surfaces (V9, V10) with the small car of the vehicle jobs on a track of two
 // surfaces (asphalt, then grass, as materials of the scene mapped by MeshColliderToMaterial) with a barrier.
-//   example contexts [start|wall|surfaces|air]   (all four when no run is named)
+//   example contexts [start|wall|surfaces|air|rolling]   (all four when no run is named)
 // start: launches from a standstill twice, releasing the brake with the engine in the launch zone and at the
 //   limiter, and prints the start context's rating and boost. wall: drives into the barrier at an angle and
 //   prints the collision events. surfaces: drives from the asphalt onto the grass and prints the grip each gives.
@@ -20,31 +20,32 @@ namespace Drasario.Example
 		{
 			string run = args.Length > 0 ? args[0] : "all";
 			bool all = run == "all";
-			if (!all && run != "start" && run != "wall" && run != "surfaces" && run != "air")
+			if (!all && run != "start" && run != "wall" && run != "surfaces" && run != "air" && run != "rolling")
 			{
-				Console.WriteLine("usage: example contexts [start|wall|surfaces|air]");
+				Console.WriteLine("usage: example contexts [start|wall|surfaces|air|rolling]");
 				return 1;
 			}
 			if (all || run == "start") Start();
 			if (all || run == "wall") Wall();
 			if (all || run == "surfaces") Surfaces();
 			if (all || run == "air") Air();
+			if (all || run == "rolling") Rolling();
 			return 0;
 		}
 
 		#region Scene
 
-		/// <summary>The track: asphalt for z in [-50, 150], grass beyond, 40 m wide, a barrier across it at z = 60
-		/// (1 m thick, 1.5 m high) and an asphalt platform 1.5 m high on its left side (x &lt; -12) that ends at z = 30,
-		/// each a MeshCollider whose material MeshColliderToMaterial maps.</summary>
+		/// <summary>The track, 1 km wide: asphalt for z up to 150, grass beyond, a barrier 1 m thick and 1.5 m high at
+		/// z = 60 for x in [20, 60], and an asphalt platform 1 m high for x in [-20, -12] that ends at z = 30, each
+		/// a MeshCollider whose material MeshColliderToMaterial maps.</summary>
 		public static MeshColliderToMaterial BuildTrack()
 		{
 			GameObject track = new GameObject("Track");
 			MeshColliderToMaterial materials = track.AddComponent<MeshColliderToMaterial>();
-			materials.Add(Surface(track, "Asphalt", -50f, 150f), Material("Asphalt (Instance)", true, 0f, 0f, 0f), true);
-			materials.Add(Surface(track, "Grass", 150f, 400f), Material("Grass (Instance)", true, -0.4f, -0.3f, 400f), false);
-			materials.Add(Box(track, "Barrier", new Vector3(-20f, 0f, 60f), new Vector3(20f, 1.5f, 61f)), Material("Barrier Concrete", false, 0f, 0f, 500f), false);
-			materials.Add(Box(track, "Platform", new Vector3(-20f, 0f, -50f), new Vector3(-12f, 1.5f, 30f)), Material("Asphalt Platform", true, 0f, 0f, 0f), false);
+			materials.Add(Surface(track, "Asphalt", -500f, 150f), Material("Asphalt (Instance)", true, 0f, 0f, 0f), true);
+			materials.Add(Surface(track, "Grass", 150f, 800f), Material("Grass (Instance)", true, -0.4f, -0.3f, 100f), false);
+			materials.Add(Box(track, "Barrier", new Vector3(20f, 0f, 60f), new Vector3(60f, 1.5f, 61f)), Material("Barrier Concrete", false, 0f, 0f, 500f), false);
+			materials.Add(Box(track, "Platform", new Vector3(-20f, 0f, -50f), new Vector3(-12f, 1f, 30f)), Material("Asphalt Platform", true, 0f, 0f, 0f), false);
 			return materials;
 		}
 
@@ -64,10 +65,10 @@ namespace Drasario.Example
 			return material;
 		}
 
-		// a flat surface at y = 0, 40 m wide, from z0 to z1, facing up
+		// a flat surface at y = 0, 1 km wide, from z0 to z1, facing up
 		static MeshCollider Surface(GameObject track, string name, float z0, float z1)
 		{
-			return Collider(track, name, new[] { new Vector3(-20f, 0f, z0), new Vector3(-20f, 0f, z1), new Vector3(20f, 0f, z1), new Vector3(20f, 0f, z0) },
+			return Collider(track, name, new[] { new Vector3(-500f, 0f, z0), new Vector3(-500f, 0f, z1), new Vector3(500f, 0f, z1), new Vector3(500f, 0f, z0) },
 				new[] { 0, 1, 2, 0, 2, 3 });
 		}
 
@@ -135,7 +136,7 @@ namespace Drasario.Example
 		// as the rev counter passes the red line, after the engine has been held at its limiter, and at part throttle
 		static void Start()
 		{
-			CarDynamics car = Build(Vector3.zero, 0f);
+			CarDynamics car = Build(new Vector3(0f, 0f, -400f), 0f);
 			StartContext start = car.StartContext;
 			Engine engine = car.Engine;
 			Console.WriteLine(F("start: launch zone {0:0}-{1:0} rpm, perfect zone {2:0}-{3:0} rpm, red line {4:0} rpm, limiter {5:0} rpm",
@@ -169,8 +170,8 @@ namespace Drasario.Example
 		// has no response, so the car goes through the barrier and the contact ends on the far side
 		static void Wall()
 		{
-			CarDynamics car = Build(new Vector3(-10f, 0f, 0f), 15f);
-			Console.WriteLine("wall: the barrier across the track at z = 60, approached at 15 degrees");
+			CarDynamics car = Build(new Vector3(30f, 0f, 0f), 15f);
+			Console.WriteLine("wall: the barrier at z = 60, approached at 15 degrees");
 			int frictions = 0;
 			car.FxEventHandler += (sender, e) =>
 			{
@@ -191,30 +192,34 @@ namespace Drasario.Example
 			Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}, {3} friction events", Time.time, car.LongitudinalVelocity * 3.6f, car.Position, frictions));
 		}
 
-		// straight on at a steady throttle from the asphalt onto the grass, and a swerve on each
+		// the same on each surface: up to 50 km/h straight on, then a steady turn of the wheel for two seconds
 		static void Surfaces()
 		{
-			CarDynamics car = Build(new Vector3(0f, 0f, 60f), 0f);
-			Console.WriteLine("surfaces: asphalt up to z = 150, grass beyond (material data: front/rear extra lateral and longitudinal friction scale, damping)");
-			foreach (MaterialData data in new[] { car.MeshColliderToMaterial.DefaultMaterialData, Find(car, "Grass") })
+			Console.WriteLine("surfaces: asphalt, and grass beyond z = 150 (material data: front/rear extra lateral and longitudinal friction scale, damping)");
+			Console.WriteLine("    time   km/h  wheels on  front grip lat/long  rear grip lat/long  yaw deg/s  radius m");
+			foreach (float z in new[] { 0f, 300f })
+			{
+				CarDynamics car = Build(new Vector3(-100f, 0f, z), 0f);
+				MaterialData data = Find(car, z < 150f ? "Asphalt" : "Grass");
 				Console.WriteLine(F("  {0} ({1}): lateral {2:0.00}/{3:0.00}, longitudinal {4:0.00}/{5:0.00}, damping {6:0}", data.MaterialName, data.MaterialCategory,
 					data.FrontAxleExtraLateralFrictionScale, data.RearAxleExtraLateralFrictionScale, data.FrontAxleExtraLongitudinalFrictionScale,
 					data.RearAxleExtraLongitudinalFrictionScale, data.DampingCoefficient));
-			Console.WriteLine("    time   km/h      z  wheels on      front grip lat/long  rear grip lat/long  yaw deg/s");
-			Axle front = car.FourWheelElement.FrontAxle, rear = car.FourWheelElement.RearAxle;
-			for (int i = 0; i < 1500 && car.Position.z < 280f; i++)
-			{
-				float z = car.Position.z;
-				// throttle to 60 km/h, and a swerve of the wheel for a second 30 m into each surface
-				bool swerve = z > 120f && z < 135f || z > 180f && z < 195f;
-				Drive(car.LongitudinalVelocity * 3.6f < 60f ? 0.6f : 0f, 0f, swerve ? 0.5f : 0f);
-				EngineLoop.Step(1);
-				if (i % 30 == 0)
+				Axle front = car.FourWheelElement.FrontAxle, rear = car.FourWheelElement.RearAxle;
+				float turning = -1f;
+				for (int i = 0; i < 1200 && (turning < 0f || Time.time - turning < 2.01f); i++)
 				{
-					MaterialData ground = front.LeftWheel.GroundMaterialData;
-					Console.WriteLine(F("  {0,6:0.00} {1,6:0.0} {2,6:0.0}  {3,-9} {4,12:0.000}/{5:0.000} {6,12:0.000}/{7:0.000} {8,9:0.0}", Time.time, car.LongitudinalVelocity * 3.6f, car.Position.z,
-						ground != null ? ground.MaterialName : "-", front.LateralFriction, front.LongitudinalFriction, rear.LateralFriction, rear.LongitudinalFriction,
-						car.AngularVelocity.y * Mathf.Rad2Deg));
+					float kmph = car.LongitudinalVelocity * 3.6f;
+					if (turning < 0f && kmph >= 50f) turning = Time.time;
+					if (turning >= 0f && Mathf.RoundToInt((Time.time - turning) * 60f) % 30 == 0)
+					{
+						MaterialData ground = front.LeftWheel.GroundMaterialData;
+						float yaw = car.AngularVelocity.y;
+						Console.WriteLine(F("  {0,6:0.00} {1,6:0.0}  {2,-9} {3,9:0.000}/{4:0.000} {5,12:0.000}/{6:0.000} {7,10:0.0} {8,9}  drift context {9}", Time.time, kmph,
+							ground != null ? ground.MaterialName : "-", front.LateralFriction, front.LongitudinalFriction, rear.LateralFriction, rear.LongitudinalFriction,
+							yaw * Mathf.Rad2Deg, Mathf.Abs(yaw) > 0.01f ? (car.LongitudinalVelocity / Mathf.Abs(yaw)).ToString("0.0", CultureInfo.InvariantCulture) : "-", car.DriftContext.State));
+					}
+					Drive(kmph < 50f ? 1f : 0.3f, 0f, turning < 0f ? 0f : 0.4f);
+					EngineLoop.Step(1);
 				}
 			}
 		}
@@ -227,12 +232,12 @@ namespace Drasario.Example
 			return null;
 		}
 
-		// off the end of the platform at full throttle: the air context ramps in while the wheels are off the ground
-		// (the car is jumping when far from it) and out on landing
+		// off the end of the platform at full throttle: the air context takes over from the normal context while the
+		// wheels are off the ground (the car is jumping when far from it), and hands back on landing
 		static void Air()
 		{
-			CarDynamics car = Build(new Vector3(-16f, 1.5f, 0f), 0f);
-			Console.WriteLine("air: off the end of the 1.5 m platform at z = 30");
+			CarDynamics car = Build(new Vector3(-16f, 1f, 0f), 0f);
+			Console.WriteLine("air: off the end of the 1 m platform at z = 30, until the car has landed");
 			car.EventHandler += (sender, e) =>
 			{
 				if (e == Drasario.Vehicle.EventType.StartJumping || e == Drasario.Vehicle.EventType.StopJumping || e == Drasario.Vehicle.EventType.StartLanding || e == Drasario.Vehicle.EventType.StopLanding)
@@ -241,14 +246,37 @@ namespace Drasario.Example
 			AirContext air = car.AirContext;
 			ContextState airState = air.State, normalState = car.NormalContext.State;
 			Drive(1f, 0f, 0f);
-			for (int i = 0; i < 600 && car.Position.z < 60f; i++)
+			bool flown = false;
+			for (int i = 0; i < 600 && !(flown && air.IsDisabled); i++)
 			{
 				EngineLoop.Step(1);
 				if (air.State != airState || car.NormalContext.State != normalState || air.State == ContextState.Activation || air.State == ContextState.Deactivation)
 					Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h, height {2:0.00} m: air context {3} {4:0.00}, normal context {5} {6:0.00}, extra gravity {7:0.00}",
 						Time.time, car.LongitudinalVelocity * 3.6f, car.Position.y, air.State, air.ActivationCoefficient, car.NormalContext.State, car.NormalContext.ActivationCoefficient, car.ExtraGravityCoefficient));
+				flown |= air.IsActive;
 				airState = air.State;
 				normalState = car.NormalContext.State;
+			}
+		}
+
+		// the oval of `example race`: a rolling start from 40 to 80 km/h over 2.5 s, ending at the grid; Start (the
+		// host's call at the start of the race) puts the car back along the line by the ramp's distance
+		static void Rolling()
+		{
+			RaceDemo.Track track = RaceDemo.ReadTrack(RaceDemo.DefaultTrackPath);
+			RacingLine line = RaceDemo.BuildRacingLine(track, false);
+			CarDynamics car = Build(track.Grid, track.Heading);
+			car.Brain.CreateRacingLineAnalyzer(line, null, track.Checkpoints.ToArray(), 1);
+			RollingStartContext rolling = car.SetTransform(track.Grid, Quaternion.AngleAxis(track.Heading, Vector3.up), true, true, default(Vector3), 2.5f, 40f, 80f);
+			Console.WriteLine(F("rolling: the oval of `example race`, from 40 to 80 km/h over {0:0.0} m, to the grid at {1}", rolling.Distance, track.Grid));
+			rolling.Start();
+			Console.WriteLine(F("  {0,6:0.00}  put back at {1}, racing line distance {2:0.0} m", Time.time, car.Position, car.RacingLineDistance));
+			for (int i = 0; i < 600 && !(rolling.IsDisabled && i > 60); i++)
+			{
+				EngineLoop.Step(1);
+				if (i % 30 == 0 || rolling.IsDisabled)
+					Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}, racing line distance {3:0.0} m: rolling start context {4} {5:0.00}",
+						Time.time, car.LongitudinalVelocity * 3.6f, car.Position, car.RacingLineDistance, rolling.State, rolling.ActivationCoefficient));
 			}
 		}
 

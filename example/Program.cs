@@ -14,9 +14,11 @@ namespace Drasario.Example
 				case "scene": return SceneDemo.Run(rest);
 				case "network": return NetworkDemo.Run(rest);
 				case "common": return CommonDemo.Run(rest);
+				case "graphics": return GraphicsDemo.Run(rest);
 				case "telemetry": return TelemetryDemo.Run(rest);
 				case "race": return RaceDemo.Run(rest);
 				case "car": return CarDemo.Run(rest);
+				case "replay": return ReplayDemo.Run(rest);
 				case "bike": return BikeDemo.Run(rest);
 				case "car-description": return CarDescription.Run(rest);
 				case "contexts": return ContextsDemo.Run(rest);

@@ -58,7 +58,7 @@ namespace Drasario.Example
 			if (wrongWay)
 				return RunWrongWay(track, line, reversedLine.Result);
 
-			CarDynamics car = BuildAiCar(track, line, reversedLine.Result, laps, File.ReadAllBytes(DescriptionPath));
+			CarDynamics car = BuildAiCar(track, line, reversedLine.Result, laps, File.ReadAllBytes(CarScene.DescriptionPath));
 			RacingLineAnalyzer analyzer = car.RacingLineAnalyzer;
 			int crossed = 0;
 			car.CheckpointCrossedEventHandler += (sender, e) =>
@@ -126,19 +126,35 @@ namespace Drasario.Example
 			Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.0} {1,9:0.0} {2,4} {3,12} {4,6:0.0}  ({5,6:0.0})    {6,8:0.00} {7,5:0.0}",
 				time, analyzer.MainDistance, Mathf.Min(analyzer.RaceLapIndex + 1, analyzer.RaceLapCount), crossed, car.LongitudinalVelocity * 3.6f,
 				car.Brain.AnticipatedMaxVelocity * 3.6f, analyzer.LateralCoefficient, analyzer.GetMinWallDistance()));
-			if (Environment.GetEnvironmentVariable("RACEDBG") != null)
-				Console.WriteLine("     dbg gear " + car.GearBox.RatioId + " " + car.GearBox.State + " pedal " + car.Brain.EnginePedalPosition + " brake " + car.Brain.BrakingControlPedalPosition + " steer " + car.Brain.SteeringControlPosition + " rpm " + car.Engine.Rpm + " curv " + car.Brain.AnticipatedMinSignedCurvatureRadius + " @ " + car.Brain.AnticipatedMinSignedCurvatureRadiusDistance);
 		}
 
-		/// <summary>The car's description with its motion data (measured by MotionDataExtractor), which the brain
-		/// needs to know how fast the car may take a turn.</summary>
-		public static string DescriptionPath { get { return CarScene.DescriptionPath; } }
+		/// <summary>The brain drives from the car's motion data (accelerations against speed, the top speed against
+		/// the curvature of a turn), which the game's tools measure once with MotionDataExtractor and keep in the
+		/// description; measured here if the description has none.</summary>
+		public static void MeasureMotionDataIfMissing(CarDynamics car, int velocitySteps = 20, int steeringAngleSteps = 40)
+		{
+			if (car.StartStraightLineMotionData != null && car.StartStraightLineMotionData.Length > 0)
+				return;
+			Console.WriteLine("the car's description has no motion data: measuring it with MotionDataExtractor");
+			MotionDataExtractor extractor = new MotionDataExtractor(car);
+			extractor.VelocityStepCount = velocitySteps;
+			extractor.SteeringAngleStepCount = steeringAngleSteps;
+			// a first pass at level 0, then one at level 1; Update, which the engine's frame would call, moves it on
+			extractor.Start(true);
+			while (extractor.IsStarted)
+			{
+				Thread.Sleep(50);
+				extractor.Update();
+			}
+			extractor.Destroy();
+		}
 
 		/// <summary>An AI car on the track's grid: not the hero, the brain drives it along the line (IsAutomatic),
 		/// and its racing-line analyzer follows the race of the checkpoints for the laps.</summary>
 		public static CarDynamics BuildAiCar(Track track, RacingLine line, RacingLine reversedLine, int laps, byte[] description)
 		{
 			CarDynamics car = CarScene.Build(description, track.Grid, track.Heading);
+			MeasureMotionDataIfMissing(car);
 			car.IsHero = false;
 			car.Brain.CreateRacingLineAnalyzer(line, reversedLine, track.Checkpoints.ToArray(), laps);
 			// put on the grid again, as the game does once the race is set: the analyzer starts from there

@@ -845,9 +845,13 @@ namespace Drasario.Vehicle
             float curveRadiusForCaution = Mathf.Abs(anticipatedMinSignedCurvatureRadius);
             
             // Stability issues while braking / downshifting... Vehicle is also probably jumping closer to the target when they are close...
+            // Blended by weights: as from + (to - from) * t, a straight line's float.MaxValue radius swallows the ground
+            // radius and gives 0 from 20 m/s on, so the car braked to a stop on every straight.
             if (groundVelocityRadius < curveRadiusForCaution)
-                curveRadiusForCaution = Utils.ClampedIntervalLerp(Mathf.Abs(longitudinalVelocity), 
-                    10f, 20f, curveRadiusForCaution, groundVelocityRadius);
+            {
+                float groundVelocityRadiusWeight = Utils.ClampedIntervalLerp(Mathf.Abs(longitudinalVelocity), 10f, 20f, 0f, 1f);
+                curveRadiusForCaution = (1f - groundVelocityRadiusWeight) * curveRadiusForCaution + groundVelocityRadiusWeight * groundVelocityRadius;
+            }
             
             float cautiousMaxNegativeSlope = _jumpCautionCoefficient * _maxJumpCautionCoefficient;
             // The negative slope radius is scaled from 5 times at no jump caution down to 0.2

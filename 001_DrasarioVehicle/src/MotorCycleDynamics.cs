@@ -469,6 +469,30 @@ namespace Drasario.Vehicle
                 rearWheelJointConstraint.VelocityOffset = -Vector3Extensions.DotProduct(velocity, rearWheelJointConstraint.Vector);
                 rearWheelJointConstraint.MaxImpulse = _rearFriction * wheel.SpringForceAtRest * deltaTime;
             }
+
+            // The constraints are solved together when both wheels touch, then applied.
+            if (frontWheelJointConstraint != null && rearWheelJointConstraint != null)
+            {
+                ComputeConstraints(frontWheelJointConstraint, rearWheelJointConstraint);
+            }
+            else if (frontWheelJointConstraint != null)
+            {
+                ComputeConstraint(frontWheelJointConstraint);
+            }
+            else if (rearWheelJointConstraint != null)
+            {
+                ComputeConstraint(rearWheelJointConstraint);
+            }
+
+            if (frontWheelJointConstraint != null)
+            {
+                ApplyConstraint(frontWheelJointConstraint, true, -1f, 1f);
+            }
+
+            if (rearWheelJointConstraint != null)
+            {
+                ApplyConstraint(rearWheelJointConstraint, true, -1f, 1f);
+            }
         }
 
         internal float GetGyroscopicEffectFromCurve(float velocityInKmph)
@@ -707,6 +731,17 @@ namespace Drasario.Vehicle
         #endregion Non-public methods
 
         #region Public methods
+
+        internal override void UpdateTransform()
+        {
+            base.UpdateTransform();
+
+            // The wheels follow the body, as the car's do.
+            foreach (Wheel wheel in _twoWheelElement._wheelArray)
+            {
+                wheel.UpdateTransform();
+            }
+        }
 
         internal override BaseMotion CreateMotionInstance()
         {

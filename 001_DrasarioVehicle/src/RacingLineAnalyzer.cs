@@ -808,9 +808,10 @@ namespace Drasario.Vehicle
             Checkpoint previousCheckpoint, nextCheckpoint;
             if (TryGetCheckpoint(_previousCheckpointIndex, out previousCheckpoint))
             {
-                // The width test uses the data for the next checkpoint, not the previous one.
-                KeyValuePair<float, float> nextCheckpointData = _checkpointData[GetCheckpointArrayIndex(_nextCheckpointIndex)];
-                var checkpointWidth = nextCheckpointData.Value;
+                // The width test uses the previous checkpoint's own width (the next one's, as it was, missed a car
+                // backing over a wide checkpoint away from its centre when the next one is the narrow start).
+                KeyValuePair<float, float> previousCheckpointData = _checkpointData[GetCheckpointArrayIndex(_previousCheckpointIndex)];
+                var checkpointWidth = previousCheckpointData.Value;
                 if (!previousCheckpoint.IsReturnCheckpoint && position.SqrDistance(previousCheckpoint.Position) <= checkpointWidth.Square())
                 {
                     float distanceToHitPoint;

@@ -212,8 +212,10 @@ namespace Drasario.Vehicle
           wheel.StartRec();
         }
 
-        // No axle sets the friction of a motorcycle wheel from its curves: it grips with 1.
+        // No axle sets a motorcycle wheel's friction and braking slip from its curves: it grips
+        // with 1 and brakes at a slip ratio of -0.2.
         wheel.LongitudinalFriction = 1f;
+        wheel.BrakingSlipRatio = -0.2f;
       }
     }
 

@@ -793,7 +793,7 @@ namespace Drasario.Graphics
             }
 
             string benchMode = "";
-            if (PlayerPrefsHelper.TryGetString(GraphicsModeKey, ref benchMode))
+            if (PlayerPrefsHelper.TryGetString(GraphicsModeKey, out benchMode))
             {
                 // The stored text is the enum name written by SaveModeToFile, so renaming enum
                 // members would break values cached by earlier launches.

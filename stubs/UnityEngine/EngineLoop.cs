@@ -90,6 +90,7 @@ namespace UnityEngine
 			Application.targetFrameRate = -1;
 			Resources.Reset();
 			Random.Reset();
+			ResetRendering();
 			ResetOthers();
 		}
 
