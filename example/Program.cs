@@ -20,6 +20,7 @@ namespace Drasario.Example
 				case "car": return CarDemo.Run(rest);
 				case "replay": return ReplayDemo.Run(rest);
 				case "bike": return BikeDemo.Run(rest);
+				case "netplayer": return NetPlayerDemo.Run(rest);
 				case "car-description": return CarDescription.Run(rest);
 				case "contexts": return ContextsDemo.Run(rest);
 				default:

@@ -50,9 +50,10 @@ namespace Drasario.Example
 			Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "racing line: {0} items, length {1:0.0} m, centre line {2:0.0} m",
 				line.ItemCount, Length(line), CentreLength(track)));
 			RacingLineTurn[] turns;
-			line.TryGetTurns(5f, 30f, 200f, out turns);
+			// turns of at least 30 deg over 5 m, made of segments of less than 100 m radius (up to the line's last item)
+			line.TryGetTurns(5f, 30f, 100f, out turns);
 			foreach (RacingLineTurn turn in turns)
-				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  turn at block {0,2}: {1,6:0.0} deg over {2,5:0.0} m, radius {3:0.0} m",
+				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  turn at block {0,2}: {1,6:0.0} deg over {2,5:0.0} m, mean radius {3:0.0} m",
 					turn.FirstItem.BlockIndex, turn.AngleInDeg, turn.Length, turn.Length / Mathf.Abs(turn.AngleInDeg * Mathf.Deg2Rad)));
 
 			if (wrongWay)

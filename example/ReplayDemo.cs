@@ -25,7 +25,8 @@ namespace Drasario.Example
 
 			foreach (ReplayMode mode in new[] { ReplayMode.Keyframe, ReplayMode.Determinist })
 			{
-				// record: the writer is fed by the car's fixed steps
+				// record: the car's fixed steps feed the writer (a few frames after building, as the game starts
+				// recording a car already on the ground)
 				EngineLoop.Reset();
 				CarDynamics car = CarScene.Build(description, Vector3.zero);
 				Dictionary<int, Vector3> recorded = Track(car);
@@ -35,67 +36,87 @@ namespace Drasario.Example
 				byte[] replay;
 				float duration;
 				car.TryStopWritingReplay(out replay, out duration);
-				Vector3 end = car.transform.position;
+				Vector3 end = car.Position;
 
-				// play back on a second car, until the replay stops
+				// play back on a second car, put elsewhere, until the replay stops
 				EngineLoop.Reset();
-				Input.SetAxis("Throttle", 0f); Input.SetAxis("Brake", 0f); Input.SetAxis("Steering", 0f); Input.SetAxis("HandBrake", 0f);
+				SetInputs(new float[5]);
 				CarDynamics player = CarScene.Build(description, new Vector3(20f, 0f, 0f), 90f);
 				Dictionary<int, Vector3> replayed = Track(player);
-				bool isStopped = false;
-				player.ReplayEventHandler += (sender, eventType) => { if (eventType == Drasario.Vehicle.EventType.ReplayStop) isStopped = true; };
+				int stops = 0;
+				player.ReplayEventHandler += (sender, eventType) => { if (eventType == Drasario.Vehicle.EventType.ReplayStop) stops++; };
 				EngineLoop.Step(5);
 				player.StartReadingReplay(replay, false, false);
-				int frames = 0;
-				while (!isStopped && frames++ < (int)((seconds + 5f) * 60f)) EngineLoop.Step(1);
+				float playedFor = PlayUntilStop(ref stops, seconds + 5f);
 
-				float gap = 0f;
+				// keyframes hold the pose at the start of the step that wrote them, so the replayed pose of a frame
+				// is the recorded one of the frame before; the determinist replay simulates the same step again.
+				// Its pedals are on or off: the gap is also given up to the first partial press of the script
+				int lag = mode == ReplayMode.Keyframe ? 1 : 0, partial = PartialPedalFrame(steps);
+				float gap = 0f, gapBeforePartial = 0f;
 				int compared = 0;
 				foreach (KeyValuePair<int, Vector3> frame in replayed)
 				{
 					Vector3 position;
-					if (!recorded.TryGetValue(frame.Key, out position)) continue;
+					if (!recorded.TryGetValue(frame.Key - lag, out position)) continue;
 					gap = Mathf.Max(gap, (position - frame.Value).magnitude);
+					if (frame.Key < partial) gapBeforePartial = gap;
 					compared++;
 				}
+				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} replay: {1} bytes, duration {2:0.00} s", mode, replay.Length, duration));
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
-					"{0,-11} replay: {1} bytes, duration {2:0.00} s; played back {3} ({4:0.00} s), {5} frames compared, largest gap {6:0.000} m",
-					mode, replay.Length, duration, isStopped ? "to ReplayStop" : "NOT stopped", frames / 60f, compared, gap));
-				Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
-					"            recorded end {0}, replayed end {1}, checkpoint frames [{2}]", Format(end), Format(player.transform.position),
-					string.Join(", ", BaseReplayReader.ReadCheckpointFrameCounts(replay))));
+					"  played back on a second car {0} after {1:0.00} s: largest gap {2:0.000} m over {3} frames; ends at {4}, the recorded car at {5}",
+					stops > 0 ? "to ReplayStop" : "NOT stopped", playedFor, gap, compared, Format(player.Position), Format(end)));
+				if (mode == ReplayMode.Determinist && partial < compared)
+					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  largest gap before the script's first partial pedal press at {0:0.00} s (replayed as released): {1:0.000} m",
+						partial * Time.fixedDeltaTime, gapBeforePartial));
+				Console.WriteLine("  checkpoint frames read back: [" + string.Join(", ", BaseReplayReader.ReadCheckpointFrameCounts(replay)) + "] (the drive crosses none)");
 				if (mode == ReplayMode.Keyframe)
 				{
-					float[] distances = KeyframeReplayReader.ReadRacingLineDistances(replay);
-					Console.WriteLine("            racing line distances: " + distances.Length + " values, one a frame");
+					Console.WriteLine("  racing line distances read back: " + KeyframeReplayReader.ReadRacingLineDistances(replay).Length + " values, one a frame (no racing line: all "
+						+ player.RacingLineDistance.ToString(CultureInfo.InvariantCulture) + ")");
+					// played again from the start at half speed
+					player.ReplayReaderTimeScale = 0.5f;
+					player.RestartReadingReplay(false);
+					playedFor = PlayUntilStop(ref stops, 2f * seconds + 5f);
+					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  restarted at time scale 0.5: {0} after {1:0.00} s, ends at {2}",
+						stops > 1 ? "ReplayStop" : "NOT stopped", playedFor, Format(player.Position)));
 				}
 			}
 
-			// rewind: drive, take the car back two seconds along its snapshots, and go on from there
+			// rewind: drive while recording, take the car back two seconds along its snapshots, and go on from there
 			{
 				EngineLoop.Reset();
 				CarDynamics car = CarScene.Build(description, Vector3.zero);
 				Dictionary<int, Vector3> recorded = Track(car);
 				EngineLoop.Step(5);
 				car.StartWritingReplay(ReplayMode.Keyframe, false);
-				float driven = Mathf.Min(seconds, 10f);
-				Drive(steps, driven);
-				int frameCount = (int)car.FrameCount;
-				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "rewind      at {0:0.00} s (frame {1}) the car stands at {2}, {3:0.0} km/h",
-					car.FrameCount * Time.fixedDeltaTime, frameCount, Format(car.transform.position), car.LongitudinalVelocity * 3.6f));
+				Drive(steps, Mathf.Min(seconds, 10f));
+				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "rewind: at {0:0.00} s the car stands at {1}, {2:0.0} km/h",
+					car.FrameCount * Time.fixedDeltaTime, Format(car.Position), car.LongitudinalVelocity * 3.6f));
 				car.IsRewinding = true;
 				bool isRewound = car.TryRewind(-2f);
 				car.IsRewinding = false;
-				EngineLoop.Step(1);
-				Vector3 before;
-				recorded.TryGetValue((int)car.FrameCount, out before);
-				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "            rewound {0} 2 s: at {1:0.00} s (frame {2}) the car stands at {3}, {4:0.0} km/h; it stood at {5} then",
-					isRewound ? "by" : "NOT", car.FrameCount * Time.fixedDeltaTime, (int)car.FrameCount, Format(car.transform.position), car.LongitudinalVelocity * 3.6f, Format(before)));
+				// a snapshot is taken as the step's data is written, before its simulation: the pose the step
+				// started from, which the recorded car had at the frame before
+				int frame = (int)car.FrameCount;
+				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} two seconds back, at frame {1}: it stands at {2}, {3:0.0} km/h (recorded then: {4})",
+					isRewound ? "rewound" : "NOT rewound", frame, Format(car.Position), car.LongitudinalVelocity * 3.6f, Format(recorded[frame - 1])));
+				// the same inputs again: it goes the way it went
+				Vector3 before = recorded[frame + 49];
 				EngineLoop.Step(60);
-				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "            a second on: at {0:0.00} s the car stands at {1}, {2:0.0} km/h",
-					car.FrameCount * Time.fixedDeltaTime, Format(car.transform.position), car.LongitudinalVelocity * 3.6f));
+				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  a second on, at frame {0}: it stands at {1} (the first time: {2})",
+					(int)car.FrameCount, Format(car.Position), Format(before)));
 			}
 			return 0;
+		}
+
+		// steps frames until the replay has stopped once more, or for at most that many seconds; the seconds played
+		static float PlayUntilStop(ref int stops, float seconds)
+		{
+			int before = stops, frames = 0;
+			while (stops == before && frames++ < (int)(seconds / EngineLoop.FrameDeltaTime)) EngineLoop.Step(1);
+			return frames * EngineLoop.FrameDeltaTime;
 		}
 
 		// the car's position after each of its fixed steps, by frame count
@@ -117,15 +138,26 @@ namespace Drasario.Example
 			while (Time.time - start <= seconds)
 			{
 				for (; next < steps.Count && steps[next][0] <= Time.time - start; next++)
-				{
-					float[] step = steps[next];
-					Input.SetAxis("Throttle", step[1]);
-					Input.SetAxis("Brake", step[2]);
-					Input.SetAxis("Steering", step[3]);
-					Input.SetAxis("HandBrake", step.Length > 4 ? step[4] : 0f);
-				}
+					SetInputs(steps[next]);
 				EngineLoop.Step(1);
 			}
+		}
+
+		// the fixed frame of the script's first throttle or brake between off and full (int.MaxValue if none)
+		static int PartialPedalFrame(List<float[]> steps)
+		{
+			foreach (float[] step in steps)
+				if ((step[1] > 0f && step[1] < 1f) || (step[2] > 0f && step[2] < 1f))
+					return (int)(step[0] / Time.fixedDeltaTime);
+			return int.MaxValue;
+		}
+
+		static void SetInputs(float[] step)
+		{
+			Input.SetAxis("Throttle", step[1]);
+			Input.SetAxis("Brake", step[2]);
+			Input.SetAxis("Steering", step[3]);
+			Input.SetAxis("HandBrake", step.Length > 4 ? step[4] : 0f);
 		}
 
 		static string Format(Vector3 v)

@@ -44,11 +44,13 @@ namespace Drasario.Example
 			// leveling: the uniform levels, each level alone, then random combinations; the max-velocity model learns from them
 			LevelingDataExtractor leveling = new LevelingDataExtractor(car);
 			leveling.MaxRandomCombinationCount = randomCombinations;
+			leveling.TelemetryDataExtractor.MaxMeasureTime = 60f;
 			leveling.ModelComputationMinIterationCount = 1000;
 			leveling.ModelComputationMaxIterationCount = 20000;
 			start = DateTime.Now;
 			leveling.Start(true);
-			Pump(() => leveling.IsStarted);
+			int frames = 0;
+			Pump(() => { if (Environment.GetEnvironmentVariable("LVDBG") != null && ++frames % 500 == 0) Console.WriteLine("dbg " + frames + " seq " + leveling.SequentialLevelingDataPercentage + " n " + leveling.LevelingData.Length + " tel " + leveling.TelemetryDataExtractor.IsStarted + " v " + car.LongitudinalVelocity + " gear " + car.GearBox.State + " el " + leveling.TelemetryDataExtractor.ElapsedTime + " rpm " + car.Engine.Rpm+ " red " + car.Engine.IsAtRedLine + " model% " + leveling.ModelComputationPercentage); return leveling.IsStarted; });
 			LevelingData[] data = leveling.LevelingData;
 			Console.WriteLine("leveling: " + data.Length + " combinations measured (" + F((float)(DateTime.Now - start).TotalSeconds) + " s of computing), success " + leveling.IsSuccess);
 			foreach (int i in new[] { 0, 1, 2, 3 })

@@ -240,9 +240,9 @@ namespace Drasario.Vehicle
                 }
             }
             
-            // Roll velocity is zeroed only while the roll angle stays at or below this limit, so
-            // larger rolls keep their spin.
-            if (_dynamics.GetRollAngle() <= _maxRollAngleToRectifyMotion)
+            // Roll velocity is zeroed only while the roll angle, to either side, stays at or below
+            // this limit, so larger rolls keep their spin.
+            if (Mathf.Abs(_dynamics.GetRollAngle()) <= _maxRollAngleToRectifyMotion)
             {
                 _dynamics.RollVelocity = 0f;
             }

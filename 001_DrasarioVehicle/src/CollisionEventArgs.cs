@@ -321,8 +321,8 @@ namespace Drasario.Vehicle
         }
 
         /// <summary>
-        /// The opponent material reference is not reset, but MaterialData may still return it when
-        /// wall and ground are null. The sender must overwrite it on reuse.
+        /// The opponent material is reset with the others, so a cleared payload (an Exit) names no
+        /// material.
         /// </summary>
         public override void Clear()
         {
@@ -330,6 +330,7 @@ namespace Drasario.Vehicle
 
             this._collisionType = CollisionType.Count;
             this._opponentDynamics = null;
+            this._opponentMaterialData = null;
             this._groundMaterialData = null;
             this._wallMaterialData = null;
 

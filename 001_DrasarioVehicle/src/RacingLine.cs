@@ -311,6 +311,8 @@ namespace Drasario.Vehicle
                     nearestPositionLerpCoefficient = localNearestPositionLerpCoefficient;
                     lateralCoefficient = localLateralCoefficient;
                     lateralDeviationCoefficient = localLateralDeviationCoefficient;
+                    // The width goes with the deviation coefficient it scales (it was left 0 for a point off the road).
+                    signedWidth = localSignedWidth;
                 }
             }
 

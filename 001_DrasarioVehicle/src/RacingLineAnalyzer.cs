@@ -1365,17 +1365,18 @@ namespace Drasario.Vehicle
             WriteItem(writer, _nearestItem);
             _nearestPosition.Serialize(writer);
             writer.Write(_nearestPositionLerpCoefficient);
-            // Lap and checkpoint indexes are stored as single bytes. Values of 256 or more wrap,
-            // and -1 is written as 255, which reads back as 255 and not as -1.
+            // Lap and checkpoint indexes are stored as single bytes, so large values wrap. The
+            // previous and farthest checkpoint indexes are -1 before the start, so they are stored
+            // plus one.
             writer.Write((byte)_raceLapIndex);
             // Only the sign is kept, with true meaning +1. Any value other than +1, including 0
             // before initialization, reads back as -1.
             writer.Write(_checkpointDirectionSign == +1f);
-            writer.Write((byte)_previousCheckpointIndex);
+            writer.Write((byte)(_previousCheckpointIndex + 1));
             writer.Write((byte)_previousCheckpointIntersectionState);
             writer.Write((byte)_nextCheckpointIndex);
             writer.Write((byte)_nextCheckpointIntersectionState);
-            writer.Write((byte)_farthestCheckpointCrossedIndex);
+            writer.Write((byte)(_farthestCheckpointCrossedIndex + 1));
             return true;
         }
 
@@ -1399,13 +1400,13 @@ namespace Drasario.Vehicle
             float nearestPositionLerpCoefficient = reader.ReadSingle();
             byte raceLapIndex = reader.ReadByte();
             float checkpointDirectionSign = reader.ReadBoolean() ? 1f : -1f;
-            int previousCheckpointIndex = reader.ReadByte();
+            int previousCheckpointIndex = reader.ReadByte() - 1;
             CheckpointIntersectionState previousCheckpointIntersectionState = (CheckpointIntersectionState)reader.ReadByte();
             int nextCheckpointIndex = reader.ReadByte();
             CheckpointIntersectionState nextCheckpointIntersectionState = (CheckpointIntersectionState)reader.ReadByte();
             // This is assigned before the crossing replay below, so the replayed events report the
             // restored farthest index and not the current one.
-            _farthestCheckpointCrossedIndex = reader.ReadByte();
+            _farthestCheckpointCrossedIndex = reader.ReadByte() - 1;
 
             // Replays the checkpoint crossings one at a time until the restored next index is
             // reached, so the lap index, the farthest-crossed index and the crossing events stay

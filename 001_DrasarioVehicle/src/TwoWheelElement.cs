@@ -431,7 +431,6 @@ namespace Drasario.Vehicle
       float weight = Mathf.Abs(_dynamics.Weight.y); // The weight should be roughly the contact force of the tire with the ground.
       float frontLoadDistribution = _loadDistribution;
       float frontForceAtRest = weight * frontLoadDistribution;
-      // Setting through the property clamps negative forces to zero.
       FrontWheelSpringForceAtRest = frontForceAtRest;
 
       float rearLoadDistribution = 1f - _loadDistribution;

@@ -1,0 +1,138 @@
+using System.IO;
+using Drasario.Example;
+using Drasario.Vehicle;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Drasario.Tests.Vehicle
+{
+	public class BikeTests
+	{
+		static void Drive(float throttle, float steer)
+		{
+			Input.SetAxis("Throttle", throttle);
+			Input.SetAxis("Brake", 0f);
+			Input.SetAxis("Steering", steer);
+		}
+
+		static GameObject Child(GameObject parent, string name, Vector3 localPosition, Bounds? mesh = null)
+		{
+			GameObject child = new GameObject(name);
+			child.transform.parent = parent.transform;
+			child.transform.localPosition = localPosition;
+			if (mesh != null)
+			{
+				child.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = mesh.Value };
+				child.AddComponent<MeshRenderer>();
+			}
+			return child;
+		}
+
+		// the motorcycle of example/BikeDemo.cs: its origin 0.5 m above the ground, the wheel hot spots and wheels
+		// (0.3 m radius, 1.4 m apart) and the collider's box as children, tuned by 001_DrasarioVehicle/data/motorcycle.bytes
+		static MotorCycleDynamics BuildBike()
+		{
+			EngineLoop.Reset();
+			Drive(0f, 0f);
+			CarScene.BuildGround();
+			GameObject bike = new GameObject("Motorcycle");
+			bike.AddComponent<Rigidbody>();
+			Child(Child(bike, "Bundle", Vector3.zero), "MergedMesh Car_osp_Bike_RES", Vector3.zero, new Bounds(new Vector3(0f, 0.15f, 0f), new Vector3(0.5f, 0.3f, 1.8f)));
+			foreach (string wheel in new[] { "F", "R" })
+			{
+				Vector3 hotSpot = new Vector3(0f, -0.2f, wheel == "F" ? 0.7f : -0.7f);
+				Child(bike, "H_Wheel" + wheel, hotSpot);
+				Child(Child(Child(bike, "Wheel" + wheel, hotSpot), "Stator", Vector3.zero), "Rotor_RES", Vector3.zero, new Bounds(Vector3.zero, new Vector3(0.18f, 0.6f, 0.6f)));
+			}
+			MotorCycleDynamics dynamics = bike.AddComponent<MotorCycleDynamics>();
+			bool isOutdated;
+			Assert.True(dynamics.TryDeserializeDescription(File.ReadAllBytes(Path.Combine(System.AppContext.BaseDirectory, "data", "motorcycle.bytes")), out isOutdated));
+			dynamics.Initialize(false);
+			dynamics.IsHero = true;
+			dynamics.Inputs = new PlayerInputs();
+			EngineLoop.Step(1);
+			dynamics.SetTransform(new Vector3(0f, 0.5f, 0f), Quaternion.identity, true, true);
+			return dynamics;
+		}
+
+		// V2: under throttle the rear wheel, driven through clutch and gearbox, speeds the motorcycle up; steering
+		// right then leans it to the right, into the turn it takes
+		[Fact]
+		public void MotorcycleSpeedsUpAndLeansIntoATurn()
+		{
+			MotorCycleDynamics bike = BuildBike();
+			Drive(1f, 0f);
+			EngineLoop.Step(60 * 4);
+			Assert.True(bike.LongitudinalVelocity * 3.6f > 40f);
+			Assert.True(bike.GetWheels()[(int)TwoWheel.Rear].IsDriven);
+
+			Drive(0.3f, 0.3f);
+			Vector3 forward = bike.transform.forward;
+			EngineLoop.Step(60);
+			float lean = -Mathf.Asin(bike.transform.right.y) * Mathf.Rad2Deg;
+			Assert.True(lean > 8f, "lean " + lean);
+			Assert.True(Vector3.Cross(forward, bike.transform.forward).y > 0.2f);
+		}
+
+		// the leader's motion goes through its player and the stand-in client to the follower's player of the same id
+		static (CarDynamics leader, CarDynamics follower, NetworkPlayer leaderPlayer, NetworkPlayer followerPlayer) BuildCars(byte followerId)
+		{
+			EngineLoop.Reset();
+			NetworkClient.ShutdownAll();
+			Input.SetAxis("Throttle", 1f);
+			byte[] description = File.ReadAllBytes(CarScene.DescriptionPath);
+			CarDynamics leader = CarScene.Build(description, Vector3.zero);
+			// a remote car: set on the ground but not started, its motion applied to its body
+			CarDynamics follower = CarScene.BuildCar("Remote");
+			bool isOutdated;
+			follower.TryDeserializeDescription(description, out isOutdated);
+			follower.Initialize(false);
+			EngineLoop.Step(1);
+			follower.SetTransform(new Vector3(4f, 0f, -10f), Quaternion.identity, true, false);
+			follower.IsMotionAppliedToPhysX = true;
+			Physics.IgnoreLayerCollision(leader.gameObject.layer, follower.gameObject.layer, true);
+			return (leader, follower, new NetworkPlayer(new NetworkClient(), 1, leader), new NetworkPlayer(new NetworkClient(), followerId, follower));
+		}
+
+		// V13: each physics step of the leader sends its motion, which the follower's player applies to its car
+		[Fact]
+		public void MotionSentByOnePlayerIsAppliedToTheOthersCar()
+		{
+			var (leader, follower, _, _) = BuildCars(1);
+			EngineLoop.Step(120);
+			Assert.True(leader.Position.z > 1f);
+			Assert.True((leader.Position - follower.Position).magnitude < 0.01f);
+			Assert.True((leader.Velocity - follower.Velocity).magnitude < 0.01f);
+			Assert.True((leader.Position - follower.transform.position).magnitude < 0.01f);
+		}
+
+		[Fact]
+		public void PacketForAnotherIdIsLeftAlone()
+		{
+			var (leader, follower, _, _) = BuildCars(2);
+			Vector3 start = follower.Position;
+			EngineLoop.Step(120);
+			Assert.True(leader.Position.z > 1f);
+			Assert.Equal(start, follower.Position);
+		}
+
+		// a player destroyed mid-run leaves its dynamics' events and its client: the follower keeps its last motion
+		[Fact]
+		public void PlayerDestroyedMidRunStopsTheRelay()
+		{
+			var (leader, follower, leaderPlayer, followerPlayer) = BuildCars(1);
+			EngineLoop.Step(60);
+			followerPlayer.Dispose();
+			Assert.Null(followerPlayer.Dynamics);
+			Vector3 last = follower.Position;
+			EngineLoop.Step(30);
+			Assert.Equal(last, follower.Position);
+			Assert.NotEqual(last, leader.Position);
+
+			leaderPlayer.Destroy();
+			EngineLoop.Step(30);
+			Assert.True(leader.Position.z > last.z + 1f);
+		}
+	}
+}
