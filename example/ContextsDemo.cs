@@ -1,10 +1,10 @@
 // Driving contexts, collisions and surfaces (V9, V10) with the small car of the vehicle jobs on a track of two
 // surfaces (asphalt, then grass, as materials of the scene mapped by MeshColliderToMaterial) with a barrier.
-//   example contexts [start|wall|surfaces|air|rolling]   (all four when no run is named)
-// start: launches from a standstill twice, releasing the brake with the engine in the launch zone and at the
-//   limiter, and prints the start context's rating and boost. wall: drives into the barrier at an angle and
-//   prints the collision events. surfaces: drives from the asphalt onto the grass and prints the grip each gives.
-//   air: drops the car from 2 m and prints the air context's ramp.
+//   example contexts [start|wall|surfaces|air|rolling]   (all five when no run is named)
+// start: three launches from a standstill (brake released at the red line, at the limiter, at part throttle):
+//   the start context's rating and boost. wall: into the barrier at an angle: the collision events. surfaces: the
+//   same turn on asphalt and on grass: the grip each gives. air: off a ledge: the air context takes over and hands
+//   back on landing. rolling: a rolling start along the racing line of `example race`'s oval.
 using System;
 using System.Globalization;
 using System.IO;

@@ -44,7 +44,11 @@ namespace Drasario.Example
 				CarDynamics player = CarScene.Build(description, new Vector3(20f, 0f, 0f), 90f);
 				Dictionary<int, Vector3> replayed = Track(player);
 				int stops = 0;
-				player.ReplayEventHandler += (sender, eventType) => { if (eventType == Drasario.Vehicle.EventType.ReplayStop) stops++; };
+				Vector3 stop = Vector3.zero;
+				player.ReplayEventHandler += (sender, eventType) =>
+				{
+					if (eventType == Drasario.Vehicle.EventType.ReplayStop) { stops++; stop = player.Position; }
+				};
 				EngineLoop.Step(5);
 				player.StartReadingReplay(replay, false, false);
 				float playedFor = PlayUntilStop(ref stops, seconds + 5f);
@@ -66,11 +70,11 @@ namespace Drasario.Example
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0} replay: {1} bytes, duration {2:0.00} s", mode, replay.Length, duration));
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
 					"  played back on a second car {0} after {1:0.00} s: largest gap {2:0.000} m over {3} frames; ends at {4}, the recorded car at {5}",
-					stops > 0 ? "to ReplayStop" : "NOT stopped", playedFor, gap, compared, Format(player.Position), Format(end)));
-				if (mode == ReplayMode.Determinist && partial < compared)
+					stops > 0 ? "to ReplayStop" : "NOT stopped", playedFor, gap, compared, Format(stop), Format(end)));
+				if (mode == ReplayMode.Determinist && partial != int.MaxValue)
 					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  largest gap before the script's first partial pedal press at {0:0.00} s (replayed as released): {1:0.000} m",
 						partial * Time.fixedDeltaTime, gapBeforePartial));
-				Console.WriteLine("  checkpoint frames read back: [" + string.Join(", ", BaseReplayReader.ReadCheckpointFrameCounts(replay)) + "] (the drive crosses none)");
+				Console.WriteLine("  checkpoint frames read back: [" + string.Join(", ", BaseReplayReader.ReadCheckpointFrameCounts(replay)) + "] (no racing line, no checkpoints)");
 				if (mode == ReplayMode.Keyframe)
 				{
 					Console.WriteLine("  racing line distances read back: " + KeyframeReplayReader.ReadRacingLineDistances(replay).Length + " values, one a frame (no racing line: all "
@@ -80,7 +84,7 @@ namespace Drasario.Example
 					player.RestartReadingReplay(false);
 					playedFor = PlayUntilStop(ref stops, 2f * seconds + 5f);
 					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  restarted at time scale 0.5: {0} after {1:0.00} s, ends at {2}",
-						stops > 1 ? "ReplayStop" : "NOT stopped", playedFor, Format(player.Position)));
+						stops > 1 ? "ReplayStop" : "NOT stopped", playedFor, Format(stop)));
 				}
 			}
 
@@ -91,7 +95,7 @@ namespace Drasario.Example
 				Dictionary<int, Vector3> recorded = Track(car);
 				EngineLoop.Step(5);
 				car.StartWritingReplay(ReplayMode.Keyframe, false);
-				Drive(steps, Mathf.Min(seconds, 10f));
+				Drive(steps, Mathf.Clamp(seconds, 3f, 10f));
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "rewind: at {0:0.00} s the car stands at {1}, {2:0.0} km/h",
 					car.FrameCount * Time.fixedDeltaTime, Format(car.Position), car.LongitudinalVelocity * 3.6f));
 				car.IsRewinding = true;
@@ -119,13 +123,14 @@ namespace Drasario.Example
 			return frames * EngineLoop.FrameDeltaTime;
 		}
 
-		// the car's position after each of its fixed steps, by frame count
+		// the car's position after each of its fixed steps, by frame count (while it reads, if it has a replay)
 		static Dictionary<int, Vector3> Track(CarDynamics car)
 		{
 			Dictionary<int, Vector3> positions = new Dictionary<int, Vector3>();
 			car.EventHandler += (sender, eventType) =>
 			{
-				if (eventType == Drasario.Vehicle.EventType.ValidFixedUpdate) positions[(int)car.FrameCount] = car.Position;
+				if (eventType == Drasario.Vehicle.EventType.ValidFixedUpdate && (!car.HasReplayReader || car.IsReadingReplay))
+					positions[(int)car.FrameCount] = car.Position;
 			};
 			return positions;
 		}

@@ -167,7 +167,7 @@ namespace Drasario.Vehicle
 
         private void _Simulate(float deltaTime)
         {
-            if (CarDynamics.FourWheelElement.IsFarFromGround)
+            if (_dynamics.AllWheelsFarFromGround())
             {
                 _dynamics.IsJumping = true;
             }

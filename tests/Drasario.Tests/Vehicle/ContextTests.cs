@@ -195,6 +195,22 @@ namespace Drasario.Tests.Vehicle
 			}
 		}
 
+		// a car side by side against the hero: its contact is an opponent's, the hero's, and its collision-with-hero
+		// context takes over
+		[Fact]
+		public void CarTouchingTheHeroRunsItsCollisionWithHeroContext()
+		{
+			CarDynamics hero = BuildCar();
+			CarDynamics other = CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), new Vector3(1.5f, 0f, 0f));
+			other.IsHero = false;
+			hero.IsHero = true;
+			for (int i = 0; i < 300 && !(hero.IsActivated && other.IsActivated); i++) EngineLoop.Step(1);
+			EngineLoop.Step(2);
+			Assert.True(other.Collider.IsCollidingHero);
+			Assert.Equal(ContextState.Activated, other.CollisionInvolvingHeroContext.State);
+			Assert.False(hero.Collider.IsCollidingHero);
+		}
+
 		class RampContext : BaseContext
 		{
 			internal bool IsOff;
