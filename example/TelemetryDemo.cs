@@ -19,12 +19,15 @@ namespace Drasario.Example
 			bool motion = Array.IndexOf(args, "motion") >= 0;
 
 			CarDynamics car = CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), Vector3.zero);
-			Console.WriteLine("car " + car.Mass.ToString("0") + " kg, " + car.DriveMode + ", level coefficient " + F(car.LevelCoefficient));
+			Console.WriteLine("car " + car.Mass.ToString("0") + " kg, " + car.DriveMode + ", level coefficient " + F(car.LevelCoefficient)
+				+ ", speed cap " + F(car.StartMaxVelocityInKmph) + "-" + F(car.EndMaxVelocityInKmph) + " km/h, lifted to 400 km/h so that the measures find the car's own top speed");
+			car.StartMaxVelocityInKmph = car.EndMaxVelocityInKmph = 400f;
 
 			// telemetry: full throttle from rest until the speed holds, then full braking to a stop
 			TelemetryDataExtractor telemetry = new TelemetryDataExtractor(car, true);
 			telemetry.MaxMeasureTime = 60f;
 			DateTime start = DateTime.Now;
+			Console.WriteLine("  car at " + car.Position);
 			telemetry.Start(true);
 			Pump(() => telemetry.IsStarted);
 			if (!telemetry.IsSuccess)
@@ -37,7 +40,7 @@ namespace Drasario.Example
 			Console.WriteLine("telemetry (" + F((float)(DateTime.Now - start).TotalSeconds) + " s of computing)");
 			Console.WriteLine("  0-100 km/h " + F(acceleration.TimeTo100Kmph) + " s, 0-60 mph " + F(acceleration.TimeTo60Mph) + " s, 0-200 km/h " + F(acceleration.TimeTo200Kmph) + " s");
 			Console.WriteLine("  250 m " + F(acceleration.TimeTo250m) + " s, 400 m " + F(acceleration.TimeTo400m) + " s, quarter mile " + F(acceleration.TimeToQuarterMile) + " s, 1 km " + F(acceleration.TimeTo1Km) + " s");
-			Console.WriteLine("  max velocity " + F(acceleration.MaxVelocityInKmph) + " km/h");
+			Console.WriteLine("  max velocity within the 60 s of the measure " + F(acceleration.MaxVelocityInKmph) + " km/h");
 			Console.WriteLine("  braking from 200 km/h " + F(braking.DistanceFrom200Kmph) + " m, from 100 km/h " + F(braking.DistanceFrom100Kmph) + " m, from 60 mph " + F(braking.DistanceFrom60Mph) + " m, from 50 km/h " + F(braking.DistanceFrom50Kmph) + " m");
 			Console.WriteLine("  car back at " + car.Position + ", level coefficient " + F(car.LevelCoefficient));
 
@@ -82,7 +85,8 @@ namespace Drasario.Example
 			DateTime start = DateTime.Now;
 			extractor.Start(true);
 			// level 0, then level 1
-			Pump(() => extractor.IsStarted);
+			int frames = 0;
+			Pump(() => { if (Environment.GetEnvironmentVariable("LVDBG") != null && ++frames % 500 == 0) Console.WriteLine("dbg " + frames + " straight " + extractor.StraightLineDataPercentage + " curve " + extractor.CurveMaxVelocityDataPercentage + " v " + car.LongitudinalVelocity + " lvl " + car.LevelCoefficient + " el " + extractor.ElapsedTime + " done " + extractor.IsCompleted); return extractor.IsStarted; });
 			Console.WriteLine("motion data (" + F((float)(DateTime.Now - start).TotalSeconds) + " s of computing), success " + extractor.IsSuccess + ", max velocity " + F(car.MaxVelocityInKmph) + " km/h");
 			LinearMotionData[] straight = car.EndStraightLineMotionData;
 			if (straight != null)

@@ -2475,6 +2475,10 @@ namespace Drasario.Vehicle
       item.WillStartNewLap = willStartNewLap;
       item.WillFinishRace = willFinishRace;
       item.FarthestCheckpointCrossedIndex = farthestCheckpointCrossedIndex;
+      Checkpoint checkpoint;
+      item.Checkpoint = RacingLineAnalyzer.TryGetCheckpoint(checkpointIndex, out checkpoint) ? checkpoint.Plane : new Plane();
+      item.NextCheckpoint = RacingLineAnalyzer.TryGetCheckpoint(nextCheckpointIndex, out checkpoint) ? checkpoint.Plane : new Plane();
+      item.FarthestCheckpoint = RacingLineAnalyzer.TryGetCheckpoint(farthestCheckpointCrossedIndex, out checkpoint) ? checkpoint.Plane : new Plane();
       // Only the hand-off list is locked, because it is filled on the fixed-update path, possibly
       // a worker thread, and drained in Update.
       lock (_checkpointCrossedEventArgsLocker) _checkpointCrossedEventArgs.Add(item);

@@ -130,8 +130,8 @@ namespace Drasario.Tests.Vehicle
 			RacingLine line = Ring(45f, 55f);
 			CarDynamics car = Car(line, Checkpoints(4, 50f), -20f, 50f);
 			RacingLineAnalyzer analyzer = car.RacingLineAnalyzer;
-			int crossed = 0;
-			car.CheckpointCrossedEventHandler += (sender, e) => crossed++;
+			int crossed = 0, withoutPlane = 0;
+			car.CheckpointCrossedEventHandler += (sender, e) => { crossed++; if (e.Checkpoint.normal == Vector3.zero) withoutPlane++; };
 			bool wrongWay = false;
 			analyzer.WrongWayEventHandler += (sender, type) => wrongWay |= type == Drasario.Vehicle.EventType.WrongWayStart;
 			Assert.InRange(analyzer.MainDistance, -20f, -15f);
@@ -143,6 +143,7 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(1, analyzer.RaceLapIndex);
 			Assert.True(analyzer.IsRaceFinished);
 			Assert.Equal(5, crossed);
+			Assert.Equal(0, withoutPlane);
 
 			for (float deg = 365f; deg >= 340f; deg--) MoveTo(car, deg, 50f, true);
 			Assert.True(analyzer.IsOnWrongWay);
