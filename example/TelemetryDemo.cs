@@ -1,8 +1,8 @@
-// Measures the small rear-wheel-drive car (V12): its telemetry (0-100 km/h and other times, braking distances),
+// Measures the small rear-wheel-drive car (V12): its telemetry (0-100 km/h and other times, braking distances);
 // then (V11) runs the leveling data extractor over settings combinations of the car, which trains the max-velocity
-// leveling model on what it measured, and prints the model's answers at three levels; with "motion", also the
-// motion data extractor's straight-line, curve and slope data.
-//   example telemetry [random combinations] [motion]
+// leveling model on what it measured, and prints the model's answers at three levels; then (V12) the motion data
+// extractor's straight-line, curve and slope data at level 0 and 1.
+//   example telemetry [random combinations, 8 if not given]
 using System;
 using System.Globalization;
 using System.IO;
@@ -15,8 +15,7 @@ namespace Drasario.Example
 	{
 		public static int Run(string[] args)
 		{
-			int randomCombinations = args.Length > 0 && args[0] != "motion" ? int.Parse(args[0], CultureInfo.InvariantCulture) : 8;
-			bool motion = Array.IndexOf(args, "motion") >= 0;
+			int randomCombinations = args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 8;
 
 			CarDynamics car = CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), Vector3.zero);
 			Console.WriteLine("car " + car.Mass.ToString("0") + " kg, " + car.DriveMode + ", level coefficient " + F(car.LevelCoefficient)
@@ -27,7 +26,7 @@ namespace Drasario.Example
 			TelemetryDataExtractor telemetry = new TelemetryDataExtractor(car, true);
 			telemetry.MaxMeasureTime = 60f;
 			DateTime start = DateTime.Now;
-			Console.WriteLine("  car at " + car.Position);
+			Vector3 position = car.Position;
 			telemetry.Start(true);
 			Pump(() => telemetry.IsStarted);
 			if (!telemetry.IsSuccess)
@@ -42,7 +41,7 @@ namespace Drasario.Example
 			Console.WriteLine("  250 m " + F(acceleration.TimeTo250m) + " s, 400 m " + F(acceleration.TimeTo400m) + " s, quarter mile " + F(acceleration.TimeToQuarterMile) + " s, 1 km " + F(acceleration.TimeTo1Km) + " s");
 			Console.WriteLine("  max velocity within the 60 s of the measure " + F(acceleration.MaxVelocityInKmph) + " km/h");
 			Console.WriteLine("  braking from 200 km/h " + F(braking.DistanceFrom200Kmph) + " m, from 100 km/h " + F(braking.DistanceFrom100Kmph) + " m, from 60 mph " + F(braking.DistanceFrom60Mph) + " m, from 50 km/h " + F(braking.DistanceFrom50Kmph) + " m");
-			Console.WriteLine("  car back at " + car.Position + ", level coefficient " + F(car.LevelCoefficient));
+			Console.WriteLine("  then the car is put back: " + (car.Position == position ? "at its starting point" : "moved to " + car.Position) + ", level coefficient " + F(car.LevelCoefficient));
 
 			// leveling: the uniform levels, each level alone, then random combinations; the max-velocity model learns from them
 			LevelingDataExtractor leveling = new LevelingDataExtractor(car);
@@ -52,8 +51,7 @@ namespace Drasario.Example
 			leveling.ModelComputationMaxIterationCount = 20000;
 			start = DateTime.Now;
 			leveling.Start(true);
-			int frames = 0;
-			Pump(() => { if (Environment.GetEnvironmentVariable("LVDBG") != null && ++frames % 500 == 0) Console.WriteLine("dbg " + frames + " seq " + leveling.SequentialLevelingDataPercentage + " n " + leveling.LevelingData.Length + " tel " + leveling.TelemetryDataExtractor.IsStarted + " v " + car.LongitudinalVelocity + " gear " + car.GearBox.State + " el " + leveling.TelemetryDataExtractor.ElapsedTime + " rpm " + car.Engine.Rpm+ " red " + car.Engine.IsAtRedLine + " model% " + leveling.ModelComputationPercentage); return leveling.IsStarted; });
+			Pump(() => leveling.IsStarted);
 			LevelingData[] data = leveling.LevelingData;
 			Console.WriteLine("leveling: " + data.Length + " combinations measured (" + F((float)(DateTime.Now - start).TotalSeconds) + " s of computing), success " + leveling.IsSuccess);
 			foreach (int i in new[] { 0, 1, 2, 3 })
@@ -71,8 +69,7 @@ namespace Drasario.Example
 			leveling.Destroy();
 			telemetry.Destroy();
 
-			if (motion)
-				RunMotion(car);
+			RunMotion(car);
 			return 0;
 		}
 
@@ -82,28 +79,30 @@ namespace Drasario.Example
 			extractor.VelocityStepCount = 4;
 			extractor.SteeringAngleStepCount = 3;
 			extractor.SlopeStepCount = 4;
+			extractor.MaxVelocityVariationToMeasure = 0.005f;
 			DateTime start = DateTime.Now;
 			extractor.Start(true);
 			// level 0, then level 1
-			int frames = 0;
-			Pump(() => { if (Environment.GetEnvironmentVariable("LVDBG") != null && ++frames % 500 == 0) Console.WriteLine("dbg " + frames + " straight " + extractor.StraightLineDataPercentage + " curve " + extractor.CurveMaxVelocityDataPercentage + " v " + car.LongitudinalVelocity + " lvl " + car.LevelCoefficient + " el " + extractor.ElapsedTime + " done " + extractor.IsCompleted); return extractor.IsStarted; });
-			Console.WriteLine("motion data (" + F((float)(DateTime.Now - start).TotalSeconds) + " s of computing), success " + extractor.IsSuccess + ", max velocity " + F(car.MaxVelocityInKmph) + " km/h");
-			LinearMotionData[] straight = car.EndStraightLineMotionData;
-			if (straight != null)
-			{
-				foreach (LinearMotionData data in straight)
-					Console.WriteLine("  at " + F(data.LongitudinalVelocity * 3.6f) + " km/h: engine " + F(data.LoadedEngineMeasure.LongitudinalAcceleration) + " m/s2, braking " + F(data.MaxBrakingMeasure.LongitudinalAcceleration) + " m/s2, coasting " + F(data.UnloadedEngineDeceleration) + " m/s2");
-			}
-			AnimationCurve curve = car.EndCurveMaxVelocityData;
-			if (curve != null)
-			{
-				for (int i = 0; i < curve.length; i++)
-					Console.WriteLine("  curve of radius " + F(1f / curve[i].time) + " m: " + F(curve[i].value * 3.6f) + " km/h");
-			}
-			AnimationCurve slope = car.EndSlopeMaxVelocityData;
-			if (slope != null)
-				Console.WriteLine("  slope data: " + slope.length + " keys, " + F(slope[0].value * 3.6f) + " km/h at slope " + F(slope[0].time));
+			Pump(() => extractor.IsStarted);
+			Console.WriteLine("motion data (" + F((float)(DateTime.Now - start).TotalSeconds) + " s of computing), success " + extractor.IsSuccess);
+			Print("level 0", car.StartStraightLineMotionData, car.StartCurveMaxVelocityData, car.StartSlopeMaxVelocityData);
+			Print("level 1", car.EndStraightLineMotionData, car.EndCurveMaxVelocityData, car.EndSlopeMaxVelocityData);
 			extractor.Destroy();
+		}
+
+		static void Print(string level, LinearMotionData[] straight, AnimationCurve curve, AnimationCurve slope)
+		{
+			if (straight == null || curve == null || slope == null)
+				return;
+			Console.WriteLine("  " + level + ", straight line:");
+			foreach (LinearMotionData data in straight)
+				Console.WriteLine("    at " + F(data.LongitudinalVelocity * 3.6f) + " km/h: engine " + F(data.LoadedEngineMeasure.LongitudinalAcceleration) + " m/s2, braking " + F(data.MaxBrakingMeasure.LongitudinalAcceleration) + " m/s2, coasting " + F(data.UnloadedEngineDeceleration) + " m/s2");
+			string curves = "";
+			for (int i = 0; i < curve.length; i++)
+				curves += (i > 0 ? ", " : "") + "radius " + F(1f / curve[i].time) + " m " + F(curve[i].value * 3.6f) + " km/h";
+			Console.WriteLine("    max velocity in curves: " + curves);
+			Console.WriteLine("    max velocity on slopes: " + F(slope[0].value * 3.6f) + " km/h at slope " + slope[0].time.ToString("0.###", CultureInfo.InvariantCulture)
+				+ " .. " + F(slope[slope.length - 1].value * 3.6f) + " km/h at slope " + slope[slope.length - 1].time.ToString("0.###", CultureInfo.InvariantCulture) + " (" + slope.length + " keys)");
 		}
 
 		// the engine's frames, whose Update event lets the extractors apply settings and stop

@@ -1,4 +1,5 @@
 using System.IO;
+using Drasario.Example;
 using Drasario.Serialization;
 using Drasario.Vehicle;
 using UnityEngine;
@@ -42,7 +43,54 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(model.MaxVelocityInKmph, loaded.MaxVelocityInKmph);
 			Assert.Equal(model.Error, loaded.Error);
 		}
-			// V12: a braking distance from a made-up series of speeds and distances
+			static CarDynamics BuildCar()
+		{
+			EngineLoop.Reset();
+			foreach (string axis in new[] { "Throttle", "Brake", "Steering", "HandBrake" }) Input.SetAxis(axis, 0f);
+			return CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), Vector3.zero);
+		}
+
+		// the engine's frames: the car's Update event lets the extractor apply its settings and stop
+		static void Run(BaseDataExtractor extractor)
+		{
+			extractor.Start(true);
+			for (int frame = 0; extractor.IsStarted && frame < 200000; frame++) EngineLoop.Step(1);
+		}
+
+		// V12: the car's telemetry from rest to 100 km/h and braking to a stop; the car is then put back
+		[Fact]
+		public void TelemetryTimesTheCarAndPutsItBack()
+		{
+			CarDynamics car = BuildCar();
+			Vector3 position = car.Position;
+			var telemetry = new TelemetryDataExtractor(car, false);
+			Run(telemetry);
+			Assert.True(telemetry.IsSuccess);
+			Assert.InRange(telemetry.AccelerationData.TimeTo100Kmph, 5f, 30f);
+			Assert.InRange(telemetry.AccelerationData.TimeTo60Mph, 3f, telemetry.AccelerationData.TimeTo100Kmph);
+			Assert.InRange(telemetry.BrakingData.DistanceFrom100Kmph, 10f, 100f);
+			Assert.Equal(position, car.Position);
+		}
+
+		// V11, too few samples: without the uniform runs at levels 0 and 1, which bound its range, no model is trained;
+		// Stop puts the car's settings back and Destroy leaves the shared LevelingData.Default whole
+		[Fact]
+		public void LevelingWithoutUniformRunsTrainsNoModel()
+		{
+			CarDynamics car = BuildCar();
+			DynamicSettings settings = car.DynamicSettings;
+			var leveling = new LevelingDataExtractor(car) { ExtractSequentialLevelingData = false, MaxRandomCombinationCount = 2 };
+			leveling.TelemetryDataExtractor.MeasureOver100Kmph = false;
+			Run(leveling);
+			Assert.True(leveling.IsSuccess);
+			Assert.Equal(2, leveling.LevelingData.Length);
+			Assert.Equal(-1f, leveling.ModelComputationPercentage);
+			Assert.Same(settings, car.DynamicSettings);
+			leveling.Destroy();
+			Assert.NotNull(LevelingData.Default.DynamicSettings);
+		}
+
+		// V12: a braking distance from a made-up series of speeds and distances
 		[Fact]
 		public void BrakingDistanceIsTakenFromTheSpeedMarkToTheStop()
 		{
