@@ -1,10 +1,13 @@
 // Makes the description of the small rear-wheel-drive car (001_DrasarioVehicle/data/small-rwd-car.bytes) the way
-// the game makes one: the car's parts are given their tuning, then GetCompressedDescriptionContent writes them.
+// the game makes one: the car's parts are given their tuning, its motion data is measured (MotionDataExtractor), then
+// GetCompressedDescriptionContent writes them.
 //   example car-description [output file]
 // The few tuning arrays that no member of the parts sets are set through their fields.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using Drasario.Vehicle;
 
@@ -15,24 +18,54 @@ namespace Drasario.Example
 		public static int Run(string[] args)
 		{
 			string path = args.Length > 0 ? args[0] : "small-rwd-car.bytes";
-			CarScene.BuildGround();
-			CarDynamics car = CarScene.BuildCar();
+			CarDynamics car = CarScene.BuildCar("Tuning");
 			// wheelbase, track, wheel radius, axle positions and the body's box come from the car's GameObjects
 			car.Initialize(false);
-			// read back by a second car, which derives what the parts compute from the tuning (the shafts'
-			// inertias and ratios along the drive train), and written again: the file loads back the same
-			CarDynamics copy = CarScene.BuildCar("Copy");
-			bool isOutdated;
-			copy.TryDeserializeDescription(Make(car), out isOutdated);
+			byte[] tuning = Make(car);
+			UnityEngine.Object.Destroy(car.gameObject);
+			// loaded by a car on the ground as the game loads one, which derives what the parts compute from the tuning
+			// (the shafts' inertias and ratios along the drive train); then the game's tools measure its motion data
+			// once, which the description keeps for the AI driver; written again, the file loads back the same
+			CarDynamics copy = CarScene.Build(tuning, Vector3.zero);
+			if (!MeasureMotionData(copy))
+			{
+				Console.WriteLine("the motion data could not be measured");
+				return 1;
+			}
 			byte[] description = copy.GetCompressedDescriptionContent();
 			File.WriteAllBytes(path, description);
 			Console.WriteLine("wrote " + path + " (" + description.Length + " bytes)");
 			return 0;
 		}
 
+		/// <summary>The motion data the Brain drives from (accelerations against speed, the top speed in a turn against
+		/// its curvature, on a slope against the slope), measured by MotionDataExtractor at level 0, then at level 1,
+		/// with its own step counts; it drives the car alone on its worker, Update moves it on.</summary>
+		static bool MeasureMotionData(CarDynamics car)
+		{
+			Console.WriteLine("measuring the motion data with MotionDataExtractor (level 0, then level 1)");
+			MotionDataExtractor extractor = new MotionDataExtractor(car);
+			extractor.Start(true);
+			while (extractor.IsStarted)
+			{
+				Thread.Sleep(50);
+				extractor.Update();
+			}
+			bool isSuccess = extractor.IsSuccess;
+			extractor.Destroy();
+			if (!isSuccess)
+				return false;
+			LinearMotionData[] start = car.StartStraightLineMotionData, end = car.EndStraightLineMotionData;
+			Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  top speed {0:0.0} km/h at level 0, {1:0.0} km/h at level 1; {2} straight-line steps, {3} curve keys, {4} slope keys",
+				start[start.Length - 1].LongitudinalVelocity * 3.6f, end[end.Length - 1].LongitudinalVelocity * 3.6f, start.Length,
+				car.StartCurveMaxVelocityData.length, car.StartSlopeMaxVelocityData.length));
+			return true;
+		}
+
 		static byte[] Make(CarDynamics car)
 		{
-			// body: 1000 to 950 kg along the mass level, top speed 190 to 200 km/h, reverse to -30 km/h
+			// body: 1000 to 950 kg along the mass level; speed capped at 260 to 270 km/h, above the car's own top
+			// speed (the engine's cut in fifth gear is reached at about 240 km/h, 260 km/h at level 1); reverse to -30 km/h
 			car.Mode = DynamicsMode.Dynamic;
 			car.ActivationTime = 0.2f;
 			car.DeactivationTime = 0.2f;
@@ -43,8 +76,8 @@ namespace Drasario.Example
 			car.StartInertiaTensorSize = new Vector3(1.65f, 1.1f, 3.8f);
 			car.EndInertiaTensorSize = new Vector3(1.65f, 1.1f, 3.7f);
 			car.MinVelocityInKmph = -30f;
-			car.StartMaxVelocityInKmph = 190f;
-			car.EndMaxVelocityInKmph = 200f;
+			car.StartMaxVelocityInKmph = 260f;
+			car.EndMaxVelocityInKmph = 270f;
 
 			// engine: 1.6 l, 150 N.m at 4500 rpm, idle 900, red line 6500, cut at 7000 rpm
 			Engine engine = car.Engine;

@@ -841,8 +841,7 @@ namespace Drasario.Vehicle {
 
             _eventArgs.NormalVelocityInKmph = normalVelocityMagnitude * Constants.MpsToKmph;
 
-            // compute tangent velocity magnitude (the signed normal part is taken off: its magnitude doubled it on
-            // an impact, where the velocity points against the normal)
+            // compute tangent velocity magnitude
             Vector3 tangentVelocity = velocity - contactNormal * velocity.DotProduct(contactNormal);
             float tangentVelocityMagnitude = tangentVelocity.magnitude;
 

@@ -845,8 +845,7 @@ namespace Drasario.Vehicle
             float curveRadiusForCaution = Mathf.Abs(anticipatedMinSignedCurvatureRadius);
             
             // Stability issues while braking / downshifting... Vehicle is also probably jumping closer to the target when they are close...
-            // Blended by weights: as from + (to - from) * t, a straight line's float.MaxValue radius swallows the ground
-            // radius and gives 0 from 20 m/s on, so the car braked to a stop on every straight.
+            // Blended by weights, as from + (to - from) * t loses the ground radius against a straight's float.MaxValue.
             if (groundVelocityRadius < curveRadiusForCaution)
             {
                 float groundVelocityRadiusWeight = Utils.ClampedIntervalLerp(Mathf.Abs(longitudinalVelocity), 10f, 20f, 0f, 1f);

@@ -395,8 +395,8 @@ namespace Drasario.Vehicle
                 _twoWheelElement.Simulate(deltaTime);
             }
 
-            // The engine is simulated even while airborne or deactivated, so its rpm keeps
-            // tracking throttle when no wheel touches the ground. (The base step has updated it.)
+            // The engine updates even while airborne or deactivated, so its rpm keeps tracking
+            // throttle when no wheel touches the ground.
             _engine.Simulate(deltaTime);
 
             // application of wheel contact impulse

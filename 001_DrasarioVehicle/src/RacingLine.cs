@@ -311,7 +311,6 @@ namespace Drasario.Vehicle
                     nearestPositionLerpCoefficient = localNearestPositionLerpCoefficient;
                     lateralCoefficient = localLateralCoefficient;
                     lateralDeviationCoefficient = localLateralDeviationCoefficient;
-                    // The width goes with the deviation coefficient it scales (it was left 0 for a point off the road).
                     signedWidth = localSignedWidth;
                 }
             }

@@ -808,8 +808,7 @@ namespace Drasario.Vehicle
             Checkpoint previousCheckpoint, nextCheckpoint;
             if (TryGetCheckpoint(_previousCheckpointIndex, out previousCheckpoint))
             {
-                // The width test uses the previous checkpoint's own width (the next one's, as it was, missed a car
-                // backing over a wide checkpoint away from its centre when the next one is the narrow start).
+                // The width test uses the previous checkpoint's own width.
                 KeyValuePair<float, float> previousCheckpointData = _checkpointData[GetCheckpointArrayIndex(_previousCheckpointIndex)];
                 var checkpointWidth = previousCheckpointData.Value;
                 if (!previousCheckpoint.IsReturnCheckpoint && position.SqrDistance(previousCheckpoint.Position) <= checkpointWidth.Square())

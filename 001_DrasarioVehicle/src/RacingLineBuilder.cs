@@ -636,7 +636,7 @@ namespace Drasario.Vehicle
                 optimizer.Dispose();
             }
 
-            // The build is over: stopped again, so IsStarted reads false and the builder can be started anew.
+            // The build is over, so the builder can be started anew.
             _isStarted = false;
 
             BaseEventArgs eventArgs = new BaseEventArgs(_isCompleted ? EventType.BuildingRacingLineCompleted : EventType.StopBuildingRacingLine);
@@ -704,7 +704,7 @@ namespace Drasario.Vehicle
 
             /// --------------------------
 
-            // Attached once: a start after a completed build would otherwise build twice and raise two events.
+            // Attached once, as the builder can be started again after a build.
             _workerThread.DoWork -= HandleWorkerThreadDoWorkEvent;
             _workerThread.DoWork += HandleWorkerThreadDoWorkEvent;
 

@@ -130,8 +130,8 @@ namespace Drasario.Vehicle
 			_isCompleted = false;
 			_operationCount = 0;
 
-			// Setup the work functions: attached once, as the builder starts each optimizer twice (shortest path,
-			// then smoothing) without a Stop in between; a second handler ran the pass again and reset its count.
+			// Setup the work functions, attached once: the builder starts each optimizer twice (shortest path,
+			// then smoothing) without a Stop in between.
 			_workerThread.DoWork -= HandleWorkerThreadDoWorkEvent;
 			_workerThread.DoWork += HandleWorkerThreadDoWorkEvent;
 

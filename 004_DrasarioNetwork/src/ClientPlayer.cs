@@ -31,8 +31,6 @@ namespace Drasario.Network
             _client.BytesReceived += HandleBytesReceived;
         }
 
-        public byte Id => _id;
-
         protected SerializationWriter Writer => _writer;
 
         protected SerializationReader Reader => _reader;

@@ -39,13 +39,7 @@ namespace Drasario.Network
             }
 
             HttpRequestStats stats = new HttpRequestStats();
-            stats.Name = request.GetType().Name;
-            stats.Url = request.Url;
-            stats.State = request.State;
-            stats.ErrorCode = request.Response.ErrorCode;
             stats.Duration = duration;
-            stats.BytesDownloaded = bytesDownloaded;
-            stats.BytesUploaded = bytesUploaded;
             _requestStats.Add(stats);
 
             _totalDuration += duration;

@@ -10,12 +10,10 @@ namespace Drasario.Network
         public string Key
         {
             get { return _key; }
-            set { _key = value; }
         }
         public string Value
         {
             get { return _value; }
-            set { _value = value; }
         }
         public HttpStringData(string key, string value)
         {

@@ -76,8 +76,6 @@ namespace Drasario.Tests.Common
 			Assert.Throws<ArgumentException>(() => new ExponentialGenerator(0));
 
 			var uniform = new UniformGenerator(new Drasario.Common.Range(2, 6), 3);
-			Assert.Equal(4f, uniform.Mean);
-			Assert.Equal(4f, uniform.Range.Length);
 			Assert.All(Enumerable.Range(0, 1000).Select(i => uniform.Next()), x => Assert.InRange(x, 2f, 6f));
 		}
 

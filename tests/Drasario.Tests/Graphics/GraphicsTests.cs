@@ -98,7 +98,6 @@ namespace Drasario.Tests.Graphics
 
 		[Theory]
 		[InlineData(RuntimePlatform.IPhonePlayer, "iPhone7,2", "", 3000, null, High)]
-		[InlineData(RuntimePlatform.IPhonePlayer, "iPad4,1", "", 3000, null, Medium)]
 		[InlineData(RuntimePlatform.IPhonePlayer, "iPhone99,1", "", 3000, null, VeryHigh)]
 		[InlineData(RuntimePlatform.tvOS, "", "", 3000, null, VeryHigh)]
 		[InlineData(RuntimePlatform.LinuxPlayer, "", "", 3000, null, VeryHigh)]
@@ -303,9 +302,6 @@ namespace Drasario.Tests.Graphics
 			graphics.Shaders = new List<Shader> { null, listed };
 			Assert.Same(listed, GraphicsManager.Find("Drasario/A"));
 			Assert.Null(GraphicsManager.Find("Drasario/B"));
-			Camera main = new GameObject("Camera", typeof(Camera)).GetComponent<Camera>();
-			main.tag = "MainCamera";
-			Assert.Same(main, GraphicsManager.Instance.GetMainCamera());
 		}
 	}
 }

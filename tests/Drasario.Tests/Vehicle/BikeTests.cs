@@ -16,44 +16,12 @@ namespace Drasario.Tests.Vehicle
 			Input.SetAxis("Steering", steer);
 		}
 
-		static GameObject Child(GameObject parent, string name, Vector3 localPosition, Bounds? mesh = null)
-		{
-			GameObject child = new GameObject(name);
-			child.transform.parent = parent.transform;
-			child.transform.localPosition = localPosition;
-			if (mesh != null)
-			{
-				child.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = mesh.Value };
-				child.AddComponent<MeshRenderer>();
-			}
-			return child;
-		}
-
-		// the motorcycle of example/BikeDemo.cs: its origin 0.5 m above the ground, the wheel hot spots and wheels
-		// (0.3 m radius, 1.4 m apart) and the collider's box as children, tuned by 001_DrasarioVehicle/data/motorcycle.bytes
+		// the motorcycle of the example (BikeDemo), tuned by 001_DrasarioVehicle/data/motorcycle.bytes
 		static MotorCycleDynamics BuildBike()
 		{
 			EngineLoop.Reset();
 			Drive(0f, 0f);
-			CarScene.BuildGround();
-			GameObject bike = new GameObject("Motorcycle");
-			bike.AddComponent<Rigidbody>();
-			Child(Child(bike, "Bundle", Vector3.zero), "MergedMesh Car_osp_Bike_RES", Vector3.zero, new Bounds(new Vector3(0f, 0.15f, 0f), new Vector3(0.5f, 0.3f, 1.8f)));
-			foreach (string wheel in new[] { "F", "R" })
-			{
-				Vector3 hotSpot = new Vector3(0f, -0.2f, wheel == "F" ? 0.7f : -0.7f);
-				Child(bike, "H_Wheel" + wheel, hotSpot);
-				Child(Child(Child(bike, "Wheel" + wheel, hotSpot), "Stator", Vector3.zero), "Rotor_RES", Vector3.zero, new Bounds(Vector3.zero, new Vector3(0.18f, 0.6f, 0.6f)));
-			}
-			MotorCycleDynamics dynamics = bike.AddComponent<MotorCycleDynamics>();
-			bool isOutdated;
-			Assert.True(dynamics.TryDeserializeDescription(File.ReadAllBytes(Path.Combine(System.AppContext.BaseDirectory, "data", "motorcycle.bytes")), out isOutdated));
-			dynamics.Initialize(false);
-			dynamics.IsHero = true;
-			dynamics.Inputs = new PlayerInputs();
-			EngineLoop.Step(1);
-			dynamics.SetTransform(new Vector3(0f, 0.5f, 0f), Quaternion.identity, true, true);
-			return dynamics;
+			return BikeDemo.Build(File.ReadAllBytes(BikeDemo.DescriptionPath), Vector3.zero);
 		}
 
 		// V2: under throttle the rear wheel, driven through clutch and gearbox, speeds the motorcycle up; steering
@@ -70,7 +38,7 @@ namespace Drasario.Tests.Vehicle
 			Drive(0.3f, 0.3f);
 			Vector3 forward = bike.transform.forward;
 			EngineLoop.Step(60);
-			float lean = -Mathf.Asin(bike.transform.right.y) * Mathf.Rad2Deg;
+			float lean = BikeDemo.Lean(bike);
 			Assert.True(lean > 8f, "lean " + lean);
 			Assert.True(Vector3.Cross(forward, bike.transform.forward).y > 0.2f);
 		}
@@ -83,14 +51,7 @@ namespace Drasario.Tests.Vehicle
 			Input.SetAxis("Throttle", 1f);
 			byte[] description = File.ReadAllBytes(CarScene.DescriptionPath);
 			CarDynamics leader = CarScene.Build(description, Vector3.zero);
-			// a remote car: set on the ground but not started, its motion applied to its body
-			CarDynamics follower = CarScene.BuildCar("Remote");
-			bool isOutdated;
-			follower.TryDeserializeDescription(description, out isOutdated);
-			follower.Initialize(false);
-			EngineLoop.Step(1);
-			follower.SetTransform(new Vector3(4f, 0f, -10f), Quaternion.identity, true, false);
-			follower.IsMotionAppliedToPhysX = true;
+			CarDynamics follower = NetPlayerDemo.BuildRemote(description, new Vector3(4f, 0f, -10f));
 			Physics.IgnoreLayerCollision(leader.gameObject.layer, follower.gameObject.layer, true);
 			return (leader, follower, new NetworkPlayer(new NetworkClient(), 1, leader), new NetworkPlayer(new NetworkClient(), followerId, follower));
 		}

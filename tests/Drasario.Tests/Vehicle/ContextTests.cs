@@ -104,7 +104,7 @@ namespace Drasario.Tests.Vehicle
 			Assert.InRange(tangentialSpeed, 0f, 3f);
 		}
 
-		// V10: a surface's material data (named by the material's base name) reaches the wheels standing on it, and
+		// a surface's material data (named by the material's base name) reaches the wheels standing on it, and
 		// its friction scales, the rear's given as the front's, reach both axles
 		[Fact]
 		public void SurfaceMaterialDataReachesTheWheels()
