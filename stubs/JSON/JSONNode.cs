@@ -8,12 +8,6 @@ namespace JSON
 	/// <summary>A JSON value; ToString gives its JSON text.</summary>
 	public abstract class JSONNode
 	{
-		public virtual JSONNode this[string key]
-		{
-			get { return null; }
-			set { }
-		}
-
 		public static implicit operator JSONNode(string value)
 		{
 			return new JSONData(value);
@@ -62,7 +56,7 @@ namespace JSON
 	{
 		private List<KeyValuePair<string, JSONNode>> _members = new List<KeyValuePair<string, JSONNode>>();
 
-		public override JSONNode this[string key]
+		public JSONNode this[string key]
 		{
 			get
 			{

@@ -1,6 +1,5 @@
 // A small replacement for AForge.Neuro's ActivationNetwork (in floats), written for this project:
 // a layered feed-forward network, each neuron giving f(sum of weight * input + threshold).
-using System;
 using System.IO;
 
 namespace Drasario.Neuro

@@ -1,5 +1,4 @@
 // Stands in for the Unity engine's Application: platform and paths of this machine, log events.
-using System;
 using System.IO;
 
 namespace UnityEngine
@@ -10,9 +9,6 @@ namespace UnityEngine
 
 		public static event LogCallback logMessageReceived;
 		public static event LogCallback logMessageReceivedThreaded;
-
-		/// <summary>The host's switch: whether Debug messages are printed to the console.</summary>
-		public static bool PrintLog = true;
 
 		public static bool isPlaying { get { return true; } }
 

@@ -18,7 +18,7 @@ namespace UnityEngine
 		static void Write(LogType type, object message)
 		{
 			string text = message == null ? "Null" : message.ToString();
-			if (Application.PrintLog) Console.WriteLine("[" + type + "] " + text);
+			Console.WriteLine("[" + type + "] " + text);
 			Application.RaiseLog(text, Environment.StackTrace, type);
 		}
 	}

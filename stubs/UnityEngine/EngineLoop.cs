@@ -1,4 +1,4 @@
-// The engine's own part, which no script calls: the host steps frames with EngineLoop.Step. Each frame sends
+// Stands in for the Unity engine's frame loop, the engine's own part, which no script calls: the host steps frames with EngineLoop.Step. Each frame sends
 // Start (once, to behaviours not started yet), FixedUpdate for each Time.fixedDeltaTime that fits in the frame
 // (each pass followed by Physics.Simulate), Update, the coroutines, LateUpdate, then the end-of-frame coroutines.
 // Messages are found by name via reflection, whatever their access, as Unity does.
@@ -28,11 +28,9 @@ namespace UnityEngine
 			s_Scripts.RemoveAll(script => script.m_Destroyed);
 
 			Time.frameCount++;
-			Time.s_UnscaledDeltaTime = FrameDeltaTime;
 			Time.s_UnscaledTime += FrameDeltaTime;
 			Time.s_DeltaTime = FrameDeltaTime * Time.timeScale;
 			Time.s_Time += Time.s_DeltaTime;
-			Time.s_SmoothDeltaTime = Time.frameCount == 1 ? Time.s_DeltaTime : Time.s_SmoothDeltaTime + (Time.s_DeltaTime - Time.s_SmoothDeltaTime) * 0.2f;
 
 			SendStart();
 			while (Time.fixedDeltaTime > 0f && Time.s_FixedTime + Time.fixedDeltaTime <= Time.s_Time + 1e-7)

@@ -34,8 +34,6 @@ namespace UnityEngine
 
 		#region Activation
 
-		public bool activeSelf { get { return m_ActiveSelf; } }
-
 		public bool activeInHierarchy
 		{
 			get
@@ -74,8 +72,7 @@ namespace UnityEngine
 		public Component AddComponent(Type componentType)
 		{
 			foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-				foreach (Type required in new Type[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-					if (required != null && GetComponent(required) == null) AddComponent(required);
+				if (require.m_Type0 != null && GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
 
 			Component component = AddComponentInternal(componentType);
 			Behaviour behaviour = component as Behaviour;

@@ -7,18 +7,5 @@ namespace UnityEngine
 	public partial class MonoBehaviour : Behaviour
 	{
 		public Coroutine StartCoroutine(IEnumerator routine) { return Coroutine.Start(this, routine); }
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			if (routine != null) routine.Stop();
-		}
-
-		public void StopAllCoroutines()
-		{
-			foreach (Coroutine coroutine in Coroutine.s_Running.ToArray())
-				if (coroutine.m_Owner == this) coroutine.Stop();
-		}
-
-		public static void print(object message) { Debug.Log(message); }
 	}
 }

@@ -52,7 +52,6 @@ namespace UnityEngine
 
 		public static bool operator ==(Object x, Object y) { return CompareBaseObjects(x, y); }
 		public static bool operator !=(Object x, Object y) { return !CompareBaseObjects(x, y); }
-		public static implicit operator bool(Object exists) { return !CompareBaseObjects(exists, null); }
 
 		static bool CompareBaseObjects(Object x, Object y)
 		{
@@ -121,14 +120,6 @@ namespace UnityEngine
 
 		public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
 
-		public static Object[] FindObjectsOfType(Type type)
-		{
-			List<Object> found = new List<Object>();
-			foreach (Object obj in s_Objects)
-				if (type.IsInstanceOfType(obj) && IsFindable(obj)) found.Add(obj);
-			return found.ToArray();
-		}
-
 		public static T[] FindObjectsOfType<T>() where T : Object
 		{
 			List<T> found = new List<T>();
@@ -153,14 +144,8 @@ namespace UnityEngine
 	[Flags]
 	public enum HideFlags
 	{
-		None = 0,
 		HideInHierarchy = 1,
 		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
-		DontSave = 52,
-		HideAndDontSave = 61
+		DontSave = 52
 	}
 }

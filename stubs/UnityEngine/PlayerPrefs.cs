@@ -13,11 +13,8 @@ namespace UnityEngine
 		public static void SetFloat(string key, float value) { s_Values[key] = value; }
 		public static void SetInt(string key, int value) { s_Values[key] = value; }
 
-		public static string GetString(string key, string defaultValue) { return Get(key, defaultValue); }
 		public static string GetString(string key) { return Get(key, ""); }
-		public static float GetFloat(string key, float defaultValue) { return Get(key, defaultValue); }
 		public static float GetFloat(string key) { return Get(key, 0f); }
-		public static int GetInt(string key, int defaultValue) { return Get(key, defaultValue); }
 		public static int GetInt(string key) { return Get(key, 0); }
 
 		// as Unity: a key stored with another type reads as the default

@@ -12,8 +12,6 @@ namespace UnityEngine
 		/// <summary>The host's way in: makes the object loadable under that path (without extension).</summary>
 		public static void Register(string path, Object obj) { s_Assets[path] = obj; }
 
-		public static Object Load(string path) { return Load(path, typeof(Object)); }
-
 		/// <summary>The object registered under that path if it is of that type, else null.</summary>
 		public static Object Load(string path, Type systemTypeInstance)
 		{

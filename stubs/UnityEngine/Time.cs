@@ -8,8 +8,6 @@ namespace UnityEngine
 		internal static double s_FixedTime;
 		internal static double s_UnscaledTime;
 		internal static float s_DeltaTime;
-		internal static float s_UnscaledDeltaTime;
-		internal static float s_SmoothDeltaTime;
 		internal static bool s_InFixedTimeStep;
 		static float s_FixedDeltaTime = 0.02f;
 		static float s_TimeScale = 1f;
@@ -27,15 +25,7 @@ namespace UnityEngine
 			set { s_FixedDeltaTime = value; }
 		}
 
-		public static float fixedTime { get { return (float)s_FixedTime; } }
-
-		public static float unscaledTime { get { return (float)s_UnscaledTime; } }
-
-		public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
-
 		public static float realtimeSinceStartup { get { return (float)s_UnscaledTime; } }
-
-		public static float smoothDeltaTime { get { return s_SmoothDeltaTime; } }
 
 		public static float timeScale
 		{
@@ -45,12 +35,10 @@ namespace UnityEngine
 
 		public static int frameCount { get; internal set; }
 
-		public static bool inFixedTimeStep { get { return s_InFixedTimeStep; } }
-
 		internal static void Reset()
 		{
 			s_Time = s_FixedTime = s_UnscaledTime = 0;
-			s_DeltaTime = s_UnscaledDeltaTime = s_SmoothDeltaTime = 0f;
+			s_DeltaTime = 0f;
 			s_InFixedTimeStep = false;
 			s_FixedDeltaTime = 0.02f;
 			s_TimeScale = 1f;

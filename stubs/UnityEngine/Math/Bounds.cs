@@ -1,9 +1,7 @@
 // Stands in for the Unity engine's Bounds: an axis-aligned box kept as center and extents.
-using System;
-
 namespace UnityEngine
 {
-	public partial struct Bounds : IEquatable<Bounds>
+	public partial struct Bounds
 	{
 		Vector3 m_Center;
 		Vector3 m_Extents;
@@ -31,9 +29,6 @@ namespace UnityEngine
 			Encapsulate(bounds.center + bounds.extents);
 		}
 
-		public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
-		public override bool Equals(object other) { return other is Bounds && Equals((Bounds)other); }
-		public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
 		public override string ToString() { return string.Format("Center: {0}, Extents: {1}", m_Center, m_Extents); }
 	}
 }

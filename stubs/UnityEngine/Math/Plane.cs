@@ -23,7 +23,5 @@ namespace UnityEngine
 			enter = ndot / vdot;
 			return enter > 0f;
 		}
-
-		public override string ToString() { return string.Format("(normal:{0}, distance:{1:F1})", m_Normal, m_Distance); }
 	}
 }

@@ -38,11 +38,6 @@ namespace UnityEngine.Networking
 			return true;
 		}
 
-		public void Shutdown()
-		{
-			lock (s_Clients) s_Clients.Remove(this);
-		}
-
 		public static void ShutdownAll()
 		{
 			lock (s_Clients) s_Clients.Clear();

@@ -32,11 +32,8 @@ namespace UnityEngine
 		/// <summary>A POST of postData with the given headers.</summary>
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{
-			this.url = url;
 			Task.Run(() => Run(url, postData, headers));
 		}
-
-		public string url { get; private set; }
 
 		public bool isDone { get { return _isDone; } }
 

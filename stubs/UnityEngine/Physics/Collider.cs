@@ -130,28 +130,6 @@ namespace UnityEngine
 		}
 	}
 
-	public partial class SphereCollider : Collider
-	{
-		public Vector3 center { get; set; }
-
-		public float radius { get; set; } = 0.5f;
-
-		internal override Bounds LocalBounds { get { return new Bounds(center, Vector3.one * (2f * radius)); } }
-
-		internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
-		{
-			hit = default(RaycastHit);
-			Transform t = transform;
-			Vector3 scale = t.lossyScale;
-			Vector3 worldCenter = t.TransformPoint(center);
-			float distance;
-			if (!RaycastSphere(origin, direction, worldCenter, radius * Math.Max(Math.Abs(scale.x), MaxAbs(scale.y, scale.z)), out distance)) return false;
-			if (distance > maxDistance) return false;
-			hit = MakeHit(origin, direction, distance, origin + direction * distance - worldCenter);
-			return true;
-		}
-	}
-
 	public partial class CapsuleCollider : Collider
 	{
 		public Vector3 center { get; set; }

@@ -4,8 +4,6 @@ namespace UnityEngine
 {
 	public partial class PhysicMaterial : Object
 	{
-		public PhysicMaterial() { }
-
 		public PhysicMaterial(string name) { this.name = name; }
 
 		public float dynamicFriction { get; set; } = 0.6f;

@@ -2,7 +2,6 @@
 // scene's colliders by plain geometry, steps the rigidbodies and reports their contacts by plain overlap of
 // bounds (Physics.Contacts.cs; no collision response, no solver).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -10,7 +9,6 @@ namespace UnityEngine
 	{
 		public const int IgnoreRaycastLayer = 1 << 2;
 		public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-		public const int AllLayers = ~0;
 
 		static readonly Vector3 s_DefaultGravity = new Vector3(0f, -9.81f, 0f);
 		static Vector3 s_Gravity = s_DefaultGravity;

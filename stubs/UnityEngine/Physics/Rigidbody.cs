@@ -159,16 +159,11 @@ namespace UnityEngine
 
 	public enum RigidbodyInterpolation
 	{
-		None = 0,
-		Interpolate = 1,
-		Extrapolate = 2
+		None = 0
 	}
 
 	public enum CollisionDetectionMode
 	{
-		Discrete = 0,
-		Continuous = 1,
-		ContinuousDynamic = 2,
-		ContinuousSpeculative = 3
+		Discrete = 0
 	}
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
 	public partial class GUISkin
 	{
 		public GUIStyle button { get; set; } = new GUIStyle();
-		public GUIStyle label { get; set; } = new GUIStyle();
 	}
 
 	public partial class GUIStyle
@@ -37,7 +36,6 @@ namespace UnityEngine
 
 	public partial class GUIContent
 	{
-		public GUIContent() { text = ""; }
 		public GUIContent(string text) { this.text = text; }
 
 		public string text { get; set; }

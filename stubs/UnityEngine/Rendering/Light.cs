@@ -1,4 +1,4 @@
-// Stands in for the Unity engine's Light: its type, colour and intensity held as values.
+// Stands in for the Unity engine's Light: its type held as a value.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -6,8 +6,6 @@ namespace UnityEngine
 	public partial class Light : Behaviour
 	{
 		public LightType type { get; set; } = LightType.Point;
-		public Color color { get; set; } = Color.white;
-		public float intensity { get; set; } = 1f;
 
 		/// <summary>The enabled lights of the type on active GameObjects (the stand-in lights every layer).</summary>
 		public static Light[] GetLights(LightType type, int layer)

@@ -1,7 +1,5 @@
 // Stands in for the Unity engine's Mesh: vertices, triangles, normals, uv and bounds held as arrays (the
 // getters hand out copies, as Unity's do); nothing is sent to a GPU.
-using System;
-
 namespace UnityEngine
 {
 	public sealed partial class Mesh : Object
@@ -60,9 +58,6 @@ namespace UnityEngine
 			set { m_Bounds = value; }
 		}
 
-		/// <summary>False once UploadMeshData(true) has dropped the CPU copy.</summary>
-		public bool isReadable { get; private set; } = true;
-
 		public void Clear()
 		{
 			m_Vertices = new Vector3[0];
@@ -84,26 +79,7 @@ namespace UnityEngine
 			m_Bounds = bounds;
 		}
 
-		/// <summary>Each vertex gets the normalised sum of the normals of the triangles that share it.</summary>
-		public void RecalculateNormals()
-		{
-			Vector3[] normals = new Vector3[m_Vertices.Length];
-			for (int i = 0; i + 2 < m_Triangles.Length; i += 3)
-			{
-				int a = m_Triangles[i], b = m_Triangles[i + 1], c = m_Triangles[i + 2];
-				Vector3 normal = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-				normals[a] += normal;
-				normals[b] += normal;
-				normals[c] += normal;
-			}
-			for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
-			m_Normals = normals;
-		}
-
-		/// <summary>Sends the mesh to the GPU: in the stand-in only the readable flag follows the argument.</summary>
-		public void UploadMeshData(bool markNoLongerReadable)
-		{
-			if (markNoLongerReadable) isReadable = false;
-		}
+		/// <summary>Sends the mesh to the GPU: nothing to do in the stand-in.</summary>
+		public void UploadMeshData(bool markNoLongerReadable) { }
 	}
 }

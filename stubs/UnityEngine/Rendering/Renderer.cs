@@ -1,12 +1,10 @@
-// Stands in for the Unity engine's Renderer, MeshRenderer and SkinnedMeshRenderer: materials, enabled and
-// the world bounds of the mesh under the transform (nothing is drawn).
+// Stands in for the Unity engine's Renderer and MeshRenderer: materials and the world bounds of the mesh
+// under the transform (nothing is drawn).
 namespace UnityEngine
 {
 	public partial class Renderer : Component
 	{
 		Material[] m_Materials = new Material[0];
-
-		public bool enabled { get; set; } = true;
 
 		public Material sharedMaterial
 		{
@@ -25,12 +23,6 @@ namespace UnityEngine
 		{
 			get { return sharedMaterial; }
 			set { sharedMaterial = value; }
-		}
-
-		public Material[] materials
-		{
-			get { return sharedMaterials; }
-			set { sharedMaterials = value; }
 		}
 
 		internal virtual Mesh RenderedMesh { get { return null; } }
@@ -65,12 +57,5 @@ namespace UnityEngine
 				return filter != null ? filter.sharedMesh : null;
 			}
 		}
-	}
-
-	public partial class SkinnedMeshRenderer : Renderer
-	{
-		public Mesh sharedMesh { get; set; }
-
-		internal override Mesh RenderedMesh { get { return sharedMesh; } }
 	}
 }

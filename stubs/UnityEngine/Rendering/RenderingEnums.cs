@@ -5,8 +5,7 @@ namespace UnityEngine
 	{
 		Spot = 0,
 		Directional = 1,
-		Point = 2,
-		Area = 3
+		Point = 2
 	}
 
 	public enum BlendWeights
@@ -19,33 +18,23 @@ namespace UnityEngine
 	public enum AnisotropicFiltering
 	{
 		Disable = 0,
-		Enable = 1,
-		ForceEnable = 2
+		Enable = 1
 	}
 
 	public enum ShadowProjection
 	{
-		CloseFit = 0,
 		StableFit = 1
 	}
 
 	public enum RenderTextureFormat
 	{
-		ARGB32 = 0,
 		Depth = 1,
-		ARGBHalf = 2,
-		Shadowmap = 3,
-		RGB565 = 4,
-		ARGB4444 = 5,
-		ARGB1555 = 6,
 		Default = 7
 	}
 
 	public enum FilterMode
 	{
-		Point = 0,
-		Bilinear = 1,
-		Trilinear = 2
+		Bilinear = 1
 	}
 
 	public enum TextureWrapMode
@@ -57,19 +46,13 @@ namespace UnityEngine
 	public enum CameraClearFlags
 	{
 		Skybox = 1,
-		Color = 2,
-		SolidColor = 2,
-		Depth = 3,
-		Nothing = 4
+		Color = 2
 	}
 
 	public enum RenderingPath
 	{
 		UsePlayerSettings = -1,
-		VertexLit = 0,
-		Forward = 1,
-		DeferredLighting = 2,
-		DeferredShading = 3
+		Forward = 1
 	}
 }
 
@@ -77,14 +60,6 @@ namespace UnityEngine.Rendering
 {
 	public enum GraphicsDeviceType
 	{
-		OpenGL2 = 0,
-		Direct3D9 = 1,
-		Direct3D11 = 2,
-		Null = 4,
-		OpenGLES2 = 8,
-		OpenGLES3 = 11,
-		Metal = 16,
-		OpenGLCore = 17,
-		Vulkan = 21
+		Null = 4
 	}
 }

@@ -7,8 +7,6 @@ namespace UnityEngine
 		public int width { get; set; }
 		public int height { get; set; }
 		public int refreshRate { get; set; }
-
-		public override string ToString() { return width + " x " + height + " @ " + refreshRate + "Hz"; }
 	}
 
 	public static partial class Screen
@@ -16,7 +14,6 @@ namespace UnityEngine
 		public static int width { get; internal set; }
 		public static int height { get; internal set; }
 		public static float dpi { get; internal set; }
-		public static bool fullScreen { get; set; }
 
 		/// <summary>The display's refresh rate, set by the host.</summary>
 		internal static int refreshRate { get; set; }
@@ -26,17 +23,12 @@ namespace UnityEngine
 			get { return new Resolution { width = width, height = height, refreshRate = refreshRate }; }
 		}
 
-		public static Resolution[] resolutions { get { return new Resolution[] { currentResolution }; } }
-
-		public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
+		/// <summary>The stand-in has no window: only the size is kept.</summary>
+		public static void SetResolution(int width, int height, bool fullscreen)
 		{
 			Screen.width = width;
 			Screen.height = height;
-			fullScreen = fullscreen;
-			if (preferredRefreshRate > 0) refreshRate = preferredRefreshRate;
 		}
-
-		public static void SetResolution(int width, int height, bool fullscreen) { SetResolution(width, height, fullscreen, 0); }
 
 		static Screen() { Reset(); }
 
@@ -47,7 +39,6 @@ namespace UnityEngine
 			height = 1080;
 			dpi = 96f;
 			refreshRate = 60;
-			fullScreen = true;
 		}
 	}
 }

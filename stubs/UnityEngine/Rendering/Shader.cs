@@ -57,22 +57,15 @@ namespace UnityEngine
 		#region Global properties
 
 		public static void SetGlobalFloat(int nameID, float value) { s_GlobalProperties[nameID] = value; }
-		public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
 		public static void SetGlobalVector(int nameID, Vector4 value) { s_GlobalProperties[nameID] = value; }
-		public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
 		public static void SetGlobalColor(int nameID, Color value) { s_GlobalProperties[nameID] = value; }
-		public static void SetGlobalColor(string name, Color value) { SetGlobalColor(PropertyToID(name), value); }
 		public static void SetGlobalMatrix(int nameID, Matrix4x4 value) { s_GlobalProperties[nameID] = value; }
-		public static void SetGlobalMatrix(string name, Matrix4x4 value) { SetGlobalMatrix(PropertyToID(name), value); }
 
-		public static float GetGlobalFloat(int nameID) { return GetGlobal<float>(nameID); }
-		public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
 		public static Vector4 GetGlobalVector(int nameID) { return GetGlobal<Vector4>(nameID); }
 		public static Vector4 GetGlobalVector(string name) { return GetGlobalVector(PropertyToID(name)); }
 		public static Color GetGlobalColor(int nameID) { return GetGlobal<Color>(nameID); }
 		public static Color GetGlobalColor(string name) { return GetGlobalColor(PropertyToID(name)); }
 		public static Matrix4x4 GetGlobalMatrix(int nameID) { return GetGlobal<Matrix4x4>(nameID); }
-		public static Matrix4x4 GetGlobalMatrix(string name) { return GetGlobalMatrix(PropertyToID(name)); }
 
 		static T GetGlobal<T>(int nameID)
 		{

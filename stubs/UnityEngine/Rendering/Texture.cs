@@ -22,22 +22,15 @@ namespace UnityEngine
 	{
 		public static RenderTexture active { get; set; }
 
-		public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+		internal RenderTexture(int width, int height)
 		{
 			this.width = width;
 			this.height = height;
-			this.depth = depth;
-			this.format = format;
 		}
-
-		public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
-		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
 
 		public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
 		{
-			RenderTexture texture = new RenderTexture(width, height, depthBuffer, format);
+			RenderTexture texture = new RenderTexture(width, height);
 			texture.name = "TempBuffer " + texture.GetInstanceID() + " " + width + "x" + height;
 			return texture;
 		}

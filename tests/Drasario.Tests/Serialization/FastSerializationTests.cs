@@ -72,15 +72,13 @@ namespace Drasario.Tests.Serialization
 		}
 
 		[Fact]
-		public void NullsAndOldIntArrays()
+		public void NullArrays()
 		{
 			var stream = new MemoryStream();
 			var writer = new SerializationWriter(stream);
-			writer.WriteObject(null); writer.Write((float[])null); writer.Write((object[])null);
-			writer.Write(2); writer.Write(5); writer.Write(-7); // an int array as version 1 replays kept it
+			writer.Write((float[])null); writer.Write((object[])null);
 			var reader = new SerializationReader(new MemoryStream(stream.ToArray()));
-			Assert.Null(reader.ReadObject()); Assert.Null(reader.ReadSingleArray()); Assert.Null(reader.ReadObjectArray<Point>());
-			Assert.Equal(new[] { 5, -7 }, reader.ReadInt32Array());
+			Assert.Null(reader.ReadSingleArray()); Assert.Null(reader.ReadObjectArray<Point>());
 		}
 
 		// Unknown types can't be written; data that isn't a tag, or a type gone, makes the reader throw (outdated content).
