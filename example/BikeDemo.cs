@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using Drasario.Vehicle;
 
@@ -32,34 +30,15 @@ namespace Drasario.Example
 			if (args.Length > 0 && args[0] == "description") return MakeDescription(args.Length > 1 ? args[1] : "motorcycle.bytes");
 
 			string script = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "data", "bike-inputs.txt");
-			List<float[]> steps = Read(script);
+			List<float[]> steps = CarScene.Read(script);
 			float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : steps[steps.Count - 1][0] + 5f;
 
 			MotorCycleDynamics bike = Build(File.ReadAllBytes(DescriptionPath), Vector3.zero);
 			Console.WriteLine("motorcycle " + bike.Mass.ToString("0") + " kg, " + steps.Count + " input steps from " + script);
 			Console.WriteLine("    time   km/h    rpm  gear  lean deg  heading");
 
-			float start = Time.time, nextPrint = 0f;
-			int next = 0;
-			while (Time.time - start <= seconds)
-			{
-				float time = Time.time - start;
-				for (; next < steps.Count && steps[next][0] <= time; next++)
-				{
-					float[] step = steps[next];
-					Input.SetAxis("Throttle", step[1]);
-					Input.SetAxis("Brake", step[2]);
-					Input.SetAxis("Steering", step[3]);
-					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  input: throttle {1} brake {2} steer {3}", time, step[1], step[2], step[3]));
-				}
-				if (time >= nextPrint - 1e-4f)
-				{
-					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00} {1,6:0.0} {2,6:0} {3,5} {4,9:0.0} {5,8:0.0}",
-						time, bike.LongitudinalVelocity * 3.6f, bike.Engine.Rpm, Gear(bike.GearBox.RatioId), Lean(bike), CarScene.Heading(bike.transform)));
-					nextPrint += 0.5f;
-				}
-				EngineLoop.Step(1);
-			}
+			CarScene.Drive(steps, seconds, time => string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00} {1,6:0.0} {2,6:0} {3,5} {4,9:0.0} {5,8:0.0}",
+				time, bike.LongitudinalVelocity * 3.6f, bike.Engine.Rpm, CarScene.Gear(bike.GearBox.RatioId), Lean(bike), CarScene.Heading(bike.transform)));
 			return 0;
 		}
 
@@ -73,18 +52,7 @@ namespace Drasario.Example
 		/// position (its origin above it), heading degrees about up, driven by the engine's input axes.</summary>
 		public static MotorCycleDynamics Build(byte[] description, Vector3 position, float heading = 0f)
 		{
-			RuntimeHelpers.RunClassConstructor(typeof(Drasario.Common.Utils).TypeHandle);
-			CarScene.BuildGround();
-			MotorCycleDynamics bike = BuildBike();
-			bool isOutdated;
-			if (!bike.TryDeserializeDescription(description, out isOutdated))
-				throw new InvalidDataException("the motorcycle description can't be read");
-			bike.Initialize(false);
-			bike.IsHero = true;
-			bike.Inputs = new PlayerInputs();
-			EngineLoop.Step(1);
-			bike.SetTransform(position + OriginHeight * Vector3.up, Quaternion.AngleAxis(heading, Vector3.up), true, true);
-			return bike;
+			return CarScene.Build(() => BuildBike(), description, position + OriginHeight * Vector3.up, heading);
 		}
 
 		/// <summary>The motorcycle's GameObject at the origin, untuned.</summary>
@@ -92,32 +60,16 @@ namespace Drasario.Example
 		{
 			GameObject bike = new GameObject(name);
 			bike.AddComponent<Rigidbody>();
-			GameObject bundle = Child(bike, "Bundle", Vector3.zero);
-			AddMesh(Child(bundle, "MergedMesh Car_osp_Bike_RES", Vector3.zero), new Bounds(new Vector3(0f, 0.5f * BodySize.y, 0f), BodySize));
+			GameObject bundle = CarScene.Child(bike, "Bundle", Vector3.zero);
+			CarScene.AddMesh(CarScene.Child(bundle, "MergedMesh Car_osp_Bike_RES", Vector3.zero), new Bounds(new Vector3(0f, 0.5f * BodySize.y, 0f), BodySize));
 			foreach (string wheel in new[] { "F", "R" })
 			{
 				Vector3 hotSpot = new Vector3(0f, WheelRadius - OriginHeight, wheel == "F" ? 0.5f * WheelBase : -0.5f * WheelBase);
-				Child(bike, "H_Wheel" + wheel, hotSpot);
-				GameObject stator = Child(Child(bike, "Wheel" + wheel, hotSpot), "Stator", Vector3.zero);
-				AddMesh(Child(stator, "Rotor_RES", Vector3.zero), new Bounds(Vector3.zero, new Vector3(0.18f, 2f * WheelRadius, 2f * WheelRadius)));
+				CarScene.Child(bike, "H_Wheel" + wheel, hotSpot);
+				GameObject stator = CarScene.Child(CarScene.Child(bike, "Wheel" + wheel, hotSpot), "Stator", Vector3.zero);
+				CarScene.AddMesh(CarScene.Child(stator, "Rotor_RES", Vector3.zero), new Bounds(Vector3.zero, new Vector3(0.18f, 2f * WheelRadius, 2f * WheelRadius)));
 			}
 			return bike.AddComponent<MotorCycleDynamics>();
-		}
-
-		static GameObject Child(GameObject parent, string name, Vector3 localPosition)
-		{
-			GameObject child = new GameObject(name);
-			child.transform.parent = parent.transform;
-			child.transform.localPosition = localPosition;
-			return child;
-		}
-
-		static void AddMesh(GameObject gameObject, Bounds bounds)
-		{
-			Mesh mesh = new Mesh();
-			mesh.bounds = bounds;
-			gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-			gameObject.AddComponent<MeshRenderer>();
 		}
 
 		#region Description
@@ -154,13 +106,13 @@ namespace Drasario.Example
 			Engine engine = bike.Engine;
 			engine.RotorInertia = 0.05f;
 			engine.DriveShaftAnchor.Ratio = 1f;
-			Curve(engine.StarterTorqueCurve, 0f, 30f, 1300f, 0f);
-			Curve(engine.NoThrottleTorqueCurve, 0f, 0f, 1500f, -6f, 12000f, -20f);
-			Curve(engine.TorqueCurve, 1500f, 35f, 5000f, 50f, 9000f, 65f, 11000f, 60f, 12000f, 50f);
-			Curve(engine.LowRpmTorqueCurve, 1500f, 0f, 4000f, 5f, 7000f, 0f);
+			CarScene.Curve(engine.StarterTorqueCurve, 0f, 30f, 1300f, 0f);
+			CarScene.Curve(engine.NoThrottleTorqueCurve, 0f, 0f, 1500f, -6f, 12000f, -20f);
+			CarScene.Curve(engine.TorqueCurve, 1500f, 35f, 5000f, 50f, 9000f, 65f, 11000f, 60f, 12000f, 50f);
+			CarScene.Curve(engine.LowRpmTorqueCurve, 1500f, 0f, 4000f, 5f, 7000f, 0f);
 			engine.StartLowRpmTorqueCurveScale = 0f;
 			engine.EndLowRpmTorqueCurveScale = 1f;
-			Curve(engine.HighRpmTorqueCurve, 8000f, 0f, 10000f, 6f, 12000f, 4f);
+			CarScene.Curve(engine.HighRpmTorqueCurve, 8000f, 0f, 10000f, 6f, 12000f, 4f);
 			engine.StartHighRpmTorqueCurveScale = 0f;
 			engine.EndHighRpmTorqueCurveScale = 1f;
 			engine.DecelerationInRpmPerSecond = -6000f;
@@ -177,12 +129,12 @@ namespace Drasario.Example
 			// automatic clutch and five-speed automatic gearbox, the final ratio holding the primary and chain drives
 			Clutch clutch = bike.Clutch;
 			clutch.IsAutomatic = true;
-			SetField(clutch, "_inertiaArray", new float[] { 0.01f, 0.01f });
+			CarScene.SetField(clutch, "_inertiaArray", new float[] { 0.01f, 0.01f });
 			clutch.EngagingTime = 0.3f;
 			clutch.DisengagingTime = 0.1f;
 			GearBox gearBox = bike.GearBox;
-			SetField(gearBox, "_type", GearBoxType.Automatic);
-			SetField(gearBox, "_gearInertiaArray", new float[] { 0.005f, 0.005f, 0.005f });
+			CarScene.SetField(gearBox, "_type", GearBoxType.Automatic);
+			CarScene.SetField(gearBox, "_gearInertiaArray", new float[] { 0.005f, 0.005f, 0.005f });
 			gearBox.StartEfficiency = 0.9f;
 			gearBox.EndEfficiency = 0.95f;
 			gearBox.ReverseRatio = -3f;
@@ -226,48 +178,20 @@ namespace Drasario.Example
 			BrakingControl brakingControl = bike.BrakingControl;
 			brakingControl.IsAbsControlEnabled = true;
 			brakingControl.AbsControlVelocityActivationInKmph = 10f;
-			Curve(brakingControl.AbsControlSlipRatioCurve, 0f, -0.12f, 200f, -0.08f);
-			Curve(brakingControl.HandBrakeSlipRatioCurve, 0f, -1f, 200f, -1f);
-			Curve(brakingControl.TractionControlSlipRatioCurve, 0f, 0.15f, 200f, 0.1f);
-			Curve(bike.SteeringControl.MaxAngleInDegCurve, 0f, 30f, 50f, 10f, 100f, 5f, 200f, 3f);
+			CarScene.Curve(brakingControl.AbsControlSlipRatioCurve, 0f, -0.12f, 200f, -0.08f);
+			CarScene.Curve(brakingControl.HandBrakeSlipRatioCurve, 0f, -1f, 200f, -1f);
+			CarScene.Curve(brakingControl.TractionControlSlipRatioCurve, 0f, 0.15f, 200f, 0.1f);
+			CarScene.Curve(bike.SteeringControl.MaxAngleInDegCurve, 0f, 30f, 50f, 10f, 100f, 5f, 200f, 3f);
 
 			bike.NormalContext.ActivationTime = 0.1f;
 			bike.NormalContext.DeactivationTime = 0.1f;
 			bike.AirContext.AngularDamping = 500f;
-			Curve(bike.AirContext.ExtraGravityCoefficientCurve, 0f, 0.2f, 200f, 0.5f);
+			CarScene.Curve(bike.AirContext.ExtraGravityCoefficientCurve, 0f, 0.2f, 200f, 0.5f);
 			bike.CollisionInvolvingHeroContext.AngularDamping = 500f;
 
 			return bike.GetCompressedDescriptionContent();
 		}
 
-		// keys as (time, value) pairs
-		static void Curve(AnimationCurve curve, params float[] keys)
-		{
-			for (int i = 0; i + 1 < keys.Length; i += 2) curve.AddKey(keys[i], keys[i + 1]);
-		}
-
-		static void SetField(object target, string name, object value)
-		{
-			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-		}
-
 		#endregion
-
-		static string Gear(GearBoxRatio ratio)
-		{
-			return ratio == GearBoxRatio.Reverse ? "R" : ratio == GearBoxRatio.Neutral ? "N" : ((int)ratio - (int)GearBoxRatio.Neutral).ToString();
-		}
-
-		static List<float[]> Read(string path)
-		{
-			List<float[]> steps = new List<float[]>();
-			foreach (string line in File.ReadAllLines(path))
-			{
-				string text = line.Split('#')[0].Trim();
-				if (text.Length == 0) continue;
-				steps.Add(Array.ConvertAll(text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries), v => float.Parse(v, CultureInfo.InvariantCulture)));
-			}
-			return steps;
-		}
 	}
 }

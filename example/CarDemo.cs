@@ -19,7 +19,7 @@ namespace Drasario.Example
 		public static int Run(string[] args)
 		{
 			string script = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "data", "car-inputs.txt");
-			List<float[]> steps = Read(script);
+			List<float[]> steps = CarScene.Read(script);
 			float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : steps[steps.Count - 1][0] + 5f;
 
 			CarDynamics car = CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), Vector3.zero);
@@ -28,28 +28,8 @@ namespace Drasario.Example
 			Console.WriteLine("    time   km/h    rpm  gear  heading");
 
 			s_Start = Time.time;
-			float nextPrint = 0f;
-			int next = 0;
-			while (Time.time - s_Start <= seconds)
-			{
-				float time = Time.time - s_Start;
-				for (; next < steps.Count && steps[next][0] <= time; next++)
-				{
-					float[] step = steps[next];
-					Input.SetAxis("Throttle", step[1]);
-					Input.SetAxis("Brake", step[2]);
-					Input.SetAxis("Steering", step[3]);
-					Input.SetAxis("HandBrake", step.Length > 4 ? step[4] : 0f);
-					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  input: throttle {1} brake {2} steer {3}", time, step[1], step[2], step[3]));
-				}
-				if (time >= nextPrint - 1e-4f)
-				{
-					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00} {1,6:0.0} {2,6:0} {3,5} {4,8:0.0}",
-						time, car.LongitudinalVelocity * 3.6f, car.Engine.Rpm, Gear(car.GearBox.RatioId), CarScene.Heading(car.transform)));
-					nextPrint += 0.5f;
-				}
-				EngineLoop.Step(1);
-			}
+			CarScene.Drive(steps, seconds, time => string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00} {1,6:0.0} {2,6:0} {3,5} {4,8:0.0}",
+				time, car.LongitudinalVelocity * 3.6f, car.Engine.Rpm, CarScene.Gear(car.GearBox.RatioId), CarScene.Heading(car.transform)));
 			return 0;
 		}
 
@@ -57,27 +37,10 @@ namespace Drasario.Example
 		{
 			GearBoxEventArgs gearBox = e as GearBoxEventArgs;
 			if (gearBox != null && gearBox.HasStateChanged)
-				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  event: gearbox {1}, gear {2}", Time.time - s_Start, gearBox.State, Gear(((Dynamics)sender).GearBox.RatioId)));
+				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  event: gearbox {1}, gear {2}", Time.time - s_Start, gearBox.State, CarScene.Gear(((Dynamics)sender).GearBox.RatioId)));
 			EngineEventArgs engine = e as EngineEventArgs;
 			if (engine != null && engine.HasStateChanged)
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  event: engine {1}", Time.time - s_Start, engine.State));
-		}
-
-		static string Gear(GearBoxRatio ratio)
-		{
-			return ratio == GearBoxRatio.Reverse ? "R" : ratio == GearBoxRatio.Neutral ? "N" : ((int)ratio - (int)GearBoxRatio.Neutral).ToString();
-		}
-
-		static List<float[]> Read(string path)
-		{
-			List<float[]> steps = new List<float[]>();
-			foreach (string line in File.ReadAllLines(path))
-			{
-				string text = line.Split('#')[0].Trim();
-				if (text.Length == 0) continue;
-				steps.Add(Array.ConvertAll(text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries), v => float.Parse(v, CultureInfo.InvariantCulture)));
-			}
-			return steps;
 		}
 	}
 }

@@ -6,7 +6,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using Drasario.Vehicle;
@@ -25,13 +24,17 @@ namespace Drasario.Example
 			UnityEngine.Object.Destroy(car.gameObject);
 			// loaded by a car on the ground as the game loads one, which derives what the parts compute from the tuning
 			// (the shafts' inertias and ratios along the drive train); then the game's tools measure its motion data
-			// once, which the description keeps for the AI driver; written again, the file loads back the same
-			CarDynamics copy = CarScene.Build(tuning, Vector3.zero);
-			if (!MeasureMotionData(copy))
+			// once, which the description keeps for the AI driver
+			CarDynamics measured = CarScene.Build(tuning, Vector3.zero);
+			if (!MeasureMotionData(measured))
 			{
 				Console.WriteLine("the motion data could not be measured");
 				return 1;
 			}
+			// read back by a car that has not run, and written again: the file loads back the same
+			CarDynamics copy = CarScene.BuildCar("Copy");
+			bool isOutdated;
+			copy.TryDeserializeDescription(measured.GetCompressedDescriptionContent(), out isOutdated);
 			byte[] description = copy.GetCompressedDescriptionContent();
 			File.WriteAllBytes(path, description);
 			Console.WriteLine("wrote " + path + " (" + description.Length + " bytes)");
@@ -64,8 +67,8 @@ namespace Drasario.Example
 
 		static byte[] Make(CarDynamics car)
 		{
-			// body: 1000 to 950 kg along the mass level; speed capped at 260 to 270 km/h, above the car's own top
-			// speed (the engine's cut in fifth gear is reached at about 240 km/h, 260 km/h at level 1); reverse to -30 km/h
+			// body: 1000 to 950 kg along the mass level; speed capped at 250 to 260 km/h, above the car's own top speed
+			// (about 210 km/h, 235 km/h at level 1, where drag meets the engine's power below its cut); reverse to -30 km/h
 			car.Mode = DynamicsMode.Dynamic;
 			car.ActivationTime = 0.2f;
 			car.DeactivationTime = 0.2f;
@@ -76,20 +79,20 @@ namespace Drasario.Example
 			car.StartInertiaTensorSize = new Vector3(1.65f, 1.1f, 3.8f);
 			car.EndInertiaTensorSize = new Vector3(1.65f, 1.1f, 3.7f);
 			car.MinVelocityInKmph = -30f;
-			car.StartMaxVelocityInKmph = 260f;
-			car.EndMaxVelocityInKmph = 270f;
+			car.StartMaxVelocityInKmph = 250f;
+			car.EndMaxVelocityInKmph = 260f;
 
 			// engine: 1.6 l, 150 N.m at 4500 rpm, idle 900, red line 6500, cut at 7000 rpm
 			Engine engine = car.Engine;
 			engine.RotorInertia = 0.15f;
 			engine.DriveShaftAnchor.Ratio = 1f;
-			Curve(engine.StarterTorqueCurve, 0f, 60f, 900f, 0f);
-			Curve(engine.NoThrottleTorqueCurve, 0f, 0f, 1000f, -12f, 7000f, -45f);
-			Curve(engine.TorqueCurve, 1000f, 110f, 2500f, 135f, 4500f, 150f, 6000f, 140f, 7000f, 115f);
-			Curve(engine.LowRpmTorqueCurve, 1000f, 0f, 3000f, 10f, 5000f, 0f);
+			CarScene.Curve(engine.StarterTorqueCurve, 0f, 60f, 900f, 0f);
+			CarScene.Curve(engine.NoThrottleTorqueCurve, 0f, 0f, 1000f, -12f, 7000f, -45f);
+			CarScene.Curve(engine.TorqueCurve, 1000f, 110f, 2500f, 135f, 4500f, 150f, 6000f, 140f, 7000f, 115f);
+			CarScene.Curve(engine.LowRpmTorqueCurve, 1000f, 0f, 3000f, 10f, 5000f, 0f);
 			engine.StartLowRpmTorqueCurveScale = 0f;
 			engine.EndLowRpmTorqueCurveScale = 1f;
-			Curve(engine.HighRpmTorqueCurve, 4000f, 0f, 6000f, 12f, 7000f, 8f);
+			CarScene.Curve(engine.HighRpmTorqueCurve, 4000f, 0f, 6000f, 12f, 7000f, 8f);
 			engine.StartHighRpmTorqueCurveScale = 0f;
 			engine.EndHighRpmTorqueCurveScale = 1f;
 			engine.DecelerationInRpmPerSecond = -4000f;
@@ -106,12 +109,12 @@ namespace Drasario.Example
 			// automatic clutch and five-speed automatic gearbox
 			Clutch clutch = car.Clutch;
 			clutch.IsAutomatic = true;
-			SetField(clutch, "_inertiaArray", new float[] { 0.02f, 0.02f });
+			CarScene.SetField(clutch, "_inertiaArray", new float[] { 0.02f, 0.02f });
 			clutch.EngagingTime = 0.3f;
 			clutch.DisengagingTime = 0.1f;
 			GearBox gearBox = car.GearBox;
-			SetField(gearBox, "_type", GearBoxType.Automatic);
-			SetField(gearBox, "_gearInertiaArray", new float[] { 0.01f, 0.01f, 0.01f });
+			CarScene.SetField(gearBox, "_type", GearBoxType.Automatic);
+			CarScene.SetField(gearBox, "_gearInertiaArray", new float[] { 0.01f, 0.01f, 0.01f });
 			gearBox.StartEfficiency = 0.9f;
 			gearBox.EndEfficiency = 0.95f;
 			gearBox.ReverseRatio = -3.5f;
@@ -135,8 +138,8 @@ namespace Drasario.Example
 			FourWheelElement element = car.FourWheelElement;
 			element.LoadDistribution = 0.52f;
 			element.CenterOfMassLocalOffsetY = 0.5f;
-			SetField(element, "_frontWheelSteeringAngleArray", new float[2]);
-			SetField(element, "_frontWheelSteeringAngleOffsetArray", new float[2]);
+			CarScene.SetField(element, "_frontWheelSteeringAngleArray", new float[2]);
+			CarScene.SetField(element, "_frontWheelSteeringAngleOffsetArray", new float[2]);
 			element.FrontAxleMass = 40f;
 			element.RearAxleMass = 40f;
 			element.FrontAxleSpringStiffnessAtRest = 30000f;
@@ -165,65 +168,56 @@ namespace Drasario.Example
 				axle.MaxDamperVelocity = 1.5f;
 				axle.MaxDamperForce = 6000f;
 				// friction coefficient against slip angle in degrees, and against slip ratio
-				Curve(axle.LateralFrictionCurve, 0f, 1f, 6f, 1.15f, 20f, 1f, 90f, 0.8f);
-				Curve(axle.LongitudinalFrictionCurve, 0f, 1f, 0.1f, 1.15f, 0.3f, 1f, 1f, 0.8f);
+				CarScene.Curve(axle.LateralFrictionCurve, 0f, 1f, 6f, 1.15f, 20f, 1f, 90f, 0.8f);
+				CarScene.Curve(axle.LongitudinalFrictionCurve, 0f, 1f, 0.1f, 1.15f, 0.3f, 1f, 1f, 0.8f);
 				axle.StartLateralFrictionScale = 1f;
 				axle.EndLateralFrictionScale = 1.1f;
 				axle.StartLongitudinalFrictionScale = 1f;
 				axle.EndLongitudinalFrictionScale = 1.1f;
 				// braking slip ratio against km/h
-				Curve(axle.BrakingSlipRatioCurve, 15f, -0.15f, 200f, -0.1f);
+				CarScene.Curve(axle.BrakingSlipRatioCurve, 15f, -0.15f, 200f, -0.1f);
 				axle.StartBrakingSlipRatioScale = 1f;
 				axle.EndBrakingSlipRatioScale = 1.2f;
 			}
 
-			// aero: drag, side drag, down force and ground effect in kg against km/h
-			Curve(element.AeroDampingInKgCurve, 0f, 0f, 100f, 30f, 200f, 120f);
+			// aero: drag, side drag, down force and ground effect in kg against km/h, growing with the square of the speed
+			// up to 300 km/h, past the cap: the drag sets the car's top speed
+			CarScene.Curve(element.AeroDampingInKgCurve, 0f, 0f, 100f, 30f, 200f, 120f, 300f, 270f);
 			element.StartAeroDampingScale = 1f;
 			element.EndAeroDampingScale = 0.9f;
-			Curve(element.AeroLateralDampingInKgCurve, 0f, 0f, 100f, 100f, 200f, 400f);
-			Curve(element.AeroLoadInKgCurve, 0f, 0f, 200f, 20f);
+			CarScene.Curve(element.AeroLateralDampingInKgCurve, 0f, 0f, 100f, 100f, 200f, 400f, 300f, 900f);
+			CarScene.Curve(element.AeroLoadInKgCurve, 0f, 0f, 200f, 20f, 300f, 45f);
 			element.StartAeroLoadScale = 1f;
 			element.EndAeroLoadScale = 1.5f;
 			element.AeroLoadBalance = 0.45f;
-			Curve(element.AeroGroundLoadInKgCurve, 0f, 0f, 200f, 10f);
+			CarScene.Curve(element.AeroGroundLoadInKgCurve, 0f, 0f, 200f, 10f, 300f, 22.5f);
 
 			// braking aids and steering: 35 degrees at rest down to 5 at 250 km/h
 			BrakingControl brakingControl = car.BrakingControl;
 			brakingControl.IsAbsControlEnabled = true;
 			brakingControl.AbsControlVelocityActivationInKmph = 10f;
-			Curve(brakingControl.AbsControlSlipRatioCurve, 0f, -0.12f, 200f, -0.08f);
-			Curve(brakingControl.HandBrakeSlipRatioCurve, 0f, -1f, 200f, -1f);
-			Curve(brakingControl.TractionControlSlipRatioCurve, 0f, 0.15f, 200f, 0.1f);
-			Curve(car.SteeringControl.MaxAngleInDegCurve, 0f, 35f, 50f, 20f, 150f, 8f, 250f, 5f);
+			CarScene.Curve(brakingControl.AbsControlSlipRatioCurve, 0f, -0.12f, 200f, -0.08f);
+			CarScene.Curve(brakingControl.HandBrakeSlipRatioCurve, 0f, -1f, 200f, -1f);
+			CarScene.Curve(brakingControl.TractionControlSlipRatioCurve, 0f, 0.15f, 200f, 0.1f);
+			CarScene.Curve(car.SteeringControl.MaxAngleInDegCurve, 0f, 35f, 50f, 20f, 150f, 8f, 250f, 5f);
 
 			// contexts: drift from 10 % of a quarter turn of rear slip, air with extra gravity
 			car.NormalContext.ActivationTime = 0.1f;
 			car.NormalContext.DeactivationTime = 0.1f;
-			Curve(car.NormalContext.StabilityAssistanceCoefficientAgainstVelocityInKmphCurve, 0f, 0f, 100f, 1f);
-			Curve(car.NormalContext.StabilityAssistanceCoefficientAgainstAbsSteeringControlPositionCurve, 0f, 1f, 1f, 0.5f);
+			CarScene.Curve(car.NormalContext.StabilityAssistanceCoefficientAgainstVelocityInKmphCurve, 0f, 0f, 100f, 1f);
+			CarScene.Curve(car.NormalContext.StabilityAssistanceCoefficientAgainstAbsSteeringControlPositionCurve, 0f, 1f, 1f, 0.5f);
 			car.AirContext.AngularDamping = 2000f;
-			Curve(car.AirContext.ExtraGravityCoefficientCurve, 0f, 0.2f, 200f, 0.5f);
+			CarScene.Curve(car.AirContext.ExtraGravityCoefficientCurve, 0f, 0.2f, 200f, 0.5f);
 			car.CollisionInvolvingHeroContext.AngularDamping = 2000f;
 			car.DriftContext.ActivationTime = 0.2f;
 			car.DriftContext.DeactivationTime = 0.2f;
 			car.DriftContext.MinDriftCoefficient = 0.1f;
-			Curve(car.DriftContext.ResistantTorqueCoefficientAgainstAbsSlipAngleInDegCurve, 0f, 1f, 45f, 0.6f);
-			Curve(car.DriftContext.CounterSteeringAssistanceCoefficientAgainstVelocityInKmphCurve, 0f, 0f, 100f, 60f);
-			Curve(car.DriftContext.CounterSteeringAssistanceCoefficientAgainstAbsSteeringControlPositionCurve, 0f, 1f, 1f, 0.5f);
+			CarScene.Curve(car.DriftContext.ResistantTorqueCoefficientAgainstAbsSlipAngleInDegCurve, 0f, 1f, 45f, 0.6f);
+			CarScene.Curve(car.DriftContext.CounterSteeringAssistanceCoefficientAgainstVelocityInKmphCurve, 0f, 0f, 100f, 60f);
+			CarScene.Curve(car.DriftContext.CounterSteeringAssistanceCoefficientAgainstAbsSteeringControlPositionCurve, 0f, 1f, 1f, 0.5f);
 
 			return car.GetCompressedDescriptionContent();
 		}
 
-		// keys as (time, value) pairs
-		static void Curve(AnimationCurve curve, params float[] keys)
-		{
-			for (int i = 0; i + 1 < keys.Length; i += 2) curve.AddKey(keys[i], keys[i + 1]);
-		}
-
-		static void SetField(object target, string name, object value)
-		{
-			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-		}
 	}
 }

@@ -1,9 +1,13 @@
 // The car of the vehicle jobs as a scene holds it: a flat ground, and a car GameObject laid out as the game's
 // car prefabs are (the children CarDynamics finds by name: H_Wheel.., Wheel.., Stator, Rotor, and the Bundle whose
 // merged mesh sizes the collider), with a Rigidbody and CarDynamics, tuned from its description and driven by the
-// engine's input axes (PlayerInputs). Used by the example jobs and the tests.
+// engine's input axes (PlayerInputs), which an input script sets frame by frame; with the helpers that lay out the
+// motorcycle and write the descriptions. Used by the example jobs and the tests.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Drasario.Vehicle;
@@ -24,20 +28,27 @@ namespace Drasario.Example
 		/// position, heading degrees about up (0 faces +z), as the game puts a car on its grid.</summary>
 		public static CarDynamics Build(byte[] description, Vector3 position, float heading = 0f)
 		{
+			return Build(() => BuildCar(), description, position, heading);
+		}
+
+		/// <summary>Ground, and the vehicle that build lays out, tuned from the description, the hero driven by the
+		/// engine's input axes, started by one frame and set on the ground at position, heading degrees about up.</summary>
+		public static T Build<T>(Func<T> build, byte[] description, Vector3 position, float heading) where T : Dynamics
+		{
 			// the game's start-up has used the common part long before a car loads: Utils' static constructor
 			// registers the serializer's surrogate for the engine types (curves, vectors, bounds)
 			RuntimeHelpers.RunClassConstructor(typeof(Drasario.Common.Utils).TypeHandle);
 			BuildGround();
-			CarDynamics car = BuildCar();
+			T vehicle = build();
 			bool isOutdated;
-			if (!car.TryDeserializeDescription(description, out isOutdated))
-				throw new InvalidDataException("the car description can't be read");
-			car.Initialize(false);
-			car.IsHero = true;
-			car.Inputs = new PlayerInputs();
+			if (!vehicle.TryDeserializeDescription(description, out isOutdated))
+				throw new InvalidDataException("the " + vehicle.name.ToLowerInvariant() + " description can't be read");
+			vehicle.Initialize(false);
+			vehicle.IsHero = true;
+			vehicle.Inputs = new PlayerInputs();
 			EngineLoop.Step(1);
-			car.SetTransform(position, Quaternion.AngleAxis(heading, Vector3.up), true, true);
-			return car;
+			vehicle.SetTransform(position, Quaternion.AngleAxis(heading, Vector3.up), true, true);
+			return vehicle;
 		}
 
 		/// <summary>A flat ground whose top is y = 0.</summary>
@@ -66,7 +77,8 @@ namespace Drasario.Example
 			return car.AddComponent<CarDynamics>();
 		}
 
-		static GameObject Child(GameObject parent, string name, Vector3 localPosition)
+		/// <summary>A child GameObject of parent at the local position.</summary>
+		public static GameObject Child(GameObject parent, string name, Vector3 localPosition)
 		{
 			GameObject child = new GameObject(name);
 			child.transform.parent = parent.transform;
@@ -74,13 +86,87 @@ namespace Drasario.Example
 			return child;
 		}
 
-		static void AddMesh(GameObject gameObject, Bounds bounds)
+		/// <summary>A mesh of these bounds, filtered and rendered by gameObject (as the merged meshes and rotors).</summary>
+		public static void AddMesh(GameObject gameObject, Bounds bounds)
 		{
 			Mesh mesh = new Mesh();
 			mesh.bounds = bounds;
 			gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
 			gameObject.AddComponent<MeshRenderer>();
 		}
+
+		#region Input scripts: "time throttle brake steer [handbrake]" a line, '#' starts a comment
+
+		/// <summary>The steps of an input script, a line each.</summary>
+		public static List<float[]> Read(string path)
+		{
+			List<float[]> steps = new List<float[]>();
+			foreach (string line in File.ReadAllLines(path))
+			{
+				string text = line.Split('#')[0].Trim();
+				if (text.Length == 0) continue;
+				steps.Add(Array.ConvertAll(text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries), v => float.Parse(v, CultureInfo.InvariantCulture)));
+			}
+			return steps;
+		}
+
+		/// <summary>A step of the script (time, throttle, brake, steer, hand brake if given) on the engine's axes.</summary>
+		public static void SetInputs(float[] step)
+		{
+			Input.SetAxis("Throttle", step[1]);
+			Input.SetAxis("Brake", step[2]);
+			Input.SetAxis("Steering", step[3]);
+			Input.SetAxis("HandBrake", step.Length > 4 ? step[4] : 0f);
+		}
+
+		/// <summary>Steps frames for seconds from now, each step of the input script on the engine's axes from its time
+		/// on; with a row, prints each step as it is set and the row of the time every half second.</summary>
+		public static void Drive(List<float[]> steps, float seconds, Func<float, string> row = null)
+		{
+			float start = Time.time, nextPrint = 0f;
+			int next = 0;
+			while (Time.time - start <= seconds)
+			{
+				float time = Time.time - start;
+				for (; next < steps.Count && steps[next][0] <= time; next++)
+				{
+					float[] step = steps[next];
+					SetInputs(step);
+					if (row != null)
+						Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  input: throttle {1} brake {2} steer {3}", time, step[1], step[2], step[3]));
+				}
+				if (row != null && time >= nextPrint - 1e-4f)
+				{
+					Console.WriteLine(row(time));
+					nextPrint += 0.5f;
+				}
+				EngineLoop.Step(1);
+			}
+		}
+
+		/// <summary>The gear as the jobs print it: R, N, 1, 2...</summary>
+		public static string Gear(GearBoxRatio ratio)
+		{
+			return ratio == GearBoxRatio.Reverse ? "R" : ratio == GearBoxRatio.Neutral ? "N" : ((int)ratio - (int)GearBoxRatio.Neutral).ToString();
+		}
+
+		#endregion
+
+		#region Descriptions
+
+		/// <summary>Adds the keys, given as (time, value) pairs.</summary>
+		public static void Curve(AnimationCurve curve, params float[] keys)
+		{
+			for (int i = 0; i + 1 < keys.Length; i += 2) curve.AddKey(keys[i], keys[i + 1]);
+		}
+
+		/// <summary>Sets a private field of the target, for the tuning arrays that no member sets.</summary>
+		public static void SetField(object target, string name, object value)
+		{
+			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+		}
+
+		#endregion
 
 		/// <summary>The heading in degrees about up, 0 facing +z, 90 facing +x.</summary>
 		public static float Heading(Transform transform)

@@ -129,33 +129,11 @@ namespace Drasario.Example
 				car.Brain.AnticipatedMaxVelocity * 3.6f, analyzer.LateralCoefficient, analyzer.GetMinWallDistance()));
 		}
 
-		/// <summary>The brain drives from the car's motion data (accelerations against speed, the top speed against
-		/// the curvature of a turn), which the game's tools measure once with MotionDataExtractor and keep in the
-		/// description; measured here if the description has none.</summary>
-		public static void MeasureMotionDataIfMissing(CarDynamics car, int velocitySteps = 20, int steeringAngleSteps = 40)
-		{
-			if (car.StartStraightLineMotionData != null && car.StartStraightLineMotionData.Length > 0)
-				return;
-			Console.WriteLine("the car's description has no motion data: measuring it with MotionDataExtractor");
-			MotionDataExtractor extractor = new MotionDataExtractor(car);
-			extractor.VelocityStepCount = velocitySteps;
-			extractor.SteeringAngleStepCount = steeringAngleSteps;
-			// a first pass at level 0, then one at level 1; Update, which the engine's frame would call, moves it on
-			extractor.Start(true);
-			while (extractor.IsStarted)
-			{
-				Thread.Sleep(50);
-				extractor.Update();
-			}
-			extractor.Destroy();
-		}
-
-		/// <summary>An AI car on the track's grid: not the hero, the brain drives it along the line (IsAutomatic),
-		/// and its racing-line analyzer follows the race of the checkpoints for the laps.</summary>
+		/// <summary>An AI car on the track's grid: not the hero, the brain drives it along the line (IsAutomatic) from
+		/// the motion data of its description, and its racing-line analyzer follows the race of the checkpoints for the laps.</summary>
 		public static CarDynamics BuildAiCar(Track track, RacingLine line, RacingLine reversedLine, int laps, byte[] description)
 		{
 			CarDynamics car = CarScene.Build(description, track.Grid, track.Heading);
-			MeasureMotionDataIfMissing(car);
 			car.IsHero = false;
 			car.Brain.CreateRacingLineAnalyzer(line, reversedLine, track.Checkpoints.ToArray(), laps);
 			// put on the grid again, as the game does once the race is set: the analyzer starts from there

@@ -18,7 +18,7 @@ namespace Drasario.Example
 		public static int Run(string[] args)
 		{
 			string script = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "data", "car-inputs.txt");
-			List<float[]> steps = Read(script);
+			List<float[]> steps = CarScene.Read(script);
 			float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : steps[steps.Count - 1][0] + 5f;
 			byte[] description = File.ReadAllBytes(CarScene.DescriptionPath);
 			Console.WriteLine("drive of " + seconds.ToString("0.0", CultureInfo.InvariantCulture) + " s from " + script);
@@ -32,7 +32,7 @@ namespace Drasario.Example
 				Dictionary<int, Vector3> recorded = Track(car);
 				EngineLoop.Step(5);
 				car.StartWritingReplay(mode, false);
-				Drive(steps, seconds);
+				CarScene.Drive(steps, seconds);
 				byte[] replay;
 				float duration;
 				car.TryStopWritingReplay(out replay, out duration);
@@ -40,7 +40,7 @@ namespace Drasario.Example
 
 				// play back on a second car, put elsewhere, until the replay stops
 				EngineLoop.Reset();
-				SetInputs(new float[5]);
+				CarScene.SetInputs(new float[5]);
 				CarDynamics player = CarScene.Build(description, new Vector3(20f, 0f, 0f), 90f);
 				Dictionary<int, Vector3> replayed = Track(player);
 				int stops = 0;
@@ -95,7 +95,7 @@ namespace Drasario.Example
 				Dictionary<int, Vector3> recorded = Track(car);
 				EngineLoop.Step(5);
 				car.StartWritingReplay(ReplayMode.Keyframe, false);
-				Drive(steps, Mathf.Clamp(seconds, 3f, 10f));
+				CarScene.Drive(steps, Mathf.Clamp(seconds, 3f, 10f));
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "rewind: at {0:0.00} s the car stands at {1}, {2:0.0} km/h",
 					car.FrameCount * Time.fixedDeltaTime, Format(car.Position), car.LongitudinalVelocity * 3.6f));
 				car.IsRewinding = true;
@@ -135,19 +135,6 @@ namespace Drasario.Example
 			return positions;
 		}
 
-		// the input script on the engine's axes, frame by frame
-		static void Drive(List<float[]> steps, float seconds)
-		{
-			float start = Time.time;
-			int next = 0;
-			while (Time.time - start <= seconds)
-			{
-				for (; next < steps.Count && steps[next][0] <= Time.time - start; next++)
-					SetInputs(steps[next]);
-				EngineLoop.Step(1);
-			}
-		}
-
 		// the fixed frame of the script's first throttle or brake between off and full (int.MaxValue if none)
 		static int PartialPedalFrame(List<float[]> steps)
 		{
@@ -157,29 +144,9 @@ namespace Drasario.Example
 			return int.MaxValue;
 		}
 
-		static void SetInputs(float[] step)
-		{
-			Input.SetAxis("Throttle", step[1]);
-			Input.SetAxis("Brake", step[2]);
-			Input.SetAxis("Steering", step[3]);
-			Input.SetAxis("HandBrake", step.Length > 4 ? step[4] : 0f);
-		}
-
 		static string Format(Vector3 v)
 		{
 			return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
-		}
-
-		static List<float[]> Read(string path)
-		{
-			List<float[]> steps = new List<float[]>();
-			foreach (string line in File.ReadAllLines(path))
-			{
-				string text = line.Split('#')[0].Trim();
-				if (text.Length == 0) continue;
-				steps.Add(Array.ConvertAll(text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries), v => float.Parse(v, CultureInfo.InvariantCulture)));
-			}
-			return steps;
 		}
 	}
 }

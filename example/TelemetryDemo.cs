@@ -19,8 +19,7 @@ namespace Drasario.Example
 
 			CarDynamics car = CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), Vector3.zero);
 			Console.WriteLine("car " + car.Mass.ToString("0") + " kg, " + car.DriveMode + ", level coefficient " + F(car.LevelCoefficient)
-				+ ", speed cap " + F(car.StartMaxVelocityInKmph) + "-" + F(car.EndMaxVelocityInKmph) + " km/h, lifted to 400 km/h so that the measures find the car's own top speed");
-			car.StartMaxVelocityInKmph = car.EndMaxVelocityInKmph = 400f;
+				+ ", speed cap " + F(car.StartMaxVelocityInKmph) + "-" + F(car.EndMaxVelocityInKmph) + " km/h");
 
 			// telemetry: full throttle from rest until the speed holds, then full braking to a stop
 			TelemetryDataExtractor telemetry = new TelemetryDataExtractor(car, true);

@@ -152,24 +152,13 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(0, analyzer.RaceLapIndex);
 		}
 
-		// V8: the brain drives the car a lap of a small ring (40 m radius, 12 m wide), never leaving the road
+		// V8: the brain drives the car a lap of a small ring (40 m radius, 12 m wide), never leaving the road, from the
+		// motion data of its description
 		[Fact]
 		public void BrainDrivesALapOfASmallRingWithoutLeavingIt()
 		{
 			RacingLine line = Ring(34f, 46f);
 			CarDynamics car = Car(line, Checkpoints(3, 40f), -15f, 40f);
-			if (car.StartStraightLineMotionData == null || car.StartStraightLineMotionData.Length == 0)
-			{
-				// the brain drives from the car's motion data: measured (coarsely) when the description has none
-				MotionDataExtractor extractor = new MotionDataExtractor(car) { VelocityStepCount = 2, SteeringAngleStepCount = 4 };
-				extractor.Start(true);
-				while (extractor.IsStarted)
-				{
-					Thread.Sleep(20);
-					extractor.Update();
-				}
-				car.SetTransform(At(-15f, 40f), Quaternion.AngleAxis(15f, Vector3.up), true, true);
-			}
 			car.IsHero = false;
 			car.IsAutomatic = true;
 			RacingLineAnalyzer analyzer = car.RacingLineAnalyzer;
