@@ -72,7 +72,7 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(position, car.Position);
 		}
 
-		// V11, too few samples: without the uniform runs at levels 0 and 1, which bound its range, no model is trained;
+		// too few samples: without the uniform runs at levels 0 and 1, which bound its range, no model is trained;
 		// Stop puts the car's settings back and Destroy leaves the shared LevelingData.Default whole
 		[Fact]
 		public void LevelingWithoutUniformRunsTrainsNoModel()
@@ -90,7 +90,7 @@ namespace Drasario.Tests.Vehicle
 			Assert.NotNull(LevelingData.Default.DynamicSettings);
 		}
 
-		// V12: a braking distance from a made-up series of speeds and distances
+		// a braking distance from a made-up series of speeds and distances
 		[Fact]
 		public void BrakingDistanceIsTakenFromTheSpeedMarkToTheStop()
 		{

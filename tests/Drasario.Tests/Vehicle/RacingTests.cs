@@ -89,7 +89,7 @@ namespace Drasario.Tests.Vehicle
 			Assert.True(radii / 24f < 50f);
 		}
 
-		// V6, an open track: a straight, a quarter turn of 30 m radius, a straight give one turn of about 90 deg;
+		// an open track: a straight, a quarter turn of 30 m radius, a straight give one turn of about 90 deg;
 		// the builder ends stopped, so it starts anew and raises one end event
 		[Fact]
 		public void OpenStraightAndQuarterTurnGiveOneTurnOfAbout90Degrees()
@@ -117,7 +117,7 @@ namespace Drasario.Tests.Vehicle
 			int ends = 0;
 			builder.EventHandler += (sender, e) => { if (e.Type != Drasario.Vehicle.EventType.StartBuildingRacingLine) Interlocked.Increment(ref ends); };
 			Assert.True(builder.TryStart());
-			while (builder.IsStarted) Thread.Sleep(50);
+			SpinWait.SpinUntil(() => Volatile.Read(ref ends) > 0 && !builder.IsStarted, 60000);
 			Thread.Sleep(200);
 			Assert.Equal(1, ends);
 		}
