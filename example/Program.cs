@@ -24,7 +24,7 @@ namespace Drasario.Example
 				case "car-description": return CarDescription.Run(rest);
 				case "contexts": return ContextsDemo.Run(rest);
 				default:
-					Console.WriteLine("usage: example <job> [arguments]  (see README.md)");
+					Console.WriteLine("usage: example <job> [arguments]  (see README.md)\njobs: scene common network graphics car car-description bike replay race contexts netplayer telemetry");
 					return job == "help" ? 0 : 1;
 			}
 		}
