@@ -73,8 +73,7 @@ namespace Drasario.Network
         public void ProcessResponse(HttpRequest request, WWW www, HttpErrorHandler errorHandler)
         {
             // Retries reuse this response, so the previous attempt's result is cleared first.
-            Restart();
-            Headers.Clear();
+            Reset();
             ErrorCode = (uint)HttpStatus.Success;
             ErrorMessage = "";
             Content = "";

@@ -42,10 +42,6 @@ namespace Drasario.Serialization
 		private bool _allowUpdateHeader;
 		private long _headerPosition;
 
-		public SerializationWriter(Stream stream) : this(stream, true)
-		{
-		}
-
 		/// <summary>
 		/// With allowUpdateHeader the header is reserved at the stream's position, holding length.
 		/// </summary>
