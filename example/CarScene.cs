@@ -120,12 +120,13 @@ namespace Drasario.Example
 		}
 
 		/// <summary>Steps frames for seconds from now, each step of the input script on the engine's axes from its time
-		/// on; with a row, prints each step as it is set and the row of the time every half second.</summary>
-		public static void Drive(List<float[]> steps, float seconds, Func<float, string> row = null)
+		/// on, the script taken up at its time from; with a row, prints each step as it is set and the row of the time
+		/// every half second.</summary>
+		public static void Drive(List<float[]> steps, float seconds, Func<float, string> row = null, float from = 0f)
 		{
-			float start = Time.time, nextPrint = 0f;
+			float start = Time.time - from, nextPrint = 0f;
 			int next = 0;
-			while (Time.time - start <= seconds)
+			while (Time.time - start <= from + seconds)
 			{
 				float time = Time.time - start;
 				for (; next < steps.Count && steps[next][0] <= time; next++)

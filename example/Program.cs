@@ -23,8 +23,9 @@ namespace Drasario.Example
 				case "netplayer": return NetPlayerDemo.Run(rest);
 				case "car-description": return CarDescription.Run(rest);
 				case "contexts": return ContextsDemo.Run(rest);
+				case "dtd": return DtdDemo.Run(rest);
 				default:
-					Console.WriteLine("usage: example <job> [arguments]  (see README.md)\njobs: scene common network graphics car car-description bike replay race contexts netplayer telemetry");
+					Console.WriteLine("usage: example <job> [arguments]  (see README.md)\njobs: scene common network graphics car car-description bike replay race contexts netplayer telemetry dtd");
 					return job == "help" ? 0 : 1;
 			}
 		}

@@ -1,7 +1,7 @@
 // Replays and rewind (V4, V5): records the drive of the car job (an input script) in the keyframe and the
 // determinist modes, plays each replay back on a second car and prints the largest gap between the recorded and
 // the replayed positions, with the replay's duration, size and tables; then drives again, rewinds two seconds
-// and prints where the car stands and how it goes on.
+// and prints where the car stands and how it goes on with the script from there.
 //   example replay [inputs file] [seconds]
 // The inputs file is the one of the car job ("time throttle brake steer [handbrake]" a line).
 using System;
@@ -106,11 +106,11 @@ namespace Drasario.Example
 				int frame = (int)car.FrameCount;
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} two seconds back, at frame {1}: it stands at {2}, {3:0.0} km/h (recorded then: {4})",
 					isRewound ? "rewound" : "NOT rewound", frame, Format(car.Position), car.LongitudinalVelocity * 3.6f, Format(recorded[frame - 1])));
-				// the same inputs again: it goes the way it went
-				Vector3 before = recorded[frame + 49];
-				EngineLoop.Step(60);
+				// the script again from the rewound time: it goes the way it went
+				Dictionary<int, Vector3> first = new Dictionary<int, Vector3>(recorded);
+				CarScene.Drive(steps, 1f, null, frame * Time.fixedDeltaTime);
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  a second on, at frame {0}: it stands at {1} (the first time: {2})",
-					(int)car.FrameCount, Format(car.Position), Format(before)));
+					(int)car.FrameCount, Format(car.Position), Format(first[(int)car.FrameCount - 1])));
 			}
 			return 0;
 		}

@@ -174,8 +174,9 @@ namespace Drasario.Serialization
                         if (value == null || !IsIsAssignableFrom(GetInstanceType(value), dtd._bindData)) value = CreateInstance(dtd);
 
                         dtd._instances[indexInstance] = value;
-                        data = IsIsAssignableFrom(dtd._bindData, type._bindData) ? value : null;
                         dtd._reader(stream, dtd, ref value);
+                        dtd._instances[indexInstance] = value;
+                        data = IsIsAssignableFrom(dtd._bindData, type._bindData) ? value : null;
                     }
                     else
                     {

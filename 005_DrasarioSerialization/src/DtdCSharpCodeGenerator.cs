@@ -59,6 +59,7 @@ namespace Drasario.Serialization {
             writer.WriteLine("using System.Collections;");
             writer.WriteLine("using System.Collections.Generic;");
             writer.WriteLine("using System.ComponentModel;");
+            writer.WriteLine("using Drasario.Serialization;");
             writer.WriteLine();
 
             string prefix = string.Empty;

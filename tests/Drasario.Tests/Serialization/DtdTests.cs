@@ -13,7 +13,7 @@ namespace Drasario.Tests.Serialization.Dtd
 	public class BaseNode { public double Weight; }
 	public class Node : BaseNode
 	{
-		public string Name; public float Speed; public Colour Colour; public Span Span; public DateTime When;
+		public string Name; public object Count, Label; public float Speed; public Colour Colour; public Span Span; public DateTime When;
 		public List<int> Values; public Dictionary<string, Part> Parts; public Part Shared; public Node Self;
 		[DtdSerializeField] private int _hidden; [DontRead] public int Skipped;
 		public int Hidden { get { return _hidden; } set { _hidden = value; } }
@@ -30,12 +30,13 @@ namespace Drasario.Tests.Serialization.Dtd
 			var part = new Part { Label = "p" };
 			var node = new Node { Name = "n", Speed = 1.5f, Weight = 2.25, Colour = Colour.Blue, Span = new Span { Min = 1, Max = 3 },
 				When = new DateTime(2020, 1, 2, 3, 4, 5), Values = new List<int> { 4, 5 }, Parts = new Dictionary<string, Part> { { "a", part } },
-				Shared = part, Hidden = 8, Skipped = 9 };
+				Shared = part, Hidden = 8, Skipped = 9, Count = 42, Label = "boxed" };
 			node.Self = node;
 
 			var read = DtdSerializerCache.Deserialize<Node>(DtdSerializerCache.Serialize(node));
 
 			Assert.Equal(("n", 1.5f, 2.25, Colour.Blue, 3, node.When, 8, 0), (read.Name, read.Speed, read.Weight, read.Colour, read.Span.Max, read.When, read.Hidden, read.Skipped));
+			Assert.Equal((42, "boxed"), ((int)read.Count, (string)read.Label));
 			Assert.Equal(new[] { 4, 5 }, read.Values);
 			Assert.Same(read, read.Self);
 			Assert.Same(read.Shared, read.Parts["a"]);
@@ -76,6 +77,8 @@ namespace Drasario.Tests.Serialization.Dtd
 			Assert.Contains("[GeneratedProperty] public String Property_DefaultAssembly { get { return DefaultAssembly; }", code);
 			Assert.Contains("public enum DtdTypeFlags", code);
 			Assert.Contains("Serializable = 256,", code);
+			// the attributes it puts on the classes are found in their namespace
+			Assert.Contains("using Drasario.Serialization;", code);
 		}
 	}
 }
