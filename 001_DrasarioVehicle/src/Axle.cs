@@ -1197,7 +1197,7 @@ public sealed class Axle : Hub
 
         _constraint.FirstAnchor = _dynamics.GetVector(ContactLocalAnchor);
 
-        Vector3 normal = ContactLocalNormal;
+        Vector3 normal = ContactNormal;
         Vector3 dynamicsLateral = _dynamics.GetAxis(Axis.Lateral);
 
         // Projects the body's X axis onto the contact plane, so the constraint pushes only along
