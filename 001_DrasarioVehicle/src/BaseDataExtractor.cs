@@ -28,6 +28,7 @@ namespace Drasario.Vehicle {
 		private bool _isAutoReverseEnabled;
 		private bool _isStartContextDisabled;
 		private BackgroundWorker _workerThread = new BackgroundWorker();
+		private ManualResetEvent _workerDoneEvent = new ManualResetEvent(true);
 		private BaseMotion _startingMeasurementMotion;
 		private float _elapsedTime;
 		private float _maxVelocityVariationToMeasure = 0.0001f;
@@ -121,9 +122,13 @@ namespace Drasario.Vehicle {
 		/// whenever IsCompleted reads true.
 		/// </summary>
 		private void HandleWorkerThreadDoWorkEvent(object sender, DoWorkEventArgs e) {
-			this._isSuccess = this.TryExtractData();
-			this._dynamics.Brain.TryStopControllers();
-			this._isCompleted = true;
+			try {
+				this._isSuccess = this.TryExtractData();
+				this._dynamics.Brain.TryStopControllers();
+				this._isCompleted = true;
+			} finally {
+				this._workerDoneEvent.Set();
+			}
 		}
 		protected void StartMeasurement() {
 			this._startingMeasurementMotion = this._dynamics.SaveMotion();
@@ -266,18 +271,23 @@ namespace Drasario.Vehicle {
 			this._elapsedTime = 0f;
 
 			// Start
+			// A worker that has just ended stays busy until its completion has run, so a new
+			// worker takes its place.
+			if(this._workerThread.IsBusy) {
+				this._workerThread = new BackgroundWorker();
+				this._workerThread.WorkerSupportsCancellation = true;
+			}
 			this._workerThread.DoWork += new DoWorkEventHandler(HandleWorkerThreadDoWorkEvent);
+			this._workerDoneEvent.Reset();
 			this._workerThread.RunWorkerAsync();
 		}
 		public virtual void Update() { }
 		public virtual void Stop() {
 			// Stop
 			this._workerThread.CancelAsync();
-			// Blocks the caller, polling every 100 ms, until the worker has finished its current
+			// Blocks the caller until the worker has finished its current
 			// step and exited.
-			while (this._workerThread.IsBusy) {
-				Thread.Sleep(100);
-			}
+			this._workerDoneEvent.WaitOne();
 			this._workerThread.DoWork -= new DoWorkEventHandler(HandleWorkerThreadDoWorkEvent);
 
 			// Restore dynamics state
