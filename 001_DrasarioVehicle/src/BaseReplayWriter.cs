@@ -510,7 +510,11 @@ namespace Drasario.Vehicle
         internal float ComputeExpectedRaceTime(float frameCount)
         {
             if (IsWriting)
-                return (frameCount / _frameCount) * (Time / _dynamics.Brain.RacingLineAnalyzer.RaceCompleteCoefficient);
+            {
+                RacingLineAnalyzer racingLineAnalyzer = _dynamics.Brain.RacingLineAnalyzer;
+                float raceCompleteCoefficient = racingLineAnalyzer != null ? racingLineAnalyzer.RaceCompleteCoefficient : -1f;
+                return (frameCount / _frameCount) * (Time / raceCompleteCoefficient);
+            }
             else
                 return (frameCount / _frameCountAtStop) * (_duration / _raceCompleteCoefficientAtStop);
         }
