@@ -1068,7 +1068,7 @@ namespace Drasario.Vehicle
         {
           if (collider != null && collider.material != null)
           {
-            collider.material.bounciness = 0f;
+            collider.material.bounciness = value;
           }
         }
       }
@@ -1101,8 +1101,8 @@ namespace Drasario.Vehicle
         {
           if (collider != null && collider.material != null)
           {
-            collider.material.dynamicFriction = 0f;
-            collider.material.staticFriction = 0f;
+            collider.material.dynamicFriction = value;
+            collider.material.staticFriction = value;
           }
         }
       }
@@ -2459,10 +2459,10 @@ namespace Drasario.Vehicle
           _replayWriter.TryAddCheckpoint(checkpointIndex, distance);
         }
       }
-      // Reuses one of the CheckpointCrossedEventArgsStackSize argument objects preallocated in
-      // Reset instead of allocating. Each item returns to the pool after dispatch in
+      // Reuses one of the argument objects preallocated in Reset while the pool is not empty, and
+      // allocates a new one otherwise. Each item returns to the pool after dispatch in
       // RaiseCheckpointCrossedEvents.
-      var item = _checkpointCrossedEventArgsStack.Dequeue();
+      var item = _checkpointCrossedEventArgsStack.Count > 0 ? _checkpointCrossedEventArgsStack.Dequeue() : new CheckpointCrossedEventArgs();
       // The event time is the simulated time minus the caller's elapsed offset. For example, 500
       // frames at 0.02 s with elapsedTime 0.004 gives 9.996 s.
       item.Time = _frameCount * FixedDeltaTime - elapsedTime;
