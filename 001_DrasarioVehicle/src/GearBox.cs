@@ -1868,7 +1868,14 @@ namespace Drasario.Vehicle
 
 		private bool TryApplyShiftedRatioId()
 		{
-			return TrySetRatioId(_shiftedRatioId);
+			if (TrySetRatioId(_shiftedRatioId))
+			{
+				return true;
+			}
+
+			// A shift cancelled back to the applied gear ends the shifting state.
+			UpdateState();
+			return false;
 		}
 
 		/// <summary>
