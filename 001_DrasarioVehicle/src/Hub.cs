@@ -836,7 +836,7 @@ namespace Drasario.Vehicle
         // With a controlled spin, the wheel does not react. The friction impulse is instead
         // reported as the body's deceleration, that is, the impulse times the inverse mass,
         // divided by the step time.
-        _brakingAcceleration = (_dynamics.InvMass * _longitudinalFrictionImpulse) / deltaTime;
+        _brakingAcceleration = (_dynamics.InvMass * _combinedLongitudinalFrictionImpulse) / deltaTime;
       }
 
       Vector3 linearImpulse = _contactLongitudinal * _combinedLongitudinalFrictionImpulse;
