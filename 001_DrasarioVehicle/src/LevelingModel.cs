@@ -473,7 +473,7 @@ namespace Drasario.Vehicle
         {
             int bitIndex = 0;
             inputDataIdentifier = 0;
-            List<float> convertedData = new List<float>();
+            float[] convertedData = new float[_levels.Count];
 
             for (int levelIndex = (int)DynamicSettingsLevel.Mass; levelIndex < DynamicSettingsLevelCount; levelIndex++)
             {
@@ -482,7 +482,7 @@ namespace Drasario.Vehicle
                 if (_levels.TryGetValue(level, out index))
                 {
                     float value = inputData[levelIndex];
-                    convertedData.Add(value);
+                    convertedData[index] = value;
 
                     if (bitIndex != -1)
                     {
@@ -504,7 +504,7 @@ namespace Drasario.Vehicle
                 }
             }
 
-            return convertedData.ToArray();
+            return convertedData;
         }
 
         public bool TryAddData(float[] inputData, float[] outputData)
@@ -589,7 +589,7 @@ namespace Drasario.Vehicle
                 {
                     _restartComputation = false;
                     initializer.Randomize();
-                    _error = 0f;
+                    _error = float.MaxValue;
                     _iterationCount = 0;
                 }
 
