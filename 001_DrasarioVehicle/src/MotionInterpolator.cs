@@ -81,6 +81,8 @@ namespace Drasario.Vehicle
             // slices about one axis and applied cumulatively like the position correction.
             Quaternion rotationOffset = Quaternion.Inverse(_rotations[_stepCount - 1]) * _nextMotion.Rotation;
             rotationOffset.ToAngleAxis(out float angleInDeg, out Vector3 axis);
+            if (angleInDeg > 180f)
+                angleInDeg -= 360f;
             float avoidAngleInDeg = angleInDeg * _invStepCount;
 
             for (int i = 0; i < _stepCount; ++i)
