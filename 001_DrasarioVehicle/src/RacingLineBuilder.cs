@@ -798,6 +798,11 @@ namespace Drasario.Vehicle
                         racingLines.Remove(racingLine);
                     }
                 }
+
+                if (racingLines.Count == 0)
+                {
+                    return false;
+                }
             }
             
             /// ----------------------
@@ -839,6 +844,11 @@ namespace Drasario.Vehicle
                 }
             }
 
+            if (!success)
+            {
+                return false;
+            }
+
             /// ---------------
 
             foreach (var optimizer in _racingLineOptimizers)
@@ -846,7 +856,7 @@ namespace Drasario.Vehicle
                 optimizer.Start(false);
             }
 
-            // The first pass's result is overwritten, so only the smoothing pass decides success.
+            // The first pass succeeded to get here, so the smoothing pass decides the final success.
             success = true;
 
             foreach (var optimizer in _racingLineOptimizers)
