@@ -136,6 +136,8 @@ namespace Drasario.Vehicle
                 // The first move backward lands on the last limit, or the line's tail when none is
                 // set.
                 _currentItem = (_lastItem != null) ? _lastItem : (T)_racingLine.LastItem;
+
+                return _currentItem != null;
             }
             else
             {
@@ -174,6 +176,8 @@ namespace Drasario.Vehicle
             if (_currentItem == null)
             {
                 _currentItem = (_firstItem != null) ? _firstItem : (T)_racingLine.FirstItem;
+
+                return _currentItem != null;
             }
             else
             {
