@@ -756,11 +756,12 @@ namespace Drasario.Vehicle
 				}
 
 				length -= projectedDist;
-				// itemLimit is not passed on, so only the first item checks it.
+				// itemLimit is passed on, so every item on the walk checks it.
 				return _nextItem.GetPositionRec(length, lateralCoefficient, lateralDeviationCoefficient,
 					ref minSignedCurvatureRadius, ref minSignedCurvatureRadiusDistance,
 					ref maxNegativeSlopeRadius, ref maxNegativeSlopeRadiusDistance,
-					out item, out lerpCoefficient);
+					out item, out lerpCoefficient,
+					itemLimit);
 			}
 			else
 			{
@@ -795,7 +796,8 @@ namespace Drasario.Vehicle
 				return _previousItem.GetPositionRec(length, lateralCoefficient, lateralDeviationCoefficient,
 					ref minSignedCurvatureRadius, ref minSignedCurvatureRadiusDistance,
 					ref maxNegativeSlopeRadius, ref maxNegativeSlopeRadiusDistance,
-					out item, out lerpCoefficient);
+					out item, out lerpCoefficient,
+					itemLimit);
 			}
 		}
 
