@@ -227,7 +227,7 @@ namespace Drasario.Vehicle
 		{
 			_isCompleted = false;
 			_workerThread.CancelAsync();
-			while (_workerThread.IsBusy)
+			while (_isStarted && _workerThread.IsBusy)
 				Thread.Sleep(100);
 			_workerThread.DoWork -= HandleWorkerThreadDoWorkEvent;
 			_isStarted = false;
