@@ -17,6 +17,7 @@ namespace Drasario.Vehicle
         private float _endRacingLineDistance;
         private bool _isActivatable = true;
         private float _racingLineLateralCoefficient = 0.5f;
+        private float _nominalDuration;
 
         [FieldColor(0.8f, 0.5f, 0.5f)]
         public float Duration
@@ -26,6 +27,7 @@ namespace Drasario.Vehicle
             {
                 // Each setter recomputes Distance, so any order of updates keeps it consistent.
                 _duration = Mathf.Max(0f, value);
+                _nominalDuration = _duration;
                 UpdateDistance();
             }
         }
@@ -81,6 +83,8 @@ namespace Drasario.Vehicle
         public override void Start()
         {
             base.Start();
+
+            _duration = _nominalDuration;
 
             // A negative look-ahead requests a point Distance metres behind the line position, so
             // the ramp ends near the line reference.
