@@ -186,11 +186,11 @@ namespace Drasario.Common
             else if (Directory.Exists(path))
             {
                 var directory = new DirectoryInfo(path);
-                // Clears read-only on the directory and its top-level files only; subdirectories
-                // are left alone.
+                // Clears read-only on the directory and, recursively, on its files and
+                // subdirectories.
                 directory.Attributes = directory.Attributes & ~FileAttributes.ReadOnly;
                 Logger.LogWarning("FileUtils", "The directory " + Path.GetFileName(path) + " readOnly status has been remove automatically.\n You need to checkout the file to ensure coherency.");
-                var filesInDirectory = Directory.GetFiles(path);
+                var filesInDirectory = Directory.GetFileSystemEntries(path);
                 foreach (var fileInDirectory in filesInDirectory)
                 {
                     RemoveReadOnly(fileInDirectory);
