@@ -89,8 +89,8 @@ namespace Drasario.Common
 		
 		private void InitializeValues()
 		{
-			// Slot count is interval/step floored; zero slots make AddValue divide by zero.
-			int valueCount = Mathf.FloorToInt( _timeInterval / _timeStep );
+			// Slot count is interval/step floored, with at least one slot so AddValue never divides by zero.
+			int valueCount = Mathf.Max( 1, Mathf.FloorToInt( _timeInterval / _timeStep ) );
 			
 			_valueCount = valueCount;
 			_values = new Vector3[ valueCount ];
