@@ -97,8 +97,8 @@ namespace Drasario.Common
 			double x = v1.x + projLength * e1.x / len1;
 			double y = v1.y + projLength * e1.y / len1;
 
-			// Truncate the result
-			return new Vector2( (float)(int)x, (float)(int)y );
+			// Convert the result back to float
+			return new Vector2( (float)x, (float)y );
 		}
 
 
