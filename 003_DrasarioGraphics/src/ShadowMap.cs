@@ -113,6 +113,10 @@ namespace Drasario.Graphics
             {
                 _light = FindLight();
             }
+            if (_light == null)
+            {
+                return;
+            }
             // Only root renderers are moved to this layer, so the camera draws only them. The
             // layer must be between 0 and 31.
             int cullingMask = 1 << layer;
@@ -222,7 +226,7 @@ namespace Drasario.Graphics
                 ClearTexture();
                 // A temporary render texture must be given back with ReleaseTemporary, which
                 // ClearTexture does.
-                _shadowMap = RenderTexture.GetTemporary(_textureSize, _textureSize);
+                _shadowMap = RenderTexture.GetTemporary(_textureSize, _textureSize, 24);
                 _shadowMap.anisoLevel = 0;
                 _shadowMap.filterMode = FilterMode.Bilinear;
                 _shadowMap.wrapMode = TextureWrapMode.Clamp;
