@@ -235,14 +235,14 @@ namespace Drasario.Network
     }
 
     /// <summary>
-    /// Unlike Restart, this also drops the URL, fields and listener. Binary data is not cleared
-    /// here.
+    /// Unlike Restart, this also drops the URL, fields, binary data and listener.
     /// </summary>
     public override void Reset()
     {
       base.Reset();
       Url = "";
       _fields.Clear();
+      _binaryData.Clear();
       Response.Reset();
       RequestListener = null;
       State = HttpRequestState.None;
@@ -535,15 +535,14 @@ namespace Drasario.Network
 
       if(Headers.ContainsKey("Cookie"))
       {
-        if(Headers["Cookie"].Contains(key))
+        if((";" + Headers["Cookie"]).Contains(";" + key + "="))
         {
           string[] cookies = Headers["Cookie"].Split(';');
           string updatedCookie = "";
           for (int i = 0; i < cookies.Length; i++)
           {
-            // Every pair starting with the key is replaced, including pairs for longer names that
-            // share that prefix.
-            if (cookies[i].StartsWith(key))
+            // Every pair with that key is replaced.
+            if (cookies[i].StartsWith(key + "="))
             {
               cookies[i] = key + "=" + value;
             }
