@@ -53,9 +53,9 @@ public class NetworkSingleton <T> : MonoBehaviour where T : MonoBehaviour
 		if (_instance != null && _instance !=this) {
 			
 			Debug.LogWarning("Singleton " + typeof(T) + " already present");
-			// DestroyImmediate removes only this component, not its GameObject, and execution
-			// still reaches Initialize below.
+			// DestroyImmediate removes only this component, not its GameObject.
 			DestroyImmediate(this);
+			return;
 			
 		} else {
 			
