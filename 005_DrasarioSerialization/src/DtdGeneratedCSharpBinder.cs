@@ -40,7 +40,16 @@ namespace Drasario.Serialization
 		{
 			var name = ComposeTypeFullName(type);
 			var t = Type.GetType(name);
-            if (t == null) t = Type.GetType(name);
+			if (t == null)
+			{
+				var sep = name.LastIndexOf(DtdBinder.GroupSeparator);
+				var shortName = sep < 0 ? name : name.Substring(0, sep);
+				foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+				{
+					t = a.GetType(shortName);
+					if (t != null) break;
+				}
+			}
 			return t;
 		}
 	}
