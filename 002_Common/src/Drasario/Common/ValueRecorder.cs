@@ -111,8 +111,8 @@ namespace Drasario.Common
 		private void InitializeValues()
 		{
 			// Slot count is interval/step floored: 1 s at 0.1 s gives 10; an interval shorter than
-			// the step gives 0 slots, and AddValue then divides by zero.
-			int valueCount = Mathf.FloorToInt( _timeInterval / _timeStep );
+			// the step still gets one slot, so AddValue never divides by zero.
+			int valueCount = Mathf.Max( 1, Mathf.FloorToInt( _timeInterval / _timeStep ) );
 			
 			_valueCount = valueCount;
 			_values = new float[ valueCount ];
