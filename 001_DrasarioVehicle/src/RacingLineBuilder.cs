@@ -969,7 +969,7 @@ namespace Drasario.Vehicle
             }
 
             // Blocks the calling thread, polling every 100 ms until the worker has finished.
-            while (_workerThread.IsBusy)
+            while (_isStarted && _workerThread.IsBusy)
             {
                 Thread.Sleep(100);
             }
