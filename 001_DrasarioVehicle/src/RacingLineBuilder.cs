@@ -704,6 +704,14 @@ namespace Drasario.Vehicle
 
             /// --------------------------
 
+            // A build that has just ended leaves its worker busy until the worker's completion has
+            // run, so a new worker takes its place.
+            if (_workerThread.IsBusy)
+            {
+                _workerThread = new BackgroundWorker();
+                _workerThread.WorkerSupportsCancellation = true;
+            }
+
             // Attached once, as the builder can be started again after a build.
             _workerThread.DoWork -= HandleWorkerThreadDoWorkEvent;
             _workerThread.DoWork += HandleWorkerThreadDoWorkEvent;
