@@ -104,8 +104,8 @@ namespace Drasario.Tests.Network
 		public void SmallParameterStaysAField()
 		{
 			_client.GzipCompress = true;
-			Request request = Send("", r => { r.SetCookie("session", "old"); r.SetCookie("session", "new"); r.SetParameter("lap", "3"); });
-			Assert.Equal(("parameters", 0, "session=new;"), (request.Fields.Single().Key, request.BinaryData.Count, request.Headers["Cookie"]));
+			Request request = Send("", r => { r.SetCookie("session", "old"); r.SetCookie("session", "new"); r.SetCookie("sess", "1"); r.SetParameter("lap", "3"); });
+			Assert.Equal(("parameters", 0, "session=new;sess=1;"), (request.Fields.Single().Key, request.BinaryData.Count, request.Headers["Cookie"]));
 		}
 
 		// N3

@@ -41,6 +41,19 @@ namespace Drasario.Tests.Vehicle
 			Assert.True(frames < 60 * 3);
 		}
 
+		// a shift taken back to the gear in use before it is applied ends the shift: the box drives on in that gear
+		[Fact]
+		public void ShiftTakenBackEndsTheShift()
+		{
+			CarDynamics car = BuildCar();
+			Drive(1f, 0f, 0f);
+			for (int frame = 0; car.GearBox.State != GearBoxState.ShiftingUp && frame < 60 * 10; frame++) EngineLoop.Step(1);
+			car.GearBox.ShiftedRatioId = car.GearBox.RatioId;
+			Drive(0f, 0f, 0f);
+			EngineLoop.Step(60);
+			Assert.Equal((GearBoxState.Drive, GearBoxRatio.First), (car.GearBox.State, car.GearBox.RatioId));
+		}
+
 		// V3: the description loads back the same, levels move the tuning within the description's ranges, and
 		// an empty or cut description is refused
 		[Fact]

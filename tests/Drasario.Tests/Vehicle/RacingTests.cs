@@ -152,6 +152,20 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(0, analyzer.RaceLapIndex);
 		}
 
+		// more checkpoints crossed than the car keeps ready for its events, with no one listening: the lap still counts
+		[Fact]
+		public void CheckpointsWithoutAListenerStillCountTheLap()
+		{
+			RacingLine line = Ring(45f, 55f);
+			CarDynamics car = Car(line, Checkpoints(16, 50f), -20f, 50f);
+			int failed = 0;
+			Application.LogCallback count = (text, trace, type) => { if (text.Contains(nameof(car.RaiseCheckpointCrossedEvent))) failed++; };
+			Application.logMessageReceived += count;
+			for (float deg = -20f; deg <= 365f; deg++) MoveTo(car, deg, 50f);
+			Application.logMessageReceived -= count;
+			Assert.Equal((true, 0), (car.RacingLineAnalyzer.IsRaceFinished, failed));
+		}
+
 		// V8: the brain drives the car a lap of a small ring (40 m radius, 12 m wide), never leaving the road, from the
 		// motion data of its description
 		[Fact]
