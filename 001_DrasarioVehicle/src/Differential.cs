@@ -6,10 +6,10 @@ namespace Drasario.Vehicle
 {
   public sealed class Differential : BaseMechanism
   {
-    private float[]      _gearInertiaArray = new float[11];
-    private float[]      _ratioArray = new float[8];
-    private float[]      _gearRatioArray = new float[3];
-    private float[]      _sqrGearRatioArray = new float[3];
+    private float[]      _gearInertiaArray = new float[(int)DifferentialGear.Count];
+    private float[]      _ratioArray = new float[(int)DifferentialRatio.Count];
+    private float[]      _gearRatioArray = new float[(int)DifferentialGearRatio.Count];
+    private float[]      _sqrGearRatioArray = new float[(int)DifferentialGearRatio.Count];
     private ShaftAnchor  _inputShaftAnchor;
     private Shaft        _firstOutputShaft;
     private Shaft        _secondOutputShaft;

@@ -8,8 +8,8 @@ namespace Drasario.Vehicle
     public class FourWheelElement
     {
         private Dynamics _dynamics;
-        private Wheel[] _wheelArray = new Wheel[4];
-        private Axle[] _axleArray = new Axle[2];
+        private Wheel[] _wheelArray = new Wheel[(int)FourWheel.Count];
+        private Axle[] _axleArray = new Axle[(int)FourWheelAxle.Count];
         private float _wheelBase;
         private float _loadDistribution;
         private float _centerOfMassLocalOffsetY;

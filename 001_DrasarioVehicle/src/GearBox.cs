@@ -35,15 +35,15 @@ namespace Drasario.Vehicle
 
 		private float[] _gearInertiaArray;
 
-		private float[] _ratioArray = new float[11];
+		private float[] _ratioArray = new float[(int)GearBoxRatio.Count];
 
-		private float[] _invRatioArray = new float[11];
+		private float[] _invRatioArray = new float[(int)GearBoxRatio.Count];
 
-		private float[] _sqrRatioArray = new float[11];
+		private float[] _sqrRatioArray = new float[(int)GearBoxRatio.Count];
 
-		private float[] _invSqrRatioArray = new float[11];
+		private float[] _invSqrRatioArray = new float[(int)GearBoxRatio.Count];
 
-		private float[] _globalRatioArray = new float[2];
+		private float[] _globalRatioArray = new float[(int)GearBoxGlobalRatio.Count];
 
 		private float[] _longitudinalVelocityAtRedLineArray;
 
@@ -86,7 +86,7 @@ namespace Drasario.Vehicle
 		{
 			_inputShaftAnchor            = new ShaftAnchor(this);
 			_outputShaft                 = new Shaft(this);
-			_longitudinalVelocityAtRedLineArray = new float[11];
+			_longitudinalVelocityAtRedLineArray = new float[(int)GearBoxRatio.Count];
 		}
 
 		/// <summary>
@@ -934,10 +934,10 @@ namespace Drasario.Vehicle
 			_endEfficiency      = reader.ReadSingle();
 			_gearInertiaArray   = reader.ReadSingleArray();
 			_ratioArray         = reader.ReadSingleArray();
-			_invRatioArray      = new float[11];
-			_sqrRatioArray      = new float[11];
-			_invSqrRatioArray   = new float[11];
-			_globalRatioArray   = new float[2];
+			_invRatioArray      = new float[(int)GearBoxRatio.Count];
+			_sqrRatioArray      = new float[(int)GearBoxRatio.Count];
+			_invSqrRatioArray   = new float[(int)GearBoxRatio.Count];
+			_globalRatioArray   = new float[(int)GearBoxGlobalRatio.Count];
 
 			for (int i = (int)GearBoxRatio.Reverse; i < (int)GearBoxRatio.Count; i++)
 			{
@@ -966,10 +966,10 @@ namespace Drasario.Vehicle
 			_endEfficiency      = reader.ReadSingle();
 			_gearInertiaArray   = reader.ReadSingleArray();
 			_ratioArray         = reader.ReadSingleArray();
-			_invRatioArray      = new float[11];
-			_sqrRatioArray      = new float[11];
-			_invSqrRatioArray   = new float[11];
-			_globalRatioArray   = new float[2];
+			_invRatioArray      = new float[(int)GearBoxRatio.Count];
+			_sqrRatioArray      = new float[(int)GearBoxRatio.Count];
+			_invSqrRatioArray   = new float[(int)GearBoxRatio.Count];
+			_globalRatioArray   = new float[(int)GearBoxGlobalRatio.Count];
 
 			for (int i = (int)GearBoxRatio.Reverse; i < (int)GearBoxRatio.Count; i++)
 			{
