@@ -19,8 +19,8 @@ namespace Drasario.Common
 		/// <summary>
 		/// Converts rev/s to rev/min by multiplying by 60 and dividing by 2π.
 		/// </summary>
-		public static readonly float RpsToRpm = 60/(2*3.1415927f);	//tr/s	-> tr/min							*60/2Pi	or	RpmToRps	* Constants.RadToDeg
-		public static readonly float RpmToRps = 2*3.1415927f/60;	// tr/min	-> tr/s		/60 * 2Pi	or	RpsToRpm	* Constants.DegToRad
+		public static readonly float RpsToRpm = 60/_2Pi;	//tr/s	-> tr/min							*60/2Pi	or	RpmToRps	* Constants.RadToDeg
+		public static readonly float RpmToRps = _2Pi/60;	// tr/min	-> tr/s		/60 * 2Pi	or	RpsToRpm	* Constants.DegToRad
 		public static readonly float MpsToKmph = 3.6f;	// m/s -> km/h
 		public static readonly float MpsToMph = 2.23694f;
 		public static readonly float KmphToMps = 1/3.6f;

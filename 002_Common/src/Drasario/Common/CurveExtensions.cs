@@ -74,8 +74,8 @@ namespace Drasario.Common
             // object would otherwise be copied on every call.
             object keyframe = new Keyframe(time, value);
             SetKeyBroken(keyframe, true); // fix  the 2 modes dosent allow each other (force left and right )
-            SetKeyTangentMode(keyframe, 0, left);
-            SetKeyTangentMode(keyframe, 1, right);
+            SetKeyTangentMode(keyframe, (int)CurveTangentDirection.Left, left);
+            SetKeyTangentMode(keyframe, (int)CurveTangentDirection.Right, right);
             // Stepped needs infinite tangents so the curve holds its value until the next key.
             var k = (Keyframe) keyframe;
             if (left == CurveTangentMode.Stepped)
@@ -99,7 +99,7 @@ namespace Drasario.Common
                                                                  | BindingFlags.Public
                                                                   |BindingFlags.NonPublic);
             var tangentMode = (int) fi.GetValue(keyframe);
-            if (leftRight == 0)
+            if (leftRight == (int)CurveTangentDirection.Left)
             {
                 tangentMode &= ~0x6;
                 tangentMode |= ((int) mode << 1);
@@ -114,7 +114,7 @@ namespace Drasario.Common
 
         private static CurveTangentMode GetKeyTangentMode (int tangentMode, int leftRight)
         {
-            if (leftRight == 0)
+            if (leftRight == (int)CurveTangentDirection.Left)
             {
                 return (CurveTangentMode) ((tangentMode & 0x6) >> 1);
             }
@@ -162,19 +162,19 @@ namespace Drasario.Common
             Keyframe key = curve[index];
             // The first key has no left neighbour and the last has no right one, so those tangents
             // are left as they are.
-            if (GetKeyTangentMode(key, 0) == CurveTangentMode.Linear && index >= 1)
+            if (GetKeyTangentMode(key, (int)CurveTangentDirection.Left) == CurveTangentMode.Linear && index >= 1)
             {
                 key.inTangent = CalculateLinearTangent(curve, index, index - 1);
                 curve.MoveKey(index, key);
             }
-            if (GetKeyTangentMode(key, 1) == CurveTangentMode.Linear && index + 1 < curve.length)
+            if (GetKeyTangentMode(key, (int)CurveTangentDirection.Right) == CurveTangentMode.Linear && index + 1 < curve.length)
             {
                 key.outTangent = CalculateLinearTangent(curve, index, index + 1);
                 curve.MoveKey(index, key);
             }
             // The key read before the MoveKey calls is still valid here, because moving a key does
             // not change its tangent mode.
-            if (GetKeyTangentMode(key, 0) == CurveTangentMode.Smooth || GetKeyTangentMode(key, 1) == CurveTangentMode.Smooth)
+            if (GetKeyTangentMode(key, (int)CurveTangentDirection.Left) == CurveTangentMode.Smooth || GetKeyTangentMode(key, (int)CurveTangentDirection.Right) == CurveTangentMode.Smooth)
             {
                 curve.SmoothTangents(index, 0);
             }

@@ -73,11 +73,11 @@ namespace Drasario.Common
 		{
 			get
 			{
-				return _flags.GetBit(1);
+				return _flags.GetBit((int)DamperFlag.AccelerationClamped);
 			}
 			set
 			{
-				_flags.SetBit(1, value);
+				_flags.SetBit((int)DamperFlag.AccelerationClamped, value);
 			}
 		}
 
@@ -119,8 +119,8 @@ namespace Drasario.Common
 		/// <value><c>true</c> if is velocity controlled; otherwise, <c>false</c>.</value>
 		private bool IsVelocityControlled
 		{
-			get { return _flags.GetBit(2); }
-			set { _flags.SetBit(2, value); }
+			get { return _flags.GetBit((int)DamperFlag.VelocityControlled); }
+			set { _flags.SetBit((int)DamperFlag.VelocityControlled, value); }
 		}
 		
 		/// <summary>
@@ -149,11 +149,11 @@ namespace Drasario.Common
 		{
 			get
 			{
-				return _flags.GetBit(4);
+				return _flags.GetBit((int)DamperFlag.VelocityClamped);
 			}
 			set
 			{
-				_flags.SetBit(4, value);
+				_flags.SetBit((int)DamperFlag.VelocityClamped, value);
 			}
 		}
 
