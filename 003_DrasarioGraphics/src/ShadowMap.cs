@@ -372,12 +372,12 @@ namespace Drasario.Graphics
         private LightParameters ComputeLightParameters(Light light, Bounds worldBounds)
         {
             LightParameters lightParameters = new LightParameters();
-            lightParameters.zNear = (float)0.001;
+            lightParameters.zNear = 0.001f;
             Vector3 front = light.transform.forward.normalized;
             // The largest side of the receiver bounds is used, with a floor of 0.1 so the
             // projection never has zero size.
             float diag = Mathf.Max(worldBounds.size.x, Mathf.Max(worldBounds.size.y, worldBounds.size.z));
-            diag = Mathf.Max(diag, (float)0.1);
+            diag = Mathf.Max(diag, 0.1f);
             float size = diag * 0.5f;
             // Multiplied by about the square root of two to cover the diagonal. For a side of 10
             // and a factor of 2, zFar is about 28.3 and the light sits about 14.1 back from the

@@ -41,7 +41,7 @@ namespace Drasario.Common
         public float Next()
         {
             // Scales a standard normal sample. With mean 10 and stdDev 2, a draw of 1.5 gives 13.
-            return (float)rand.Next() * stdDev + mean;
+            return rand.Next() * stdDev + mean;
         }
 
         public void SetSeed(int seed)

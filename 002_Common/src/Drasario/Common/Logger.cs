@@ -189,7 +189,7 @@ namespace Drasario.Common
         // Bold and color markup is added only in the editor, whose console renders it; player logs
         // get plain text.
         if (Application.isEditor)
-          return RebuildWithColor(color, "<b>[" + nameSpace + "]</b> " + (string)message);
+          return RebuildWithColor(color, "<b>[" + nameSpace + "]</b> " + message);
         else return "[" + nameSpace + "] " + message;
       }
       return RebuildWithColor(color, message);

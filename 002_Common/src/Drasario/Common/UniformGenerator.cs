@@ -73,7 +73,7 @@ namespace Drasario.Common
         /// </summary>
         public float Next()
         {
-            return (float)_rand.Next() * _length + _min;
+            return _rand.Next() * _length + _min;
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Drasario.Common
             float length = max - min;
             // Ignores the stored range and scales the same underlying stream into [min, max). With
             // max below min the result falls between max and min instead.
-            return (float)_rand.Next() * length + min;
+            return _rand.Next() * length + min;
         }
 
         public void SetSeed(int seed){
