@@ -331,8 +331,8 @@ namespace Drasario.Graphics
             size = (end - start) / rootSq;
             // All axes take the largest cell extent so quads are uniformly scaled; on the longer
             // axis they can overlap.
-            float minSize = UnityEngine.Mathf.Max(UnityEngine.Mathf.Max(size.x, size.y), size.z);
-            size.x = size.y = size.z = minSize;
+            float maxSize = UnityEngine.Mathf.Max(UnityEngine.Mathf.Max(size.x, size.y), size.z);
+            size.x = size.y = size.z = maxSize;
 
             cubeSize = new UnityEngine.Vector3(rootSq, rootSq, 1f);
         }

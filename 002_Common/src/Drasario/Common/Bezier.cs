@@ -54,8 +54,8 @@ namespace Drasario.Common
 		/// </summary>
 		public Vector3 GetTangent(float time)
 		{
-			Vector3 position = _coef13 * (time * time) + time * _coef22 + _coef3;
-			return position.normalized;
+			Vector3 derivative = _coef13 * (time * time) + time * _coef22 + _coef3;
+			return derivative.normalized;
 		}
 
 		/// <summary>

@@ -284,10 +284,10 @@ namespace Drasario.Common
 		{
 			// Below Mathf.Epsilon the zero vector is returned rather than dividing by a tiny
 			// length.
-			float norm = ComputeSqrMagnitude( vector );
-			if ( norm > Mathf.Epsilon )
+			float sqrNorm = ComputeSqrMagnitude( vector );
+			if ( sqrNorm > Mathf.Epsilon )
 			{
-				return vector / Mathf.Sqrt( norm );
+				return vector / Mathf.Sqrt( sqrNorm );
 			}
 			return Vector3.zero;
 		}
