@@ -32,8 +32,7 @@ namespace Drasario.Graphics {
 			{
 				// For example, 30 frames over 0.5 s gives 60 FPS.
 				float fps = frames / accum;
-				string format = System.String.Format("<size=50>{0:F2} FPS</size>", fps);
-				text = format;
+				text = System.String.Format("<size=50>{0:F2} FPS</size>", fps);
 				
 				if( fps < 20)
 					color = Color.red;

@@ -353,9 +353,7 @@ namespace Drasario.Graphics
 
             float x = resolution.width / Screen.dpi;
             float y = resolution.height / Screen.dpi;
-            float radSize = Mathf.Sqrt(x * x + y * y);
-
-            return radSize;
+            return Mathf.Sqrt(x * x + y * y);
         }
 
         private static void ApplyDpi(int dpi)
@@ -368,7 +366,7 @@ namespace Drasario.Graphics
                 // The scale is taken against the native dpi and applied to the native size. At a
                 // native 1920x1080 and 400 dpi, a target of 300 dpi gives a ratio of 0.75 and
                 // 1440x810.
-                float ratio = dpi / (float)GetNativeDpi();
+                float ratio = dpi / GetNativeDpi();
                 Resolution nativeResolution = GetNativeResolution();
                 ApplyResolution((int)(nativeResolution.width * ratio), (int)(nativeResolution.height * ratio));
             }

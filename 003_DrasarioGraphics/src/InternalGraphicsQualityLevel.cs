@@ -78,9 +78,7 @@ namespace Drasario.Graphics
 			if (Application.isPlaying && GraphicsQualityManager.HasInstance)
 			{
 				var instance = GraphicsQualityManager.Instance;
-				GraphicsQualityMode mode = GraphicsQualityMode.VeryHigh;
-				mode = GraphicsQualityManager.Instance.CurrentGraphicsQualityMode;
-				instance.ApplyGraphicsQualityMode(mode);
+				instance.ApplyGraphicsQualityMode(instance.CurrentGraphicsQualityMode);
 				// Resolution goes after the quality mode so the level type resolution is the last
 				// one applied.
 				instance.ApplyLevelResolution(_levelType);

@@ -198,11 +198,9 @@ namespace Drasario.Common
 				return 1.0f;
 			}
 			
-			float denumerator = Value;
-			
 			// Range divided by the latest value; 2..6 with latest 4 gives 1. A latest value of 0
 			// yields infinity or NaN.
-			return ( _maxValue - _minValue ) / denumerator;
+			return ( _maxValue - _minValue ) / Value;
 		}
 	}
 }
