@@ -44,24 +44,24 @@ namespace Drasario.Vehicle
         {
             // Bits are addressed by mask value (1, 2, 4, 8, 16), not by index, so each new flag
             // takes the next power of two.
-            get => _flags.GetBit(1);
-            set => _flags.SetBit(1, value);
+            get => _flags.GetBit((int)BrakingControlFlag.Stopped);
+            set => _flags.SetBit((int)BrakingControlFlag.Stopped, value);
         }
 
         // 1 flag (00000000_00000000_00000000_00000010 - 1 flag), 30 remaining bits
         [FieldColor(0.8f, 0.5f, 0.5f)]
         public bool IsAbsControlEnabled
         {
-            get => _flags.GetBit(2);
-            set => _flags.SetBit(2, value);
+            get => _flags.GetBit((int)BrakingControlFlag.AbsControlEnabled);
+            set => _flags.SetBit((int)BrakingControlFlag.AbsControlEnabled, value);
         }
 
         // 1 flag (00000000_00000000_00000000_00000100 - 2 flags), 29 remaining bits
         [FieldColor(0.4f, 0.6f, 0.8f)]
         public bool IsAbsControlApplied
         {
-            get => _flags.GetBit(4);
-            set => _flags.SetBit(4, value);
+            get => _flags.GetBit((int)BrakingControlFlag.AbsControlApplied);
+            set => _flags.SetBit((int)BrakingControlFlag.AbsControlApplied, value);
         }
 
         [FieldColor(0.8f, 0.5f, 0.5f)]
@@ -110,16 +110,16 @@ namespace Drasario.Vehicle
         [FieldColor(0.8f, 0.5f, 0.5f)]
         public bool IsTractionControlEnabled
         {
-            get => _flags.GetBit(8);
-            set => _flags.SetBit(8, value);
+            get => _flags.GetBit((int)BrakingControlFlag.TractionControlEnabled);
+            set => _flags.SetBit((int)BrakingControlFlag.TractionControlEnabled, value);
         }
 
         // 1 flag (00000000_00000000_00000000_00010000 - 4 flags), 27 remaining bits
         [FieldColor(0.4f, 0.6f, 0.8f)]
         public bool IsTractionControlApplied
         {
-            get => _flags.GetBit(16);
-            set => _flags.SetBit(16, value);
+            get => _flags.GetBit((int)BrakingControlFlag.TractionControlApplied);
+            set => _flags.SetBit((int)BrakingControlFlag.TractionControlApplied, value);
         }
 
         [FieldColor(0.8f, 0.5f, 0.5f)]

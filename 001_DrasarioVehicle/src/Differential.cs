@@ -29,14 +29,14 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsLocked
     {
-      get { return _flags.GetBit(4); }
+      get { return _flags.GetBit((int)DifferentialFlag.Locked); }
       internal set
       {
         // The rebuild runs only on an actual change, so setting the same value twice costs
         // nothing. IsLimited, by contrast, never triggers a rebuild.
         if (IsLocked != value)
         {
-          _flags.SetBit(4, value);
+          _flags.SetBit((int)DifferentialFlag.Locked, value);
           HasSettingsOutdated = true;
           UpdateDataRec();
         }
@@ -47,8 +47,8 @@ namespace Drasario.Vehicle
     [FieldColor(0.4f, 0.6f, 0.8f)]
     public bool IsLimited
     {
-      get { return _flags.GetBit(8); }
-      internal set { _flags.SetBit(8, value); }
+      get { return _flags.GetBit((int)DifferentialFlag.Limited); }
+      internal set { _flags.SetBit((int)DifferentialFlag.Limited, value); }
     }
 
     [ShowInDebug]

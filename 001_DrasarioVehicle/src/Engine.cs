@@ -114,22 +114,22 @@ namespace Drasario.Vehicle
 		{
 			// Bits 4, 8 and 16 of _flags hold these three booleans. Other bits may belong to the
 			// base class.
-			get { return _flags.GetBit(4); }
-			internal set { _flags.SetBit(4, value); }
+			get { return _flags.GetBit((int)EngineFlag.StateLocked); }
+			internal set { _flags.SetBit((int)EngineFlag.StateLocked, value); }
 		}
 
 		[FieldColor(0.8f, 0.5f, 0.5f)]
 		public bool IsStallingStateEnabled
 		{
-			get { return _flags.GetBit(8); }
-			set { _flags.SetBit(8, value); }
+			get { return _flags.GetBit((int)EngineFlag.StallingStateEnabled); }
+			set { _flags.SetBit((int)EngineFlag.StallingStateEnabled, value); }
 		}
 
 		[FieldColor(0.8f, 0.5f, 0.5f)]
 		public bool HasTurboCompressor
 		{
-			get { return _flags.GetBit(16); }
-			set { _flags.SetBit(16, value); }
+			get { return _flags.GetBit((int)EngineFlag.TurboCompressor); }
+			set { _flags.SetBit((int)EngineFlag.TurboCompressor, value); }
 		}
 
 		#endregion

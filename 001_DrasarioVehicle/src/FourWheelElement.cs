@@ -87,8 +87,8 @@ namespace Drasario.Vehicle
         [FieldColor(0.4f, 0.6f, 0.8f)]
         public bool IsOnRoadSide
         {
-            get { return _flags.GetBit(1); }
-            private set { _flags.SetBit(1, value); }
+            get { return _flags.GetBit((int)FourWheelFlag.OnRoadSide); }
+            private set { _flags.SetBit((int)FourWheelFlag.OnRoadSide, value); }
         }
 
         [ShowInDebug]

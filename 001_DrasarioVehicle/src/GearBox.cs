@@ -97,11 +97,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(16) && _minRatioId == GearBoxRatio.Reverse;
+				return _flags.GetBit((int)GearBoxFlag.AutoReverseEnabled) && _minRatioId == GearBoxRatio.Reverse;
 			}
 			set
 			{
-				_flags.SetBit(16, value);
+				_flags.SetBit((int)GearBoxFlag.AutoReverseEnabled, value);
 			}
 		}
 
@@ -109,11 +109,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(32);
+				return _flags.GetBit((int)GearBoxFlag.NeutralStateForced);
 			}
 			set
 			{
-				_flags.SetBit(32, value);
+				_flags.SetBit((int)GearBoxFlag.NeutralStateForced, value);
 			}
 		}
 
@@ -121,11 +121,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(64);
+				return _flags.GetBit((int)GearBoxFlag.ShiftingToReverseEnabled);
 			}
 			set
 			{
-				_flags.SetBit(64, value);
+				_flags.SetBit((int)GearBoxFlag.ShiftingToReverseEnabled, value);
 			}
 		}
 
@@ -133,11 +133,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(128);
+				return _flags.GetBit((int)GearBoxFlag.ShiftingToNeutralEnabled);
 			}
 			set
 			{
-				_flags.SetBit(128, value);
+				_flags.SetBit((int)GearBoxFlag.ShiftingToNeutralEnabled, value);
 			}
 		}
 
@@ -145,11 +145,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(256);
+				return _flags.GetBit((int)GearBoxFlag.ShiftingToDriveEnabled);
 			}
 			set
 			{
-				_flags.SetBit(256, value);
+				_flags.SetBit((int)GearBoxFlag.ShiftingToDriveEnabled, value);
 			}
 		}
 
@@ -157,11 +157,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(512);
+				return _flags.GetBit((int)GearBoxFlag.ShiftingDownEnabled);
 			}
 			set
 			{
-				_flags.SetBit(512, value);
+				_flags.SetBit((int)GearBoxFlag.ShiftingDownEnabled, value);
 			}
 		}
 
@@ -169,11 +169,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(1024);
+				return _flags.GetBit((int)GearBoxFlag.ShiftingUpEnabled);
 			}
 			set
 			{
-				_flags.SetBit(1024, value);
+				_flags.SetBit((int)GearBoxFlag.ShiftingUpEnabled, value);
 			}
 		}
 
@@ -181,11 +181,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(2048);
+				return _flags.GetBit((int)GearBoxFlag.DeclutchForced);
 			}
 			private set
 			{
-				_flags.SetBit(2048, value);
+				_flags.SetBit((int)GearBoxFlag.DeclutchForced, value);
 			}
 		}
 
@@ -193,11 +193,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(4096);
+				return _flags.GetBit((int)GearBoxFlag.Cracking);
 			}
 			private set
 			{
-				_flags.SetBit(4096, value);
+				_flags.SetBit((int)GearBoxFlag.Cracking, value);
 			}
 		}
 
@@ -205,11 +205,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(8192);
+				return _flags.GetBit((int)GearBoxFlag.ShiftingLocked);
 			}
 			private set
 			{
-				_flags.SetBit(8192, value);
+				_flags.SetBit((int)GearBoxFlag.ShiftingLocked, value);
 			}
 		}
 
@@ -232,11 +232,11 @@ namespace Drasario.Vehicle
 		{
 			get
 			{
-				return _flags.GetBit(8);
+				return _flags.GetBit((int)GearBoxFlag.TypeLocked);
 			}
 			internal set
 			{
-				_flags.SetBit(8, value);
+				_flags.SetBit((int)GearBoxFlag.TypeLocked, value);
 			}
 		}
 

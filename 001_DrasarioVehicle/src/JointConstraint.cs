@@ -13,8 +13,8 @@ namespace Drasario.Vehicle
         /// Index 0 holds the first body and anchor, index 1 the second; the paired properties below
         /// rely on this order.
         /// </summary>
-        private Rigidbody[] _bodies = new Rigidbody[2];
-        private Vector3[] _anchors = new Vector3[2];
+        private Rigidbody[] _bodies = new Rigidbody[(int)JointBody.Count];
+        private Vector3[] _anchors = new Vector3[(int)JointBody.Count];
 
         // Vector of the constraint in world space
         private Vector3 _vector = Vector3.zero;
@@ -37,8 +37,8 @@ namespace Drasario.Vehicle
         /// </summary>
         internal JointConstraint()
         {
-            _bodies = new Rigidbody[2];
-            _anchors = new Vector3[2];
+            _bodies = new Rigidbody[(int)JointBody.Count];
+            _anchors = new Vector3[(int)JointBody.Count];
             _vector = Vector3.zero;
             _velocityOffset = 0.0f;
             _maxImpulse = 0.0f;

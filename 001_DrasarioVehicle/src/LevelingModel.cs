@@ -16,7 +16,7 @@ namespace Drasario.Vehicle
     [Serializable]
     public class LevelingModel : ISerializationCallbackReceiver
     {
-        private const int DynamicSettingsLevelCount = 17;
+        private const int DynamicSettingsLevelCount = (int)DynamicSettingsLevel.Count;
 
         private float[] _inputs;
 

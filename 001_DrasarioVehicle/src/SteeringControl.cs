@@ -24,8 +24,8 @@ namespace Drasario.Vehicle {
 		}
 		[FieldColor(0.8f, 0.5f, 0.5f)]
 		public bool IsDamped {
-			get { return _flags.GetBit(1); }
-			set { _flags.SetBit(1, value); }
+			get { return _flags.GetBit((int)SteeringControlFlag.Damped); }
+			set { _flags.SetBit((int)SteeringControlFlag.Damped, value); }
 		}
 		[FieldColor(0.8f, 0.5f, 0.5f)]
 		public AnimationCurve MaxVelocityCurve {

@@ -83,13 +83,13 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(1024);
+                return _flags.GetBit((int)WheelFlag.Front);
             }
             // Setting a side true clears the opposite side. Setting it false leaves the opposite
             // side untouched.
             internal set
             {
-                _flags.SetBit(1024, value);
+                _flags.SetBit((int)WheelFlag.Front, value);
                 if (value)
                 {
                     IsRear = false;
@@ -103,11 +103,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(2048);
+                return _flags.GetBit((int)WheelFlag.Rear);
             }
             internal set
             {
-                _flags.SetBit(2048, value);
+                _flags.SetBit((int)WheelFlag.Rear, value);
                 if (value)
                 {
                     IsFront = false;
@@ -121,11 +121,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(4096);
+                return _flags.GetBit((int)WheelFlag.Left);
             }
             internal set
             {
-                _flags.SetBit(4096, value);
+                _flags.SetBit((int)WheelFlag.Left, value);
                 if (value)
                 {
                     IsRight = false;
@@ -139,11 +139,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(8192);
+                return _flags.GetBit((int)WheelFlag.Right);
             }
             internal set
             {
-                _flags.SetBit(8192, value);
+                _flags.SetBit((int)WheelFlag.Right, value);
                 if (value)
                 {
                     IsLeft = false;
@@ -218,11 +218,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(16384);
+                return _flags.GetBit((int)WheelFlag.GroundForced);
             }
             internal set
             {
-                _flags.SetBit(16384, value);
+                _flags.SetBit((int)WheelFlag.GroundForced, value);
             }
         }
 
@@ -242,11 +242,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(32768);
+                return _flags.GetBit((int)WheelFlag.ForcedAtRest);
             }
             internal set
             {
-                _flags.SetBit(32768, value);
+                _flags.SetBit((int)WheelFlag.ForcedAtRest, value);
             }
         }
 
@@ -256,11 +256,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(65536);
+                return _flags.GetBit((int)WheelFlag.ForcedAtClampedLowerStop);
             }
             internal set
             {
-                _flags.SetBit(65536, value);
+                _flags.SetBit((int)WheelFlag.ForcedAtClampedLowerStop, value);
             }
         }
 
@@ -270,11 +270,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(131072);
+                return _flags.GetBit((int)WheelFlag.ForcedAtUpperStop);
             }
             internal set
             {
-                _flags.SetBit(131072, value);
+                _flags.SetBit((int)WheelFlag.ForcedAtUpperStop, value);
             }
         }
 
@@ -284,11 +284,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(262144);
+                return _flags.GetBit((int)WheelFlag.GyroscopicEffectEnabled);
             }
             internal set
             {
-                _flags.SetBit(262144, value);
+                _flags.SetBit((int)WheelFlag.GyroscopicEffectEnabled, value);
             }
         }
 
@@ -685,11 +685,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(524288);
+                return _flags.GetBit((int)WheelFlag.IntoLowerStop);
             }
             private set
             {
-                _flags.SetBit(524288, value);
+                _flags.SetBit((int)WheelFlag.IntoLowerStop, value);
             }
         }
 
@@ -720,11 +720,11 @@ namespace Drasario.Vehicle
         {
             get
             {
-                return _flags.GetBit(1048576);
+                return _flags.GetBit((int)WheelFlag.IntoUpperStop);
             }
             private set
             {
-                _flags.SetBit(1048576, value);
+                _flags.SetBit((int)WheelFlag.IntoUpperStop, value);
             }
         }
 
