@@ -904,7 +904,7 @@ namespace Drasario.Vehicle
 		
 		internal override void SerializeDescriptionRec(SerializationWriter writer)
 		{
-			writer.Write((byte)(int)_type);
+			writer.Write((byte)_type);
 			writer.Write(_startEfficiency);
 			writer.Write(_endEfficiency);
 			writer.Write(_gearInertiaArray);
@@ -916,8 +916,8 @@ namespace Drasario.Vehicle
 			writer.Write(_reverseTime);
 			writer.Write(_autoShiftDownCoefficient);
 			writer.Write(_autoShiftUpCoefficient);
-			writer.Write((byte)(int)_minRatioId);
-			writer.Write((byte)(int)_maxRatioId);
+			writer.Write((byte)_minRatioId);
+			writer.Write((byte)_maxRatioId);
 
 			_outputShaft.SerializeDescriptionRec(writer);
 		}
@@ -1137,13 +1137,13 @@ namespace Drasario.Vehicle
 		{
 			base.SerializeVariablesRec(writer);
 
-			writer.Write((byte)(int)_mode);
-			writer.Write((byte)(int)_state);
+			writer.Write((byte)_mode);
+			writer.Write((byte)_state);
 			_globalRatioArray.Serialize(writer);
 			_longitudinalVelocityAtRedLineArray.Serialize(writer);
 			writer.Write(_elapsedTime);
-			writer.Write((byte)(int)_ratioId);
-			writer.Write((byte)(int)_shiftedRatioId);
+			writer.Write((byte)_ratioId);
+			writer.Write((byte)_shiftedRatioId);
 
 			_outputShaft.SerializeVariablesRec(writer);
 		}
@@ -1175,13 +1175,13 @@ namespace Drasario.Vehicle
 		{
 			base.SerializeDebugRec(writer);
 
-			writer.Write((byte)(int)_mode);
-			writer.Write((byte)(int)_state);
+			writer.Write((byte)_mode);
+			writer.Write((byte)_state);
 			writer.Write(_globalRatioArray);
 			writer.Write(_longitudinalVelocityAtRedLineArray);
 			writer.Write(_elapsedTime);
-			writer.Write((byte)(int)_ratioId);
-			writer.Write((byte)(int)_shiftedRatioId);
+			writer.Write((byte)_ratioId);
+			writer.Write((byte)_shiftedRatioId);
 
 			_outputShaft.SerializeDebugRec(writer);
 		}

@@ -132,15 +132,15 @@ namespace Drasario.Vehicle
 		/// </summary>
 		public void Serialize(SerializationWriter writer)
 		{
-			((BinaryWriter)writer).Write(this._elapsedTime);
+			writer.Write(this._elapsedTime);
 			this._localAcceleration.Serialize(writer);
 			this._localAngularAcceleration.Serialize(writer);
 
-			((BinaryWriter)writer).Write(this._initialLongitudinalVelocity);
-			((BinaryWriter)writer).Write(this._longitudinalVelocity);
-			((BinaryWriter)writer).Write(this._initialYawVelocity);
-			((BinaryWriter)writer).Write(this._yawVelocity);
-			((BinaryWriter)writer).Write(this._absCurvatureRadius);
+			writer.Write(this._initialLongitudinalVelocity);
+			writer.Write(this._longitudinalVelocity);
+			writer.Write(this._initialYawVelocity);
+			writer.Write(this._yawVelocity);
+			writer.Write(this._absCurvatureRadius);
 		}
 
 		public void Deserialize(SerializationReader reader)
