@@ -4731,8 +4731,7 @@ namespace Drasario.Vehicle
       State = DynamicsState.Activated;
       ClearVelocity();
       _collider.Deactivate();
-      var racingLineAnalyzer = RacingLineAnalyzer;
-      racingLineAnalyzer?.Initialize(false, false, false, null);
+      RacingLineAnalyzer?.Initialize(false, false, false, null);
 
       bool isSimulationsimplified = IsSimulationSimplified;
       // Settling runs with the simplified simulation and active state, and with velocities cleared
@@ -5049,8 +5048,7 @@ namespace Drasario.Vehicle
         }
       }
 
-      int lastIndex = _startStraightLineMotionData.Length;
-      return _startStraightLineMotionData[lastIndex - 1];
+      return _startStraightLineMotionData[_startStraightLineMotionData.Length - 1];
     }
 
     private bool TryGetStartStraightLineMotionData(float longitudinalVelocity, out LinearMotionData motionData)
@@ -5076,8 +5074,7 @@ namespace Drasario.Vehicle
         }
       }
 
-      int lastIndex = _endStraightLineMotionData.Length;
-      return _endStraightLineMotionData[lastIndex - 1];
+      return _endStraightLineMotionData[_endStraightLineMotionData.Length - 1];
     }
 
 

@@ -191,8 +191,7 @@ namespace Drasario.Vehicle
 				return false;
 			}
 
-			float weightValue = (item.CurvatureRadius != 0 ? Mathf.Min(100000, item.PositionOffsetToNextItem.magnitude / Mathf.Abs(item.CurvatureRadius)) : 100000);
-			weight = weightValue;
+			weight = (item.CurvatureRadius != 0 ? Mathf.Min(100000, item.PositionOffsetToNextItem.magnitude / Mathf.Abs(item.CurvatureRadius)) : 100000);
 			return true;
 		}
 
