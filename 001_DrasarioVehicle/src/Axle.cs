@@ -1173,13 +1173,13 @@ public sealed class Axle : Hub
         Vector3 firstAnchor = _dynamics.GetVector(ContactLocalAnchor);
         _constraint.FirstAnchor = firstAnchor;
 
-        Vector3 vector = _dynamics.GetVector(ContactLocalLateral);
-        _constraint.Vector = vector;
+        Vector3 contactLateral = _dynamics.GetVector(ContactLocalLateral);
+        _constraint.Vector = contactLateral;
 
         Vector3 firstVelocity = _dynamics.GetVelocityAtAnchor(firstAnchor);
         // The velocity offset cancels the current lateral velocity at the contact point, so
         // solving the constraint drives that velocity toward zero.
-        _constraint.VelocityOffset = -firstVelocity.DotProduct(vector);
+        _constraint.VelocityOffset = -firstVelocity.DotProduct(contactLateral);
 
         // The impulse is unbounded: this constraint does not cap the friction impulse.
         _constraint.MaxImpulse = float.MaxValue;

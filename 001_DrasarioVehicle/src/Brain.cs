@@ -1152,13 +1152,13 @@ namespace Drasario.Vehicle
                 float smallestWallDistance = Mathf.Min(_leftWallDistance, _rightWallDistance);
                 // Weak steering toward the wall (under 0.2) is cancelled fully and strong steering
                 // (over 0.4) not at all, and only within 0.2 to 1 of the nearest wall.
-                float coefficient1 = Utils.ClampedIntervalLerp(Mathf.Abs(projectedTrendAlongRight),
+                float trendCancelCoefficient = Utils.ClampedIntervalLerp(Mathf.Abs(projectedTrendAlongRight),
                     0.2f, 0.4f, 1f, 0f);
-                float coefficient2 = Utils.ClampedIntervalLerp(smallestWallDistance, 0.2f, 1f,
-                    coefficient1, 0f);
+                float wallCancelCoefficient = Utils.ClampedIntervalLerp(smallestWallDistance, 0.2f, 1f,
+                    trendCancelCoefficient, 0f);
                 // Removes that share of the sideways component, keeping the forward part of the
                 // direction.
-                steeringControlDirection -= coefficient2 * right * steeringControlDirection.DotProduct(right);
+                steeringControlDirection -= wallCancelCoefficient * right * steeringControlDirection.DotProduct(right);
             }
 
             return steeringControlDirection;

@@ -311,8 +311,8 @@ namespace Drasario.Vehicle {
 						float fCross = cross.magnitude;
 						if (fCross > Mathf.Epsilon) {
 							cross /= cross.magnitude;
-							float angularSpeed = Mathf.Asin(fCross);
-							float infinitePullForceValue = 100000f * angularSpeed - 10000f * cross.DotProduct(AngularVelocity);
+							float angle = Mathf.Asin(fCross);
+							float infinitePullForceValue = 100000f * angle - 10000f * cross.DotProduct(AngularVelocity);
 							AddAngularImpulse(cross * infinitePullForceValue * deltaTime, false);
 						}
 

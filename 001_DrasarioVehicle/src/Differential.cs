@@ -235,9 +235,9 @@ namespace Drasario.Vehicle
 
     internal override void UpdateDataRec()
     {
-      ShaftAnchor shaftAnchor1 = OtherInputShaftAnchor;
-      ShaftAnchor shaftAnchor2 = OtherFirstOutputShaftAnchor;
-      ShaftAnchor shaftAnchor3 = OtherSecondOutputShaftAnchor;
+      ShaftAnchor otherInputShaftAnchor = OtherInputShaftAnchor;
+      ShaftAnchor otherFirstOutputShaftAnchor = OtherFirstOutputShaftAnchor;
+      ShaftAnchor otherSecondOutputShaftAnchor = OtherSecondOutputShaftAnchor;
 
       // A full settings change rebuilds all three sides. An update coming from one neighbouring
       // anchor rebuilds only the other two sides, because the side that changed already holds its
@@ -248,9 +248,9 @@ namespace Drasario.Vehicle
         HasSettingsOutdated = false;
         // These flags are cleared before the rebuild so the recursive UpdateDataRec calls from
         // SetGearInertia do not take these branches again.
-        shaftAnchor1.HasSettingsUpdated = false;
-        shaftAnchor2.HasSettingsUpdated = false;
-        shaftAnchor3.HasSettingsUpdated = false;
+        otherInputShaftAnchor.HasSettingsUpdated = false;
+        otherFirstOutputShaftAnchor.HasSettingsUpdated = false;
+        otherSecondOutputShaftAnchor.HasSettingsUpdated = false;
 
         UpdateGearInertias();
         UpdateInputRec();
@@ -259,9 +259,9 @@ namespace Drasario.Vehicle
 
         UpdateData();
       }
-      else if (shaftAnchor1.HasSettingsUpdated)
+      else if (otherInputShaftAnchor.HasSettingsUpdated)
       {
-        shaftAnchor1.HasSettingsUpdated = false;
+        otherInputShaftAnchor.HasSettingsUpdated = false;
 
         UpdateGearInertias();
         UpdateFirstOutputRec();
@@ -269,9 +269,9 @@ namespace Drasario.Vehicle
 
         UpdateData();
       }
-      else if (shaftAnchor2.HasSettingsUpdated)
+      else if (otherFirstOutputShaftAnchor.HasSettingsUpdated)
       {
-        shaftAnchor2.HasSettingsUpdated = false;
+        otherFirstOutputShaftAnchor.HasSettingsUpdated = false;
 
         UpdateGearInertias();
         UpdateInputRec();
@@ -279,9 +279,9 @@ namespace Drasario.Vehicle
 
         UpdateData();
       }
-      else if (shaftAnchor3.HasSettingsUpdated)
+      else if (otherSecondOutputShaftAnchor.HasSettingsUpdated)
       {
-        shaftAnchor3.HasSettingsUpdated = false;
+        otherSecondOutputShaftAnchor.HasSettingsUpdated = false;
 
         UpdateGearInertias();
         UpdateInputRec();

@@ -5849,7 +5849,7 @@ namespace Drasario.Vehicle
       OpponentRaceData lateralOpponentRaceData = null;
       OpponentRaceData frontOpponentRaceData = null;
       float lateralDistance = float.MaxValue;
-      float fontDistance = float.MaxValue;
+      float frontDistance = float.MaxValue;
 
       for (int i = 0; i < opponentCount; i++)
       {
@@ -5880,9 +5880,9 @@ namespace Drasario.Vehicle
         // update longitudinal data
         if (opponentRaceData.LocalOffset.z >= 0f && Mathf.Abs(opponentRaceData.LocalOverlappingCoefficient.x) > 0f && opponentRaceData.LocalOverlappingCoefficient.z >= 0f)
         {
-          if (opponentRaceData.LocalOffset.z < fontDistance)
+          if (opponentRaceData.LocalOffset.z < frontDistance)
           {
-            fontDistance = opponentRaceData.LocalOffset.z;
+            frontDistance = opponentRaceData.LocalOffset.z;
             frontOpponentRaceData = opponentRaceData;
           }
 

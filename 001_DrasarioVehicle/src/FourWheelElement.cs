@@ -1226,7 +1226,7 @@ namespace Drasario.Vehicle
             SetAeroFromCurves(velocityInKmph);
             // This is |g| * deltaTime, a velocity per step. Multiplying a "kg" value by it gives
             // an impulse. With g = -9.81 and dt = 0.02 it is 0.1962.
-            float gravityForceIneVelocity = Mathf.Abs(Physics.gravity.y) * deltaTime;
+            float gravityVelocityStep = Mathf.Abs(Physics.gravity.y) * deltaTime;
 
             // The longitudinal drag impulse is capped at Mass * |v|, the impulse that would bring
             // the forward speed to zero in one step. This stops drag from reversing the direction
@@ -1234,7 +1234,7 @@ namespace Drasario.Vehicle
             float longitudinalMaxAeroDampingImpulse = _dynamics.Mass * Mathf.Abs(longitudinalVelocity);
             // The drag curve value is in kilograms, so multiplying it by g * dt gives an impulse.
             // For example, 50 kg at dt = 0.02 is 50 * 9.81 * 0.02 ≈ 9.81 N·s before scaling.
-            float longitudinalAeroDampingImpulse = Mathf.Min(_aeroDampingInKg * gravityForceIneVelocity, longitudinalMaxAeroDampingImpulse) * _aeroDampingScale;
+            float longitudinalAeroDampingImpulse = Mathf.Min(_aeroDampingInKg * gravityVelocityStep, longitudinalMaxAeroDampingImpulse) * _aeroDampingScale;
             if (extraDampingCoefficient != 0f)
             {
                 // The extra damping from stability assistance and the ground material is
@@ -1267,7 +1267,7 @@ namespace Drasario.Vehicle
 
             float lateralVelocity = _dynamics.LateralVelocity;
             float lateralMaxAeroDampingImpulse = _dynamics.Mass * Mathf.Abs(lateralVelocity);
-            float lateralAeroDampingImpulse = Mathf.Min(_aeroLateralDampingInKg * gravityForceIneVelocity, lateralMaxAeroDampingImpulse) * _aeroLateralDampingScale;
+            float lateralAeroDampingImpulse = Mathf.Min(_aeroLateralDampingInKg * gravityVelocityStep, lateralMaxAeroDampingImpulse) * _aeroLateralDampingScale;
             if (extraLateralDampingCoefficient != 0f)
             {
                 lateralAeroDampingImpulse += Mathf.Min(extraLateralDampingCoefficient * Mathf.Abs(lateralVelocity) * deltaTime, lateralMaxAeroDampingImpulse);
@@ -1288,7 +1288,7 @@ namespace Drasario.Vehicle
             {
                 aeroLoadImpulse += _aeroGroundLoadInKg * _aeroGroundLoadScale;
             }
-            aeroLoadImpulse *= gravityForceIneVelocity;
+            aeroLoadImpulse *= gravityVelocityStep;
 
             BrakingControl brakingControl = _dynamics.BrakingControl;
             // The ABS and traction-control flags are cleared before the axles simulate. This lets
@@ -1332,13 +1332,13 @@ namespace Drasario.Vehicle
             float longitudinalVelocity = _dynamics.LongitudinalVelocity;
             float velocityInKmph = longitudinalVelocity * Constants.MpsToKmph;
             SetAeroFromCurves(velocityInKmph);
-            float gravityForceIneVelocity = Mathf.Abs(Physics.gravity.y) * deltaTime;
+            float gravityVelocityStep = Mathf.Abs(Physics.gravity.y) * deltaTime;
             float aeroLoadImpulse = _aeroLoadInKg * _aeroLoadScale;
             if (IsOnGround)
             {
                 aeroLoadImpulse += _aeroGroundLoadInKg * _aeroGroundLoadScale;
             }
-            aeroLoadImpulse *= gravityForceIneVelocity;
+            aeroLoadImpulse *= gravityVelocityStep;
 
             BrakingControl brakingControl = _dynamics.BrakingControl;
             brakingControl.IsAbsControlApplied = false;

@@ -128,18 +128,18 @@ namespace Drasario.Vehicle
             //         Zero            This instance is equal to obj.
             //         Greater than zero This instance is greater than obj.
 
-            var lr1 = LocalOffset.sqrMagnitude;
+            var sqrOffset = LocalOffset.sqrMagnitude;
             // Comparing squared lengths gives the same order as comparing lengths and avoids a
             // square root. Throws NullReferenceException when other is null, so callers must not
             // sort lists that contain null entries.
-            var lr2 = other.LocalOffset.sqrMagnitude;
+            var otherSqrOffset = other.LocalOffset.sqrMagnitude;
 
             // The result is inverted, so a larger offset sorts first: List.Sort puts the farthest
             // opponent at index 0 and the nearest last. Example: offsets of length 2 and 5 give
             // squares 4 and 25, so the 25 entry comes first.
-            if (lr1 < lr2)
+            if (sqrOffset < otherSqrOffset)
                 return 1;
-            if (lr1 > lr2)
+            if (sqrOffset > otherSqrOffset)
                 return -1;
             // Equal squared distances compare as equal, and List.Sort is not stable, so ties can
             // come out in any order. NaN components make both tests false and also land here.

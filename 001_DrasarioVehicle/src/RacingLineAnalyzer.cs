@@ -395,10 +395,10 @@ namespace Drasario.Vehicle
         {
             if (_noWrongWayBlocks.ContainsKey(blockIndex))
             {
-                var pValue = _noWrongWayBlocks[blockIndex];
+                var markedFrame = _noWrongWayBlocks[blockIndex];
                 // Keeps the earliest frame at which the block was marked, so re-marking never
                 // pushes the mark later.
-                _noWrongWayBlocks[blockIndex] = Math.Min((int)_dynamics.FrameCount, pValue);
+                _noWrongWayBlocks[blockIndex] = Math.Min((int)_dynamics.FrameCount, markedFrame);
                 return false;
             }
             _noWrongWayBlocks.Add(blockIndex, (int)_dynamics.FrameCount);

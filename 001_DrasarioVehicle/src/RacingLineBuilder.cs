@@ -937,11 +937,11 @@ namespace Drasario.Vehicle
                 else
                 {
                     // Outside roundabouts the flag is set only for single-way sections.
-                    bool inOnRoundabout = section.WayCount == 1;
+                    bool isJunctionItem = section.WayCount == 1;
 
                     for (int i = 0; i < itemCount; i++)
                     {
-                        racingLineItems[index].InitializeSerializedData(index, inOnRoundabout);
+                        racingLineItems[index].InitializeSerializedData(index, isJunctionItem);
 
                         index++;
                     }

@@ -418,14 +418,14 @@ namespace Drasario.Vehicle
 			// The effective left edge is pulled inward by the vehicle half width, after limiting
 			// the usable road side to 1.5 half widths. Example: half width 1, road side -3:
 			// max(-3, -1.5) + 1 = -0.5, so the effective edge lies 0.5 outside the left edge.
-			float outsideDistance = Mathf.Max(_leftRoadSideWidth, -_vehicleHalfWidth * 1.5f) + _vehicleHalfWidth;
-			_effectiveLeftPosition = _leftPosition + outsideDistance * _right;
+			float leftOutsideDistance = Mathf.Max(_leftRoadSideWidth, -_vehicleHalfWidth * 1.5f) + _vehicleHalfWidth;
+			_effectiveLeftPosition = _leftPosition + leftOutsideDistance * _right;
 			_extremeRightPosition = _rightPosition + _rightRoadSideWidth * _right;
 			// Mirror of the left side: with half width 1 and road side 3, min(3, 1.5) - 1 = 0.5
 			// outside the right edge. With no road side (0) the effective edge lies one half width
 			// inside the road.
-			float outsideDistance2 = Mathf.Min(_rightRoadSideWidth, _vehicleHalfWidth * 1.5f) - _vehicleHalfWidth;
-			_effectiveRightPosition = _rightPosition + outsideDistance2 * _right;
+			float rightOutsideDistance = Mathf.Min(_rightRoadSideWidth, _vehicleHalfWidth * 1.5f) - _vehicleHalfWidth;
+			_effectiveRightPosition = _rightPosition + rightOutsideDistance * _right;
 			// Position depends on the effective edges, so it must be recomputed after they change;
 			// this also refreshes the neighbours' cached offsets.
 			UpdatePosition();

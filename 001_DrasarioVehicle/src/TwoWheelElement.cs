@@ -84,13 +84,13 @@ namespace Drasario.Vehicle
     /// Negative clearance is clamped to zero. Wheel positions are refreshed only when the stored
     /// value actually changes.
     /// </summary>
-    internal float FrontGroundClearance { get { return FrontWheel.GroundClearance; } set { float value2 = Mathf.Max(0f, value); if (FrontGroundClearance != value2) { FrontWheel.GroundClearance = value2; UpdateWheelsLocalPosition(); } } }
-    internal float RearGroundClearance { get { return RearWheel.GroundClearance; } set { float value2 = Mathf.Max(0f, value); if (RearGroundClearance != value2) { RearWheel.GroundClearance = value2; UpdateWheelsLocalPosition(); } } }
+    internal float FrontGroundClearance { get { return FrontWheel.GroundClearance; } set { float clampedValue = Mathf.Max(0f, value); if (FrontGroundClearance != clampedValue) { FrontWheel.GroundClearance = clampedValue; UpdateWheelsLocalPosition(); } } }
+    internal float RearGroundClearance { get { return RearWheel.GroundClearance; } set { float clampedValue = Mathf.Max(0f, value); if (RearGroundClearance != clampedValue) { RearWheel.GroundClearance = clampedValue; UpdateWheelsLocalPosition(); } } }
     /// <summary>
     /// A new wheel base moves the rear wheel and the centre of mass. A value equal to the current
     /// one skips both updates.
     /// </summary>
-    internal float WheelBase { get { return _wheelBase; } set { float value2 = Mathf.Max(0f, value); if (_wheelBase != value2) { _wheelBase = value2; UpdateRearWheelLocalPosition(); UpdateLocalCenterOfMass(); } } }
+    internal float WheelBase { get { return _wheelBase; } set { float clampedValue = Mathf.Max(0f, value); if (_wheelBase != clampedValue) { _wheelBase = clampedValue; UpdateRearWheelLocalPosition(); UpdateLocalCenterOfMass(); } } }
     /// <summary>
     /// The z offset of the wheel from the body origin, expressed in body space.
     /// </summary>

@@ -531,12 +531,12 @@ namespace Drasario.Vehicle
             }
             internal set
             {
-                float num = Mathf.Max(0f, value);
+                float clampedValue = Mathf.Max(0f, value);
                 // The empty length is recomputed only on a real change after clamping to
                 // non-negative.
-                if (_springForceAtRest != num)
+                if (_springForceAtRest != clampedValue)
                 {
-                    _springForceAtRest = num;
+                    _springForceAtRest = clampedValue;
                     UpdateSpringEmptyLength();
                 }
             }
@@ -552,10 +552,10 @@ namespace Drasario.Vehicle
             }
             internal set
             {
-                float num = Mathf.Max(0f, value);
-                if (_springStiffnessBias != num)
+                float clampedValue = Mathf.Max(0f, value);
+                if (_springStiffnessBias != clampedValue)
                 {
-                    _springStiffnessBias = num;
+                    _springStiffnessBias = clampedValue;
                     UpdateSpringEmptyLength();
                 }
             }
@@ -570,10 +570,10 @@ namespace Drasario.Vehicle
             }
             internal set
             {
-                float num = Mathf.Max(0f, value);
-                if (_springStiffnessAtRest != num)
+                float clampedValue = Mathf.Max(0f, value);
+                if (_springStiffnessAtRest != clampedValue)
                 {
-                    _springStiffnessAtRest = num;
+                    _springStiffnessAtRest = clampedValue;
                     UpdateSpringEmptyLength();
                 }
             }
@@ -977,9 +977,9 @@ namespace Drasario.Vehicle
             base.DeserializeDebugRec(reader);
             reader.ReadSingle();
             reader.ReadObject();
-            Vector3 vector = (Vector3)reader.ReadObject();
-            Vector3 vector2 = (Vector3)reader.ReadObject();
-            Quaternion quaternion = (Quaternion)reader.ReadObject();
+            _ = (Vector3)reader.ReadObject();
+            _ = (Vector3)reader.ReadObject();
+            _ = (Quaternion)reader.ReadObject();
             reader.ReadSingle();
             reader.ReadSingle();
             reader.ReadSingle();
@@ -1037,8 +1037,8 @@ namespace Drasario.Vehicle
 
         internal void UpdatePosition()
         {
-            Vector3 vector = _localPosition + _hotspotLocalPosition;
-            Vector3 point = _dynamics.GetPoint(vector);
+            Vector3 localPoint = _localPosition + _hotspotLocalPosition;
+            Vector3 point = _dynamics.GetPoint(localPoint);
             _localToWorld.SetPosition(point);
             Position = point;
         }
@@ -1058,8 +1058,8 @@ namespace Drasario.Vehicle
         /// </summary>
         internal void UpdateRotation()
         {
-            Quaternion quaternion = _localRotation * _dynamics.Rotation;
-            _localToWorld.SetRotation(quaternion);
+            Quaternion rotation = _localRotation * _dynamics.Rotation;
+            _localToWorld.SetRotation(rotation);
             Lateral = _localToWorld.GetRight();
             Normal = _localToWorld.GetUp();
             Longitudinal = _localToWorld.GetForward();
@@ -1092,8 +1092,8 @@ namespace Drasario.Vehicle
         /// </summary>
         private bool TryUpdateGround(Vector3 contactPosition)
         {
-            float d = 1f;
-            _ray.origin = contactPosition + d * Vector3.up;
+            float rayStartHeight = 1f;
+            _ray.origin = contactPosition + rayStartHeight * Vector3.up;
             if (!Physics.Raycast(_ray, out _hitInfo, 10f))
             {
                 return false;
@@ -1118,12 +1118,12 @@ namespace Drasario.Vehicle
         {
             _localPosition = Vector3.zero;
             UpdatePosition();
-            Vector3 vector = Position - Radius * Normal;
+            Vector3 probePoint = Position - Radius * Normal;
             if (!IsGroundForced)
             {
-                TryUpdateGround(vector);
+                TryUpdateGround(probePoint);
             }
-            return vector;
+            return probePoint;
         }
 
         private void SetContactTransform(Vector3 contactNormal, Vector3 contactLongitudinal)
@@ -1147,13 +1147,13 @@ namespace Drasario.Vehicle
             // The ground distance is measured along the ground normal and divided by this cosine
             // to turn it into distance along the suspension axis. A perpendicular or
             // backward-facing ground leaves the minimum offset, which means no valid contact.
-            float num = ContactNormal.DotProduct(Normal);
-            float num2 = MinContactNormalOffset;
-            if (num > Mathf.Epsilon)
+            float normalCosine = ContactNormal.DotProduct(Normal);
+            float contactNormalOffset = MinContactNormalOffset;
+            if (normalCosine > Mathf.Epsilon)
             {
-                num2 = (0f - _ground.GetDistanceToPoint(point)) / num;
+                contactNormalOffset = (0f - _ground.GetDistanceToPoint(point)) / normalCosine;
             }
-            SetContactNormalOffset(num2);
+            SetContactNormalOffset(contactNormalOffset);
         }
 
         /// <summary>
@@ -1165,39 +1165,39 @@ namespace Drasario.Vehicle
         {
             contactNormalOffset = Mathf.Max(MinContactNormalOffset, contactNormalOffset);
             _contactNormalOffset = contactNormalOffset;
-            float num = ClampedLowerStop;
+            float clampedLowerStop = ClampedLowerStop;
             // The wheel never hangs lower than ClampedLowerStop, even when the ground is further
             // away.
-            float num2 = Mathf.Max(num, contactNormalOffset);
+            float normalOffset = Mathf.Max(clampedLowerStop, contactNormalOffset);
             // The clearance gap is the distance between the wheel's offset and the ground offset.
             // Example: a lower stop at -0.1 with the ground at -0.35 gives a gap of 0.25, which
             // counts as far from the ground.
-            IsFarFromGround = num2 - contactNormalOffset >= GroundThreshold;
+            IsFarFromGround = normalOffset - contactNormalOffset >= GroundThreshold;
             // The velocity is a finite difference over one step of the dynamics frequency. It must
             // be taken before _normalOffset is overwritten on the next line.
-            _normalVelocity = (num2 - _normalOffset) * _dynamics.Frequency;
-            _normalOffset = num2;
-            _localPosition.Set(0f, num2, 0f);
+            _normalVelocity = (normalOffset - _normalOffset) * _dynamics.Frequency;
+            _normalOffset = normalOffset;
+            _localPosition.Set(0f, normalOffset, 0f);
             // Ground at or below the clamped lower stop means the wheel is hanging, and that
             // counts as being in the air.
-            bool num3 = contactNormalOffset <= num;
-            IsIntoLowerStop = num3;
-            IsIntoUpperStop = num2 >= _upperStop;
+            bool isHanging = contactNormalOffset <= clampedLowerStop;
+            IsIntoLowerStop = isHanging;
+            IsIntoUpperStop = normalOffset >= _upperStop;
             _statorLocalPosition = _initialStatorLocalPosition;
             if (IsIntoUpperStop)
             {
                 // The visual stator is shifted down by the overshoot past the upper stop. The
                 // wheel therefore never renders above the stop while the physics offset exceeds
                 // it.
-                _statorLocalPosition += (_upperStop - num2) * Vector3.up;
+                _statorLocalPosition += (_upperStop - normalOffset) * Vector3.up;
             }
-            IsOnAir = num3;
-            IsOnGround = !num3;
+            IsOnAir = isHanging;
+            IsOnGround = !isHanging;
             // Example: with a lower stop of -0.1, a ground offset of 0 gives 1 and -0.05 gives
             // 0.5. Anything at or below the stop gives 0. This reading assumes the lower stop is
             // negative. A lower stop of exactly 0 divides by zero.
-            _loadCoefficient = Mathf.Clamp01((num - contactNormalOffset) / num);
-            if (num3)
+            _loadCoefficient = Mathf.Clamp01((clampedLowerStop - contactNormalOffset) / clampedLowerStop);
+            if (isHanging)
             {
                 // When hanging, the contact point is taken on the ground rather than under the
                 // wheel, so it lies below the tyre.
@@ -1206,11 +1206,11 @@ namespace Drasario.Vehicle
             }
             else
             {
-                ContactPosition = Position + (num2 - Radius) * Normal;
-                float d = 0f - ContactNormal.DotProduct(Lateral);
+                ContactPosition = Position + (normalOffset - Radius) * Normal;
+                float lateralLeanSine = 0f - ContactNormal.DotProduct(Lateral);
                 // The lean is the angle between the ground normal and the wheel's vertical plane.
                 // The sine is clamped to [-1, 1] before Asin so rounding cannot produce NaN.
-                _lateralLeanAngle = Mathf.Asin(Mathf.Clamp(d, -1f, 1f));
+                _lateralLeanAngle = Mathf.Asin(Mathf.Clamp(lateralLeanSine, -1f, 1f));
             }
             UpdatePosition();
             // This anchor is relative to the centre of mass. ApplySuspensionImpulse relies on it.
@@ -1271,27 +1271,27 @@ namespace Drasario.Vehicle
         /// </summary>
         private void UpdateSpringEmptyLength()
         {
-            float num = 0f;
+            float springEmptyLength = 0f;
             if (_springStiffnessAtRest > 0f)
             {
-                float num2 = Mathf.Abs(_springStiffnessBias);
+                float absStiffnessBias = Mathf.Abs(_springStiffnessBias);
                 // The guard avoids dividing by zero through the bias term or UpperStop. A zero
                 // bias or a zero UpperStop falls back to a constant-stiffness spring.
-                if (num2 > Mathf.Epsilon && Mathf.Abs(UpperStop) > Mathf.Epsilon)
+                if (absStiffnessBias > Mathf.Epsilon && Mathf.Abs(UpperStop) > Mathf.Epsilon)
                 {
-                    float num3 = num2 * _springStiffnessAtRest / UpperStop;
-                    float num4 = _springStiffnessAtRest * _springStiffnessAtRest + 4f * num3 * _springForceAtRest;
-                    num = (_springStiffnessAtRest - Mathf.Sqrt(num4)) / (2f * num3);
+                    float stiffnessSlope = absStiffnessBias * _springStiffnessAtRest / UpperStop;
+                    float discriminant = _springStiffnessAtRest * _springStiffnessAtRest + 4f * stiffnessSlope * _springForceAtRest;
+                    springEmptyLength = (_springStiffnessAtRest - Mathf.Sqrt(discriminant)) / (2f * stiffnessSlope);
                 }
                 else
                 {
                     // Linear case. Example: rest force 5000 and stiffness 50000 give an empty
                     // length of -0.1.
-                    num = (0f - _springForceAtRest) / _springStiffnessAtRest;
+                    springEmptyLength = (0f - _springForceAtRest) / _springStiffnessAtRest;
                 }
             }
             // A zero or negative rest stiffness leaves the empty length at 0.
-            _springEmptyLength = num;
+            _springEmptyLength = springEmptyLength;
         }
 
         private float GetSpringStiffness(float suspensionOffset)
@@ -1300,8 +1300,8 @@ namespace Drasario.Vehicle
             // UpdateSpringEmptyLength (a zero UpperStop keeps it constant), and is floored at zero, so
             // the spring never turns into a pulling force through negative stiffness.
             float bias = Mathf.Abs(UpperStop) > Mathf.Epsilon ? _springStiffnessBias / UpperStop : 0f;
-            float num = _springStiffnessAtRest * (1f + bias * (suspensionOffset - _springEmptyLength));
-            return Mathf.Max(0f, num);
+            float stiffness = _springStiffnessAtRest * (1f + bias * (suspensionOffset - _springEmptyLength));
+            return Mathf.Max(0f, stiffness);
         }
 
         private float GetSpringForce(float suspensionOffset)
@@ -1325,10 +1325,10 @@ namespace Drasario.Vehicle
                 // This is the cosine between the ground normal and the suspension axis. It
                 // projects contact velocity onto the axis and scales the impulse back onto the
                 // ground normal.
-                float num = ContactNormal.DotProduct(Normal);
+                float normalCosine = ContactNormal.DotProduct(Normal);
                 Vector3 velocityAtLocalAnchor = _dynamics.GetVelocityAtLocalAnchor(ContactLocalAnchor);
-                _damperVelocity = num * velocityAtLocalAnchor.DotProduct(ContactNormal);
-                Vector3 vector = _dynamics.GetVector(ContactLocalAnchor);
+                _damperVelocity = normalCosine * velocityAtLocalAnchor.DotProduct(ContactNormal);
+                Vector3 contactAnchor = _dynamics.GetVector(ContactLocalAnchor);
                 if (IsIntoUpperStop)
                 {
                     // End-stop correction. It pushes back 20% of the overshoot past the upper stop
@@ -1336,14 +1336,14 @@ namespace Drasario.Vehicle
                     // velocity, so rebound is never slowed by the stop. Example: overshoot 0.05
                     // and damper velocity -1 gives 0.2 * (0.05 + 1 * deltaTime), applied as a
                     // velocity change, not an impulse.
-                    Vector3 vector2 = 0.2f * deltaTime * ((_normalOffset - _upperStop) / deltaTime - Mathf.Min(_damperVelocity, 0f)) * ContactNormal;
-                    _dynamics.AddVelocityAtAnchor(vector2, vector, true);
+                    Vector3 stopVelocityCorrection = 0.2f * deltaTime * ((_normalOffset - _upperStop) / deltaTime - Mathf.Min(_damperVelocity, 0f)) * ContactNormal;
+                    _dynamics.AddVelocityAtAnchor(stopVelocityCorrection, contactAnchor, true);
                 }
                 // The damper force is clamped to ±MaxDamperForce before it is added. The spring
                 // force is not clamped.
-                float num2 = SpringForce + ClampedDamperForce;
-                Vector3 vector3 = ContactNormal * num * num2 * deltaTime;
-                _dynamics.AddImpulseAtAnchor(vector3, vector, true);
+                float suspensionForce = SpringForce + ClampedDamperForce;
+                Vector3 suspensionImpulse = ContactNormal * normalCosine * suspensionForce * deltaTime;
+                _dynamics.AddImpulseAtAnchor(suspensionImpulse, contactAnchor, true);
             }
             // The reported load is the static rest force plus the aero load, not the live spring
             // force. It drops to zero only once the wheel is at least GroundThreshold clear of the
