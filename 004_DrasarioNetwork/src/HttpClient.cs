@@ -291,16 +291,13 @@ namespace Drasario.Network
 			if(PendingRequest!=null && _paused)
 			{
                 PauseEngine(false);
-				HttpRequest request = this.PendingRequest;
-				
-				request.OnComplete(HttpRequestState.Error, true);
+				this.PendingRequest.OnComplete(HttpRequestState.Error, true);
 			}
 		}
 
         public void _AddToRequestQueue(HttpRequest request, string url, WWWForm form, Dictionary<string, string> headers)
         {
-            WaitingRequest wr=new WaitingRequest(request,url,form,headers);
-			Enqueue(WaitingRequests, wr);
+			Enqueue(WaitingRequests, new WaitingRequest(request,url,form,headers));
         }
 		        
         /// <summary>

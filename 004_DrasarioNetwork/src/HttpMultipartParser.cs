@@ -44,8 +44,7 @@ namespace Drasario.Network
                     if ((uint)b.Length > GetEndOfLineBytes(Encoding.UTF8).Length)
                     {
                         HttpPart httpPart = new HttpPart();
-                        bool parsed=httpPart.Parse(b, separator, Encoding.UTF8);
-                        if(parsed)
+                        if(httpPart.Parse(b, separator, Encoding.UTF8))
                         {
                             _httpParts.Add(httpPart);
                         }

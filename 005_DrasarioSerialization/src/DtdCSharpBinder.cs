@@ -236,7 +236,6 @@ namespace Drasario.Serialization
 				&& !DtdSerializer.IsSystem(type)
 			)
 			{
-				var probeOnFaliure = ComposeTypeFullName(type);
 				DtdTools.LogError("Failed to compose type name " + ((Type) type._bindData).AssemblyQualifiedName);
 			}
 		}
