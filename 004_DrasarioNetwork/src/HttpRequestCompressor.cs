@@ -22,15 +22,15 @@ namespace Drasario.Network
         if (request.Fields.Count > 0 && request.BinaryData.Count == 0)
         {
           // Try to compress the parameter field payload into a gzipped binary file
-          bool compressionNeeded = false;
+          bool isCompressed = false;
           List<string> fieldNamesToCompress = new List<string>();
 
-          foreach (HttpStringData value in request.Fields)
+          foreach (HttpStringData field in request.Fields)
           {
-            if (value.Key == Server.Parameters.Parameter.Value)
+            if (field.Key == Server.Parameters.Parameter.Value)
             {
               // Create binary and compress it
-              byte[] requestBody = Encoding.UTF8.GetBytes(value.Value);
+              byte[] requestBody = Encoding.UTF8.GetBytes(field.Value);
               // Only the parameter field is a candidate, and it is moved to a binary only when
               // gzip actually makes it smaller.
               byte[] compressResult = Zlib.GZipStream.CompressBuffer(requestBody);
@@ -39,12 +39,12 @@ namespace Drasario.Network
               if (requestBody.Length > compressResult.Length)
               {
                 // Create binary data and store it
-                request.AddBinaryData(value.Key, compressResult);
+                request.AddBinaryData(field.Key, compressResult);
 
                 // Mark the normal field for removal
-                fieldNamesToCompress.Add(value.Key);
+                fieldNamesToCompress.Add(field.Key);
 
-                compressionNeeded = true;
+                isCompressed = true;
 
                 request.BytesOutSaved += requestBody.Length - compressResult.Length;
               }
@@ -59,7 +59,7 @@ namespace Drasario.Network
           }
 
           // If compression was successfull, set header
-          if (compressionNeeded && !request.ContainsCookie(Server.Parameters.Compressed.Value))
+          if (isCompressed && !request.ContainsCookie(Server.Parameters.Compressed.Value))
           {
             request.SetCookie(Server.Parameters.Compressed.Value, HttpRequestCompressionMode.Fields.ToString());
           }

@@ -221,9 +221,9 @@ namespace Drasario.Serialization
             ,
             delegate (BinaryReader stream, DtdType dataType, ref object data)
             {
-                string retvstring = Serializer.ReadString(stream);
-                try { data = System.Enum.Parse((Type)dataType._bindData, retvstring); }
-                catch { DtdTools.LogError("The requested value '" + retvstring + "' was not found in the enumeration: " + dataType.Name + ", default enumeration value applied."); data = Enum.GetValues((Type)dataType._bindData).GetValue(0); }
+                string valueName = Serializer.ReadString(stream);
+                try { data = System.Enum.Parse((Type)dataType._bindData, valueName); }
+                catch { DtdTools.LogError("The requested value '" + valueName + "' was not found in the enumeration: " + dataType.Name + ", default enumeration value applied."); data = Enum.GetValues((Type)dataType._bindData).GetValue(0); }
             }
             ,
             delegate (BinaryReader stream, DtdType dataType)

@@ -163,9 +163,9 @@ namespace Drasario.Serialization
             {
                 //实例B引用实例A时，实例A存储在类型的实例列表中，实例B 表达为对该列表中实例 A 的引用
                 int indexInstance = stream.ReadInt32();
-                bool instance = stream.ReadBoolean();
+                bool isNewInstance = stream.ReadBoolean();
                 DtdType dtd = Serializer._types[indexType];
-                if (instance)
+                if (isNewInstance)
                 {
                     if (dtd._bindData != null)
                     {
@@ -197,8 +197,8 @@ namespace Drasario.Serialization
             if (indexType != -1)
             {
                 int indexInstance = stream.ReadInt32();
-                bool instance = stream.ReadBoolean();
-                if (instance)
+                bool isNewInstance = stream.ReadBoolean();
+                if (isNewInstance)
                 {
                     DtdType t = Serializer._types[indexType];
                     t._skiper(stream, t);

@@ -141,11 +141,11 @@ namespace Drasario.Serialization {
         private void GenerateClass(TreeNode<EnclosingType> node, StreamWriter writer, string prefix) {
             DtdType type = node.Data.Type;
             string parentType = type._parentType != null ? " : " + this.GetTypeName(type._parentType, node) : string.Empty;
-            string generatedCode = this.GetTypeName(type, node);
+            string typeName = this.GetTypeName(type, node);
 
             string declaration = "public ";
             declaration += type.IsInterface ? "interface" : type.IsStruct ? "struct" : "class";
-            declaration += " " + generatedCode + parentType;
+            declaration += " " + typeName + parentType;
             for (int i = 0; i < type._interfaces.Count; i++) {
                 if (i == 0) {
                     declaration += type._parentType != null ? ", " : " : ";
@@ -167,12 +167,12 @@ namespace Drasario.Serialization {
             }
             for (int i = 0; i < type._fields.Count; i++) {
                 DtdField field = type._fields[i];
-                string fieldDeclaration = this.GetTypeName(field._type, node);
-                writer.WriteLine(prefix + "\t" + "public " + fieldDeclaration + " " + field._name + ";");
+                string fieldTypeName = this.GetTypeName(field._type, node);
+                writer.WriteLine(prefix + "\t" + "public " + fieldTypeName + " " + field._name + ";");
                 // Each field gets a wrapping property marked with GeneratedProperty.
                 string propertyName = DtdTools.GetPropertyName(field._name);
                 string property = "[" + GeneratedProperty + "] ";
-                property += "public " + fieldDeclaration + " " + propertyName;
+                property += "public " + fieldTypeName + " " + propertyName;
                 property += " { get { return " + field._name + "; } set { " + field._name + " = value; }}";
                 writer.WriteLine(prefix + "\t" + property);
                 writer.WriteLine();

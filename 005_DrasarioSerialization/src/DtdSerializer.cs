@@ -134,22 +134,22 @@ namespace Drasario.Serialization {
             return value as Type;
         }
         public void Deserialize(byte[] content, ref object instance) {
-            using (MemoryStream fileStream = new MemoryStream(content)) {
-                using (BinaryReader stream = new BinaryReader(fileStream)) {
+            using (MemoryStream memoryStream = new MemoryStream(content)) {
+                using (BinaryReader stream = new BinaryReader(memoryStream)) {
                     Deserialize(stream, ref instance);
                 }
             }
         }
         public void Deserialize<Type>(byte[] content, ref Type instance) where Type : class {
-            using (MemoryStream fileStream = new MemoryStream(content)) {
-                using (BinaryReader stream = new BinaryReader(fileStream)) {
+            using (MemoryStream memoryStream = new MemoryStream(content)) {
+                using (BinaryReader stream = new BinaryReader(memoryStream)) {
                     Deserialize(stream, ref instance);
                 }
             }
         }
         public object Deserialize(byte[] content) {
-            using (MemoryStream fileStream = new MemoryStream(content)) {
-                using (BinaryReader stream = new BinaryReader(fileStream)) {
+            using (MemoryStream memoryStream = new MemoryStream(content)) {
+                using (BinaryReader stream = new BinaryReader(memoryStream)) {
                     object value = null;
                     Deserialize(stream, ref value);
                     return value;
@@ -157,8 +157,8 @@ namespace Drasario.Serialization {
             }
         }
         public Type Deserialize<Type>(byte[] content) where Type : class {
-            using (MemoryStream fileStream = new MemoryStream(content)) {
-                using (BinaryReader stream = new BinaryReader(fileStream)) {
+            using (MemoryStream memoryStream = new MemoryStream(content)) {
+                using (BinaryReader stream = new BinaryReader(memoryStream)) {
                     Type value = default(Type);
                     Deserialize(stream, ref value);
                     return value;
@@ -561,17 +561,17 @@ namespace Drasario.Serialization {
                     type._reader = BindTypeSkiper;
                 type._writer = sourceType._writer;
             } else {
-                bool parentType = type._parentType != null;
-                if (parentType) {
+                bool hasParent = type._parentType != null;
+                if (hasParent) {
                     type._skiper = SkipClassParent;
                 } else {
                     type._skiper = SkipClass;
                 }
                 if (type._bindData != null) {
-                    type._reader = Binder.GetClassReader(parentType);
-                    type._writer = Binder.GetClassWriter(parentType);
+                    type._reader = Binder.GetClassReader(hasParent);
+                    type._writer = Binder.GetClassWriter(hasParent);
                 } else {
-                    if (parentType) {
+                    if (hasParent) {
                         type._reader = SkipClassParent;
                     } else {
                         type._reader = SkipClass;

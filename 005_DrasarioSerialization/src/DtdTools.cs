@@ -61,9 +61,9 @@ namespace Drasario.Serialization {
         /// attribute class with that name counts.
         /// </summary>
         public static bool HasAttribute(MemberInfo memberInfo, string name) {
-            object[] attotrs = memberInfo.GetCustomAttributes(true);
-            foreach (object attotr in attotrs) {
-                if (attotr.GetType().Name == name)
+            object[] attributes = memberInfo.GetCustomAttributes(true);
+            foreach (object attribute in attributes) {
+                if (attribute.GetType().Name == name)
                     return true;
             }
             return false;
@@ -74,11 +74,11 @@ namespace Drasario.Serialization {
         /// or null.
         /// </summary>
         public static T GetAttribute<T>(Type type) where T : System.Attribute {
-            object[] attotrs = type.GetCustomAttributes(false);
-            foreach (object attotr in attotrs) {
-                T create = attotr as T;
-                if (create != null)
-                    return create;
+            object[] attributes = type.GetCustomAttributes(false);
+            foreach (object attribute in attributes) {
+                T match = attribute as T;
+                if (match != null)
+                    return match;
             }
             return null;
         }

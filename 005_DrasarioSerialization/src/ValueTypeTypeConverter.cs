@@ -19,17 +19,17 @@ namespace Drasario.Serialization {
 
             // Creates a default instance of the property's type, which therefore needs a
             // parameterless constructor.
-            var type = System.Activator.CreateInstance(context.PropertyDescriptor.PropertyType);
+            var instance = System.Activator.CreateInstance(context.PropertyDescriptor.PropertyType);
             foreach (var v in propertyValues) {
                 var entry = (System.Collections.DictionaryEntry)v;
                 var prop = context.PropertyDescriptor.PropertyType.GetProperty(entry.Key.ToString());
                 // Keys with no matching writable property are ignored; values are converted to the
-                // property type and may throw if the conversion fails.
+                // property instance and may throw if the conversion fails.
                 if (prop != null && prop.CanWrite) {
-                    prop.SetValue(type, System.Convert.ChangeType(entry.Value, prop.PropertyType), null);
+                    prop.SetValue(instance, System.Convert.ChangeType(entry.Value, prop.PropertyType), null);
                 }
             }
-            return type;
+            return instance;
         }
 
     }
