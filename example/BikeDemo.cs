@@ -38,7 +38,7 @@ namespace Drasario.Example
 			Console.WriteLine("    time   km/h    rpm  gear  lean deg  heading");
 
 			CarScene.Drive(steps, seconds, time => string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00} {1,6:0.0} {2,6:0} {3,5} {4,9:0.0} {5,8:0.0}",
-				time, bike.LongitudinalVelocity * 3.6f, bike.Engine.Rpm, CarScene.Gear(bike.GearBox.RatioId), Lean(bike), CarScene.Heading(bike.transform)));
+				time, bike.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, bike.Engine.Rpm, CarScene.Gear(bike.GearBox.RatioId), Lean(bike), CarScene.Heading(bike.transform)));
 			return 0;
 		}
 

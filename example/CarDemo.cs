@@ -29,7 +29,7 @@ namespace Drasario.Example
 
 			s_Start = Time.time;
 			CarScene.Drive(steps, seconds, time => string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00} {1,6:0.0} {2,6:0} {3,5} {4,8:0.0}",
-				time, car.LongitudinalVelocity * 3.6f, car.Engine.Rpm, CarScene.Gear(car.GearBox.RatioId), CarScene.Heading(car.transform)));
+				time, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, car.Engine.Rpm, CarScene.Gear(car.GearBox.RatioId), CarScene.Heading(car.transform)));
 			return 0;
 		}
 

@@ -60,7 +60,7 @@ namespace Drasario.Example
 				return false;
 			LinearMotionData[] start = car.StartStraightLineMotionData, end = car.EndStraightLineMotionData;
 			Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  top speed {0:0.0} km/h at level 0, {1:0.0} km/h at level 1; {2} straight-line steps, {3} curve keys, {4} slope keys",
-				start[start.Length - 1].LongitudinalVelocity * 3.6f, end[end.Length - 1].LongitudinalVelocity * 3.6f, start.Length,
+				start[start.Length - 1].LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, end[end.Length - 1].LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, start.Length,
 				car.StartCurveMaxVelocityData.length, car.StartSlopeMaxVelocityData.length));
 			return true;
 		}

@@ -159,7 +159,7 @@ namespace Drasario.Example
 					EngineLoop.Step(1);
 					if (i % 30 == 0)
 						Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h  torque boost {2:0.00}, rear grip boost {3:0.00}, start context {4}",
-							Time.time, car.LongitudinalVelocity * 3.6f, engine.ExtraTorqueScale, car.FourWheelElement.RearAxle.ExtraLongitudinalFrictionScale, start.State));
+							Time.time, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, engine.ExtraTorqueScale, car.FourWheelElement.RearAxle.ExtraLongitudinalFrictionScale, start.State));
 				}
 				Drive(0f, 1f, 0f);
 				for (int i = 0; i < 300 && Mathf.Abs(car.LongitudinalVelocity) > 0.05f; i++) EngineLoop.Step(1);
@@ -187,9 +187,9 @@ namespace Drasario.Example
 			for (int i = 0; i < 900 && car.Position.z < 75f; i++)
 			{
 				EngineLoop.Step(1);
-				if (i % 60 == 0) Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}", Time.time, car.LongitudinalVelocity * 3.6f, car.Position));
+				if (i % 60 == 0) Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}", Time.time, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, car.Position));
 			}
-			Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}, {3} friction events", Time.time, car.LongitudinalVelocity * 3.6f, car.Position, frictions));
+			Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}, {3} friction events", Time.time, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, car.Position, frictions));
 		}
 
 		// the same on each surface: up to 50 km/h straight on, then a steady turn of the wheel for two seconds
@@ -208,7 +208,7 @@ namespace Drasario.Example
 				float turning = -1f;
 				for (int i = 0; i < 1200 && (turning < 0f || Time.time - turning < 2.01f); i++)
 				{
-					float kmph = car.LongitudinalVelocity * 3.6f;
+					float kmph = car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph;
 					if (turning < 0f && kmph >= 50f) turning = Time.time;
 					if (turning >= 0f && Mathf.RoundToInt((Time.time - turning) * 60f) % 30 == 0)
 					{
@@ -252,7 +252,7 @@ namespace Drasario.Example
 				EngineLoop.Step(1);
 				if (air.State != airState || car.NormalContext.State != normalState || air.State == ContextState.Activation || air.State == ContextState.Deactivation)
 					Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h, height {2:0.00} m: air context {3} {4:0.00}, normal context {5} {6:0.00}, extra gravity {7:0.00}",
-						Time.time, car.LongitudinalVelocity * 3.6f, car.Position.y, air.State, air.ActivationCoefficient, car.NormalContext.State, car.NormalContext.ActivationCoefficient, car.ExtraGravityCoefficient));
+						Time.time, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, car.Position.y, air.State, air.ActivationCoefficient, car.NormalContext.State, car.NormalContext.ActivationCoefficient, car.ExtraGravityCoefficient));
 				flown |= air.IsActive;
 				airState = air.State;
 				normalState = car.NormalContext.State;
@@ -276,7 +276,7 @@ namespace Drasario.Example
 				EngineLoop.Step(1);
 				if (i % 30 == 0 || rolling.IsDisabled)
 					Console.WriteLine(F("  {0,6:0.00}  {1,5:0.0} km/h at {2}, racing line distance {3:0.0} m: rolling start context {4} {5:0.00}",
-						Time.time, car.LongitudinalVelocity * 3.6f, car.Position, car.RacingLineDistance, rolling.State, rolling.ActivationCoefficient));
+						Time.time, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, car.Position, car.RacingLineDistance, rolling.State, rolling.ActivationCoefficient));
 			}
 		}
 

@@ -111,9 +111,9 @@ namespace Drasario.Example
 			level.SetActive(true);
 
 			GameObject lightsObject = new GameObject("LocalLights", typeof(LocalLightManager));
-			LocalLight street = AddLight(lightsObject, "Street lamp", LightType.Point, new Vector3(6f, 4f, 10f), new Color(1f, 0.8f, 0.5f));
-			LocalLight headlamp = AddLight(lightsObject, "Garage spot", LightType.Spot, new Vector3(1f, 2f, -5f), new Color(0.6f, 0.7f, 1f));
-			headlamp.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -1f, 1f));
+			AddLight(lightsObject, "Street lamp", LightType.Point, new Vector3(6f, 4f, 10f), new Color(1f, 0.8f, 0.5f));
+			LocalLight garageSpot = AddLight(lightsObject, "Garage spot", LightType.Spot, new Vector3(1f, 2f, -5f), new Color(0.6f, 0.7f, 1f));
+			garageSpot.transform.rotation = Quaternion.LookRotation(new Vector3(0f, -1f, 1f));
 			new GameObject("FPS", typeof(FPSCounter));
 			GameObject sign = new GameObject("Sign", typeof(BillboardRotation));
 			sign.transform.position = new Vector3(5f, 2f, 5f);

@@ -57,7 +57,7 @@ namespace Drasario.Example
 					if (time >= nextPrint - 1e-4f)
 					{
 						Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.00}  {1}  {2}  {3,5:0.0}  {4} / {5}",
-							time, Format(leader.transform.position), Format(follower.transform.position), follower.LongitudinalVelocity * 3.6f, toFollower, toLeader));
+							time, Format(leader.transform.position), Format(follower.transform.position), follower.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, toFollower, toLeader));
 						nextPrint += 0.5f;
 					}
 					EngineLoop.Step(1);

@@ -112,7 +112,7 @@ namespace Drasario.Example
 				if (Time.time - start >= nextPrint - 1e-4f)
 				{
 					Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.0} {1,9:0.0} {2,6:0.0} {3,8:0.0}  {4}",
-						Time.time - start, analyzer.MainDistance, car.LongitudinalVelocity * 3.6f, CarScene.Heading(car.transform), analyzer.IsOnWrongWay ? "yes" : "no"));
+						Time.time - start, analyzer.MainDistance, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, CarScene.Heading(car.transform), analyzer.IsOnWrongWay ? "yes" : "no"));
 					nextPrint += 1f;
 				}
 				EngineLoop.Step(1);
@@ -125,8 +125,8 @@ namespace Drasario.Example
 		static void Print(float time, RacingLineAnalyzer analyzer, int crossed, Dynamics car)
 		{
 			Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0,6:0.0} {1,9:0.0} {2,4} {3,12} {4,6:0.0}  ({5,6:0.0})    {6,8:0.00} {7,5:0.0}",
-				time, analyzer.MainDistance, Mathf.Min(analyzer.RaceLapIndex + 1, analyzer.RaceLapCount), crossed, car.LongitudinalVelocity * 3.6f,
-				car.Brain.AnticipatedMaxVelocity * 3.6f, analyzer.LateralCoefficient, analyzer.GetMinWallDistance()));
+				time, analyzer.MainDistance, Mathf.Min(analyzer.RaceLapIndex + 1, analyzer.RaceLapCount), crossed, car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph,
+				car.Brain.AnticipatedMaxVelocity * Drasario.Common.Constants.MpsToKmph, analyzer.LateralCoefficient, analyzer.GetMinWallDistance()));
 		}
 
 		/// <summary>An AI car on the track's grid: not the hero, the brain drives it along the line (IsAutomatic) from

@@ -97,7 +97,7 @@ namespace Drasario.Example
 				car.StartWritingReplay(ReplayMode.Keyframe, false);
 				CarScene.Drive(steps, Mathf.Clamp(seconds, 3f, 10f));
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "rewind: at {0:0.00} s the car stands at {1}, {2:0.0} km/h",
-					car.FrameCount * Time.fixedDeltaTime, Format(car.Position), car.LongitudinalVelocity * 3.6f));
+					car.FrameCount * Time.fixedDeltaTime, Format(car.Position), car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph));
 				car.IsRewinding = true;
 				bool isRewound = car.TryRewind(-2f);
 				car.IsRewinding = false;
@@ -105,7 +105,7 @@ namespace Drasario.Example
 				// started from, which the recorded car had at the frame before
 				int frame = (int)car.FrameCount;
 				Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  {0} two seconds back, at frame {1}: it stands at {2}, {3:0.0} km/h (recorded then: {4})",
-					isRewound ? "rewound" : "NOT rewound", frame, Format(car.Position), car.LongitudinalVelocity * 3.6f, Format(recorded[frame - 1])));
+					isRewound ? "rewound" : "NOT rewound", frame, Format(car.Position), car.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph, Format(recorded[frame - 1])));
 				// the script again from the rewound time: it goes the way it went
 				Dictionary<int, Vector3> first = new Dictionary<int, Vector3>(recorded);
 				CarScene.Drive(steps, 1f, null, frame * Time.fixedDeltaTime);

@@ -95,13 +95,13 @@ namespace Drasario.Example
 				return;
 			Console.WriteLine("  " + level + ", straight line:");
 			foreach (LinearMotionData data in straight)
-				Console.WriteLine("    at " + F(data.LongitudinalVelocity * 3.6f) + " km/h: engine " + F(data.LoadedEngineMeasure.LongitudinalAcceleration) + " m/s2, braking " + F(data.MaxBrakingMeasure.LongitudinalAcceleration) + " m/s2, coasting " + F(data.UnloadedEngineDeceleration) + " m/s2");
+				Console.WriteLine("    at " + F(data.LongitudinalVelocity * Drasario.Common.Constants.MpsToKmph) + " km/h: engine " + F(data.LoadedEngineMeasure.LongitudinalAcceleration) + " m/s2, braking " + F(data.MaxBrakingMeasure.LongitudinalAcceleration) + " m/s2, coasting " + F(data.UnloadedEngineDeceleration) + " m/s2");
 			string curves = "";
 			for (int i = 0; i < curve.length; i++)
-				curves += (i > 0 ? ", " : "") + "radius " + F(1f / curve[i].time) + " m " + F(curve[i].value * 3.6f) + " km/h";
+				curves += (i > 0 ? ", " : "") + "radius " + F(1f / curve[i].time) + " m " + F(curve[i].value * Drasario.Common.Constants.MpsToKmph) + " km/h";
 			Console.WriteLine("    max velocity in curves: " + curves);
-			Console.WriteLine("    max velocity on slopes: " + F(slope[0].value * 3.6f) + " km/h at slope " + slope[0].time.ToString("0.###", CultureInfo.InvariantCulture)
-				+ " .. " + F(slope[slope.length - 1].value * 3.6f) + " km/h at slope " + slope[slope.length - 1].time.ToString("0.###", CultureInfo.InvariantCulture) + " (" + slope.length + " keys)");
+			Console.WriteLine("    max velocity on slopes: " + F(slope[0].value * Drasario.Common.Constants.MpsToKmph) + " km/h at slope " + slope[0].time.ToString("0.###", CultureInfo.InvariantCulture)
+				+ " .. " + F(slope[slope.length - 1].value * Drasario.Common.Constants.MpsToKmph) + " km/h at slope " + slope[slope.length - 1].time.ToString("0.###", CultureInfo.InvariantCulture) + " (" + slope.length + " keys)");
 		}
 
 		// the engine's frames, whose Update event lets the extractors apply settings and stop
