@@ -50,11 +50,16 @@ namespace Drasario.Tests.Vehicle
 			return CarScene.Build(File.ReadAllBytes(CarScene.DescriptionPath), Vector3.zero);
 		}
 
-		// the engine's frames: the car's Update event lets the extractor apply its settings and stop
+		// the engine's frames, paced as the example host paces them: the car's Update event lets the extractor
+		// apply its settings and stop
 		static void Run(BaseDataExtractor extractor)
 		{
 			extractor.Start(true);
-			for (int frame = 0; extractor.IsStarted && frame < 200000; frame++) EngineLoop.Step(1);
+			for (int frame = 0; extractor.IsStarted && frame < 200000; frame++)
+			{
+				EngineLoop.Step(1);
+				System.Threading.Thread.Sleep(1);
+			}
 		}
 
 		// V12: the car's telemetry from rest to 100 km/h and braking to a stop; the car is then put back
