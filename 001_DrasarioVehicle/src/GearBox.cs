@@ -1782,13 +1782,7 @@ namespace Drasario.Vehicle
 		{
 			TrySetShiftedRatioId(ratioId);
 
-			if (!TryApplyShiftedRatioId())
-			{
-				UpdateState();
-
-				return false;
-			}
-			return true;
+			return TryApplyShiftedRatioId();
 		}
 
 		/// <summary>

@@ -865,8 +865,6 @@ namespace Drasario.Vehicle
             }
 
             // The first pass succeeded to get here, so the smoothing pass decides the final success.
-            success = true;
-
             foreach (var optimizer in _racingLineOptimizers)
             {
                 optimizer.Wait();
