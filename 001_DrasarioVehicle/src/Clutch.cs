@@ -314,9 +314,6 @@ namespace Drasario.Vehicle
                         outputShaftAnchor.Velocity) / (inputInertia + outputInertia);
 
                     // Adjust with current position: fully engaged, no velocity change
-                    velocity = Mathf.Lerp(velocity, _inputShaftAnchor.Velocity, _position);
-                    // The velocity is blended toward the input velocity by the position a second
-                    // time here, on top of the blend just above.
                     _inputShaftAnchor.SetVelocity(Mathf.Lerp(velocity, _inputShaftAnchor.Velocity, _position));
                     InputShaft.UpdateInputVelocity();
 

@@ -18,12 +18,10 @@ namespace Drasario.Vehicle
         private float _steeringControlPositionAtMaxLateralAcceleration;
         private float _maxLateralAcceleration;
 
-        /// <summary>
-        /// Leaves both measures null, so Serialize and Deserialize throw until the measures are set
-        /// through the other constructor.
-        /// </summary>
         public MotionData()
         {
+            _loadedEngineMeasure = new MotionMeasure();
+            _maxBrakingMeasure = new MotionMeasure();
         }
 
         public MotionData(MotionMeasure loadedEngineMeasure, MotionMeasure maxBrakingMeasure, float unloadedEngineDeceleration, float steeringControlPositionAtMaxLateralAcceleration, float maxLateralAcceleration)

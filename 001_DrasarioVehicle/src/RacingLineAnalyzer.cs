@@ -1236,9 +1236,9 @@ namespace Drasario.Vehicle
 
         private int GetCheckpointLapIndex(int checkpointIndex)
         {
-            // This needs _raceLapLastCheckpointIndex to be positive. It is -1 with no checkpoints
-            // and 0 for a single non-looping checkpoint.
-            return checkpointIndex / _raceLapLastCheckpointIndex;
+            // _raceLapLastCheckpointIndex is -1 with no checkpoints and 0 for a single non-looping
+            // checkpoint; such a course stays in lap 0.
+            return _raceLapLastCheckpointIndex > 0 ? checkpointIndex / _raceLapLastCheckpointIndex : 0;
         }
 
         private int GetCheckpointArrayIndex(int checkpointIndex)

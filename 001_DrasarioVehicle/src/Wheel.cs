@@ -1058,7 +1058,7 @@ namespace Drasario.Vehicle
         /// </summary>
         internal void UpdateRotation()
         {
-            Quaternion rotation = _localRotation * _dynamics.Rotation;
+            Quaternion rotation = _dynamics.Rotation * _localRotation;
             _localToWorld.SetRotation(rotation);
             Lateral = _localToWorld.GetRight();
             Normal = _localToWorld.GetUp();
@@ -1250,7 +1250,10 @@ namespace Drasario.Vehicle
                 MeshRenderer meshRenderer = componentsInChildren[i];
                 if (meshRenderer.name.Contains("Rotor") && meshRenderer.name.Contains("RES"))
                 {
-                    bounds.Encapsulate(meshRenderer.bounds);
+                    if (result)
+                        bounds.Encapsulate(meshRenderer.bounds);
+                    else
+                        bounds = meshRenderer.bounds;
                     result = true;
                 }
             }

@@ -104,6 +104,9 @@ namespace Drasario.Tests.Common
 			var moved = new List<int> { 1, 2, 3, 4, 5 };
 			moved.Move(1, 3);
 			Assert.Equal(new[] { 1, 3, 4, 2, 5 }, moved);
+			var names = new List<string> { null, "a" };
+			names.Replace("a", "b");
+			Assert.True(names.DtdEquals(new List<string> { null, "b" }));
 
 			Assert.Equal(new[] { "k", "v=w" }, "k=v=w".SplitInTwo("="));
 			Assert.Equal("a_b", "a b".RemoveSpecialCharacters("_"));
@@ -111,6 +114,9 @@ namespace Drasario.Tests.Common
 
 			var merged = new Dictionary<string, int> { { "a", 1 } }.MergeLeft(new Dictionary<string, int> { { "a", 2 }, { "b", 3 } });
 			Assert.Equal(2, merged["a"]);
+			Assert.True(Utils.Equals(new Dictionary<string, string> { { "a", null } }, new Dictionary<string, string> { { "a", null } }));
+			var unset = new Drasario.Graphics.GraphicsQualityMapping.QualitySettingsCollection { { Drasario.Graphics.GraphicsQualityMode.Low, null } };
+			Assert.True(unset.Remove(new KeyValuePair<Drasario.Graphics.GraphicsQualityMode, Drasario.Graphics.GraphicsSettings>(Drasario.Graphics.GraphicsQualityMode.Low, null)));
 			var serializable = new CommonTestDictionary { { "a", 1 }, { "b", 2 } };
 			serializable.OnBeforeSerialize();
 			serializable.Clear();

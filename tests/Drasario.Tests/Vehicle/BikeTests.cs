@@ -43,6 +43,18 @@ namespace Drasario.Tests.Vehicle
 			Assert.True(Vector3.Cross(forward, bike.transform.forward).y > 0.2f);
 		}
 
+		// a wheel's size comes from its rotor mesh alone, wherever the motorcycle stands
+		[Fact]
+		public void WheelSizeComesFromTheRotorMeshAlone()
+		{
+			MotorCycleDynamics bike = BuildBike();
+			bike.transform.position = new Vector3(0f, 5f, 20f);
+			Wheel wheel = bike.GetWheels()[(int)TwoWheel.Front];
+			Assert.True(wheel.TryUpdateSize());
+			Assert.Equal(0.3f, wheel.Radius, 3);
+			Assert.Equal(0.18f, wheel.Width, 3);
+		}
+
 		// the leader's motion goes through its player and the stand-in client to the follower's player of the same id
 		static (CarDynamics leader, CarDynamics follower, NetworkPlayer leaderPlayer, NetworkPlayer followerPlayer) BuildCars(byte followerId)
 		{

@@ -54,6 +54,24 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal((GearBoxState.Drive, GearBoxRatio.First), (car.GearBox.State, car.GearBox.RatioId));
 		}
 
+		// a refresh of the part-engaged clutch while moving slowly takes each side from the inertia-weighted mean
+		// toward its own velocity by the position, once
+		[Fact]
+		public void ClutchRefreshBlendsEachSideOnceByThePosition()
+		{
+			CarDynamics car = BuildCar();
+			Clutch clutch = car.Clutch;
+			Drive(1f, 0f, 0f);
+			EngineLoop.Step(9);
+			Assert.True(car.IsMovingSlowly && clutch.Position > 0.3f && clutch.Position < 0.7f);
+			float input = clutch.InputShaftAnchor.Velocity, output = clutch.OutputShaftAnchor.Velocity;
+			float mean = (clutch.InputInertia * input + clutch.OutputInertia * output) / (clutch.InputInertia + clutch.OutputInertia);
+			clutch.HasSettingsOutdated = true;
+			clutch.UpdateDataRec();
+			Assert.Equal(Mathf.Lerp(mean, input, clutch.Position), clutch.InputShaftAnchor.Velocity, 3);
+			Assert.Equal(Mathf.Lerp(mean, output, clutch.Position), clutch.OutputShaftAnchor.Velocity, 3);
+		}
+
 		// V3: the description loads back the same, levels move the tuning within the description's ranges, and
 		// an empty or cut description is refused
 		[Fact]
@@ -112,6 +130,13 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(1f, steering.GetPositionFromAngle(2f * steering.MaxAngle));
 			foreach (float angle in new[] { 0.1f, -0.1f })
 				Assert.Equal(angle, car.GetSteeringAngleFromCurvatureRadius(car.GetCurvatureRadiusFromSteeringAngle(angle)), 5);
+
+			// a rolled body: the wheel steers about the body's up axis
+			Quaternion roll = Quaternion.AngleAxis(20f, Vector3.forward);
+			car.SetRotation(roll);
+			Wheel wheel = car.FourWheelElement.FrontLeftWheel;
+			wheel.SetSteeringAngle(0.3f);
+			Assert.True((roll * Quaternion.AngleAxis(0.3f * Mathf.Rad2Deg, Vector3.up) * Vector3.right - wheel.Lateral).magnitude < 1e-4f);
 		}
 
 		// a pressed or released edge lasts until the pedal is set again

@@ -133,6 +133,19 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal(new[] { 1000f, 1200f }, new[] { range.StartMass, range.EndMass });
 		}
 
+		// MotionData: a saved sample loads into an instance made without measures
+		[Fact]
+		public void MotionDataLoadsIntoANewInstance()
+		{
+			var stream = new MemoryStream();
+			var writer = new SerializationWriter(stream);
+			new MotionData(new MotionMeasure(2f), new MotionMeasure(3f), 4f, 0.5f, 6f).Serialize(writer);
+			writer.UpdateHeader();
+			var data = new MotionData();
+			data.Deserialize(new SerializationReader(new MemoryStream(stream.ToArray())));
+			Assert.Equal((2f, 3f, 6f), (data.LoadedEngineMeasure.ElapsedTime, data.MaxBrakingMeasure.ElapsedTime, data.MaxLateralAcceleration));
+		}
+
 		// MotionInterpolator: the path integrates the previous velocity and ends on the next motion
 		[Fact]
 		public void InterpolatorEndsOnItsTarget()

@@ -166,6 +166,17 @@ namespace Drasario.Tests.Vehicle
 			Assert.Equal((true, 0), (car.RacingLineAnalyzer.IsRaceFinished, failed));
 		}
 
+		// a course of a single start checkpoint: crossing it raises its event in lap 0
+		[Fact]
+		public void SingleStartCheckpointIsCrossedInLapZero()
+		{
+			CarDynamics car = Car(Ring(45f, 55f), Checkpoints(1, 50f), -20f, 50f);
+			int crossed = 0;
+			car.CheckpointCrossedEventHandler += (sender, e) => crossed++;
+			for (float deg = -20f; deg <= 10f; deg++) MoveTo(car, deg, 50f);
+			Assert.Equal((1, 0), (crossed, car.RacingLineAnalyzer.RaceLapIndex));
+		}
+
 		// V8: the brain drives the car a lap of a small ring (40 m radius, 12 m wide), never leaving the road, from the
 		// motion data of its description
 		[Fact]

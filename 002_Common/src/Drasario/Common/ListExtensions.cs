@@ -167,7 +167,7 @@ namespace Drasario.Common
     public static void Replace<T>(this IList<T> list,T oldItem, T newItem)
     {
       for (int e = 0; e < list.Count; ++e)
-        if (list[e].Equals(oldItem))
+        if (object.Equals(list[e], oldItem))
         {
           list[e] = newItem;
           return;
@@ -376,8 +376,7 @@ namespace Drasario.Common
 
       for (int i = 0; i < list.Count; i++)
       {
-        // Elements are compared by Equals, so a null element in this list throws.
-        if (!list[i].Equals(other[i]))
+        if (!object.Equals(list[i], other[i]))
           return false;
       }
 

@@ -92,8 +92,7 @@ namespace Drasario.Common
         {
             if (_dictionary.ContainsKey(value.Key))
             {
-                // A stored null value makes this Equals call throw.
-                return _dictionary[value.Key].Equals(value.Value);
+                return object.Equals(_dictionary[value.Key], value.Value);
             }
 
             return false;

@@ -404,9 +404,8 @@ namespace Drasario.Common
 			// Compare each value
 			foreach( KeyValuePair<TKey, TValue> pair in dictionaryA )
 			{
-			    // Values are compared with Equals on B's value, so a null value in B throws.
 			    if( dictionaryB.ContainsKey(pair.Key) &&
-					    dictionaryB[pair.Key].Equals(pair.Value) )
+					    object.Equals(dictionaryB[pair.Key], pair.Value) )
 			    {
 			        continue;
 			    }
